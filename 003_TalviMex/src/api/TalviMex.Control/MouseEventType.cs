@@ -1,0 +1,9 @@
+namespace TalviMex.Control
+{
+    public enum MouseEventType
+    {
+        Rotate,
+        Scroll,
+        Scale
+    }
+}

@@ -1,0 +1,8 @@
+namespace TalviMex.Control
+{
+    public enum PlotType
+    {
+        Plot2D,
+        Plot3D
+    }
+}

@@ -1,0 +1,8 @@
+namespace TalviMex.Control
+{
+    public enum RenderType
+    {
+        Points,
+        Lines
+    }
+}

@@ -1,0 +1,456 @@
+using System;
+using System.Collections.Generic;
+using TalviMex.Manager;
+using TalviMex.Math;
+using TalviMex.Math.Numeric;
+using TalviMex.Math.Symbolic;
+
+namespace SpecialFunctions
+{
+    public class Approximations
+    {
+        internal static CalculationOptions EmptyOptions = new CalculationOptions() { IgnoreZeroPowerZeroException = true };
+
+        private static TNumber P2F(Term[] value, Term equ, double par, Store store)
+        {
+            Term sp = new Term(MathMethods.LongNumber(par), TermType.Operand, 0);
+            Term[] arr = new Term[value.Length];
+            for (int i = 0; i < value.Length; i++)
+            {
+                if (value[i].Text == equ.Text && value[i].Type == equ.Type)
+                {
+                    arr[i] = sp.Clone();
+                }
+                else
+                {
+                    arr[i] = value[i].Clone();
+                }
+            }
+            Entry entry = Entry.Create(arr);
+            entry = TalviMex.Math.Decision.Preprocessing(entry, store);
+            return TalviMex.Math.Numeric.Expression.Calculate(entry, store, EmptyOptions);
+        }
+
+
+        internal static double[] ToDoubleArray(MItem item, int n, Store store)
+        {
+            TNumber item2 = TalviMex.Math.Numeric.Expression.Calculate(item.ToTerms(), store, EmptyOptions);
+            double[] array = new double[n];
+            for (int i = 0; i < n; i++)
+            {
+                array[i] = ((TMatrix)item2.obj).unit[i, 0].obj.ToDouble();
+                if (double.IsNaN(array[i]) || double.IsInfinity(array[i]))
+                {
+                    throw new GeneralException(Errors.ErrInternalError);
+                }
+            }
+            return array;
+        }
+
+        internal static double[] SubstructDoubleArray(double[] from, double[] to)
+        {
+            double[] array = new double[from.Length];
+            for (int i = 0; i < from.Length; i++)
+                array[i] = from[i] - to[i];
+            return array;
+        }
+
+        internal static MItem Subs(MItem item, MItem[] from, double[] to)
+        {
+            for (int i = from.Length - 1; i >= 0; i--)
+            {
+                bool negative = item.Negative;
+                bool inverse = item.Inverse;
+                MItem item2 = item;
+                if (negative || inverse)
+                {
+                    item2 = item.GetItemWithOptions(negative, inverse);
+                }
+                if (item2.MathEqual(from[i]))
+                {
+                    item2 = new MItem(MathMethods.LongNumberSystem(to[i]));
+                    if (negative)
+                    {
+                        item2 = -item2;
+                    }
+                    if (inverse)
+                    {
+                        item2 = (MItem)1.0 / item2;
+                    }
+                    return item2;
+                }
+            }
+            for (int j = item.Items.Length - 1; j >= 0; j--)
+            {
+                item.Items[j] = Subs(item.Items[j], from, to);
+            }
+            return item;
+        }
+
+        internal static MMatrix GetJacobMatrix(Term[][] args, out MMatrix equations, out MItem[] variables, out bool singleEqu, ref Store store)
+        {
+            int num = 0;
+            Term[][] array;
+            Term[][] array2;
+            if (args[1][args[1].Length - 1].Text != Functions.Mat)
+                args[1] = TalviMex.Math.Decision.Preprocessing(args[1], ref store);
+            if (args[1][args[1].Length - 1].Text == Functions.Mat)
+            {
+                if (Convert.ToInt32(args[1][args[1].Length - 2].Text) != 1)
+                    throw new GeneralException(Errors.ErrMissingArgs);
+                array = TalviMex.Manager.Expression.Split(args[1], args[1].Length - 1);
+                num = Convert.ToInt32(args[1][args[1].Length - 3].Text);
+                singleEqu = false;
+            }
+            else
+            {
+                array = new Term[][] { args[1] };
+                num = 1;
+                singleEqu = true;
+            }
+            List<string> list = new List<string>();
+            int num2 = 0;
+            for (int i = 0; i < array.Length - 2; i++)
+            {
+                for (int j = 0; j < array[i].Length; j++)
+                {
+                    if (array[i][j].Type == TermType.Operand && array[i][j].Text.Length > 0 && (!char.IsDigit(array[i][j].Text[0]) && array[i][j].Text[0] != GlobalProfile.DecimalSymbolStandard))
+                    {
+                        if (!list.Contains(array[i][j].Text))
+                            list.Add(array[i][j].Text);
+                        num2++;
+                    }
+                }
+                if (i != num2 - 1)
+                    throw new GeneralException(Errors.ErrMissingArgs);
+            }
+            int count = store.Count;
+            for (int k = 0; k < list.Count; k++)
+                store.AddTerminator(new Term(list[k], TermType.Operand, 0));
+            args[0] = TalviMex.Math.Decision.SymbolicCalculation(args[0], ref store);
+            if (args[0][args[0].Length - 1].Text == Functions.Mat)
+            {
+                if (Convert.ToInt32(args[0][args[0].Length - 2].Text) != 1 || Convert.ToInt32(args[0][args[0].Length - 3].Text) != num)
+                    throw new GeneralException(Errors.ErrMissingArgs);
+                array2 = TalviMex.Manager.Expression.Split(args[0], args[0].Length - 1);
+            }
+            else
+            {
+                array2 = new Term[][] { args[0] };
+            }
+            for (int l = array2.Length - 1; l >= 0; l--)
+            {
+                for (int m = array2[l].Length - 1; m >= 0; m--)
+                {
+                    if (array2[l][m].Type == TermType.Operator)
+                    {
+                        string a = array2[l][m].Text;
+                        if (a == "≡")
+                        {
+                            array2[l][m] = new Term("-", TermType.Operator, 2);
+                            break;
+                        }
+                        if (a == "<" || a == ">" || (a == "≤" || a == "≥") || a == "≠")
+                            throw new GeneralException(Errors.ErrUnableComprare);
+                    }
+                }
+            }
+            variables = new MItem[num];
+            equations = new MMatrix(false, false, num, 1);
+            MMatrix result = new MMatrix(false, false, num, num);
+            for (int n = num - 1; n >= 0; n--)
+            {
+                equations[n, 0] = Converter.ToMItem(array2[n]);
+                variables[n] = Converter.ToMItem(array[n]);
+            }
+            for (int num3 = 0; num3 < num; num3++)
+            {
+                for (int num4 = 0; num4 < num; num4++)
+                {
+                    result[num3, num4] = TalviMex.Math.Symbolic.Expression.DifferentiateEx(new MItem(((MItem)equations)[num3]), variables[num4], store);
+                }
+            }
+            store.RemoveRange(count, store.Count - count);
+            return result;
+        }
+
+        internal static TNumber NumericIntegration(SessionProfile sessionProfile, Term[] expression, Term[] variable, Term[] bottomLimit, Term[] topLimit, Store store)
+        {
+            if (variable.Length > 1 || MathMethods.IsNumber(variable[0].Text))
+            {
+                throw new GeneralException(Errors.ErrBadArgs);
+            }
+            double num = 0.0;
+            double num2 = 0.0;
+            try
+            {
+                bool flag = false;
+                try
+                {
+                    if (((TInfinity)TalviMex.Math.Numeric.Expression.Calculate(topLimit, store)).inf == InfType.PlusInf)
+                    {
+                        num = TalviMex.Math.Numeric.Expression.Calculate(bottomLimit, store).obj.ToDouble();
+                        if (num == 0.0)
+                        {
+                            int num3 = 0;
+                            int i = 0;
+                            int num4 = expression.Length;
+                            while (i < num4)
+                            {
+                                if (expression[i].Text == variable[0].Text)
+                                {
+                                    num3++;
+                                }
+                                i++;
+                            }
+                            num3 = 2 * (expression.Length + num3) + 5;
+                            Term[] array = new Term[num3];
+                            int j = 0;
+                            int num5 = expression.Length;
+                            while (j < num5)
+                            {
+                                array[j] = expression[j].Clone();
+                                j++;
+                            }
+                            j = expression.Length;
+                            int num6 = 0;
+                            int num7 = array.Length - 5;
+                            while (j < num7)
+                            {
+                                if (expression[num6].Text == variable[0].Text && expression[num6].Type == variable[0].Type && expression[num6].ArgsCount == variable[0].ArgsCount)
+                                {
+                                    array[j++] = new Term("1", TermType.Operand, 0);
+                                    array[j++] = expression[num6].Clone();
+                                    array[j++] = new Term("/", TermType.Operator, 2);
+                                }
+                                else
+                                {
+                                    array[j++] = expression[num6].Clone();
+                                }
+                                num6++;
+                            }
+                            array[array.Length - 5] = variable[0].Clone();
+                            array[array.Length - 4] = new Term("2", TermType.Operand, 0);
+                            array[array.Length - 3] = new Term("^", TermType.Operator, 2);
+                            array[array.Length - 2] = new Term("/", TermType.Operator, 2);
+                            array[array.Length - 1] = new Term("+", TermType.Operator, 2);
+                            expression = array;
+                            num = 1E-14;
+                            num2 = 1.0;
+                            flag = true;
+                        }
+                    }
+                }
+                catch
+                {
+                }
+                if (!flag)
+                {
+                    num = TalviMex.Math.Numeric.Expression.Calculate(bottomLimit, store).obj.ToDouble();
+                    num2 = TalviMex.Math.Numeric.Expression.Calculate(topLimit, store).obj.ToDouble();
+                }
+                if (double.IsNaN(num) || double.IsNaN(num2))
+                {
+                    throw new Exception();
+                }
+            }
+            catch (GeneralException)
+            {
+                throw;
+            }
+            catch
+            {
+                throw new GeneralException(Errors.ErrBadLimits);
+            }
+            bool flag2 = false;
+            if (num2 < num)
+            {
+                double num8 = num2;
+                num2 = num;
+                num = num8;
+                flag2 = true;
+            }
+            double integralAccuracy = sessionProfile.IntegralAccuracy;
+            double num9 = (num2 - num) / integralAccuracy;
+            double num10 = num - num9 / 2.0;
+            TNumber num11 = (TNumber)0.0;
+            TNumber num12 = (TNumber)0.0;
+            for (int k = 1; k < integralAccuracy; k++)
+            {
+                num11 += P2F(expression, variable[0], num + (double)k * num9, store);
+            }
+            for (int num13 = 1; num13 <= integralAccuracy; num13++)
+            {
+                num12 += P2F(expression, variable[0], num10 + (double)num13 * num9, store);
+            }
+            return (TNumber)(double)(flag2 ? -1 : 1) * ((TNumber)(num9 / 3.0) * ((P2F(expression, variable[0], num, store) + P2F(expression, variable[0], num2, store)) / (TNumber)2.0 + num11 + (TNumber)2.0 * num12));
+        }
+
+        internal static TNumber NumericSolve(SessionProfile sessionProfile, Term[] expression, Term[] variable, Store store)
+        {
+            int solveFromPoint = sessionProfile.SolveFromPoint;
+            int solveToPoint = sessionProfile.SolveToPoint;
+            return Approximations.NumericSolve(sessionProfile, expression, variable, (double)solveFromPoint, (double)solveToPoint, store);
+        }
+
+        internal static TNumber NumericSolve(SessionProfile sessionProfile, Term[] expression, Term[] variable, Term[] leftLimit, Term[] rightLimit, Store store)
+        {
+            double value = TalviMex.Math.Numeric.Expression.Calculate(leftLimit, store).obj.ToDouble();
+            double value2 = TalviMex.Math.Numeric.Expression.Calculate(rightLimit, store).obj.ToDouble();
+            return Approximations.NumericSolve(sessionProfile, expression, variable, value, value2, store);
+        }
+
+        private static TNumber NumericSolve(SessionProfile sessionProfile, Term[] expression, Term[] variable, double a, double b, Store store)
+        {
+            int i, j, k;
+            if (variable.Length > 1 || MathMethods.IsNumber(variable[0].Text))
+                throw new GeneralException(Errors.ErrBadSolveVar);
+
+            double searchAccuracy = 200 / (b - a);
+            double num2 = (b - a) * searchAccuracy;
+            bool flag = false;
+            bool flag2 = false;
+            Term term = variable[0];
+            List<double> list = new List<double>();
+            bool flag3 = false;
+            string text = expression[expression.Length - 1].Text;
+            if (text == "<" || text == ">" || (text == "≤" || text == "≥") || text == "≠")
+                throw new GeneralException(Errors.ErrUnableComprare);
+            Term[] array = expression;
+            if (text == "≡")
+            {
+                array = new Term[expression.Length];
+                for (i = 0; i < array.Length; i++)
+                {
+                    array[i] = expression[i].Clone();
+                }
+                array[array.Length - 1].Text = "-";
+            }
+            double num3 = Math.Pow(10.0, -sessionProfile.DecimalPlaces);
+            for (i = 0; i < num2; i++)
+            {
+                try
+                {
+                    double num4 = Math.Round(a + (double)i / searchAccuracy, 14);
+                    double num5 = P2F(array, term, num4, store).obj.ToDouble();
+                    flag = num5 >= 0.0;
+                    if (!flag3)
+                    {
+                        if (num5 == 0.0)
+                        {
+                            list.Add(num4);
+                            flag3 = true;
+                            continue;
+                        }
+                        if (i > 0 && ((flag && !flag2) || (!flag && flag2)))
+                        {
+                            double num6 = num4;
+                            double num7 = num6 - 1.0 / searchAccuracy;
+                            double num8 = 0.0;
+                            for (int l = 0; l < 100; l++)
+                            {
+                                num8 = num7;
+                                double num9 = P2F(array, term, num7, store).obj.ToDouble();
+                                num7 -= (num6 - num7) * num9 / (P2F(array, term, num6, store).obj.ToDouble() - num9);
+                                if (double.IsNaN(num7) || Math.Abs(num7 - num8) < num3)
+                                {
+                                    break;
+                                }
+                            }
+                            if (double.IsNaN(num7) || num7 == num6 - 1.0 / searchAccuracy)
+                            {
+                                continue;
+                            }
+                            bool flag4 = true;
+                            j = 0;
+                            k = list.Count;
+                            while (j < k)
+                            {
+                                if (list[j] == num7)
+                                {
+                                    flag4 = false;
+                                    break;
+                                }
+                                j++;
+                            }
+                            if (flag4 && num7 >= a && num7 <= b)
+                                list.Add(num7);
+                        }
+                    }
+                    flag3 = false;
+                    flag2 = flag;
+                }
+                catch (InterruptCalculationException)
+                {
+                    throw;
+                }
+                catch (NotDefinedException)
+                {
+                    throw;
+                }
+                catch (Exception)
+                {
+                    flag2 = flag;
+                }
+            }
+            if (list.Count == 0)
+            {
+                throw new GeneralException(Errors.ErrInternalError);
+            }
+            if (list.Count == 1)
+            {
+                return (TNumber)list[0];
+            }
+            TNumber[,] array2 = new TNumber[list.Count, 1];
+            j = 0;
+            k = list.Count;
+            while (j < k)
+            {
+                array2[j, 0] = (TNumber)list[j];
+                j++;
+            }
+            return (TNumber)new TMatrix(array2);
+        }
+
+        internal static TNumber GammaFunction(Term[] value, Store store)
+        {
+            TNumber tNumber = TalviMex.Math.Numeric.Expression.Calculate(value, store, EmptyOptions);
+            if (!(tNumber.Re() > (TNumber)0.0))
+                throw new GeneralException(Errors.ErrGammaFuncNotDef);
+            TNumber tNumber2 = tNumber;
+            if (tNumber2.Re() < (TNumber)12.0)
+                tNumber2 += (TNumber)12.0 - tNumber2.Re().Trunc();
+            TNumber tNumber3 = (TNumber)Math.Log(Math.Pow(6.2831853071795862, 0.5)) + (tNumber2 - (TNumber)0.5) * tNumber2.Ln() - tNumber2 + (TNumber)1.0 / ((TNumber)12.0 * tNumber2);
+            for (; tNumber.Re() < (TNumber)12.0; tNumber += (TNumber)1.0)
+                tNumber3 -= tNumber.Ln();
+            return (TNumber)new TDouble(2.7182818284590451).Pow(tNumber3.obj);
+        }
+
+        internal static Term[] Differentiate(Term[][] args, Store store)
+        {
+            MItem item = Converter.ToMItem(args[1]);
+            if (item.Type != TermType.Operand || MathMethods.IsNumber(item.Text))
+            {
+                if (item.Type != TermType.Function || !(item.Text == Functions.El) || (item.Items.Length != 2 || item[0].Type != TermType.Operand) || MathMethods.IsNumber(item[0].Text))
+                    throw new GeneralException(Errors.ErrBadSolveVar);
+            }
+            int num = 1;
+            if (args.Length == 3)
+            {
+                double value = TalviMex.Math.Numeric.Expression.Calculate(args[2], store).obj.ToDouble();
+                if (value < 0 || (int)value != value)
+                {
+                    throw new GeneralException(Errors.ErrBadDiffOrder);
+                }
+                num = (int)value;
+            }
+            MItem mitem = Converter.ToMItem(args[0]);
+            while (num-- > 0)
+            {
+                mitem = TalviMex.Math.Symbolic.Expression.DifferentiateEx(mitem, item, store);
+                WorkingThread.Verify(true);
+            }
+            return mitem.ToTerms();
+        }
+    }
+}
