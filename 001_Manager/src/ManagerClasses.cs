@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using TalviMex.Controls;
 using TalviMex.Manager;
 using Android.OS;
 using System.Runtime.InteropServices;

@@ -122,5 +122,8 @@ namespace TalviMex.Manager {
 		/// Currency plus number.
 		/// </summary>
 		Currency			= 0x200000,
+
+		// Names used for the sections above by other parts.
+		kX = Expression, kS = Variable, kOp = Action, kBool = Condition, kVM = Matrix | RowVector | ColumnVector, kN = RealNumber,
 	}
 }

@@ -14,5 +14,8 @@ namespace TalviMex.Manager {
 		/// Specifies background image stretch in the region.
 		/// </summary>
 		Stretch,
+
+		// Name used for the size above by other parts.
+		StretchPage = Stretch,
 	}
 }

@@ -481,5 +481,20 @@ namespace TalviMex.Manager {
 		ResolveDependencies,
 		NotAllDependenciesResolved,
 		PluginsInstallationFailed,
+
+		// Names used for the messages above by other parts.
+		IndeterminateForm = Uncertainty, ThisOperationCanNotBeUsedInString = ActionCouldNotBePerformedWithText,
+		InvalidVariableTerm = CanNotCalculate, InvalidValue = ArgumentDoesNotMatchToExpectedKind,
+		InvalidExpressionArgument = LogarithmOfZeroIsNotDefined, InvalidLogBase = LogarithmCanNotBeZeroBase,
+		InvalidLogBaseEqualsOne = LogarithmCanNotBeOneBase, InvalidRowColumnMatrixIndex = NoElementByIndex,
+		InvalidVector = ArgumentMustBeVector, InvalidScalarVectorOrMatrix = CrossProductCanNotBeCalculated,
+		InvalidFactorialArgument = FactorialNotDefined, InvalidTangentTerm = CanNotCalculate,
+		Operand = EmptyElements, Operator = EmptyOperators, UnknownFunction = FunctionNotDefined, UndefinedVariable = NotDefined,
+		kBadDataType = ArgumentDoesNotMatchToExpectedKind, kDifferentSizeArray = DimensionsDifferent,
+		kIRregularArgumentValue = ArgumentMustBeRealNumber, kInvalidArgumentName = WrongArguments, kSyntaxError = WrongArguments,
+		kMixingUiits = UnitsDontMatch, ErrMissingArgs = WrongArguments, ErrUnableComprare = InequalitiesNotSupported,
+		ErrInternalError = NoRealRoots, ErrBadArgs = VariableOfIntegrationNotSpecified, ErrBadSolveVar = VariableOfIntegrationNotSpecified,
+		ErrBadLimits = LimitsMustBeReal, ErrGammaFuncNotDef = RealPartMustBeMoreThanZero, ErrBadDiffOrder = ArgumentMustBePositiveInteger,
+		Break = ProcessingInterruptedByUser, Size = CanNotCalculate, FileNeedsNewerTalviMex = FileRequiresNewerProgram,
 	}
 }

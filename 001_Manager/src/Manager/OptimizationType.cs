@@ -19,5 +19,8 @@ namespace TalviMex.Manager {
 		/// Numeric optimization.
 		/// </summary>
 		Numeric,
+
+		// Names used for the types above by other parts.
+		kNumbers = Numeric, kSymbolics = Symbolic, Standard = Symbolic, Default = Standard, Permanent = None,
 	}
 }

@@ -23,6 +23,9 @@ namespace TalviMex.Manager {
 		/// <summary>
 		/// Smartphone
 		/// </summary>
-		Smartphone = 3
+		Smartphone = 3,
+
+		// Names used for the platforms above by other parts.
+		Desktop = PC, Mobile = Smartphone, Android = Smartphone,
 	}
 }

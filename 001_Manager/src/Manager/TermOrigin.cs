@@ -24,5 +24,19 @@ namespace TalviMex.Manager {
 		/// User-defined.
 		/// </summary>
 		UserDefined,
+
+		/// <summary>
+		/// Entered or calculated value (not a name).
+		/// </summary>
+		UserInput = 4,
+
+		/// <summary>
+		/// System name.
+		/// </summary>
+		System = 5,
+
+		// Names used for the origins above by other parts.
+		Builtin = BuiltIn,
+		Calculated = UserInput, memory = UserInput, HardText = UserInput, Entered = UserInput, Default = UserInput,
 	}
 }

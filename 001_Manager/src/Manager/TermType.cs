@@ -31,5 +31,16 @@ namespace TalviMex.Manager {
 		/// Parentheses are used to reorder operations, or when functions require parentheses for their arguments.
 		/// </summary>
 		Bracket = 0x04,
+
+		/// <summary>
+		/// A generalized function (its own kind).
+		/// </summary>
+		GenFunction = 0x05,
+
+		// Names used for the kinds above by other parts.
+		Variable = Operand, identificator = Operand, kOperand = Operand, Constant = Operand, Numeral = Operand,
+		operation = Operator, kOperator = Operator, Sign = Operator,
+		function = Function, kFunction = Function,
+		caption = Bracket, OpeningBracket = Bracket,
 	}
 }

@@ -69,7 +69,7 @@ public class NotDefinedException : MathException {
 }
 
 public class GlobalParams : GlobalProfile {
-	private static SessionProfile currentSessionProfile;
+	internal static SessionProfile currentSessionProfile;
 	internal static SessionProfile CurrentSessionProfile { set { GlobalParams.currentSessionProfile = value; } }
 }
 }

@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
 
-using TalviMex.Controls;
-using TalviMex.Math;
-using TalviMex.Math.Plotting;
 
 namespace TalviMex.Manager {
 

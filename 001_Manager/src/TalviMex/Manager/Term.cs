@@ -19,7 +19,7 @@ namespace TalviMex.Manager
         #endregion
 
         #region Constructors
-        public Term(String text, TermType type, int childCount)
+        public Term(String text, TermType type, int childCount = 0)
         {
             Text = text;
             Type = type;

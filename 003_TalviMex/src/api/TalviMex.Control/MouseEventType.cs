@@ -1,9 +1,0 @@
-namespace TalviMex.Control
-{
-    public enum MouseEventType
-    {
-        Rotate,
-        Scroll,
-        Scale
-    }
-}

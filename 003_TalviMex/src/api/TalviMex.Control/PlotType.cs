@@ -1,8 +1,0 @@
-namespace TalviMex.Control
-{
-    public enum PlotType
-    {
-        Plot2D,
-        Plot3D
-    }
-}

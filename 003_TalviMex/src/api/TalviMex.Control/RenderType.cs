@@ -1,8 +1,0 @@
-namespace TalviMex.Control
-{
-    public enum RenderType
-    {
-        Points,
-        Lines
-    }
-}

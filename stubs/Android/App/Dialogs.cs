@@ -1,0 +1,181 @@
+// Stand-in for Android's Android.App dialogs: Dialog and AlertDialog (+Builder); a shown dialog is recorded in AndroidStandIn.Host.UiLog so the host can pick an item or a button.
+using System;
+using System.Collections.Generic;
+using Android.Content;
+using AndroidStandIn.Host;
+
+namespace Android.App
+{
+	public class Dialog
+	{
+		public Dialog(Context context)
+		{
+			Context = context;
+		}
+
+		public Context Context { get; }
+		public bool IsShowing { get; private set; }
+
+		public event EventHandler DismissEvent;
+		public event EventHandler CancelEvent;
+
+		public virtual void Show()
+		{
+			if (IsShowing)
+				return;
+			IsShowing = true;
+			if (this is AlertDialog alert)
+				UiLog.DialogShown(alert);
+		}
+
+		public virtual void Dismiss()
+		{
+			if (!IsShowing)
+				return;
+			IsShowing = false;
+			if (this is AlertDialog alert)
+				UiLog.DialogDismissed(alert);
+			DismissEvent?.Invoke(this, EventArgs.Empty);
+		}
+
+		/// <summary>Back / touch outside: raises CancelEvent and dismisses (no button handler runs).</summary>
+		public virtual void Cancel()
+		{
+			if (!IsShowing)
+				return;
+			CancelEvent?.Invoke(this, EventArgs.Empty);
+			Dismiss();
+		}
+	}
+
+	/// <summary>
+	/// A dialog with a title, message, list items and up to three buttons. Host-only members:
+	/// Items, the button texts, ClickItem(index) and ClickButton(which) / ClickPositiveButton /
+	/// ClickNegativeButton, which call the handler and then dismiss, as a tap does on Android.
+	/// </summary>
+	public class AlertDialog : Dialog
+	{
+		string[] items = Array.Empty<string>();
+		EventHandler<DialogClickEventArgs> itemHandler;
+		readonly Dictionary<int, (string Text, EventHandler<DialogClickEventArgs> Handler)> buttons = new Dictionary<int, (string, EventHandler<DialogClickEventArgs>)>();
+
+		protected AlertDialog(Context context) : base(context)
+		{
+		}
+
+		public string Title { get; private set; }
+		public string Message { get; private set; }
+		public IReadOnlyList<string> Items => items;
+
+		public string PositiveButtonText => ButtonText(DialogButtonType.Positive);
+		public string NegativeButtonText => ButtonText(DialogButtonType.Negative);
+		public string NeutralButtonText => ButtonText(DialogButtonType.Neutral);
+
+		string ButtonText(DialogButtonType which) => buttons.TryGetValue((int)which, out var b) ? b.Text : null;
+
+		/// <summary>Host-only: tap list item <paramref name="index"/>.</summary>
+		public void ClickItem(int index)
+		{
+			if (!IsShowing)
+				throw new InvalidOperationException("The dialog is not showing.");
+			if (index < 0 || index >= items.Length)
+				throw new ArgumentOutOfRangeException(nameof(index), index, "The dialog has " + items.Length + " item(s).");
+			itemHandler?.Invoke(this, new DialogClickEventArgs(index));
+			Dismiss();
+		}
+
+		/// <summary>Host-only: tap a button (DialogButtonType.Positive/Negative/Neutral).</summary>
+		public void ClickButton(DialogButtonType which)
+		{
+			if (!IsShowing)
+				throw new InvalidOperationException("The dialog is not showing.");
+			if (!buttons.TryGetValue((int)which, out var button))
+				throw new InvalidOperationException("The dialog has no " + which + " button.");
+			button.Handler?.Invoke(this, new DialogClickEventArgs((int)which));
+			Dismiss();
+		}
+
+		public void ClickPositiveButton() => ClickButton(DialogButtonType.Positive);
+		public void ClickNegativeButton() => ClickButton(DialogButtonType.Negative);
+
+		public override string ToString()
+		{
+			var parts = new List<string>();
+			if (Title != null) parts.Add("title '" + Title + "'");
+			if (Message != null) parts.Add("message '" + Message + "'");
+			if (items.Length > 0) {
+				var list = new List<string>();
+				for (int i = 0; i < items.Length; i++)
+					list.Add("[" + i + "] " + items[i]);
+				parts.Add("items " + string.Join(" | ", list));
+			}
+			foreach (var b in buttons)
+				parts.Add(((DialogButtonType)b.Key).ToString().ToLowerInvariant() + " '" + b.Value.Text + "'");
+			return string.Join("; ", parts);
+		}
+
+		public class Builder : IDisposable
+		{
+			readonly Context context;
+			string title, message;
+			string[] items;
+			EventHandler<DialogClickEventArgs> itemHandler;
+			readonly Dictionary<int, (string, EventHandler<DialogClickEventArgs>)> buttons = new Dictionary<int, (string, EventHandler<DialogClickEventArgs>)>();
+
+			public Builder(Context context)
+			{
+				this.context = context;
+			}
+
+			public virtual Builder SetTitle(string title) { this.title = title; return this; }
+			public virtual Builder SetMessage(string message) { this.message = message; return this; }
+
+			public virtual Builder SetItems(string[] items, EventHandler<DialogClickEventArgs> handler)
+			{
+				this.items = items;
+				itemHandler = handler;
+				return this;
+			}
+
+			public virtual Builder SetPositiveButton(string text, EventHandler<DialogClickEventArgs> handler)
+			{
+				buttons[(int)DialogButtonType.Positive] = (text, handler);
+				return this;
+			}
+
+			public virtual Builder SetNegativeButton(string text, EventHandler<DialogClickEventArgs> handler)
+			{
+				buttons[(int)DialogButtonType.Negative] = (text, handler);
+				return this;
+			}
+
+			public virtual Builder SetNeutralButton(string text, EventHandler<DialogClickEventArgs> handler)
+			{
+				buttons[(int)DialogButtonType.Neutral] = (text, handler);
+				return this;
+			}
+
+			/// <summary>A dialog holding a copy of the settings (the builder may be disposed afterwards).</summary>
+			public virtual AlertDialog Create()
+			{
+				var dialog = new AlertDialog(context) { Title = title, Message = message };
+				dialog.items = items == null ? Array.Empty<string>() : (string[])items.Clone();
+				dialog.itemHandler = itemHandler;
+				foreach (var b in buttons)
+					dialog.buttons[b.Key] = b.Value;
+				return dialog;
+			}
+
+			public virtual AlertDialog Show()
+			{
+				var dialog = Create();
+				dialog.Show();
+				return dialog;
+			}
+
+			public void Dispose()
+			{
+			}
+		}
+	}
+}

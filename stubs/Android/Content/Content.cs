@@ -1,0 +1,250 @@
+// Stand-in for Android's Android.Content: Context, Intent, ClipData, ContentResolver and the dialog click arguments, as far as TalviMex and its host use them.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+using Android.Content.Res;
+using Android.OS;
+using Android.Views.InputMethods;
+
+namespace Android.Content
+{
+	/// <summary>Base of Activity and Application. All contexts share one AssetManager and one ContentResolver.</summary>
+	public abstract class Context
+	{
+		public const string InputMethodService = "input_method";
+
+		static readonly ContentResolver sharedResolver = new ContentResolver();
+
+		protected Context()
+		{
+		}
+
+		/// <summary>The process-wide application context (Android.App.Application.Context).</summary>
+		public virtual Context ApplicationContext => Android.App.Application.Context;
+
+		/// <summary>The process-wide AssetManager; set its Root to point it at another folder.</summary>
+		public virtual AssetManager Assets => AssetManager.Shared;
+
+		public virtual ContentResolver ContentResolver => sharedResolver;
+
+		/// <summary>"input_method" gives the InputMethodManager; any other name gives null.</summary>
+		public virtual object GetSystemService(string name)
+		{
+			return name == InputMethodService ? InputMethodManager.Instance : null;
+		}
+	}
+
+	/// <summary>An intent: action, type, data Uri, clip data and extras.</summary>
+	public class Intent
+	{
+		public const string ActionMain = "android.intent.action.MAIN";
+		public const string ActionView = "android.intent.action.VIEW";
+		public const string ActionSend = "android.intent.action.SEND";
+		public const string ActionGetContent = "android.intent.action.GET_CONTENT";
+		public const string ActionChooser = "android.intent.action.CHOOSER";
+		public const string ExtraIntent = "android.intent.extra.INTENT";
+		public const string ExtraTitle = "android.intent.extra.TITLE";
+		public const string ExtraStream = "android.intent.extra.STREAM";
+
+		string action;
+		string type;
+		Android.Net.Uri data;
+		Bundle extras;
+
+		public Intent()
+		{
+		}
+
+		public Intent(string action)
+		{
+			this.action = action;
+		}
+
+		public Intent(string action, Android.Net.Uri uri)
+		{
+			this.action = action;
+			data = uri;
+		}
+
+		public virtual string Action => action;
+		public virtual string Type => type;
+		public virtual Android.Net.Uri Data => data;
+		public virtual ClipData ClipData { get; set; }
+
+		/// <summary>A copy of the extras, or null when there are none.</summary>
+		public virtual Bundle Extras => extras == null ? null : new Bundle(extras);
+
+		public virtual Intent SetAction(string action)
+		{
+			this.action = action;
+			return this;
+		}
+
+		/// <summary>Sets the MIME type and, as on Android, clears the data Uri.</summary>
+		public virtual Intent SetType(string type)
+		{
+			this.type = type;
+			data = null;
+			return this;
+		}
+
+		/// <summary>Sets the data Uri and, as on Android, clears the type.</summary>
+		public virtual Intent SetData(Android.Net.Uri data)
+		{
+			this.data = data;
+			type = null;
+			return this;
+		}
+
+		public virtual Intent SetDataAndType(Android.Net.Uri data, string type)
+		{
+			this.data = data;
+			this.type = type;
+			return this;
+		}
+
+		public virtual Intent PutExtra(string name, string value)
+		{
+			(extras ??= new Bundle()).PutString(name, value);
+			return this;
+		}
+
+		public virtual string GetStringExtra(string name) => extras?.GetString(name);
+
+		/// <summary>For a chooser, ExtraIntent gives the target Intent.</summary>
+		public virtual object GetParcelableExtra(string name) => extras?.Get(name);
+
+		/// <summary>An ACTION_CHOOSER intent holding the target (ExtraIntent) and the title (ExtraTitle).</summary>
+		public static Intent CreateChooser(Intent target, string title)
+		{
+			var chooser = new Intent(ActionChooser);
+			chooser.extras = new Bundle();
+			chooser.extras.PutObject(ExtraIntent, target);
+			chooser.extras.PutString(ExtraTitle, title);
+			return chooser;
+		}
+
+		public override string ToString()
+		{
+			var sb = new StringBuilder("Intent {");
+			if (action != null) sb.Append(" act=").Append(action);
+			if (type != null) sb.Append(" typ=").Append(type);
+			if (data != null) sb.Append(" dat=").Append(data);
+			if (ClipData != null) sb.Append(" clip={").Append(ClipData.ItemCount).Append(" item(s)}");
+			if (extras != null && !extras.IsEmpty) sb.Append(" (has extras)");
+			return sb.Append(" }").ToString();
+		}
+	}
+
+	/// <summary>A list of clip items (an "open with" start-up passes the file Uri this way).</summary>
+	public class ClipData
+	{
+		readonly List<Item> items = new List<Item>();
+
+		public ClipData(string label, string[] mimeTypes, Item item)
+		{
+			Label = label;
+			MimeTypes = mimeTypes ?? Array.Empty<string>();
+			if (item != null)
+				items.Add(item);
+		}
+
+		public static ClipData NewRawUri(string label, Android.Net.Uri uri)
+			=> new ClipData(label, new[] { "text/uri-list" }, new Item(uri));
+
+		public static ClipData NewPlainText(string label, string text)
+			=> new ClipData(label, new[] { "text/plain" }, new Item(text));
+
+		public string Label { get; }
+		public string[] MimeTypes { get; }
+		public int ItemCount => items.Count;
+
+		public void AddItem(Item item) => items.Add(item);
+
+		public Item GetItemAt(int index) => items[index];
+
+		public class Item
+		{
+			public Item(Android.Net.Uri uri) { Uri = uri; }
+			public Item(string text) { Text = text; }
+
+			public Android.Net.Uri Uri { get; }
+			public string Text { get; }
+		}
+	}
+
+	/// <summary>
+	/// Opens the streams behind Uris: file: Uris (and bare paths) from disk, content: Uris from what
+	/// the host registered with RegisterContent.
+	/// </summary>
+	public class ContentResolver
+	{
+		readonly object gate = new object();
+		readonly Dictionary<string, (string MimeType, Func<Stream> Open)> content = new Dictionary<string, (string, Func<Stream>)>();
+
+		internal ContentResolver()
+		{
+		}
+
+		/// <summary>Host-only: serve a content: Uri with the given MIME type.</summary>
+		public void RegisterContent(Android.Net.Uri uri, string mimeType, Func<Stream> open)
+		{
+			if (uri == null) throw new ArgumentNullException(nameof(uri));
+			if (open == null) throw new ArgumentNullException(nameof(open));
+			lock (gate)
+				content[uri.ToString()] = (mimeType, open);
+		}
+
+		public Stream OpenInputStream(Android.Net.Uri uri)
+		{
+			if (uri == null)
+				throw new ArgumentNullException(nameof(uri));
+			var scheme = uri.Scheme;
+			if (scheme == null || scheme == "file") {
+				var path = uri.Path;
+				if (string.IsNullOrEmpty(path))
+					throw new FileNotFoundException("No path in " + uri);
+				return File.OpenRead(path);
+			}
+			if (scheme == "content") {
+				Func<Stream> open = null;
+				lock (gate)
+					if (content.TryGetValue(uri.ToString(), out var entry))
+						open = entry.Open;
+				if (open != null)
+					return open();
+				throw new FileNotFoundException("No content provider: " + uri);
+			}
+			throw new FileNotFoundException("No content provider: " + uri);
+		}
+
+		/// <summary>The MIME type of a registered content: Uri; null for file: Uris, as on Android.</summary>
+		public string GetType(Android.Net.Uri url)
+		{
+			if (url == null || url.Scheme != "content")
+				return null;
+			lock (gate)
+				return content.TryGetValue(url.ToString(), out var entry) ? entry.MimeType : null;
+		}
+	}
+
+	/// <summary>Which item or button of a dialog was clicked (item index, or a DialogButtonType value).</summary>
+	public class DialogClickEventArgs : EventArgs
+	{
+		public DialogClickEventArgs(int which)
+		{
+			Which = which;
+		}
+
+		public int Which { get; }
+	}
+
+	/// <summary>The "which" values of dialog buttons.</summary>
+	public enum DialogButtonType
+	{
+		Neutral = -3,
+		Negative = -2,
+		Positive = -1,
+	}
+}

@@ -1,0 +1,47 @@
+// Stand-in for Android's Android.Views.InputMethods: the soft keyboard is a flag (AndroidStandIn.Host.UiLog.SoftKeyboardShown).
+using System;
+using Android.OS;
+using AndroidStandIn.Host;
+
+namespace Android.Views.InputMethods
+{
+	[Flags]
+	public enum ShowFlags
+	{
+		Implicit = 1,
+		Forced = 2,
+	}
+
+	[Flags]
+	public enum HideSoftInputFlags
+	{
+		None = 0,
+		ImplicitOnly = 1,
+		NotAlways = 2,
+	}
+
+	/// <summary>Shown after ShowSoftInput, hidden after HideSoftInputFromWindow; ToggleSoftInput leaves it as it is.</summary>
+	public sealed class InputMethodManager
+	{
+		internal static readonly InputMethodManager Instance = new InputMethodManager();
+
+		InputMethodManager()
+		{
+		}
+
+		public bool ShowSoftInput(View view, ShowFlags flags)
+		{
+			UiLog.SetSoftKeyboard(true);
+			return true;
+		}
+
+		public void ToggleSoftInput(ShowFlags showFlags, HideSoftInputFlags hideFlags)
+		{
+		}
+
+		public bool HideSoftInputFromWindow(IBinder windowToken, HideSoftInputFlags flags)
+		{
+			return UiLog.SetSoftKeyboard(false);
+		}
+	}
+}

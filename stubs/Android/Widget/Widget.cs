@@ -1,0 +1,147 @@
+// Stand-in for Android's Android.Widget: PopupMenu (recorded in AndroidStandIn.Host.UiLog so the host can pick an item) and Toast (prints "toast: text").
+using System;
+using System.Collections.Generic;
+using Android.Content;
+using Android.Views;
+using AndroidStandIn.Host;
+
+namespace Android.Widget
+{
+	/// <summary>
+	/// A popup menu. Show() records it as UiLog.ShowingPopup; the host reads Items and calls
+	/// PickItem(id or title), which raises MenuItemClick and then dismisses (DismissEvent), as on Android.
+	/// </summary>
+	public class PopupMenu
+	{
+		readonly MenuImpl menu = new MenuImpl();
+
+		public PopupMenu(Context context, View anchor) : this(context, anchor, GravityFlags.NoGravity)
+		{
+		}
+
+		public PopupMenu(Context context, View anchor, GravityFlags gravity)
+		{
+			Context = context;
+			Anchor = anchor;
+			Gravity = gravity;
+		}
+
+		public Context Context { get; }
+		public View Anchor { get; }
+		public GravityFlags Gravity { get; set; }
+		public IMenu Menu => menu;
+		public bool IsShowing { get; private set; }
+
+		/// <summary>Host-only: the items in display order.</summary>
+		public IReadOnlyList<IMenuItem> Items => menu.Items;
+
+		public event EventHandler<MenuItemClickEventArgs> MenuItemClick;
+		public event EventHandler<DismissEventArgs> DismissEvent;
+
+		public void Show()
+		{
+			if (IsShowing)
+				return;
+			IsShowing = true;
+			UiLog.PopupShown(this);
+		}
+
+		public void Dismiss()
+		{
+			if (!IsShowing)
+				return;
+			IsShowing = false;
+			UiLog.PopupDismissed(this);
+			DismissEvent?.Invoke(this, new DismissEventArgs(this));
+		}
+
+		/// <summary>Host-only: tap the item with this id. False if there is none or the menu is not showing.</summary>
+		public bool PickItem(int itemId)
+		{
+			var item = IsShowing ? menu.FindItem(itemId) : null;
+			return item != null && Pick(item);
+		}
+
+		/// <summary>Host-only: tap the item with this title (exact, else ignoring case and a trailing "...").</summary>
+		public bool PickItem(string title)
+		{
+			if (!IsShowing || title == null)
+				return false;
+			foreach (var item in menu.Items)
+				if (item.Title == title)
+					return Pick(item);
+			string Norm(string s) => (s ?? "").Trim().TrimEnd('.', '…').Trim().ToLowerInvariant();
+			foreach (var item in menu.Items)
+				if (Norm(item.Title) == Norm(title))
+					return Pick(item);
+			return false;
+		}
+
+		bool Pick(IMenuItem item)
+		{
+			var args = new MenuItemClickEventArgs(true, item);
+			MenuItemClick?.Invoke(this, args);
+			Dismiss();
+			return true;
+		}
+
+		public override string ToString()
+		{
+			var parts = new List<string>();
+			foreach (var item in menu.Items)
+				parts.Add(item.ItemId + ": " + item.Title);
+			return string.Join(" | ", parts);
+		}
+
+		public class MenuItemClickEventArgs : EventArgs
+		{
+			public MenuItemClickEventArgs(bool handled, IMenuItem item)
+			{
+				Handled = handled;
+				Item = item;
+			}
+
+			public IMenuItem Item { get; }
+			public bool Handled { get; set; }
+		}
+
+		public class DismissEventArgs : EventArgs
+		{
+			public DismissEventArgs(PopupMenu menu)
+			{
+				Menu = menu;
+			}
+
+			public PopupMenu Menu { get; }
+		}
+	}
+
+	public enum ToastLength
+	{
+		Short = 0,
+		Long = 1,
+	}
+
+	/// <summary>Show() prints "toast: text" to stdout and records it in UiLog.Toasts (thread-safe).</summary>
+	public class Toast
+	{
+		Toast(Context context, string text, ToastLength duration)
+		{
+			Context = context;
+			Text = text;
+			Duration = duration;
+		}
+
+		public static Toast MakeText(Context context, string text, ToastLength duration)
+			=> new Toast(context, text, duration);
+
+		public Context Context { get; }
+		public string Text { get; }
+		public ToastLength Duration { get; set; }
+
+		public virtual void Show()
+		{
+			UiLog.ToastShown(Text);
+		}
+	}
+}

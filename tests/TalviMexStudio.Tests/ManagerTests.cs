@@ -1,0 +1,96 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using Android.Graphics;
+using TalviMex.Manager;
+using Xunit;
+
+namespace TalviMexStudio.Tests
+{
+    public class ManagerTests
+    {
+        [Fact]
+        public void SessionStartLoadsLanguageUnitsSettingsAndBuiltIns()
+        {
+            var profile = Session.Profile;
+
+            Assert.Equal("ENG", profile.CurrentLanguage.Abbr);
+            Assert.Equal("New", profile.CurrentLanguage.StringsGUI[30]);
+            Assert.Equal("Default", profile.Drawing.Name);
+            UnitInfo km;
+            Assert.True(UnitsManager.TryGetUnit(profile, "'km", out km, true));
+            Assert.Equal("10^3", TermsConverter.ToString(km.Factor));
+            Assert.Contains(profile.BuiltInFunctions, f => f.Text == Functions.Sqrt);
+            Assert.Equal(new[] { "e", "π", "i", "∞" }, profile.BuiltInVariables.Take(4).Select(v => v.Name));
+        }
+
+        [Fact]
+        public void AnUnknownDeviceLanguageFallsBackToEnglish()
+        {
+            Assert.NotNull(Session.Profile);
+            var profile = SessionsManager.FetchProfile("other", new SessionOptions(new CultureInfo("fi-FI")));
+
+            Assert.Equal("ENG", profile.CurrentLanguage.Abbr);
+            Session.Profile.MakeGlobal();
+        }
+
+        [Theory]
+        [InlineData("2+3*4", "2 3 4 *(2) +(2)")]
+        [InlineData("(2+3)*4", "2 3 +(2) ( 4 *(2)")]
+        [InlineData("-x^2", "x 2 ^(2) -(1)")]
+        [InlineData("2^3^2", "2 3 ^(2) 2 ^(2)")]
+        [InlineData("f(x,y)-1", "x y f(2) 1 -(2)")]
+        [InlineData("sin(x)!", "x sin(1) !(1)")]
+        [InlineData("a:b=c", "a b :(2) c =(2)")]
+        public void FormulasParseWithOperatorPrecedence(string text, string postfix)
+        {
+            var terms = TermsConverter.ToTerms(text);
+
+            Assert.Equal(postfix, string.Join(" ", terms.Select(t => t.ToString())));
+        }
+
+        [Theory]
+        [InlineData("2+3*4")]
+        [InlineData("(2+3)*4")]
+        [InlineData("f(x,y)-(a-b)")]
+        public void FormulasPrintBackAsTyped(string text)
+        {
+            Assert.Equal(text, TermsConverter.ToString(TermsConverter.ToTerms(text)));
+        }
+
+        [Fact]
+        public void EntryCreateBuildsTheTreeWithoutBrackets()
+        {
+            var entry = Entry.Create(TermsConverter.ToTerms("(2+3)*4"));
+
+            Assert.Equal("*", entry.Text);
+            Assert.Equal("+", entry.Items[0].Text);
+            Assert.Equal(new[] { "2", "3", "+(2)", "4", "*(2)" }, entry.ToTermsList().Select(t => t.ToString()));
+        }
+
+        [Fact]
+        public void GraphicsDrawsIntoBitmapPixels()
+        {
+            Assert.NotNull(Session.Profile);
+            var bitmap = BitmapUtility.CreateBitmap(200, 100);
+            var g = TalviMex.Manager.Graphics.FromImage(bitmap);
+            g.Clear(System.Drawing.Color.White);
+            var font = new Font("Arial", 20, FontStyle.Regular);
+            g.DrawString("x^2+1", font, new SolidBrush(System.Drawing.Color.Black), 5, 5);
+            g.DrawLine(new Pen(System.Drawing.Color.Red, 3), 0, 80, 199, 80);
+            g.FillEllipse(new SolidBrush(System.Drawing.Color.Blue), 150, 20, 30, 30);
+
+            Assert.Equal(Color.Red.ToArgb(), bitmap.GetPixel(100, 80));
+            Assert.Equal(Color.Blue.ToArgb(), bitmap.GetPixel(165, 35));
+            Assert.Contains(Enumerable.Range(5, 60), x => Enumerable.Range(5, 30).Any(y => bitmap.GetPixel(x, y) != Color.White.ToArgb()));
+            Assert.True(g.MeasureString("x^2+1", font).Width < g.MeasureString("x^2+1+y^2", font).Width);
+
+            var png = new MemoryStream();
+            BitmapUtility.BitmapToPngStream(bitmap, png);
+            var back = BitmapUtility.StreamToBitmap(png);
+            Assert.Equal(bitmap.GetPixel(100, 80), back.GetPixel(100, 80));
+            Assert.Null(BitmapUtility.StreamToBitmap(new MemoryStream(new byte[] { 1, 2, 3 })));
+        }
+    }
+}
