@@ -5,13 +5,12 @@ using System.Text;
 using System.Security.Cryptography;
 using System.Collections.Generic;
 using TalviMex.Math;
-using TalviMex.UI;
-using TalviMex.Math.Matrix;
 using TalviMex.Math.Numeric;
 using TalviMex.Control;
 using TalviMex.Manager;
 using System.IO;
 using System;
+using Expression = TalviMex.Manager.Expression;
 
 namespace TalviMexFileType
 {
