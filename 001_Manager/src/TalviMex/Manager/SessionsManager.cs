@@ -78,7 +78,7 @@ namespace TalviMex.Manager
 
         public static void ReloadLanguages()
         {
-            List<LanguageInfo> AvailableLanguagesList = new List<LanguageInfo>();
+            List<LanguageInfo> AvailableLanguagesList = new List<LanguageInfo>(GlobalProfile.AvailableLanguages ?? new LanguageInfo[0]);
 
             // Loading Languages...
             foreach (String fileName in Current.GetFilesByExtension(".lang"))

@@ -23,7 +23,7 @@ namespace TalviMex.Control
             else
             {
                 List<RegionBase> regions = new List<RegionBase>();
-                context.WorksheetSize = sheet.WorksheetSize;
+                context.WorksheetSize = sheet.PageModel.Size;
                 try
                 {
                     success = plugin.OpenFileType(stream, regions, context);
@@ -34,7 +34,8 @@ namespace TalviMex.Control
                 }
                 if (success)
                 {
-                    sheet.AddRange(regions);
+                    foreach (RegionBase region in regions)
+                        sheet.AddRegion(region);
                     if (sheet.Params.AutoEvaluation)
                         sheet.StartEvaluation(0, int.MaxValue, true, false);
                 }
@@ -54,7 +55,6 @@ namespace TalviMex.Control
             if (plugin == null)
                 return context.RaiseError(GeneralException.GetErrorText(context.SessionProfile, Errors.FileHasWrongFormat));
             context.PageModel = sheet.PageModel;
-            context.WorksheetSize = sheet.WorksheetSize;
             return plugin.SaveFileType(stream, new RegionsEnumerator(sheet.Regions), context);
         }
 

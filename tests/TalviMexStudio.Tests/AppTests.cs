@@ -1,0 +1,204 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using AndroidHost;
+using AndroidStandIn.Host;
+using TalviMex.Control;
+using Xunit;
+
+namespace TalviMexStudio.Tests
+{
+    /// <summary>
+    /// The program's jobs, each run through the Android host as a user would run them.
+    /// </summary>
+    public class AppTests
+    {
+        readonly StringWriter output = new StringWriter();
+
+        static string Asset(string name) => Path.Combine(AppContext.BaseDirectory, "Assets", name);
+
+        static Worksheet Sheet(Host host) => (Worksheet)host.Content;
+
+        static string Formulas(Host host) => string.Join(" | ", Sheet(host).Regions.OfType<MathRegion>());
+
+        static Host Open(Host host, string path)
+        {
+            host.Run("menu");
+            host.Run("pick Open...");
+            host.Run("file " + path);
+            return host;
+        }
+
+        /// <summary>The top-left corner of what is drawn on the sheet (the menu button's rows left out).</summary>
+        static Point ContentCorner(Host host)
+        {
+            using var frame = Screen.Draw(host.Activity);
+            int left = int.MaxValue, top = int.MaxValue;
+            for (int y = 0; y < Screen.Height - 5 * Screen.DensityDpi / 10; y++)
+                for (int x = 0; x < Screen.Width; x++)
+                    if (frame.GetPixel(x, y) != -1) {
+                        left = Math.Min(left, x);
+                        top = Math.Min(top, y);
+                    }
+            return new Point(left, top);
+        }
+
+        [Fact]
+        public void StartDrawsTheEmptySheetAndItsMenuButton()
+        {
+            using var host = Host.Start(output);
+            using var frame = Screen.Draw(host.Activity);
+            int dp = Screen.DensityDpi / 10;
+
+            Assert.Empty(Sheet(host).Regions);
+            Assert.Equal(-1, frame.GetPixel(Screen.Width / 2, Screen.Height / 2));
+            Assert.Equal(Color.FromArgb(200, 10, 10).ToArgb(), frame.GetPixel(Screen.Width - 5 * dp / 2 - dp, Screen.Height - 5 * dp / 2));
+        }
+
+        [Fact]
+        public void MenuOffersItsFourItemsAndNewClearsTheSheet()
+        {
+            using var host = Open(Host.Start(output), Asset("Circle.sm"));
+            Assert.NotEmpty(Sheet(host).Regions);
+
+            host.Run("menu");
+            host.Run("pick New");
+
+            Assert.Contains("popup: 0: New | 1: Open... | 2: Open example... | 3: Recalculate", output.ToString());
+            Assert.Empty(Sheet(host).Regions);
+        }
+
+        [Theory]
+        [InlineData("Circle.sm", "= 12.5664")]
+        [InlineData("Product.smz", "= 42")]
+        public void OpenShowsTheFileEvaluated(string file, string result)
+        {
+            using var host = Open(Host.Start(output), Asset(file));
+
+            Assert.Contains(result, Formulas(host));
+            Assert.DoesNotContain("toast:", output.ToString());
+        }
+
+        [Theory]
+        [InlineData("notes.sm")]
+        [InlineData("notes.txt")]
+        public void OpeningAFileThatIsNotAWorksheetToastsAnErrorAndTheAppGoesOn(string name)
+        {
+            var path = Path.Combine(Path.GetTempPath(), name);
+            File.WriteAllText(path, "Just some notes.");
+            using var host = Open(Host.Start(output), path);
+
+            Assert.Contains("toast: ", output.ToString());
+            Assert.Empty(Sheet(host).Regions);
+            Open(host, Asset("Circle.sm"));
+            Assert.Contains("= 12.5664", Formulas(host));
+        }
+
+        [Fact]
+        public void CancellingTheChooserSaysNoFileSelected()
+        {
+            using var host = Host.Start(output);
+            host.Run("menu");
+            host.Run("pick Open...");
+            host.Run("file cancel");
+
+            Assert.Contains("toast: No file selected (0, Canceled)", output.ToString());
+        }
+
+        [Fact]
+        public void OpenExampleListsTheAssetsWorksheetsAndOpensThePickedOne()
+        {
+            using var host = Host.Start(output);
+            host.Run("menu");
+            host.Run("pick Open example...");
+            host.Run("dialog 0");
+
+            Assert.Contains("dialog: items [0] Circle.sm | [1] Surface.sm; negative 'Cancel'", output.ToString());
+            Assert.Contains("= 12.5664", Formulas(host));
+        }
+
+        [Fact]
+        public void RecalculateShowsTheResultsOfAnEditedFormula()
+        {
+            using var host = Open(Host.Start(output), Asset("Circle.sm"));
+            var r = Sheet(host).Regions.OfType<MathRegion>().First();
+            host.Run("tap " + 2 * (r.Location.X + r.Size.Width - 2) + " " + 2 * (r.Location.Y + r.Size.Height / 2));
+            host.Run("key Del");
+            host.Run("type 3");
+            host.Run("menu");
+            host.Run("pick Recalculate");
+
+            Assert.Contains("= 28.2743", Formulas(host));
+        }
+
+        [Fact]
+        public void AFileSentByAnotherAppOpensAtStart()
+        {
+            using var host = Host.Start(output, Asset("Circle.sm"));
+
+            Assert.Contains("= 12.5664", Formulas(host));
+        }
+
+        [Fact]
+        public void SaveAndRecreateKeepsTheRegionsAndResults()
+        {
+            using var host = Open(Host.Start(output), Asset("Surface.sm"));
+            var before = Sheet(host).Regions.Select(r => r.GetType().Name + " " + r.Location + " " + r).ToList();
+            var sheet = Sheet(host);
+
+            host.Run("recreate");
+
+            Assert.NotSame(sheet, Sheet(host));
+            Assert.Equal(before, Sheet(host).Regions.Select(r => r.GetType().Name + " " + r.Location + " " + r));
+        }
+
+        [Fact]
+        public void ALongPressShowsItsToast()
+        {
+            using var host = Host.Start(output);
+            host.Run("longpress 300 900");
+
+            Assert.Contains("toast: Long Press detected", output.ToString());
+        }
+
+        [Theory]
+        [InlineData("doubletap 10 10", 10, 10, 2)]
+        [InlineData("pinch 400 640 0.5", 400, 640, 0.5)]
+        public void ADoubleTapOrPinchZoomsAroundItsPoint(string gesture, int x, int y, double factor)
+        {
+            using var host = Open(Host.Start(output), Asset("Circle.sm"));
+            var before = ContentCorner(host);
+            host.Run(gesture);
+            var after = ContentCorner(host);
+
+            Assert.InRange((after.X - x) / (double)(before.X - x), factor * 0.9, factor * 1.1);
+            Assert.InRange((after.Y - y) / (double)(before.Y - y), factor * 0.9, factor * 1.1);
+        }
+
+        [Fact]
+        public void ADragPansTheDrawing()
+        {
+            using var host = Open(Host.Start(output), Asset("Circle.sm"));
+            var before = ContentCorner(host);
+            host.Run("drag 400 700 500 900");
+            var after = ContentCorner(host);
+
+            Assert.InRange(after.X - before.X, 98, 102);
+            Assert.InRange(after.Y - before.Y, 198, 202);
+        }
+
+        [Fact]
+        public void TypingAfterATapInATextRegionEditsIt()
+        {
+            using var host = Open(Host.Start(output), Asset("Circle.sm"));
+            var text = Sheet(host).Regions.OfType<TextRegion>().First();
+            string old = text.Text;
+            host.Run("tap " + 2 * (text.Location.X + 40) + " " + 2 * (text.Location.Y + text.Size.Height / 2));
+            host.Run("type abc");
+
+            Assert.Contains("abc", text.Text);
+            Assert.Equal(old, text.Text.Replace("abc", ""));
+        }
+    }
+}
