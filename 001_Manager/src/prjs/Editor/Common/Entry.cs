@@ -31,7 +31,7 @@ namespace TalviMex.Manager
             Type = TermType.Operand;
             Items = new Entry[0];
         }
-        public Entry(string text, TermType type, Entry[] items)
+        public Entry(string text, TermType type, params Entry[] items)
         {
             Text = text;
             Type = type;
