@@ -63,6 +63,19 @@ namespace TalviMexStudio.Tests
         }
 
         [Fact]
+        public void PreprocessingSubstitutesValuesAndKeepsSymbols()
+        {
+            var store = new Store(Session.Profile);
+            Decision.Preprocessing(Parse("a:3"), store);
+            store.AddTerminator(new Term("x", TermType.Operand));
+
+            Assert.Equal("(3+1)*x", Decision.Preprocessing(Parse("(a+1)*x"), store).ToString());
+            store.Optimization = OptimizationType.Numeric;
+            Assert.Equal("4*x", Decision.Preprocessing(Parse("(a+1)*x"), store).ToString());
+            Assert.Equal("4*x", TermsConverter.ToString(Decision.SymbolicCalculation(Parse("a*x+x"), store).ToTerms()));
+        }
+
+        [Fact]
         public void TheSameEntryIsEvaluatedAgainForEachValueOfItsVariable()
         {
             var store = new Store(Session.Profile);
