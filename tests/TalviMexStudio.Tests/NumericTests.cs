@@ -35,6 +35,7 @@ namespace TalviMexStudio.Tests
         [InlineData("sin(π/2)", "1")]
         [InlineData("sqrt(-4)", "2*i")]
         [InlineData("(1+i)^2", "2*i")]
+        [InlineData("e^(i*π)", "-1")]
         [InlineData("ln(e)+lg(1000)+log(8,2)", "7")]
         [InlineData("2≤3", "1")]
         [InlineData("2≠2", "0")]

@@ -40,6 +40,19 @@ namespace TalviMex.Math.Numeric
         }
 
         /// <summary>
+        /// For display, drops the part of a complex number that is lost beside the other (e^(i*π) shows -1).
+        /// </summary>
+        public void DropNegligible(ref double re, ref double im)
+        {
+            if (full)
+                return;
+            if (System.Math.Abs(im) < 1e-14 * System.Math.Abs(re))
+                im = 0;
+            else if (System.Math.Abs(re) < 1e-14 * System.Math.Abs(im))
+                re = 0;
+        }
+
+        /// <summary>
         /// Appends the number's terms: digits, then "-(1)" when negative; m*10^e beyond the exponential threshold.
         /// </summary>
         public void Add(List<Term> terms, double value)

@@ -48,13 +48,15 @@ namespace TalviMex.Math.Numeric
                 terms.Add(new Term("\"" + Text + "\"", TermType.Operand));
                 return;
             }
-            double re = format.Round(Value.Real), im = format.Round(Value.Imaginary);
+            double real = Value.Real, imaginary = Value.Imaginary;
+            format.DropNegligible(ref real, ref imaginary);
+            double re = format.Round(real), im = format.Round(imaginary);
             if (im == 0 || re != 0)
-                format.Add(terms, Value.Real);
+                format.Add(terms, real);
             if (im != 0)
             {
                 if (System.Math.Abs(im) != 1)
-                    format.Add(terms, re != 0 ? System.Math.Abs(Value.Imaginary) : Value.Imaginary);
+                    format.Add(terms, re != 0 ? System.Math.Abs(imaginary) : imaginary);
                 terms.Add(new Term("i", TermType.Operand));
                 if (System.Math.Abs(im) != 1)
                     terms.Add(new Term("*", TermType.Operator, 2));
