@@ -77,7 +77,7 @@ namespace TalviMex.Math.Numeric
             }
             else
                 terms.Add(new Term(full ? MathMethods.LongNumber(abs) : Text(System.Math.Round(abs, Digits(abs), rounding), Digits(abs)), TermType.Operand));
-            if (value < 0)
+            if (value < 0 && Round(value) != 0)
                 terms.Add(new Term("-", TermType.Operator, 1));
         }
 
