@@ -21,7 +21,8 @@ namespace TalviMex.Math
         /// <summary>
         /// Returns a new tree in which plugin terms are evaluated by their plugins, ':' definitions are made
         /// (giving the value defined, or null for a function), variables are replaced by their values, and
-        /// names without a value stay symbols. Under numeric optimization what can be computed is computed.
+        /// names without a value stay symbols. Under numeric optimization what can be computed is computed
+        /// (not under vectorization, where f(mat(…)) must stay for vectorize to take apart).
         /// </summary>
         public static Entry Preprocessing(Entry value, Store store)
         {
@@ -48,7 +49,7 @@ namespace TalviMex.Math
                     break;
             }
             var processed = new Entry(value.Text, value.Type, Array.ConvertAll(value.Items, item => Preprocessing(item, store))) { Tag = value.Tag };
-            if (store.Optimization == OptimizationType.Numeric)
+            if (store.Optimization == OptimizationType.Numeric && !store.IsUnderVectorization)
             {
                 try
                 {
