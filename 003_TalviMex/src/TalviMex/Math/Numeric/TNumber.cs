@@ -87,10 +87,5 @@ namespace TalviMex.Math.Numeric
         {
             return Arithmetic.Scalar(obj, null, v => new Complex(System.Math.Round(v.Real, digits), System.Math.Round(v.Imaginary, digits)));
         }
-
-        public override string ToString()
-        {
-            return TermsConverter.ToString(obj.ToTerms());
-        }
     }
 }
