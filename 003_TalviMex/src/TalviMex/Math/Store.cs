@@ -92,10 +92,13 @@ namespace TalviMex.Math
             return value.Type == TermType.Function ? value.ArgsCount : 0;
         }
 
+        /// <summary>
+        /// Whether the variable has a value, and the index of its latest definition.
+        /// </summary>
         public bool Contains(Entry name, out int index)
         {
             index = IndexOf(name.Text, 0);
-            return index >= 0;
+            return index >= 0 && !definitions[index].IsTerminator;
         }
 
         /// <summary>
