@@ -35,6 +35,7 @@ namespace TalviMexStudio.Tests
         [InlineData("sin(π/2)", "1")]
         [InlineData("sqrt(-4)", "2*i")]
         [InlineData("(1+i)^2", "2*i")]
+        [InlineData("e^(i*π)", "-1")]
         [InlineData("ln(e)+lg(1000)+log(8,2)", "7")]
         [InlineData("2≤3", "1")]
         [InlineData("2≠2", "0")]
@@ -60,6 +61,19 @@ namespace TalviMexStudio.Tests
             Decision.Preprocessing(Parse("a:a+1"), store);
             Assert.Equal("17", Show(store, "a*a+1"));
             Assert.Throws<NotDefinedException>(() => Show(store, "x"));
+        }
+
+        [Fact]
+        public void PreprocessingSubstitutesValuesAndKeepsSymbols()
+        {
+            var store = new Store(Session.Profile);
+            Decision.Preprocessing(Parse("a:3"), store);
+            store.AddTerminator(new Term("x", TermType.Operand));
+
+            Assert.Equal("(3+1)*x", Decision.Preprocessing(Parse("(a+1)*x"), store).ToString());
+            store.Optimization = OptimizationType.Numeric;
+            Assert.Equal("4*x", Decision.Preprocessing(Parse("(a+1)*x"), store).ToString());
+            Assert.Equal("4*x", TermsConverter.ToString(Decision.SymbolicCalculation(Parse("a*x+x"), store).ToTerms()));
         }
 
         [Fact]
