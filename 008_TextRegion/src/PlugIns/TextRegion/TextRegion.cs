@@ -529,6 +529,42 @@ namespace TalviMex.Control
             this.PrePainter(graphics);
         }
 
+        /// <summary>
+        /// Lays the words out as MousePlace finds them (one line per "\r"), marks the selected ones, puts the caret
+        /// at the character index watch and grows the region to the text.
+        /// </summary>
+        private void PrePainter(Graphics g)
+        {
+            this.words = this.text.Replace("\r", " \r ").Split(' ');
+            this.wor = new Point[this.words.Length];
+            this.selected = new bool[this.words.Length];
+            this.cur = Point.Empty;
+            int selStart = System.Math.Min(this.sel[0], this.sel[1]), selEnd = System.Math.Max(this.sel[0], this.sel[1]);
+            bool caretFound = false;
+            int x = 0, y = 0, width = 0, start = 0;
+            for (int i = 0; i < this.words.Length; i++)
+            {
+                this.wor[i] = new Point(x, y);
+                if (this.words[i] == "\r")
+                {
+                    this.selected[i] = selStart != -1 && selStart < start && start - 1 < selEnd;
+                    x = 0;
+                    y += this.Vert;
+                    continue;
+                }
+                this.selected[i] = selStart != -1 && selStart < start + System.Math.Max(this.words[i].Length, 1) && start < selEnd;
+                if (!caretFound && this.watch >= start && this.watch <= start + this.words[i].Length)
+                {
+                    this.cur = new Point(x + (this.watch > start ? (int)g.MeasureString(this.words[i].Substring(0, this.watch - start), this.Font).Width : 0), y);
+                    caretFound = true;
+                }
+                x += (int)g.MeasureString(this.words[i], this.Font).Width + this.Hor;
+                width = System.Math.Max(width, x);
+                start += this.words[i].Length + 1;
+            }
+            this.Size = new Size(System.Math.Max(width, this.Hor) + this.Hor, y + this.Vert + 2);
+        }
+
 
         public override RegionBase Clone()
         {
