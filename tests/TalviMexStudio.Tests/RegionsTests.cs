@@ -28,7 +28,7 @@ namespace TalviMexStudio.Tests
             lock (gate)
             {
                 if (!GlobalProfile.Plugins.Any(p => p.Plugin is TextImpl))
-                    foreach (IPlugin plugin in new IPlugin[] { new TextImpl(), new PictureImpl() })
+                    foreach (IPlugin plugin in new IPlugin[] { new TextImpl(), new PictureImpl(), new PlotImpl() })
                     {
                         plugin.Initialize();
                         GlobalProfile.Plugins.Insert(0, new PluginInfo(plugin, GlobalProfile.Info, ""));
@@ -120,6 +120,95 @@ namespace TalviMexStudio.Tests
             Assert.True(InkIn(screen, new Rectangle(20 + 34, 100 + 24, 3, 3)));
             Assert.True(InkIn(screen, new Rectangle(20 + 85, 100 + 39, 3, 3)));
             Assert.False(InkIn(screen, new Rectangle(20 + 125, 100 + 55, 20, 20)));
+        }
+    
+        static XmlElement Saved(RegionBase region)
+        {
+            var text = new StringWriter();
+            var writer = new XmlTextWriter(text);
+            writer.WriteStartElement("plot");
+            region.ToXml(writer, new FileParsingContext(region.SessionProfile));
+            writer.WriteEndElement();
+            var doc = new XmlDocument();
+            doc.LoadXml(text.ToString());
+            return doc.DocumentElement;
+        }
+
+        static void Drag(RegionBase region, int x1, int y1, int x2, int y2)
+        {
+            region.OnMouseDown(new MouseEventArgs(MouseButtons.Left, 1, x1, y1, 0));
+            region.OnMouseMove(new MouseEventArgs(MouseButtons.Left, 0, x2, y2, 0));
+            region.OnMouseUp(new MouseEventArgs(MouseButtons.Left, 1, x2, y2, 0));
+        }
+
+        [Fact]
+        public void PlotMenuInsertsPlotsThatCommandsAndDragsTurnAndScale()
+        {
+            var sheet = NewSheet();
+            var plots = Menu<PlotImpl>(sheet)[0].Children;
+            var plot2 = sheet.InsertRegion(plots[0], new Point(20, 20));
+            var plot3 = sheet.InsertRegion(plots[1], new Point(20, 200));
+            Assert.Equal("2d", Saved(plot2).GetAttribute("type"));
+            var view = Saved(plot3);
+            Assert.Equal(new[] { "3d", "lines", "-100", "10", "1" }, new[] { "type", "render", "rotate_x", "rotate_y", "scale_x" }.Select(view.GetAttribute));
+
+            plot3.OnCommandSend("PLOT1|0");
+            Drag(plot3, 100, 50, 130, 70);
+            view = Saved(plot3);
+            Assert.Equal(new[] { "points", "-120", "-20", "1" }, new[] { "render", "rotate_x", "rotate_y", "scale_x" }.Select(view.GetAttribute));
+
+            plot3.OnCommandSend("PLOT2|1");
+            Drag(plot3, 100, 50, 100, 30);
+            Assert.Equal(1.1, double.Parse(Saved(plot3).GetAttribute("scale_x"), System.Globalization.CultureInfo.InvariantCulture), 6);
+            Assert.Equal("-120", Saved(plot3).GetAttribute("rotate_x"));
+
+            plot3.OnCommandSend("PLOT5");
+            view = Saved(plot3);
+            Assert.Equal(new[] { "0", "0", "1" }, new[] { "rotate_x", "rotate_y", "scale_x" }.Select(view.GetAttribute));
+        }
+
+        [Fact]
+        public void WorksheetEvaluatesFormulasAndPlotsInOrderAndDrawsThem()
+        {
+            var sheet = NewSheet();
+            var text = sheet.InsertRegion(Menu<TextImpl>(sheet)[0], new Point(10, 5));
+            text.OnCommandSend("Squares and sines");
+            sheet.InsertRegion(Menu<PictureImpl>(sheet)[0].Children[0], new Point(250, 5));
+            var define = new MathRegion(sheet.SessionProfile) { Location = new Point(10, 30) };
+            var value = new MathRegion(sheet.SessionProfile) { Location = new Point(10, 55) };
+            var wrong = new MathRegion(sheet.SessionProfile) { Location = new Point(10, 80) };
+            sheet.AddRange(new RegionBase[] { define, value, wrong });
+            define.OnCommandSend("a:=2");
+            value.OnCommandSend("a*3=");
+            wrong.OnCommandSend("b*3=");
+            var plot2 = sheet.InsertRegion(Menu<PlotImpl>(sheet)[0].Children[0], new Point(10, 120));
+            plot2.OnCommandSend("sin(x)");
+            var plot3 = sheet.InsertRegion(Menu<PlotImpl>(sheet)[0].Children[1], new Point(250, 120));
+            plot3.OnCommandSend("x^2-y^2");
+
+            sheet.StartEvaluation(0, int.MaxValue, true, false);
+
+            Assert.Equal("a*3 = 6", value.ToString());
+            Assert.Equal(Errors.UndefinedVariable, wrong.ErrorId);
+            Assert.Equal(sheet.SessionProfile.CurrentLanguage.StringsErrors[(int)Errors.UndefinedVariable], wrong.ErrorText);
+            Assert.Equal(Errors.NoError, ((RegionEvaluable)plot2).ErrorId);
+
+            var screen = Draw(sheet);
+            Screen.SavePng(screen, Path.Combine(Path.GetTempPath(), "regions-worksheet.png"));
+            Assert.True(InkIn(screen, new Rectangle(text.Location, text.Size)));
+            Func<int, int, bool> blue = (x, y) => { var c = Color.FromArgb(screen.GetPixel(x, y)); return c.B > 150 && c.R < 120 && c.G < 120; };
+            Func<Rectangle, int> blues = r => Enumerable.Range(r.Left * 2, r.Width * 2).Sum(x => Enumerable.Range(r.Top * 2, r.Height * 2).Count(y => blue(x, y)));
+            Assert.True(blues(new Rectangle(plot3.Location, plot3.Size)) > 200);
+
+            // 2D: pixel column d shows x = (d - W/2)/k at row H/2 - k*sin(x), k = 10*(W/H)/1.66 (PlotRegion.Reset)
+            int width = plot2.Size.Width, height = plot2.Size.Height - (int)plot2.Font.Height - 8;
+            double k = 10 * ((double)width / height) / 1.66;
+            foreach (double x in new[] { -Math.PI / 2, 0, Math.PI / 2, 5 })
+            {
+                int column = plot2.Location.X + (int)Math.Round(x * k + width / 2.0);
+                int row = plot2.Location.Y + (int)Math.Round(height / 2.0 - k * Math.Sin(x));
+                Assert.True(blues(new Rectangle(column - 1, row - 2, 3, 5)) > 0, "sin(" + x + ") not at row " + row);
+            }
         }
     }
 }

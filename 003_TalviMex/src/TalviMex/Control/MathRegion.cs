@@ -165,7 +165,7 @@ namespace TalviMex.Control
         }
 
         /// <summary>
-        /// Terms from the edited text (a trailing '=' asks for the value); text that does not parse keeps the old terms.
+        /// Terms from the edited text (":=" defines, a trailing '=' asks for the value); text that does not parse keeps the old terms.
         /// </summary>
         private void ParseText()
         {
@@ -173,8 +173,8 @@ namespace TalviMex.Control
             ClearError();
             try
             {
-                string input = text.Trim();
-                bool evaluate = input.EndsWith("=") && !input.EndsWith(":=");
+                string input = text.Trim().Replace(":=", ":");
+                bool evaluate = input.EndsWith("=");
                 var terms = new List<Term>(input.Length == 0 ? new Term[0] : TermsConverter.ToTerms(evaluate ? input.TrimEnd('=') : input));
                 if (evaluate)
                 {

@@ -7,6 +7,7 @@ using System.Xml.Serialization;
 using TalviMex.Manager;
 using TalviMex.Math;
 using TalviMex.Math.Numeric;
+using Expression = TalviMex.Math.Numeric.Expression;
 
 namespace TalviMex.Control
 {

@@ -19,6 +19,7 @@ namespace TalviMex.Control
             this.Size = canvas.Size + new Size(0, MathHeight);
             this.canv = canvas;
             this.math = new MathRegion(sessionProfile);
+            this.math.AutoSize = false;
             this.math.Size = new Size(Size.Width, MathHeight);
         }
 

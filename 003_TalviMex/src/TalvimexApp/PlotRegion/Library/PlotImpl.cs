@@ -5,7 +5,6 @@ namespace TalviMex.Control
     using System;
 	using System.Drawing;
 	using TalviMex.Manager;
-	using TalviMex.Controls;
 	using System.Runtime.InteropServices;
 
 	#endregion
