@@ -35,7 +35,7 @@ namespace TalviMexStudio.Tests
                     }
             }
             var sheet = new Worksheet(Application.Context, profile);
-            Screen.Layout(sheet, 800, 1000);
+            Screen.Layout(sheet, 1000, 1000);
             return sheet;
         }
 
@@ -175,19 +175,20 @@ namespace TalviMexStudio.Tests
             text.OnCommandSend("Squares and sines");
             sheet.InsertRegion(Menu<PictureImpl>(sheet)[0].Children[0], new Point(250, 5));
             var define = new MathRegion(sheet.SessionProfile) { Location = new Point(10, 30) };
-            var value = new MathRegion(sheet.SessionProfile) { Location = new Point(10, 55) };
-            var wrong = new MathRegion(sheet.SessionProfile) { Location = new Point(10, 80) };
+            var value = new MathRegion(sheet.SessionProfile) { Location = new Point(10, 70) };
+            var wrong = new MathRegion(sheet.SessionProfile) { Location = new Point(10, 110) };
             sheet.AddRange(new RegionBase[] { define, value, wrong });
             define.OnCommandSend("a:=2");
             value.OnCommandSend("a*3=");
             wrong.OnCommandSend("b*3=");
-            var plot2 = sheet.InsertRegion(Menu<PlotImpl>(sheet)[0].Children[0], new Point(10, 120));
+            var plot2 = sheet.InsertRegion(Menu<PlotImpl>(sheet)[0].Children[0], new Point(10, 160));
             plot2.OnCommandSend("sin(x)");
-            var plot3 = sheet.InsertRegion(Menu<PlotImpl>(sheet)[0].Children[1], new Point(250, 120));
+            var plot3 = sheet.InsertRegion(Menu<PlotImpl>(sheet)[0].Children[1], new Point(250, 160));
             plot3.OnCommandSend("x^2-y^2");
 
             sheet.StartEvaluation(0, int.MaxValue, true, false);
 
+            Screen.SavePng(Draw(sheet), Path.Combine(Path.GetTempPath(), "regions-worksheet.png"));
             Assert.Equal("a*3 = 6", value.ToString());
             Assert.Equal(Errors.UndefinedVariable, wrong.ErrorId);
             Assert.Equal(sheet.SessionProfile.CurrentLanguage.StringsErrors[(int)Errors.UndefinedVariable], wrong.ErrorText);

@@ -166,7 +166,11 @@ namespace TalviMex.Control
             {
                 var bounds = new Rectangle(region.Location, region.Size);
                 if (bounds.IntersectsWith(e.ClipRectangle))
+                {
+                    e.Graphics.Clip = new ClipRegion(bounds);
                     region.OnPaint(new PaintEventArgs(e.Graphics, bounds));
+                    e.Graphics.Clip = null;
+                }
             }
         }
 
