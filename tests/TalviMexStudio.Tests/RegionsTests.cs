@@ -188,16 +188,14 @@ namespace TalviMexStudio.Tests
 
             sheet.StartEvaluation(0, int.MaxValue, true, false);
 
-            Screen.SavePng(Draw(sheet), Path.Combine(Path.GetTempPath(), "regions-worksheet.png"));
             Assert.Equal("a*3 = 6", value.ToString());
             Assert.Equal(Errors.UndefinedVariable, wrong.ErrorId);
             Assert.Equal(sheet.SessionProfile.CurrentLanguage.StringsErrors[(int)Errors.UndefinedVariable], wrong.ErrorText);
             Assert.Equal(Errors.NoError, ((RegionEvaluable)plot2).ErrorId);
 
             var screen = Draw(sheet);
-            Screen.SavePng(screen, Path.Combine(Path.GetTempPath(), "regions-worksheet.png"));
             Assert.True(InkIn(screen, new Rectangle(text.Location, text.Size)));
-            Func<int, int, bool> blue = (x, y) => { var c = Color.FromArgb(screen.GetPixel(x, y)); return c.B > 150 && c.R < 120 && c.G < 120; };
+            Func<int, int, bool> blue = (x, y) => { var c = Color.FromArgb(screen.GetPixel(x, y)); return c.B - c.R > 60 && c.B - c.G > 60; };
             Func<Rectangle, int> blues = r => Enumerable.Range(r.Left * 2, r.Width * 2).Sum(x => Enumerable.Range(r.Top * 2, r.Height * 2).Count(y => blue(x, y)));
             Assert.True(blues(new Rectangle(plot3.Location, plot3.Size)) > 200);
 
