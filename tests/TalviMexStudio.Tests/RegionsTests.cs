@@ -209,5 +209,43 @@ namespace TalviMexStudio.Tests
                 Assert.True(blues(new Rectangle(column - 1, row - 2, 3, 5)) > 0, "sin(" + x + ") not at row " + row);
             }
         }
+    
+        static MathRegion Formula(Worksheet sheet, int y, string text)
+        {
+            var formula = new MathRegion(sheet.SessionProfile) { Location = new Point(10, y) };
+            sheet.AddRegion(formula);
+            formula.OnCommandSend(text);
+            return formula;
+        }
+
+        [Theory]
+        [InlineData("f(3) = 9", "f(x):=x^2", "f(3)=")]
+        [InlineData("a*2 = 0.6667", "a:=1/3", "a*2=")]
+        [InlineData("a = 3", "a:=2", "a:=a+1", "a=")]
+        public void FormulasSeeTheDefinitionsAboveThem(string shown, params string[] formulas)
+        {
+            var sheet = NewSheet();
+            MathRegion last = null;
+            for (int i = 0; i < formulas.Length; i++)
+                last = Formula(sheet, 10 + 30 * i, formulas[i]);
+
+            sheet.StartEvaluation(0, int.MaxValue, true, false);
+
+            Assert.Equal(shown, last.ToString());
+        }
+
+        [Fact]
+        public void AnAreaThatDoesNotEvaluateHidesItsDefinitions()
+        {
+            var sheet = NewSheet();
+            sheet.AddRegion(new AreaRegion(sheet.SessionProfile) { Top = true, Evaluable = false, Location = new Point(0, 10) });
+            Formula(sheet, 20, "a:=2");
+            sheet.AddRegion(new AreaRegion(sheet.SessionProfile) { Location = new Point(0, 50) });
+            var value = Formula(sheet, 60, "a=");
+
+            sheet.StartEvaluation(0, int.MaxValue, true, false);
+
+            Assert.Equal(Errors.UndefinedVariable, value.ErrorId);
+        }
     }
 }
