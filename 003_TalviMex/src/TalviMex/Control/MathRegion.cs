@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Globalization;
-using System.Linq;
 using TalviMex.Manager;
 using TalviMex.Math;
 using TalviMex.Math.Numeric;
