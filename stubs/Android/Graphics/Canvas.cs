@@ -78,6 +78,8 @@ namespace Android.Graphics
 		/// <summary>Text with its baseline at y, aligned on x by the paint's TextAlign.</summary>
 		public void DrawText(string text, float x, float y, Paint paint)
 		{
+			// Android draws nothing for control characters such as "\r".
+			text = text == null ? null : new string(Array.FindAll(text.ToCharArray(), c => !char.IsControl(c)));
 			if (string.IsNullOrEmpty(text))
 				return;
 			canvas.DrawText(text, x, y, paint.TextAlign.SK, paint.SKFont, paint.SKPaint);
