@@ -17,7 +17,7 @@ namespace TalviMex.Control
         public static bool OpenFileType(Stream stream, Worksheet sheet, FileContext context)
         {
             bool success = false;
-            IPluginOpenFileTypes plugin = (IPluginOpenFileTypes)FindPlugin<IPluginOpenFileTypes>(context.Extension, FileBehavior.Open);
+            IPluginOpenFileTypes plugin = FindPlugin<IPluginOpenFileTypes>(context.Extension, FileBehavior.Open);
             if (plugin == null)
                 context.RaiseError(GeneralException.GetErrorText(context.SessionProfile, Errors.FileHasWrongFormat));
             else
@@ -51,7 +51,7 @@ namespace TalviMex.Control
         /// </summary>
         public static bool SaveFileType(Stream stream, Worksheet sheet, FileContext context)
         {
-            IPluginSaveFileTypes plugin = (IPluginSaveFileTypes)FindPlugin<IPluginSaveFileTypes>(context.Extension, FileBehavior.Save);
+            IPluginSaveFileTypes plugin = FindPlugin<IPluginSaveFileTypes>(context.Extension, FileBehavior.Save);
             if (plugin == null)
                 return context.RaiseError(GeneralException.GetErrorText(context.SessionProfile, Errors.FileHasWrongFormat));
             context.PageModel = sheet.PageModel;
@@ -61,7 +61,7 @@ namespace TalviMex.Control
         /// <summary>
         /// The enabled plugin of kind <typeparamref name="T"/> that lists <paramref name="extension"/> for <paramref name="behavior"/>.
         /// </summary>
-        static IPlugin FindPlugin<T>(string extension, FileBehavior behavior)
+        static T FindPlugin<T>(string extension, FileBehavior behavior) where T : class
         {
             foreach (PluginInfo info in GlobalProfile.Plugins)
             {
@@ -69,7 +69,7 @@ namespace TalviMex.Control
                     continue;
                 foreach (FileType type in ((IPluginHandleFileTypes)info.Plugin).FileTypesHandled)
                     if ((type.Behavior & behavior) != 0 && Array.IndexOf(type.Extensions, extension) >= 0)
-                        return info.Plugin;
+                        return info.Plugin as T;
             }
             return null;
         }

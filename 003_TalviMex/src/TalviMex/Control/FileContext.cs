@@ -33,7 +33,7 @@ namespace TalviMex.Control
         public Dictionary<string, WorksheetInfo> MetaData { get; private set; }
         public PageModel PageModel { get; internal set; }
         public PagesOptions PagesOptions { get; private set; }
-        public Rectangle RegionsBounds { get; internal set; }
+        public Rectangle RegionsBounds { get; private set; }
         public Size WorksheetSize { get; internal set; }
 
         /// <summary>The file name's extension in lower case (".sm", ".smz" …).</summary>
