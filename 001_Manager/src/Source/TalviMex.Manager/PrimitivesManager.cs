@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 
+using TalviMex.Math;
 
 namespace TalviMex.Manager {
 
