@@ -14,14 +14,12 @@ namespace Android.App
 		public string Label { get; set; }
 		public bool MainLauncher { get; set; }
 		public string Icon { get; set; }
-		public string Theme { get; set; }
 		public Android.Content.PM.ConfigChanges ConfigurationChanges { get; set; }
 	}
 
 	public enum Result
 	{
 		Canceled = 0,
-		FirstUser = 1,
 		Ok = -1,
 	}
 
@@ -137,8 +135,6 @@ namespace Android.App
 		public virtual void CallActivityOnCreate(Activity activity, Bundle icicle) => activity.OnCreate(icicle);
 
 		public virtual void CallActivityOnSaveInstanceState(Activity activity, Bundle outState) => activity.OnSaveInstanceState(outState);
-
-		public virtual void CallActivityOnRestoreInstanceState(Activity activity, Bundle savedInstanceState) => activity.OnRestoreInstanceState(savedInstanceState);
 
 		/// <summary>Host-only: deliver an activity result (Android's own dispatcher is hidden).</summary>
 		public virtual void DispatchActivityResult(Activity activity, int requestCode, Result resultCode, Intent data)

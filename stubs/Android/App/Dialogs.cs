@@ -17,7 +17,6 @@ namespace Android.App
 		public bool IsShowing { get; private set; }
 
 		public event EventHandler DismissEvent;
-		public event EventHandler CancelEvent;
 
 		public virtual void Show()
 		{
@@ -36,15 +35,6 @@ namespace Android.App
 			if (this is AlertDialog alert)
 				UiLog.DialogDismissed(alert);
 			DismissEvent?.Invoke(this, EventArgs.Empty);
-		}
-
-		/// <summary>Back / touch outside: raises CancelEvent and dismisses (no button handler runs).</summary>
-		public virtual void Cancel()
-		{
-			if (!IsShowing)
-				return;
-			CancelEvent?.Invoke(this, EventArgs.Empty);
-			Dismiss();
 		}
 	}
 
@@ -65,13 +55,6 @@ namespace Android.App
 
 		public string Title { get; private set; }
 		public string Message { get; private set; }
-		public IReadOnlyList<string> Items => items;
-
-		public string PositiveButtonText => ButtonText(DialogButtonType.Positive);
-		public string NegativeButtonText => ButtonText(DialogButtonType.Negative);
-		public string NeutralButtonText => ButtonText(DialogButtonType.Neutral);
-
-		string ButtonText(DialogButtonType which) => buttons.TryGetValue((int)which, out var b) ? b.Text : null;
 
 		/// <summary>Host-only: tap list item <paramref name="index"/>.</summary>
 		public void ClickItem(int index)
@@ -95,7 +78,6 @@ namespace Android.App
 			Dismiss();
 		}
 
-		public void ClickPositiveButton() => ClickButton(DialogButtonType.Positive);
 		public void ClickNegativeButton() => ClickButton(DialogButtonType.Negative);
 
 		public override string ToString()
@@ -127,9 +109,6 @@ namespace Android.App
 				this.context = context;
 			}
 
-			public virtual Builder SetTitle(string title) { this.title = title; return this; }
-			public virtual Builder SetMessage(string message) { this.message = message; return this; }
-
 			public virtual Builder SetItems(string[] items, EventHandler<DialogClickEventArgs> handler)
 			{
 				this.items = items;
@@ -137,21 +116,9 @@ namespace Android.App
 				return this;
 			}
 
-			public virtual Builder SetPositiveButton(string text, EventHandler<DialogClickEventArgs> handler)
-			{
-				buttons[(int)DialogButtonType.Positive] = (text, handler);
-				return this;
-			}
-
 			public virtual Builder SetNegativeButton(string text, EventHandler<DialogClickEventArgs> handler)
 			{
 				buttons[(int)DialogButtonType.Negative] = (text, handler);
-				return this;
-			}
-
-			public virtual Builder SetNeutralButton(string text, EventHandler<DialogClickEventArgs> handler)
-			{
-				buttons[(int)DialogButtonType.Neutral] = (text, handler);
 				return this;
 			}
 
@@ -163,13 +130,6 @@ namespace Android.App
 				dialog.itemHandler = itemHandler;
 				foreach (var b in buttons)
 					dialog.buttons[b.Key] = b.Value;
-				return dialog;
-			}
-
-			public virtual AlertDialog Show()
-			{
-				var dialog = Create();
-				dialog.Show();
 				return dialog;
 			}
 

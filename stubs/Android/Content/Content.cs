@@ -39,13 +39,11 @@ namespace Android.Content
 	public class Intent
 	{
 		public const string ActionMain = "android.intent.action.MAIN";
-		public const string ActionView = "android.intent.action.VIEW";
 		public const string ActionSend = "android.intent.action.SEND";
 		public const string ActionGetContent = "android.intent.action.GET_CONTENT";
 		public const string ActionChooser = "android.intent.action.CHOOSER";
 		public const string ExtraIntent = "android.intent.extra.INTENT";
 		public const string ExtraTitle = "android.intent.extra.TITLE";
-		public const string ExtraStream = "android.intent.extra.STREAM";
 
 		string action;
 		string type;
@@ -61,19 +59,10 @@ namespace Android.Content
 			this.action = action;
 		}
 
-		public Intent(string action, Android.Net.Uri uri)
-		{
-			this.action = action;
-			data = uri;
-		}
-
 		public virtual string Action => action;
 		public virtual string Type => type;
 		public virtual Android.Net.Uri Data => data;
 		public virtual ClipData ClipData { get; set; }
-
-		/// <summary>A copy of the extras, or null when there are none.</summary>
-		public virtual Bundle Extras => extras == null ? null : new Bundle(extras);
 
 		public virtual Intent SetAction(string action)
 		{
@@ -96,21 +85,6 @@ namespace Android.Content
 			type = null;
 			return this;
 		}
-
-		public virtual Intent SetDataAndType(Android.Net.Uri data, string type)
-		{
-			this.data = data;
-			this.type = type;
-			return this;
-		}
-
-		public virtual Intent PutExtra(string name, string value)
-		{
-			(extras ??= new Bundle()).PutString(name, value);
-			return this;
-		}
-
-		public virtual string GetStringExtra(string name) => extras?.GetString(name);
 
 		/// <summary>For a chooser, ExtraIntent gives the target Intent.</summary>
 		public virtual object GetParcelableExtra(string name) => extras?.Get(name);
@@ -153,24 +127,17 @@ namespace Android.Content
 		public static ClipData NewRawUri(string label, Android.Net.Uri uri)
 			=> new ClipData(label, new[] { "text/uri-list" }, new Item(uri));
 
-		public static ClipData NewPlainText(string label, string text)
-			=> new ClipData(label, new[] { "text/plain" }, new Item(text));
-
 		public string Label { get; }
 		public string[] MimeTypes { get; }
 		public int ItemCount => items.Count;
-
-		public void AddItem(Item item) => items.Add(item);
 
 		public Item GetItemAt(int index) => items[index];
 
 		public class Item
 		{
 			public Item(Android.Net.Uri uri) { Uri = uri; }
-			public Item(string text) { Text = text; }
 
 			public Android.Net.Uri Uri { get; }
-			public string Text { get; }
 		}
 	}
 
@@ -185,15 +152,6 @@ namespace Android.Content
 
 		internal ContentResolver()
 		{
-		}
-
-		/// <summary>Host-only: serve a content: Uri with the given MIME type.</summary>
-		public void RegisterContent(Android.Net.Uri uri, string mimeType, Func<Stream> open)
-		{
-			if (uri == null) throw new ArgumentNullException(nameof(uri));
-			if (open == null) throw new ArgumentNullException(nameof(open));
-			lock (gate)
-				content[uri.ToString()] = (mimeType, open);
 		}
 
 		public Stream OpenInputStream(Android.Net.Uri uri)
@@ -243,8 +201,6 @@ namespace Android.Content
 	/// <summary>The "which" values of dialog buttons.</summary>
 	public enum DialogButtonType
 	{
-		Neutral = -3,
 		Negative = -2,
-		Positive = -1,
 	}
 }

@@ -30,14 +30,6 @@ namespace Android.Graphics
 			return new Bitmap(bitmap, true);
 		}
 
-		/// <summary>An immutable copy of <paramref name="src"/>.</summary>
-		public static Bitmap CreateBitmap(Bitmap src)
-		{
-			var copy = new Bitmap(src.SK.Copy(), false);
-			copy.Density = src.Density;
-			return copy;
-		}
-
 		public static Bitmap CreateScaledBitmap(Bitmap src, int dstWidth, int dstHeight, bool filter)
 		{
 			if (dstWidth <= 0 || dstHeight <= 0)
@@ -55,7 +47,6 @@ namespace Android.Graphics
 		public int Height => SK.Height;
 		public int Density { get; set; }
 		public bool IsMutable { get; }
-		public bool IsRecycled => sk == null;
 
 		public Bitmap Copy(Config config, bool isMutable)
 		{
@@ -89,11 +80,6 @@ namespace Android.Graphics
 			return unchecked((int)(uint)SK.GetPixel(x, y));
 		}
 
-		public void EraseColor(int color)
-		{
-			SK.Erase(new SKColor(unchecked((uint)color)));
-		}
-
 		public void Recycle()
 		{
 			sk?.Dispose();
@@ -112,8 +98,6 @@ namespace Android.Graphics
 			}
 
 			public static Config Argb8888 { get; } = new Config("ARGB_8888", SKColorType.Rgba8888, SKAlphaType.Premul);
-			public static Config Rgb565 { get; } = new Config("RGB_565", SKColorType.Rgb565, SKAlphaType.Opaque);
-			public static Config Alpha8 { get; } = new Config("ALPHA_8", SKColorType.Alpha8, SKAlphaType.Premul);
 
 			internal string Name { get; }
 			internal SKColorType ColorType { get; }
@@ -131,8 +115,6 @@ namespace Android.Graphics
 			}
 
 			public static CompressFormat Png { get; } = new CompressFormat("PNG", SKEncodedImageFormat.Png);
-			public static CompressFormat Jpeg { get; } = new CompressFormat("JPEG", SKEncodedImageFormat.Jpeg);
-			public static CompressFormat Webp { get; } = new CompressFormat("WEBP", SKEncodedImageFormat.Webp);
 
 			internal string Name { get; }
 			internal SKEncodedImageFormat Format { get; }
@@ -175,13 +157,6 @@ namespace Android.Graphics
 				return null;
 			}
 			return Decode(bytes, 0, bytes.Length);
-		}
-
-		public static Bitmap DecodeByteArray(byte[] data, int offset, int length)
-		{
-			if (data == null)
-				return null;
-			return Decode(data, offset, length);
 		}
 
 		static Bitmap Decode(byte[] data, int offset, int length)

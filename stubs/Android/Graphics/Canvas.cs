@@ -24,12 +24,7 @@ namespace Android.Graphics
 			Density = bitmap.Density;
 		}
 
-		internal SKCanvas SK => canvas;
-
 		public int Density { get; set; }
-		public int Width => bitmap.Width;
-		public int Height => bitmap.Height;
-		public int SaveCount => canvas.SaveCount;
 
 		/// <summary>The current clip in local coordinates, rounded to ints (a new Rect each time).</summary>
 		public Rect ClipBounds {
@@ -60,7 +55,6 @@ namespace Android.Graphics
 
 		public void Translate(float dx, float dy) => canvas.Translate(dx, dy);
 		public void Scale(float sx, float sy) => canvas.Scale(sx, sy);
-		public void Rotate(float degrees) => canvas.RotateDegrees(degrees);
 
 		bool ClipRectCore(SKRect rect)
 		{
@@ -69,9 +63,7 @@ namespace Android.Graphics
 		}
 
 		public bool ClipRect(Rect rect) => ClipRectCore(new SKRect(rect.Left, rect.Top, rect.Right, rect.Bottom));
-		public bool ClipRect(RectF rect) => ClipRectCore(rect.ToSK());
 		public bool ClipRect(int left, int top, int right, int bottom) => ClipRectCore(new SKRect(left, top, right, bottom));
-		public bool ClipRect(float left, float top, float right, float bottom) => ClipRectCore(new SKRect(left, top, right, bottom));
 
 		public void DrawColor(Color color) => canvas.DrawColor(color.ToSK(), SKBlendMode.SrcOver);
 
@@ -89,14 +81,10 @@ namespace Android.Graphics
 			=> canvas.DrawLine(startX, startY, stopX, stopY, paint.SKPaint);
 
 		public void DrawRect(RectF rect, Paint paint) => canvas.DrawRect(rect.ToSK(), paint.SKPaint);
-		public void DrawRect(Rect rect, Paint paint) => canvas.DrawRect(new SKRect(rect.Left, rect.Top, rect.Right, rect.Bottom), paint.SKPaint);
-		public void DrawRect(float left, float top, float right, float bottom, Paint paint) => canvas.DrawRect(new SKRect(left, top, right, bottom), paint.SKPaint);
 
 		public void DrawRoundRect(RectF rect, float rx, float ry, Paint paint) => canvas.DrawRoundRect(rect.ToSK(), rx, ry, paint.SKPaint);
 
 		public void DrawOval(RectF oval, Paint paint) => canvas.DrawOval(oval.ToSK(), paint.SKPaint);
-
-		public void DrawCircle(float cx, float cy, float radius, Paint paint) => canvas.DrawCircle(cx, cy, radius, paint.SKPaint);
 
 		/// <summary>
 		/// Draws the bitmap with its top-left at (left, top). Only the paint's alpha is used. A bitmap whose

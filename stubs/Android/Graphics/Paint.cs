@@ -11,8 +11,6 @@ namespace Android.Graphics
 	{
 		Normal = 0,
 		Bold = 1,
-		Italic = 2,
-		BoldItalic = 3,
 	}
 
 	/// <summary>
@@ -47,11 +45,6 @@ namespace Android.Graphics
 			set => paint.Color = value.ToSK();
 		}
 
-		public int Alpha {
-			get => paint.Color.Alpha;
-			set => paint.Color = paint.Color.WithAlpha((byte)Math.Clamp(value, 0, 255));
-		}
-
 		public float TextSize {
 			get => font.Size;
 			set => font.Size = value;
@@ -74,10 +67,6 @@ namespace Android.Graphics
 			this.style = style ?? Style.Fill;
 			paint.Style = this.style.SK;
 		}
-
-		public Style GetStyle() => style;
-
-		public Typeface Typeface => typeface;
 
 		/// <summary>Sets the face (null = Typeface.Default) and returns the argument.</summary>
 		public Typeface SetTypeface(Typeface typeface)
@@ -108,14 +97,6 @@ namespace Android.Graphics
 			bounds.Set((int)Math.Floor(b.Left), (int)Math.Floor(b.Top), (int)Math.Ceiling(b.Right), (int)Math.Ceiling(b.Bottom));
 		}
 
-		/// <summary>The advance width of the text.</summary>
-		public float MeasureText(string text)
-		{
-			if (string.IsNullOrEmpty(text))
-				return 0;
-			return font.MeasureText(text, (SKPaint)null);
-		}
-
 		public void Dispose()
 		{
 			paint.Dispose();
@@ -131,8 +112,6 @@ namespace Android.Graphics
 			}
 
 			public static Align Left { get; } = new Align("LEFT", SKTextAlign.Left);
-			public static Align Center { get; } = new Align("CENTER", SKTextAlign.Center);
-			public static Align Right { get; } = new Align("RIGHT", SKTextAlign.Right);
 
 			internal string Name { get; }
 			internal SKTextAlign SK { get; }
@@ -150,7 +129,6 @@ namespace Android.Graphics
 
 			public static Style Fill { get; } = new Style("FILL", SKPaintStyle.Fill);
 			public static Style Stroke { get; } = new Style("STROKE", SKPaintStyle.Stroke);
-			public static Style FillAndStroke { get; } = new Style("FILL_AND_STROKE", SKPaintStyle.StrokeAndFill);
 
 			internal string Name { get; }
 			internal SKPaintStyle SK { get; }
@@ -176,9 +154,6 @@ namespace Android.Graphics
 		}
 
 		internal SKTypeface SK { get; }
-
-		/// <summary>The family name of the face (host/test aid).</summary>
-		public string FamilyName => SK.FamilyName;
 
 		public static Typeface Default {
 			get {

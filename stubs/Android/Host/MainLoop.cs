@@ -79,23 +79,12 @@ namespace AndroidStandIn.Host
 			return token;
 		}
 
-		public object PostDelayed(Action action, long delayMillis) => PostAtTime(action, Now + Math.Max(0, delayMillis));
-
 		public void RemoveCallbacks(object token)
 		{
 			if (token == null) return;
 			lock (gate)
 				queue.RemoveAll(m => m.Token == token);
 		}
-
-		/// <summary>Messages waiting, due or not.</summary>
-		public int PendingCount { get { lock (gate) return queue.Count; } }
-
-		/// <summary>True when a message is due now.</summary>
-		public bool HasDueMessages { get { lock (gate) return HasDueLocked(); } }
-
-		/// <summary>The due time of the earliest message, or null.</summary>
-		public long? NextDueTime { get { lock (gate) return queue.Count == 0 ? (long?)null : queue[0].Due; } }
 
 		void Enqueue(long due, SendOrPostCallback callback, object state, object token)
 		{
@@ -109,8 +98,6 @@ namespace AndroidStandIn.Host
 				Monitor.PulseAll(gate);
 			}
 		}
-
-		bool HasDueLocked() => queue.Count > 0 && queue[0].Due <= Now;
 
 		bool TryTake(long limit, bool moveClock, out Message message)
 		{
@@ -138,44 +125,6 @@ namespace AndroidStandIn.Host
 			return n;
 		}
 
-		/// <summary>
-		/// Runs what is due; with <paramref name="quietMillis"/> &gt; 0 it also waits (real time) for
-		/// messages posted by worker threads, until none arrives for that long. Returns how many ran.
-		/// </summary>
-		public int RunUntilIdle(int quietMillis = 0)
-		{
-			int n = 0;
-			while (true) {
-				n += RunPending();
-				if (quietMillis <= 0)
-					return n;
-				lock (gate) {
-					if (HasDueLocked())
-						continue;
-					if (!Monitor.Wait(gate, quietMillis) && !HasDueLocked())
-						return n;
-				}
-			}
-		}
-
-		/// <summary>Pumps (running due messages, waiting for worker posts) until <paramref name="condition"/> holds or the real-time timeout passes.</summary>
-		public bool RunUntil(Func<bool> condition, int timeoutMillis)
-		{
-			var watch = Stopwatch.StartNew();
-			while (true) {
-				RunPending();
-				if (condition())
-					return true;
-				long left = timeoutMillis - watch.ElapsedMilliseconds;
-				if (left <= 0)
-					return condition();
-				lock (gate) {
-					if (!HasDueLocked())
-						Monitor.Wait(gate, (int)Math.Min(left, 20));
-				}
-			}
-		}
-
 		/// <summary>Moves the virtual clock to <paramref name="uptimeMillis"/>, running each message as its due time is reached (the clock reads that time meanwhile).</summary>
 		public void AdvanceTo(long uptimeMillis)
 		{
@@ -192,13 +141,6 @@ namespace AndroidStandIn.Host
 		{
 			if (eventTime > Now)
 				AdvanceTo(eventTime);
-		}
-
-		/// <summary>Drops every waiting message (for tests).</summary>
-		public void Clear()
-		{
-			lock (gate)
-				queue.Clear();
 		}
 	}
 }

@@ -17,7 +17,6 @@ namespace AndroidStandIn.Host
 		public static int Width { get; set; } = 800;
 		public static int Height { get; set; } = 1280;
 		public static int DensityDpi { get; set; } = 160;
-		public static float Density => DensityDpi / 160f;
 
 		/// <summary>Lays the activity's window out to the screen size (the content view gets MATCH_PARENT).</summary>
 		public static void Layout(Activity activity)
@@ -30,9 +29,6 @@ namespace AndroidStandIn.Host
 		{
 			view.Layout(0, 0, width, height);
 		}
-
-		/// <summary>True when something in the window was invalidated since the last Draw.</summary>
-		public static bool IsDirty(Activity activity) => activity.Window.DecorView.IsDirty;
 
 		/// <summary>Lays out and draws the whole window into a new screen-sized bitmap.</summary>
 		public static Bitmap Draw(Activity activity)

@@ -27,18 +27,6 @@ namespace AndroidStandIn.Host
 
 		public static event Action<string> Message;
 
-		public static IReadOnlyList<string> Toasts { get { lock (gate) return toasts.ToArray(); } }
-
-		/// <summary>Returns the toasts shown so far and forgets them.</summary>
-		public static string[] TakeToasts()
-		{
-			lock (gate) {
-				var all = toasts.ToArray();
-				toasts.Clear();
-				return all;
-			}
-		}
-
 		/// <summary>The popup menu showing now, or null.</summary>
 		public static PopupMenu ShowingPopup { get { lock (gate) return popup; } }
 
@@ -47,8 +35,6 @@ namespace AndroidStandIn.Host
 
 		/// <summary>StartActivityForResult calls not answered yet, oldest first.</summary>
 		public static IReadOnlyList<ActivityRequest> PendingRequests { get { lock (gate) return requests.ToArray(); } }
-
-		public static bool SoftKeyboardShown { get { lock (gate) return keyboard; } }
 
 		/// <summary>Forgets everything (for tests).</summary>
 		public static void Reset()

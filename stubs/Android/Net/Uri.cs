@@ -52,28 +52,13 @@ namespace Android.Net
 
 		public string Scheme { get; }
 		public string EncodedSchemeSpecificPart { get; }
-		public string SchemeSpecificPart => Decode(EncodedSchemeSpecificPart);
 		public string EncodedAuthority { get; }
-		public string Authority => Decode(EncodedAuthority);
 		/// <summary>The percent-encoded path (null for opaque Uris).</summary>
 		public string EncodedPath { get; }
 		/// <summary>The decoded path (null for opaque Uris).</summary>
 		public string Path => Decode(EncodedPath);
 		public string EncodedQuery { get; }
-		public string Query => Decode(EncodedQuery);
 		public string EncodedFragment { get; }
-		public string Fragment => Decode(EncodedFragment);
-
-		public string LastPathSegment {
-			get {
-				var p = Path;
-				if (string.IsNullOrEmpty(p)) return null;
-				var parts = p.Split('/', StringSplitOptions.RemoveEmptyEntries);
-				return parts.Length == 0 ? null : parts[parts.Length - 1];
-			}
-		}
-
-		public bool IsAbsolute => Scheme != null;
 
 		public override string ToString() => text;
 		public override bool Equals(object obj) => obj is Uri u && u.text == text;

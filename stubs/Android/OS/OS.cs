@@ -12,19 +12,7 @@ namespace Android.OS
 
 		public Bundle() { }
 
-		public Bundle(Bundle other)
-		{
-			if (other != null)
-				foreach (var pair in other.map)
-					map[pair.Key] = pair.Value;
-		}
-
 		public bool IsEmpty => map.Count == 0;
-		public int Size() => map.Count;
-		public bool ContainsKey(string key) => key != null && map.ContainsKey(key);
-		public ICollection<string> KeySet() => new List<string>(map.Keys);
-		public void Remove(string key) { if (key != null) map.Remove(key); }
-		public void Clear() => map.Clear();
 		public object Get(string key) => key != null && map.TryGetValue(key, out var v) ? v : null;
 
 		internal void PutObject(string key, object value) => map[key] = value;
@@ -35,28 +23,6 @@ namespace Android.OS
 		public byte[] GetByteArray(string key) => GetAs<byte[]>(key, null);
 
 		public void PutString(string key, string value) => map[key] = value;
-		public string GetString(string key) => GetAs<string>(key, null);
-		public string GetString(string key, string defaultValue) => Get(key) is string s ? s : defaultValue;
-
-		public void PutInt(string key, int value) => map[key] = value;
-		public int GetInt(string key) => GetAs(key, 0);
-		public int GetInt(string key, int defaultValue) => GetAs(key, defaultValue);
-
-		public void PutLong(string key, long value) => map[key] = value;
-		public long GetLong(string key) => GetAs(key, 0L);
-		public long GetLong(string key, long defaultValue) => GetAs(key, defaultValue);
-
-		public void PutFloat(string key, float value) => map[key] = value;
-		public float GetFloat(string key) => GetAs(key, 0f);
-		public float GetFloat(string key, float defaultValue) => GetAs(key, defaultValue);
-
-		public void PutDouble(string key, double value) => map[key] = value;
-		public double GetDouble(string key) => GetAs(key, 0d);
-		public double GetDouble(string key, double defaultValue) => GetAs(key, defaultValue);
-
-		public void PutBoolean(string key, bool value) => map[key] = value;
-		public bool GetBoolean(string key) => GetAs(key, false);
-		public bool GetBoolean(string key, bool defaultValue) => GetAs(key, defaultValue);
 
 		public override string ToString() => "Bundle[" + string.Join(", ", map.Keys) + "]";
 	}
@@ -76,9 +42,6 @@ namespace Android.OS
 
 		/// <summary>Milliseconds of virtual uptime.</summary>
 		public static long UptimeMillis() => Interlocked.Read(ref uptime);
-
-		/// <summary>Same as UptimeMillis here (the virtual device never sleeps).</summary>
-		public static long ElapsedRealtime() => Interlocked.Read(ref uptime);
 
 		internal static void Set(long value) => Interlocked.Exchange(ref uptime, value);
 	}

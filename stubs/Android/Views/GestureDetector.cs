@@ -68,16 +68,7 @@ namespace Android.Views
 			maximumFlingVelocity = config.ScaledMaximumFlingVelocity;
 		}
 
-		public GestureDetector(IOnGestureListener listener) : this(null, listener)
-		{
-		}
-
 		public bool IsLongpressEnabled { get; set; } = true;
-
-		public void SetOnDoubleTapListener(IOnDoubleTapListener onDoubleTapListener)
-		{
-			doubleTapListener = onDoubleTapListener;
-		}
 
 		static void Remove(ref object message)
 		{

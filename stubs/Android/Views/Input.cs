@@ -12,22 +12,8 @@ namespace Android.Views
 		Up = 1,
 		Move = 2,
 		Cancel = 3,
-		Outside = 4,
 		PointerDown = 5,
 		PointerUp = 6,
-		HoverMove = 7,
-		Scroll = 8,
-		HoverEnter = 9,
-		HoverExit = 10,
-		Mask = 0xff,
-		PointerIndexMask = 0xff00,
-		PointerIndexShift = 8,
-		Pointer1Down = 0x005,
-		Pointer1Up = 0x006,
-		Pointer2Down = 0x105,
-		Pointer2Up = 0x106,
-		Pointer3Down = 0x205,
-		Pointer3Up = 0x206,
 	}
 
 	[Flags]
@@ -35,19 +21,9 @@ namespace Android.Views
 	{
 		None = 0,
 		ShiftOn = 0x1,
-		AltOn = 0x2,
-		SymOn = 0x4,
-		FunctionOn = 0x8,
-		AltLeftOn = 0x10,
-		AltRightOn = 0x20,
 		ShiftLeftOn = 0x40,
 		ShiftRightOn = 0x80,
-		CtrlOn = 0x1000,
-		CtrlLeftOn = 0x2000,
-		CtrlRightOn = 0x4000,
-		MetaOn = 0x10000,
 		CapsLockOn = 0x100000,
-		NumLockOn = 0x200000,
 	}
 
 	/// <summary>
@@ -95,26 +71,18 @@ namespace Android.Views
 			return copy;
 		}
 
-		public MotionEventActions Action => (MotionEventActions)action;
 		public MotionEventActions ActionMasked => (MotionEventActions)(action & 0xff);
 		public int ActionIndex => (action & 0xff00) >> 8;
 		public int PointerCount => ids.Length;
 		public long DownTime => downTime;
 		public long EventTime => eventTime;
-		public MetaKeyStates MetaState => metaState;
-
-		public float X => xs[0];
-		public float Y => ys[0];
 		public float GetX() => xs[0];
 		public float GetY() => ys[0];
 		public float GetX(int pointerIndex) => xs[pointerIndex];
 		public float GetY(int pointerIndex) => ys[pointerIndex];
 		public float RawX => xs[0] + rawOffsetX;
 		public float RawY => ys[0] + rawOffsetY;
-		public float GetRawX(int pointerIndex) => xs[pointerIndex] + rawOffsetX;
-		public float GetRawY(int pointerIndex) => ys[pointerIndex] + rawOffsetY;
 		public int GetPointerId(int pointerIndex) => ids[pointerIndex];
-		public int FindPointerIndex(int pointerId) => Array.IndexOf(ids, pointerId);
 
 		/// <summary>Moves the local coordinates (the raw ones stay).</summary>
 		public void OffsetLocation(float deltaX, float deltaY)
@@ -125,12 +93,6 @@ namespace Android.Views
 			}
 			rawOffsetX -= deltaX;
 			rawOffsetY -= deltaY;
-		}
-
-		public void SetLocation(float x, float y) => OffsetLocation(x - xs[0], y - ys[0]);
-
-		public void Recycle()
-		{
 		}
 
 		static string ActionName(int action)
@@ -164,7 +126,6 @@ namespace Android.Views
 	{
 		Down = 0,
 		Up = 1,
-		Multiple = 2,
 	}
 
 	public enum Keycode
@@ -233,16 +194,6 @@ namespace Android.Views
 
 		internal int unicodeOverride;
 
-		public KeyEvent(KeyEventActions action, Keycode code)
-			: this(0, 0, action, code, 0, MetaKeyStates.None)
-		{
-		}
-
-		public KeyEvent(long downTime, long eventTime, KeyEventActions action, Keycode code, int repeat)
-			: this(downTime, eventTime, action, code, repeat, MetaKeyStates.None)
-		{
-		}
-
 		public KeyEvent(long downTime, long eventTime, KeyEventActions action, Keycode code, int repeat, MetaKeyStates metaState)
 		{
 			DownTime = downTime;
@@ -259,8 +210,6 @@ namespace Android.Views
 		public MetaKeyStates MetaState { get; }
 		public long DownTime { get; }
 		public long EventTime { get; }
-
-		public bool IsShiftPressed => (MetaState & (MetaKeyStates.ShiftOn | MetaKeyStates.ShiftLeftOn | MetaKeyStates.ShiftRightOn)) != 0;
 
 		public int UnicodeChar => unicodeOverride != 0 ? unicodeOverride : GetUnicodeChar(MetaState);
 

@@ -30,12 +30,7 @@ namespace Android.Views
 
 		public float FocusX => focusX;
 		public float FocusY => focusY;
-		public float CurrentSpan => currSpan;
-		public float PreviousSpan => prevSpan;
 		public float ScaleFactor => prevSpan > 0 ? currSpan / prevSpan : 1;
-		public long TimeDelta => currTime - prevTime;
-		public long EventTime => currTime;
-		public bool IsInProgress => inProgress;
 
 		public virtual bool OnTouchEvent(MotionEvent ev)
 		{

@@ -17,25 +17,13 @@ namespace Android.Views
 
 	public enum WindowFeatures
 	{
-		OptionsPanel = 0,
 		NoTitle = 1,
-		ActionBar = 8,
 	}
 
 	[Flags]
 	public enum GravityFlags
 	{
-		NoGravity = 0,
-		CenterHorizontal = 0x1,
-		Left = 0x3,
-		Right = 0x5,
-		CenterVertical = 0x10,
-		Center = 0x11,
-		Top = 0x30,
 		Bottom = 0x50,
-		Fill = 0x77,
-		Start = 0x800003,
-		End = 0x800005,
 	}
 
 	/// <summary>
@@ -85,9 +73,6 @@ namespace Android.Views
 		public int Width => right - left;
 		public int Height => bottom - top;
 
-		public bool IsDirty => dirty;
-		public bool IsLayoutRequested => layoutRequested;
-
 		internal View RootView {
 			get {
 				View v = this;
@@ -99,12 +84,8 @@ namespace Android.Views
 
 		internal Window AttachedWindow => (RootView as DecorFrame)?.Window;
 
-		public bool IsAttachedToWindow => AttachedWindow != null;
-
 		/// <summary>Non-null while the view is in an activity's window.</summary>
 		public IBinder WindowToken => AttachedWindow?.Token;
-
-		public bool IsFocused => RootView is DecorFrame decor ? decor.FocusedView == this : detachedFocus;
 
 		public IntPtr Handle => IntPtr.Zero;
 
@@ -124,8 +105,6 @@ namespace Android.Views
 			outLocation[0] = x;
 			outLocation[1] = y;
 		}
-
-		public void GetLocationInWindow(int[] outLocation) => GetLocationOnScreen(outLocation);
 
 		public virtual void Invalidate()
 		{
@@ -231,13 +210,6 @@ namespace Android.Views
 			return true;
 		}
 
-		public void ClearFocus()
-		{
-			detachedFocus = false;
-			if (RootView is DecorFrame decor && decor.FocusedView == this)
-				decor.SetFocus(null);
-		}
-
 		/// <summary>Moves this view to the end of its parent's children: drawn last, hit first.</summary>
 		public virtual void BringToFront()
 		{
@@ -275,14 +247,7 @@ namespace Android.Views
 		{
 		}
 
-		public int ChildCount => children.Count;
-
 		public View GetChildAt(int index) => index >= 0 && index < children.Count ? children[index] : null;
-
-		public virtual void AddView(View child)
-		{
-			AddView(child, child.LayoutParameters ?? new LayoutParams(LayoutParams.MatchParent, LayoutParams.MatchParent));
-		}
 
 		public virtual void AddView(View child, LayoutParams @params)
 		{
@@ -384,8 +349,6 @@ namespace Android.Views
 		public class LayoutParams
 		{
 			public const int MatchParent = -1;
-			public const int FillParent = -1;
-			public const int WrapContent = -2;
 
 			public LayoutParams(int width, int height)
 			{
@@ -416,8 +379,6 @@ namespace Android.Views
 
 		internal DecorFrame Decor { get; }
 		internal IBinder Token { get; } = new WindowToken();
-
-		public bool HasFeature(WindowFeatures feature) => features.Contains(feature);
 
 		internal void AddFeature(WindowFeatures feature) => features.Add(feature);
 

@@ -15,10 +15,6 @@ namespace Android.Widget
 	{
 		readonly MenuImpl menu = new MenuImpl();
 
-		public PopupMenu(Context context, View anchor) : this(context, anchor, GravityFlags.NoGravity)
-		{
-		}
-
 		public PopupMenu(Context context, View anchor, GravityFlags gravity)
 		{
 			Context = context;
@@ -31,9 +27,6 @@ namespace Android.Widget
 		public GravityFlags Gravity { get; set; }
 		public IMenu Menu => menu;
 		public bool IsShowing { get; private set; }
-
-		/// <summary>Host-only: the items in display order.</summary>
-		public IReadOnlyList<IMenuItem> Items => menu.Items;
 
 		public event EventHandler<MenuItemClickEventArgs> MenuItemClick;
 		public event EventHandler<DismissEventArgs> DismissEvent;
@@ -53,13 +46,6 @@ namespace Android.Widget
 			IsShowing = false;
 			UiLog.PopupDismissed(this);
 			DismissEvent?.Invoke(this, new DismissEventArgs(this));
-		}
-
-		/// <summary>Host-only: tap the item with this id. False if there is none or the menu is not showing.</summary>
-		public bool PickItem(int itemId)
-		{
-			var item = IsShowing ? menu.FindItem(itemId) : null;
-			return item != null && Pick(item);
 		}
 
 		/// <summary>Host-only: tap the item with this title (exact, else ignoring case and a trailing "...").</summary>
@@ -119,7 +105,6 @@ namespace Android.Widget
 	public enum ToastLength
 	{
 		Short = 0,
-		Long = 1,
 	}
 
 	/// <summary>Show() prints "toast: text" to stdout and records it in UiLog.Toasts (thread-safe).</summary>

@@ -8,16 +8,13 @@ namespace Android.Views.InputMethods
 	[Flags]
 	public enum ShowFlags
 	{
-		Implicit = 1,
 		Forced = 2,
 	}
 
 	[Flags]
 	public enum HideSoftInputFlags
 	{
-		None = 0,
 		ImplicitOnly = 1,
-		NotAlways = 2,
 	}
 
 	/// <summary>Shown after ShowSoftInput, hidden after HideSoftInputFromWindow; ToggleSoftInput leaves it as it is.</summary>
