@@ -84,7 +84,6 @@ namespace Android.App
 		/// <summary>Records the feature (NoTitle: content starts at y = 0, which is always so here).</summary>
 		public bool RequestWindowFeature(WindowFeatures featureId)
 		{
-			window.AddFeature(featureId);
 			return true;
 		}
 

@@ -10,13 +10,9 @@ namespace Android.App
 	{
 		public Dialog(Context context)
 		{
-			Context = context;
 		}
 
-		public Context Context { get; }
 		public bool IsShowing { get; private set; }
-
-		public event EventHandler DismissEvent;
 
 		public virtual void Show()
 		{
@@ -34,7 +30,6 @@ namespace Android.App
 			IsShowing = false;
 			if (this is AlertDialog alert)
 				UiLog.DialogDismissed(alert);
-			DismissEvent?.Invoke(this, EventArgs.Empty);
 		}
 	}
 

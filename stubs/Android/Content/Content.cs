@@ -118,8 +118,6 @@ namespace Android.Content
 
 		public ClipData(string label, string[] mimeTypes, Item item)
 		{
-			Label = label;
-			MimeTypes = mimeTypes ?? Array.Empty<string>();
 			if (item != null)
 				items.Add(item);
 		}
@@ -127,8 +125,6 @@ namespace Android.Content
 		public static ClipData NewRawUri(string label, Android.Net.Uri uri)
 			=> new ClipData(label, new[] { "text/uri-list" }, new Item(uri));
 
-		public string Label { get; }
-		public string[] MimeTypes { get; }
 		public int ItemCount => items.Count;
 
 		public Item GetItemAt(int index) => items[index];

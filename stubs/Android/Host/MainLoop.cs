@@ -21,7 +21,6 @@ namespace AndroidStandIn.Host
 		sealed class Message
 		{
 			public long Due;
-			public long Seq;
 			public SendOrPostCallback Callback;
 			public object State;
 			public object Token;
@@ -31,7 +30,6 @@ namespace AndroidStandIn.Host
 
 		readonly object gate = new object();
 		readonly List<Message> queue = new List<Message>();
-		long seq;
 
 		MainLoop()
 		{
@@ -90,7 +88,7 @@ namespace AndroidStandIn.Host
 		{
 			if (callback == null) throw new ArgumentNullException(nameof(callback));
 			lock (gate) {
-				var m = new Message { Due = due, Seq = seq++, Callback = callback, State = state, Token = token };
+				var m = new Message { Due = due, Callback = callback, State = state, Token = token };
 				int i = queue.Count;
 				while (i > 0 && queue[i - 1].Due > due)
 					i--;

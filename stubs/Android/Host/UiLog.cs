@@ -17,7 +17,6 @@ namespace AndroidStandIn.Host
 	public static class UiLog
 	{
 		static readonly object gate = new object();
-		static readonly List<string> toasts = new List<string>();
 		static readonly List<ActivityRequest> requests = new List<ActivityRequest>();
 		static PopupMenu popup;
 		static AlertDialog dialog;
@@ -40,7 +39,6 @@ namespace AndroidStandIn.Host
 		public static void Reset()
 		{
 			lock (gate) {
-				toasts.Clear();
 				requests.Clear();
 				popup = null;
 				dialog = null;
@@ -52,8 +50,6 @@ namespace AndroidStandIn.Host
 
 		internal static void ToastShown(string text)
 		{
-			lock (gate)
-				toasts.Add(text);
 			if (EchoToasts)
 				Console.Out.WriteLine("toast: " + text);
 			Raise("toast: " + text);

@@ -196,20 +196,14 @@ namespace Android.Views
 
 		public KeyEvent(long downTime, long eventTime, KeyEventActions action, Keycode code, int repeat, MetaKeyStates metaState)
 		{
-			DownTime = downTime;
-			EventTime = eventTime;
 			Action = action;
 			KeyCode = code;
-			RepeatCount = repeat;
 			MetaState = metaState;
 		}
 
 		public KeyEventActions Action { get; }
 		public Keycode KeyCode { get; }
-		public int RepeatCount { get; }
 		public MetaKeyStates MetaState { get; }
-		public long DownTime { get; }
-		public long EventTime { get; }
 
 		public int UnicodeChar => unicodeOverride != 0 ? unicodeOverride : GetUnicodeChar(MetaState);
 

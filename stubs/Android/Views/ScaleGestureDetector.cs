@@ -17,7 +17,6 @@ namespace Android.Views
 		readonly int spanSlop, minSpan;
 		float focusX, focusY;
 		float currSpan, prevSpan, initialSpan;
-		long currTime, prevTime;
 		bool inProgress;
 
 		public ScaleGestureDetector(Context context, IOnScaleGestureListener listener)
@@ -35,7 +34,6 @@ namespace Android.Views
 		public virtual bool OnTouchEvent(MotionEvent ev)
 		{
 			MainLoop.Instance.CatchUp(ev.EventTime);
-			currTime = ev.EventTime;
 			var action = ev.ActionMasked;
 			int count = ev.PointerCount;
 			bool streamComplete = action == MotionEventActions.Up || action == MotionEventActions.Cancel;
@@ -88,7 +86,6 @@ namespace Android.Views
 
 			if (!inProgress && span >= minSpan && (wasInProgress || Math.Abs(span - initialSpan) > spanSlop)) {
 				prevSpan = currSpan = span;
-				prevTime = currTime;
 				inProgress = listener.OnScaleBegin(this);
 			}
 
@@ -99,7 +96,6 @@ namespace Android.Views
 					updatePrev = listener.OnScale(this);
 				if (updatePrev) {
 					prevSpan = currSpan;
-					prevTime = currTime;
 				}
 			}
 			return true;

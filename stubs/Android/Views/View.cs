@@ -28,25 +28,18 @@ namespace Android.Views
 
 	/// <summary>
 	/// A view: a rectangle in its parent (set by Layout), drawn by Draw(Canvas) = OnDraw + DispatchDraw.
-	/// Invalidate marks the view and its ancestors dirty (IsDirty); from another thread it posts the
-	/// marking through the SynchronizationContext captured at construction, so the host sees it after
-	/// pumping AndroidStandIn.Host.MainLoop.
 	/// </summary>
 	public class View : IJavaObject, IDisposable
 	{
-		readonly SynchronizationContext syncContext;
 		IOnTouchListener touchListener;
 		internal ViewGroup parent;
 		int left, top, right, bottom;
-		bool dirty = true;
 		bool layoutRequested = true;
 		bool focusable, focusableInTouchMode;
-		bool detachedFocus;
 
 		public View(Context context)
 		{
 			Context = context;
-			syncContext = SynchronizationContext.Current;
 		}
 
 		public Context Context { get; }
@@ -108,17 +101,6 @@ namespace Android.Views
 
 		public virtual void Invalidate()
 		{
-			var ctx = syncContext ?? SynchronizationContext.Current;
-			if (ctx == null || SynchronizationContext.Current == ctx)
-				MarkDirty();
-			else
-				ctx.Post(_ => MarkDirty(), null);
-		}
-
-		internal void MarkDirty()
-		{
-			for (View v = this; v != null; v = v.parent)
-				v.dirty = true;
 		}
 
 		public virtual void RequestLayout()
@@ -142,8 +124,6 @@ namespace Android.Views
 				layoutRequested = false;
 				OnLayout(changed, l, t, r, b);
 			}
-			if (changed)
-				MarkDirty();
 		}
 
 		protected virtual void OnLayout(bool changed, int left, int top, int right, int bottom)
@@ -154,10 +134,9 @@ namespace Android.Views
 		{
 		}
 
-		/// <summary>Draws the view in its own coordinates: OnDraw, then the children. Clears IsDirty.</summary>
+		/// <summary>Draws the view in its own coordinates: OnDraw, then the children.</summary>
 		public virtual void Draw(Canvas canvas)
 		{
-			dirty = false;
 			OnDraw(canvas);
 			DispatchDraw(canvas);
 		}
@@ -205,8 +184,6 @@ namespace Android.Views
 				return false;
 			if (RootView is DecorFrame decor)
 				decor.SetFocus(this);
-			else
-				detachedFocus = true;
 			return true;
 		}
 
@@ -259,7 +236,6 @@ namespace Android.Views
 			children.Add(child);
 			child.parent = this;
 			RequestLayout();
-			MarkDirty();
 		}
 
 		public virtual void RemoveView(View view)
@@ -272,7 +248,6 @@ namespace Android.Views
 			if (touchTarget == view)
 				touchTarget = null;
 			RequestLayout();
-			MarkDirty();
 		}
 
 		public virtual void RemoveAllViews()
@@ -286,7 +261,6 @@ namespace Android.Views
 			if (children.Remove(child)) {
 				children.Add(child);
 				RequestLayout();
-				MarkDirty();
 			}
 		}
 
@@ -364,23 +338,16 @@ namespace Android.Views
 	/// <summary>An activity's window: DecorView is the content root (a frame) the activity's views go into.</summary>
 	public class Window
 	{
-		readonly HashSet<WindowFeatures> features = new HashSet<WindowFeatures>();
-
 		internal Window(Context context)
 		{
-			Context = context;
 			Decor = new DecorFrame(this, context);
 		}
-
-		public Context Context { get; }
 
 		/// <summary>The root view (a ViewGroup) that holds the content views.</summary>
 		public View DecorView => Decor;
 
 		internal DecorFrame Decor { get; }
 		internal IBinder Token { get; } = new WindowToken();
-
-		internal void AddFeature(WindowFeatures feature) => features.Add(feature);
 
 		sealed class WindowToken : IBinder
 		{
@@ -402,9 +369,7 @@ namespace Android.Views
 		{
 			if (FocusedView == view)
 				return;
-			FocusedView?.MarkDirty();
 			FocusedView = view;
-			view?.MarkDirty();
 		}
 
 		public void ClearFocusWithin(View removed)

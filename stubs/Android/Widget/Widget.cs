@@ -17,14 +17,8 @@ namespace Android.Widget
 
 		public PopupMenu(Context context, View anchor, GravityFlags gravity)
 		{
-			Context = context;
-			Anchor = anchor;
-			Gravity = gravity;
 		}
 
-		public Context Context { get; }
-		public View Anchor { get; }
-		public GravityFlags Gravity { get; set; }
 		public IMenu Menu => menu;
 		public bool IsShowing { get; private set; }
 
@@ -45,7 +39,7 @@ namespace Android.Widget
 				return;
 			IsShowing = false;
 			UiLog.PopupDismissed(this);
-			DismissEvent?.Invoke(this, new DismissEventArgs(this));
+			DismissEvent?.Invoke(this, new DismissEventArgs());
 		}
 
 		/// <summary>Host-only: tap the item with this title (exact, else ignoring case and a trailing "...").</summary>
@@ -65,7 +59,7 @@ namespace Android.Widget
 
 		bool Pick(IMenuItem item)
 		{
-			var args = new MenuItemClickEventArgs(true, item);
+			var args = new MenuItemClickEventArgs(item);
 			MenuItemClick?.Invoke(this, args);
 			Dismiss();
 			return true;
@@ -81,24 +75,16 @@ namespace Android.Widget
 
 		public class MenuItemClickEventArgs : EventArgs
 		{
-			public MenuItemClickEventArgs(bool handled, IMenuItem item)
+			public MenuItemClickEventArgs(IMenuItem item)
 			{
-				Handled = handled;
 				Item = item;
 			}
 
 			public IMenuItem Item { get; }
-			public bool Handled { get; set; }
 		}
 
 		public class DismissEventArgs : EventArgs
 		{
-			public DismissEventArgs(PopupMenu menu)
-			{
-				Menu = menu;
-			}
-
-			public PopupMenu Menu { get; }
 		}
 	}
 
@@ -107,22 +93,18 @@ namespace Android.Widget
 		Short = 0,
 	}
 
-	/// <summary>Show() prints "toast: text" to stdout and records it in UiLog.Toasts (thread-safe).</summary>
+	/// <summary>Show() prints "toast: text" to stdout (UiLog.ToastShown).</summary>
 	public class Toast
 	{
-		Toast(Context context, string text, ToastLength duration)
+		Toast(string text)
 		{
-			Context = context;
 			Text = text;
-			Duration = duration;
 		}
 
 		public static Toast MakeText(Context context, string text, ToastLength duration)
-			=> new Toast(context, text, duration);
+			=> new Toast(text);
 
-		public Context Context { get; }
 		public string Text { get; }
-		public ToastLength Duration { get; set; }
 
 		public virtual void Show()
 		{
