@@ -34,9 +34,8 @@ namespace Android.App
 	}
 
 	/// <summary>
-	/// A dialog with a title, message, list items and up to three buttons. Host-only members:
-	/// Items, the button texts, ClickItem(index) and ClickButton(which) / ClickPositiveButton /
-	/// ClickNegativeButton, which call the handler and then dismiss, as a tap does on Android.
+	/// A dialog with list items and a negative button. Host-only members: ClickItem(index) and
+	/// ClickButton(which) / ClickNegativeButton, which call the handler and then dismiss, as a tap does on Android.
 	/// </summary>
 	public class AlertDialog : Dialog
 	{
@@ -47,9 +46,6 @@ namespace Android.App
 		protected AlertDialog(Context context) : base(context)
 		{
 		}
-
-		public string Title { get; private set; }
-		public string Message { get; private set; }
 
 		/// <summary>Host-only: tap list item <paramref name="index"/>.</summary>
 		public void ClickItem(int index)
@@ -62,7 +58,7 @@ namespace Android.App
 			Dismiss();
 		}
 
-		/// <summary>Host-only: tap a button (DialogButtonType.Positive/Negative/Neutral).</summary>
+		/// <summary>Host-only: tap a button (DialogButtonType.Negative).</summary>
 		public void ClickButton(DialogButtonType which)
 		{
 			if (!IsShowing)
@@ -78,8 +74,6 @@ namespace Android.App
 		public override string ToString()
 		{
 			var parts = new List<string>();
-			if (Title != null) parts.Add("title '" + Title + "'");
-			if (Message != null) parts.Add("message '" + Message + "'");
 			if (items.Length > 0) {
 				var list = new List<string>();
 				for (int i = 0; i < items.Length; i++)
@@ -94,7 +88,6 @@ namespace Android.App
 		public class Builder : IDisposable
 		{
 			readonly Context context;
-			string title, message;
 			string[] items;
 			EventHandler<DialogClickEventArgs> itemHandler;
 			readonly Dictionary<int, (string, EventHandler<DialogClickEventArgs>)> buttons = new Dictionary<int, (string, EventHandler<DialogClickEventArgs>)>();
@@ -120,7 +113,7 @@ namespace Android.App
 			/// <summary>A dialog holding a copy of the settings (the builder may be disposed afterwards).</summary>
 			public virtual AlertDialog Create()
 			{
-				var dialog = new AlertDialog(context) { Title = title, Message = message };
+				var dialog = new AlertDialog(context);
 				dialog.items = items == null ? Array.Empty<string>() : (string[])items.Clone();
 				dialog.itemHandler = itemHandler;
 				foreach (var b in buttons)

@@ -138,14 +138,10 @@ namespace Android.Content
 	}
 
 	/// <summary>
-	/// Opens the streams behind Uris: file: Uris (and bare paths) from disk, content: Uris from what
-	/// the host registered with RegisterContent.
+	/// Opens the streams behind Uris: file: Uris (and bare paths) from disk; there is no content provider.
 	/// </summary>
 	public class ContentResolver
 	{
-		readonly object gate = new object();
-		readonly Dictionary<string, (string MimeType, Func<Stream> Open)> content = new Dictionary<string, (string, Func<Stream>)>();
-
 		internal ContentResolver()
 		{
 		}
@@ -161,26 +157,11 @@ namespace Android.Content
 					throw new FileNotFoundException("No path in " + uri);
 				return File.OpenRead(path);
 			}
-			if (scheme == "content") {
-				Func<Stream> open = null;
-				lock (gate)
-					if (content.TryGetValue(uri.ToString(), out var entry))
-						open = entry.Open;
-				if (open != null)
-					return open();
-				throw new FileNotFoundException("No content provider: " + uri);
-			}
 			throw new FileNotFoundException("No content provider: " + uri);
 		}
 
-		/// <summary>The MIME type of a registered content: Uri; null for file: Uris, as on Android.</summary>
-		public string GetType(Android.Net.Uri url)
-		{
-			if (url == null || url.Scheme != "content")
-				return null;
-			lock (gate)
-				return content.TryGetValue(url.ToString(), out var entry) ? entry.MimeType : null;
-		}
+		/// <summary>The MIME type of a content: Uri (there is no content provider); null for file: Uris, as on Android.</summary>
+		public string GetType(Android.Net.Uri url) => null;
 	}
 
 	/// <summary>Which item or button of a dialog was clicked (item index, or a DialogButtonType value).</summary>

@@ -15,7 +15,7 @@ namespace Android.Graphics
 
 	/// <summary>
 	/// Paint state. Defaults as on Android 12+: black, fill, antialiased, text size 12, left aligned.
-	/// GetTextBounds / MeasureText measure the glyphs without the stroke, as Android does.
+	/// GetTextBounds measures the glyphs without the stroke, as Android does.
 	/// </summary>
 	public class Paint : IDisposable
 	{

@@ -12,8 +12,8 @@ namespace AndroidStandIn.Host
 	/// The UI thread's message queue. Install() it as the SynchronizationContext first thing in Main
 	/// (UserControl captures SynchronizationContext.Current when its InvokeHelper is first touched).
 	/// Post() may be called from any thread; messages only run when the host pumps: RunPending(),
-	/// RunUntilIdle(quietMillis), RunUntil(condition, timeout), or AdvanceBy/AdvanceTo, which move
-	/// the virtual clock and run the delayed messages (gesture timers) that fall due on the way.
+	/// or AdvanceBy/AdvanceTo, which move the virtual clock and run the delayed messages (gesture
+	/// timers) that fall due on the way.
 	/// An exception thrown by a message propagates to the pumping call.
 	/// </summary>
 	public sealed class MainLoop : SynchronizationContext

@@ -18,26 +18,19 @@ namespace Android.Net
 				rest = text.Substring(colon + 1);
 			}
 			int hash = rest.IndexOf('#');
-			if (hash >= 0) {
-				EncodedFragment = rest.Substring(hash + 1);
+			if (hash >= 0)
 				rest = rest.Substring(0, hash);
-			}
 			if (Scheme != null && !rest.StartsWith("/", StringComparison.Ordinal)) {
 				// opaque, e.g. mailto:x
-				EncodedSchemeSpecificPart = rest;
 				return;
 			}
-			EncodedSchemeSpecificPart = rest;
 			if (rest.StartsWith("//", StringComparison.Ordinal)) {
 				int end = rest.IndexOfAny(new[] { '/', '?' }, 2);
-				EncodedAuthority = end < 0 ? rest.Substring(2) : rest.Substring(2, end - 2);
 				rest = end < 0 ? "" : rest.Substring(end);
 			}
 			int q = rest.IndexOf('?');
-			if (q >= 0) {
-				EncodedQuery = rest.Substring(q + 1);
+			if (q >= 0)
 				rest = rest.Substring(0, q);
-			}
 			EncodedPath = rest;
 		}
 
@@ -51,14 +44,10 @@ namespace Android.Net
 		static string Decode(string s) => s == null ? null : System.Uri.UnescapeDataString(s);
 
 		public string Scheme { get; }
-		public string EncodedSchemeSpecificPart { get; }
-		public string EncodedAuthority { get; }
 		/// <summary>The percent-encoded path (null for opaque Uris).</summary>
 		public string EncodedPath { get; }
 		/// <summary>The decoded path (null for opaque Uris).</summary>
 		public string Path => Decode(EncodedPath);
-		public string EncodedQuery { get; }
-		public string EncodedFragment { get; }
 
 		public override string ToString() => text;
 		public override bool Equals(object obj) => obj is Uri u && u.text == text;

@@ -27,7 +27,7 @@ namespace Android.Views
 	}
 
 	/// <summary>
-	/// A touch event. X/Y/GetX(i)/GetY(i) are in the receiving view's coordinates; RawX/RawY are screen
+	/// A touch event. GetX()/GetY()/GetX(i)/GetY(i) are in the receiving view's coordinates; RawX/RawY are screen
 	/// coordinates (pointer 0). Multi-pointer events come from AndroidStandIn.Host.Touch.Obtain.
 	/// </summary>
 	public sealed class MotionEvent

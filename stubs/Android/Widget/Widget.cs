@@ -8,8 +8,8 @@ using AndroidStandIn.Host;
 namespace Android.Widget
 {
 	/// <summary>
-	/// A popup menu. Show() records it as UiLog.ShowingPopup; the host reads Items and calls
-	/// PickItem(id or title), which raises MenuItemClick and then dismisses (DismissEvent), as on Android.
+	/// A popup menu. Show() records it as UiLog.ShowingPopup; the host calls
+	/// PickItem(title), which raises MenuItemClick and then dismisses (DismissEvent), as on Android.
 	/// </summary>
 	public class PopupMenu
 	{

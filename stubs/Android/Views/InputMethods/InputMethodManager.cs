@@ -1,4 +1,4 @@
-// Stand-in for Android's Android.Views.InputMethods: the soft keyboard is a flag (AndroidStandIn.Host.UiLog.SoftKeyboardShown).
+// Stand-in for Android's Android.Views.InputMethods: the soft keyboard is a flag (AndroidStandIn.Host.UiLog.SetSoftKeyboard).
 using System;
 using Android.OS;
 using AndroidStandIn.Host;
