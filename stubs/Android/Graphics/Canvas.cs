@@ -11,7 +11,6 @@ namespace Android.Graphics
 	public class Canvas : IDisposable
 	{
 		readonly SKCanvas canvas;
-		readonly Bitmap bitmap;
 
 		public Canvas(Bitmap bitmap)
 		{
@@ -19,7 +18,6 @@ namespace Android.Graphics
 				throw new ArgumentNullException(nameof(bitmap));
 			if (!bitmap.IsMutable)
 				throw new InvalidOperationException("Immutable bitmap passed to Canvas constructor");
-			this.bitmap = bitmap;
 			canvas = new SKCanvas(bitmap.SK);
 			Density = bitmap.Density;
 		}

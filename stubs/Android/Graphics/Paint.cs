@@ -21,7 +21,6 @@ namespace Android.Graphics
 	{
 		readonly SKPaint paint = new SKPaint { Color = SKColors.Black, Style = SKPaintStyle.Fill };
 		readonly SKFont font = new SKFont(Typeface.Default.SK, 12f);
-		Typeface typeface;
 		Style style = Style.Fill;
 
 		public Paint()
@@ -71,7 +70,6 @@ namespace Android.Graphics
 		/// <summary>Sets the face (null = Typeface.Default) and returns the argument.</summary>
 		public Typeface SetTypeface(Typeface typeface)
 		{
-			this.typeface = typeface;
 			font.Typeface = (typeface ?? Typeface.Default).SK;
 			return typeface;
 		}
