@@ -68,8 +68,6 @@ namespace Android.Views
 			maximumFlingVelocity = config.ScaledMaximumFlingVelocity;
 		}
 
-		public bool IsLongpressEnabled { get; set; } = true;
-
 		static void Remove(ref object message)
 		{
 			if (message != null) {
@@ -131,10 +129,8 @@ namespace Android.Views
 				stillDown = true;
 				inLongPress = false;
 				deferConfirmSingleTap = false;
-				if (IsLongpressEnabled) {
-					Remove(ref longPressMessage);
-					longPressMessage = MainLoop.Instance.PostAtTime(OnLongPressTimeout, currentDownEvent.DownTime + ViewConfiguration.LongPressTimeout);
-				}
+				Remove(ref longPressMessage);
+				longPressMessage = MainLoop.Instance.PostAtTime(OnLongPressTimeout, currentDownEvent.DownTime + ViewConfiguration.LongPressTimeout);
 				Remove(ref showPressMessage);
 				showPressMessage = MainLoop.Instance.PostAtTime(OnShowPressTimeout, currentDownEvent.DownTime + ViewConfiguration.TapTimeout);
 				handled |= listener.OnDown(ev);

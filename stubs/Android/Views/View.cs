@@ -47,7 +47,6 @@ namespace Android.Views
 		public ViewGroup.LayoutParams LayoutParameters { get; set; }
 
 		public bool Clickable { get; set; }
-		public bool LongClickable { get; set; }
 
 		public bool Focusable {
 			get => focusable;
@@ -159,7 +158,7 @@ namespace Android.Views
 		}
 
 		/// <summary>Clickable views consume touches.</summary>
-		public virtual bool OnTouchEvent(MotionEvent e) => Clickable || LongClickable;
+		public virtual bool OnTouchEvent(MotionEvent e) => Clickable;
 
 		public virtual bool DispatchKeyEvent(KeyEvent e)
 		{
