@@ -1,7 +1,6 @@
 // Stand-in for Android's main Looper, host side (namespace AndroidStandIn.Host, not Android's): a single-threaded SynchronizationContext with delayed messages on the virtual SystemClock.
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Reflection;
 using System.Threading;
 using Android.OS;

@@ -1,7 +1,6 @@
 // Stand-in for Android's Android.Views view tree: View, ViewGroup, IViewParent and Window (layout, drawing, touch and key dispatch, focus, invalidation).
 using System;
 using System.Collections.Generic;
-using System.Threading;
 using Android.Content;
 using Android.Graphics;
 using Android.OS;
