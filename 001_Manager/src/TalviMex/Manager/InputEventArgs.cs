@@ -31,11 +31,6 @@ namespace TalviMex.Manager
         public Keys KeyData { get; private set; }
         public Boolean Alt { get { return (KeyData & Keys.Alt) == Keys.Alt; } }
         public Boolean Handled { get; set; }
-
-        public KeyEventArgs(Keys keyData)
-        {
-            KeyData = keyData;
-        }
     }
 
     /// <summary>
@@ -53,7 +48,6 @@ namespace TalviMex.Manager
     [Flags]
     public enum Keys
     {
-        None = 0,
         Left = 37,
         Right = 39,
         T = 84,

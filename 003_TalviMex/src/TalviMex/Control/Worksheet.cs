@@ -83,14 +83,6 @@ namespace TalviMex.Control
         }
 
         /// <summary>
-        /// The sheet's logical size: its page's.
-        /// </summary>
-        public Size WorksheetSize
-        {
-            get { return PageModel.Size; }
-        }
-
-        /// <summary>
         /// Runs a plugin's menu action and adds the region it creates at the location.
         /// </summary>
         public RegionBase InsertRegion(MenuButton button, Point location)
@@ -192,12 +184,6 @@ namespace TalviMex.Control
                 mouseRegion.Focused = true;
                 mouseRegion.OnMouseDown(Local(e, mouseRegion));
             }
-        }
-
-        protected override void OnMouseMove(MouseEventArgs e)
-        {
-            if (mouseRegion != null)
-                mouseRegion.OnMouseMove(Local(e, mouseRegion));
         }
 
         protected override void OnMouseUp(MouseEventArgs e)

@@ -43,8 +43,6 @@ namespace TalviMex.Math.Numeric
 
         public static bool operator <(TNumber a, TNumber b) { return Arithmetic.Compare(a.obj, b.obj, null) < 0; }
         public static bool operator >(TNumber a, TNumber b) { return Arithmetic.Compare(a.obj, b.obj, null) > 0; }
-        public static bool operator <=(TNumber a, TNumber b) { return Arithmetic.Compare(a.obj, b.obj, null) <= 0; }
-        public static bool operator >=(TNumber a, TNumber b) { return Arithmetic.Compare(a.obj, b.obj, null) >= 0; }
 
         public static bool operator ==(TNumber a, TNumber b)
         {
