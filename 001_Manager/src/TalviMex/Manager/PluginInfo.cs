@@ -9,14 +9,12 @@ namespace TalviMex.Manager
     {
         public IPlugin Plugin { get; private set; }
         public AssemblyInfo Info { get; private set; }
-        public String FileName { get; private set; }
         public Boolean Enabled { get; set; }
 
         public PluginInfo(IPlugin plugin, AssemblyInfo info, String fileName)
         {
             Plugin = plugin;
             Info = info;
-            FileName = fileName;
             Enabled = true;
         }
     }

@@ -13,7 +13,6 @@ namespace TalviMex.Manager
 
         public String Text { get; private set; }
         public TermType Type { get; private set; }
-        public String Description { get; private set; }
 
         /// <summary>
         /// Number of arguments; -1 for any number.
@@ -21,7 +20,6 @@ namespace TalviMex.Manager
         public Int32 ArgsCount { get; private set; }
 
         public ArgumentInfo[] Arguments { get; private set; }
-        public Term[] DefaultArguments { get; private set; }
         public Boolean SupportedUnderVectorization { get; private set; }
 
         internal TermInfoBehavior Behavior { get; private set; }
@@ -44,7 +42,6 @@ namespace TalviMex.Manager
         {
             Text = text;
             Type = type;
-            Description = description;
             Arguments = arguments;
             ArgsCount = arguments.Length;
             SupportedUnderVectorization = supportedUnderVectorization;
@@ -53,7 +50,6 @@ namespace TalviMex.Manager
         public TermInfo(String text, TermType type, String description, FunctionSections section, Boolean handled, Term[] defaultArguments)
             : this(text, type, description, section, handled, false)
         {
-            DefaultArguments = defaultArguments;
             ArgsCount = -1;
         }
 

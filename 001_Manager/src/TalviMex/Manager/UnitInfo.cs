@@ -13,12 +13,9 @@ namespace TalviMex.Manager
         public Term[] Offset { get; private set; }
         public Term[] Connection { get; private set; }
         public String Description { get; private set; }
-        public String DimensionDescription { get; private set; }
         public Int32 DimensionId { get; private set; }
         public Boolean IsBaseUnit { get; private set; }
         public String System { get; private set; }
-        public String[] Properties { get; private set; }
-        public String SynonymOf { get; private set; }
         public String[] DefaultNames { get; set; }
         public Dictionary<String, Entry> Relations { get; private set; }
 
@@ -30,12 +27,9 @@ namespace TalviMex.Manager
             Offset = offset;
             Connection = connection;
             Description = description;
-            DimensionDescription = dimensionDescription;
             DimensionId = dimensionId;
             IsBaseUnit = isBaseUnit;
             System = system;
-            Properties = properties;
-            SynonymOf = synonymOf;
             DefaultNames = new String[0];
             Relations = new Dictionary<String, Entry>();
         }

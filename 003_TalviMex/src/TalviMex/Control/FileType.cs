@@ -18,13 +18,11 @@ namespace TalviMex.Control
     /// </summary>
     public class FileType
     {
-        public string Description { get; private set; }
         public string[] Extensions { get; private set; }
         public FileBehavior Behavior { get; private set; }
 
         public FileType(string description, string[] extensions, FileBehavior behavior)
         {
-            Description = description;
             Extensions = extensions;
             Behavior = behavior;
         }

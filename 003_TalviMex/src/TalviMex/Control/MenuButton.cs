@@ -10,7 +10,6 @@ namespace TalviMex.Control
     /// </summary>
     public class MenuButton
     {
-        public string Text { get; private set; }
         public ButtonAction Action { get; private set; }
         public List<MenuButton> Children { get; private set; }
         public MenuButtonBehavior Behavior { get; set; }
@@ -25,7 +24,6 @@ namespace TalviMex.Control
 
         public MenuButton(string text, ButtonAction action)
         {
-            this.Text = text;
             this.Action = action;
             this.Children = new List<MenuButton>();
         }
@@ -61,13 +59,8 @@ namespace TalviMex.Control
     /// </summary>
     public class DragAndDropFileType
     {
-        public string[] Extensions { get; private set; }
-        public DragAndDropAction Action { get; private set; }
-
         public DragAndDropFileType(string[] extensions, DragAndDropAction action)
         {
-            this.Extensions = extensions;
-            this.Action = action;
         }
     }
 }

@@ -16,7 +16,6 @@ namespace TalviMex.Control
         public bool Evaluable { get; set; }
         public Errors ErrorId { get; set; }
         public string ErrorText { get; set; }
-        public Term ErrorElement { get; private set; }
         public RegionTranslatable Description { get; private set; }
         public bool ShowDescription { get; set; }
         public ElementPosition DescriptionLocation { get; set; }
@@ -64,7 +63,6 @@ namespace TalviMex.Control
         {
             this.ErrorId = GeneralException.GetErrorId(e);
             this.ErrorText = GeneralException.GetErrorText(SessionProfile, ErrorId);
-            this.ErrorElement = element;
             this.Invalidate();
         }
 
@@ -72,7 +70,6 @@ namespace TalviMex.Control
         {
             this.ErrorId = Errors.NoError;
             this.ErrorText = string.Empty;
-            this.ErrorElement = null;
         }
 
         /// <summary>
