@@ -221,11 +221,6 @@ namespace TalviMex.Control
             }
         }
 
-        public override bool IsEmpty()
-        {
-            return text.Length == 0;
-        }
-
         public override RegionBase Clone()
         {
             return new MathRegion(this);
