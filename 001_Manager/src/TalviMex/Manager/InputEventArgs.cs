@@ -62,7 +62,7 @@ namespace TalviMex.Manager
     {
         public static void Show(String text)
         {
-            Console.WriteLine("message: " + text);
+            Android.Widget.Toast.MakeText(Android.App.Application.Context, text, Android.Widget.ToastLength.Short).Show();
         }
     }
 }
