@@ -18,9 +18,7 @@ namespace TalviMex.Control
         public AreaRegion(SessionProfile sessionProfile) : base(sessionProfile)
         {
             this.Evaluable = true;
-            foreach (PluginInfo pi in Worksheet.CustomRegionPlugins)
-                if (((IPluginCustomRegion)pi.Plugin).TagName == "text")
-                    LabelRegion = (RegionTranslatable)((IPluginCustomRegion)pi.Plugin).CreateNew(sessionProfile);
+            LabelRegion = (RegionTranslatable)Worksheet.CreateRegion("text", sessionProfile);
         }
 
         public string Label

@@ -52,11 +52,8 @@ namespace TalviMex.Control
         /// </summary>
         public void CreateDescription()
         {
-            if (Description != null)
-                return;
-            foreach (PluginInfo pi in Worksheet.CustomRegionPlugins)
-                if (((IPluginCustomRegion)pi.Plugin).TagName == "text")
-                    Description = (RegionTranslatable)((IPluginCustomRegion)pi.Plugin).CreateNew(SessionProfile);
+            if (Description == null)
+                Description = (RegionTranslatable)Worksheet.CreateRegion("text", SessionProfile);
         }
 
         public void ShowError(Exception e, Term element)

@@ -42,6 +42,17 @@ namespace TalviMex.Control
         }
 
         /// <summary>
+        /// A new region of the custom region plugin with the tag; null when no plugin has it.
+        /// </summary>
+        public static RegionBase CreateRegion(string tagName, SessionProfile sessionProfile)
+        {
+            foreach (PluginInfo pi in CustomRegionPlugins)
+                if (((IPluginCustomRegion)pi.Plugin).TagName == tagName)
+                    return ((IPluginCustomRegion)pi.Plugin).CreateNew(sessionProfile);
+            return null;
+        }
+
+        /// <summary>
         /// The XML tag of a region: the TagName of the plugin whose regions are of its type.
         /// </summary>
         public static string AssemblyFileName(RegionBase region)
