@@ -5,6 +5,7 @@ using System.Linq;
 using AndroidHost;
 using AndroidStandIn.Host;
 using TalviMex.Control;
+using TalviMex.Manager;
 using Xunit;
 
 namespace TalviMexStudio.Tests
@@ -29,6 +30,29 @@ namespace TalviMexStudio.Tests
             host.Run("file " + path);
             return host;
         }
+
+        /// <summary>A worksheet file of the regions' bodies, one under the other, 40 points apart.</summary>
+        static string SheetFile(params string[] regions)
+        {
+            var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".sm");
+            File.WriteAllText(path, "<regions xmlns=\"http://talvimex.info/schemas/worksheet/1.0\">\n" + string.Concat(regions.Select((body, i) =>
+                $"<region id=\"{i}\" left=\"20\" top=\"{10 + 40 * i}\" width=\"140\" height=\"24\" color=\"#000000\" bgColor=\"#ffffff\" fontSize=\"10\">\n{body}\n</region>\n")) + "</regions>");
+            return path;
+        }
+
+        /// <summary>&lt;e&gt; items of postfix terms: 'unit, name(args) for a function, # for an empty slot, signs for operators.</summary>
+        static string Items(string postfix) => string.Join("\n", postfix.Split(' ').Select(t =>
+            t == "#" ? "<e type=\"operand\" />"
+            : t.StartsWith("'") ? $"<e type=\"operand\" style=\"unit\">{t.Substring(1)}</e>"
+            : t.EndsWith(")") ? $"<e type=\"function\" args=\"{t.Split('(')[1].TrimEnd(')')}\">{t.Split('(')[0]}</e>"
+            : char.IsLetterOrDigit(t[0]) ? $"<e type=\"operand\">{t}</e>"
+            : $"<e type=\"operator\" args=\"2\">{t}</e>"));
+
+        /// <summary>A formula as a file holds it: its input, and a result slot (with its action) and a contract when given.</summary>
+        static string Formula(string input, string action = null, string contract = null) =>
+            "<math>\n<input>\n" + Items(input) + "\n</input>\n" +
+            (action == null ? "" : $"<result action=\"{action}\">\n{Items("#")}\n</result>\n") +
+            (contract == null ? "" : $"<contract>\n{Items(contract)}\n</contract>\n") + "</math>";
 
         /// <summary>The top-left corner of what is drawn on the sheet (the menu button's rows left out).</summary>
         static Point ContentCorner(Host host)
@@ -151,6 +175,36 @@ namespace TalviMexStudio.Tests
 
             Assert.NotSame(sheet, Sheet(host));
             Assert.Equal(before, Sheet(host).Regions.Select(r => r.GetType().Name + " " + r.Location + " " + r));
+        }
+
+        [Fact]
+        public void ResultsShowTheirUnitsOrTheContractsAndAContractOfAnotherDimensionIsAnError()
+        {
+            using var host = Open(Host.Start(output), SheetFile(
+                Formula("3 'km * 250 'm * +", "numeric"),
+                Formula("3 'km * 250 'm * +", "numeric", "'km"),
+                Formula("1500 'm *", "numeric", "'s"),
+                Formula("1 2 3 4 2 2 mat(6) 3 /", "numeric")));
+            var formulas = Sheet(host).Regions.OfType<MathRegion>().ToList();
+
+            Assert.Equal("3*'km+250*'m = 3250*'m | 3*'km+250*'m = 3.25*'km | 1500*'m = | mat(1,2,3,4,2,2)/3 = mat(0.3333,0.6667,1,1.3333,2,2)", Formulas(host));
+            Assert.Equal(Errors.UnitsDontMatch, formulas[2].ErrorId);
+            Assert.Equal("@", formulas[1].Terms.Last().Text);
+        }
+
+        [Fact]
+        public void SymbolicRegionsShowTheSimplifiedResultAlsoAfterRecreate()
+        {
+            using var host = Open(Host.Start(output), SheetFile(
+                Formula("a 2 :"),
+                Formula("a y * y +", "symbolic"),
+                Formula("y 3 ^ y diff(2) # —").Replace("<input>", "").Replace("</input>", ""),
+                Formula("1 3 /", "")));
+            Assert.Equal("a:2 | a*y+y = 3*y | diff(y^3,y) = 3*y^2 | 1/3 = 0.3333", Formulas(host));
+
+            host.Run("recreate");
+
+            Assert.Equal("a:2 | a*y+y = 3*y | diff(y^3,y) = 3*y^2 | 1/3 = 0.3333", Formulas(host));
         }
 
         [Fact]

@@ -20,7 +20,12 @@ namespace TalviMex.Manager {
 		/// </summary>
 		Numeric,
 
+		/// <summary>
+		/// A file's result with no known action: evaluated numerically, told apart from Symbolic.
+		/// </summary>
+		Default,
+
 		// Names used for the types above by other parts.
-		kNumbers = Numeric, kSymbolics = Symbolic, Standard = Symbolic, Default = Standard, Permanent = None,
+		kNumbers = Numeric, kSymbolics = Symbolic, Standard = Symbolic, Permanent = None,
 	}
 }

@@ -19,8 +19,12 @@ namespace TalviMex.Control
 
         internal bool AutoSize = true;
 
+        /// <summary>
+        /// A new formula evaluates numerically, as a typed '=' reads from a file (Standard is Symbolic's value).
+        /// </summary>
         public MathRegion(SessionProfile sessionProfile) : base(sessionProfile)
         {
+            this.Optimization = OptimizationType.Numeric;
         }
 
         public MathRegion(MathRegion value) : base(value)
@@ -86,11 +90,24 @@ namespace TalviMex.Control
                     else if (HasResult)
                     {
                         Term[] input = InputTerms(terms);
-                        TNumber number = Decision.NumericCalculation(Entry.Create(input), store);
-                        result = Format(number);
+                        Term[] contract = top.Text == "@" ? Manager.Expression.Split(terms, terms.Length - 1)[1] : null;
+                        Term[] shown;
+                        if (Optimization == OptimizationType.Symbolic)
+                        {
+                            store.Optimization = OptimizationType.Symbolic;
+                            shown = Decision.SymbolicCalculation(Entry.Create(input), store).ToTerms();
+                        }
+                        else
+                            shown = Format(Decision.NumericCalculation(Entry.Create(input), store), contract, store);
+                        result = TermsConverter.ToString(shown);
                         var withResult = new List<Term>(input);
-                        withResult.AddRange(TermsConverter.ToTerms(result));
+                        withResult.AddRange(shown);
                         withResult.Add(new Term("=", TermType.Operator, 2));
+                        if (contract != null)
+                        {
+                            withResult.AddRange(contract);
+                            withResult.Add(new Term("@", TermType.Operator, 2));
+                        }
                         base.Terms = withResult.ToArray();
                     }
                 }
@@ -112,16 +129,24 @@ namespace TalviMex.Control
         }
 
         /// <summary>
-        /// A number rounded to the profile's DecimalPlaces; anything else as its terms.
+        /// The value as the engine displays it with the profile's settings; with a contract other than '#', in the
+        /// contract's units (the value divided by the contract's value, times the contract), which must leave no units.
         /// </summary>
-        private string Format(TNumber number)
+        private Term[] Format(TNumber number, Term[] contract, Store store)
         {
-            if (number.obj is TDouble && !((TDouble)number.obj).isText)
+            bool converted = contract != null && !(contract.Length == 1 && contract[0].Text == "#");
+            TObject value = number.obj;
+            if (converted)
+                value = Arithmetic.Map((number / Decision.NumericCalculation(Entry.Create(contract), store)).obj,
+                    v => v.units.IsNone ? v : throw Arithmetic.Error(Errors.UnitsDontMatch, null));
+            var p = SessionProfile;
+            var terms = new List<Term>(value.ToTerms(p.DecimalPlaces, p.ExponentialThreshold, store.FractionsTypeNumeric, p.TrailingZeros, p.SignificantDigits, p.RoundingMode));
+            if (converted)
             {
-                double value = System.Math.Round(number.obj.ToDouble(), SessionProfile.DecimalPlaces);
-                return MathMethods.LongNumber(value == 0 ? 0 : value);
+                terms.AddRange(contract);
+                terms.Add(new Term("*", TermType.Operator, 2));
             }
-            return TermsConverter.ToString(number.obj.ToTerms());
+            return terms.ToArray();
         }
 
         private string DisplayText

@@ -88,12 +88,17 @@ namespace TalviMex.Control
         }
 
         /// <summary>
-        /// Writes the Terms as the flat list of &lt;e&gt; items the file reader takes back as they are.
+        /// Writes the Terms as the flat list of &lt;e&gt; items the file reader takes back as they are; a symbolic
+        /// region's top '=' (under a top '@') as '—', which the reader takes for symbolic evaluation.
         /// </summary>
         public void WriteMath(XmlTextWriter writer, RegionsEnumerator regions)
         {
-            foreach (Term t in Terms)
+            int top = Terms.Length - 1;
+            if (top > 0 && Terms[top].Text == "@" && Terms[top].Type == TermType.Operator)
+                top = Manager.Expression.Split(Terms, top)[0].Length - 1;
+            for (int i = 0; i < Terms.Length; i++)
             {
+                Term t = Terms[i];
                 writer.WriteStartElement("e");
                 if (t.Type == TermType.Bracket)
                 {
@@ -123,7 +128,7 @@ namespace TalviMex.Control
                 {
                     writer.WriteAttributeString("type", t.Type == TermType.Function ? "function" : "operator");
                     writer.WriteAttributeString("args", t.ArgsCount.ToString());
-                    writer.WriteString(t.Text);
+                    writer.WriteString(i == top && t.Text == "=" && Optimization == OptimizationType.Symbolic ? "—" : t.Text);
                 }
                 writer.WriteEndElement();
             }
