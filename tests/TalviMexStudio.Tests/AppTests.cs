@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using AndroidHost;
 using AndroidStandIn.Host;
@@ -53,6 +54,17 @@ namespace TalviMexStudio.Tests
             "<math>\n<input>\n" + Items(input) + "\n</input>\n" +
             (action == null ? "" : $"<result action=\"{action}\">\n{Items("#")}\n</result>\n") +
             (contract == null ? "" : $"<contract>\n{Items(contract)}\n</contract>\n") + "</math>";
+
+        /// <summary>Whether anything is drawn in a rectangle of the sheet (the screen shows it at twice its size).</summary>
+        static bool Drawn(Host host, Rectangle area)
+        {
+            using var frame = Screen.Draw(host.Activity);
+            for (int y = area.Top * 2; y < area.Bottom * 2; y++)
+                for (int x = area.Left * 2; x < area.Right * 2; x++)
+                    if (frame.GetPixel(x, y) != -1)
+                        return true;
+            return false;
+        }
 
         /// <summary>The top-left corner of what is drawn on the sheet (the menu button's rows left out).</summary>
         static Point ContentCorner(Host host)
@@ -205,6 +217,54 @@ namespace TalviMexStudio.Tests
             host.Run("recreate");
 
             Assert.Equal("a:2 | a*y+y = 3*y | diff(y^3,y) = 3*y^2 | 1/3 = 0.3333", Formulas(host));
+        }
+
+        [Fact]
+        public void AProtectedAreaOpensWithItsFormulasEvaluatedAlsoAfterRecreate()
+        {
+            var zip = new MemoryStream();
+            using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
+            using (var writer = new StreamWriter(archive.CreateEntry("secret").Open()))
+                writer.Write("<?xml version=\"1.0\" encoding=\"utf-8\" standalone=\"yes\"?>" + File.ReadAllText(SheetFile(Formula("a 5 :"), "<area terminator=\"true\" />")));
+            using var host = Open(Host.Start(output), SheetFile(
+                "<area protected=\"true\" name=\"Locked\"/><![CDATA[" + Convert.ToBase64String(zip.ToArray()) + "]]>",
+                Formula("a 2 *", "numeric")));
+            Assert.Equal("a:5 | a*2 = 10", Formulas(host));
+
+            host.Run("recreate");
+
+            Assert.Equal("a:5 | a*2 = 10", Formulas(host));
+            Assert.DoesNotContain("toast:", output.ToString());
+        }
+
+        [Fact]
+        public void ACollapsedAreasRegionsAreNotDrawnUntilATapOnItsBarUnfoldsIt()
+        {
+            using var host = Open(Host.Start(output), SheetFile(
+                "<area collapsed=\"true\" name=\"Constants\"/>", Formula("g 9.81 :"), "<area terminator=\"true\" />", Formula("g 2 *", "numeric")));
+            var inside = Sheet(host).Regions.OfType<MathRegion>().First();
+            Assert.False(Drawn(host, new Rectangle(inside.Location, inside.Size)));
+            Assert.Equal("g:9.81 | g*2 = 19.62", Formulas(host));
+            host.Run("tap " + 2 * (inside.Location.X + 5) + " " + 2 * (inside.Location.Y + 8));
+            host.Run("type 1");
+            Assert.Equal("g:9.81", inside.ToString());
+
+            host.Run("tap 400 " + 2 * (Sheet(host).Regions[0].Location.Y + 8));
+
+            Assert.True(Drawn(host, new Rectangle(inside.Location, inside.Size)));
+        }
+
+        [Fact]
+        public void AnActiveDescriptionIsDrawnBesideItsFormulaAndAnInactiveOneIsNot()
+        {
+            string described(string active) => Formula("2 3 *", "numeric").Replace("<math>",
+                $"<math>\n<description active=\"{active}\" position=\"right\" lang=\"eng\">\n<p>six</p>\n</description>");
+            using var host = Open(Host.Start(output), SheetFile(described("true"), described("false")));
+            var formulas = Sheet(host).Regions.OfType<MathRegion>().ToList();
+            Func<MathRegion, Rectangle> right = r => new Rectangle(r.Location.X + r.Size.Width, r.Location.Y, 40, r.Size.Height);
+
+            Assert.True(Drawn(host, right(formulas[0])));
+            Assert.False(Drawn(host, right(formulas[1])));
         }
 
         [Fact]

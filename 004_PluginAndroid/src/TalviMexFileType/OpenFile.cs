@@ -55,7 +55,7 @@ namespace TalviMexFileType
                     if (reader.Value.IndexOf("version") != -1)
                     {
                         string[] chunks = reader.Value.Split('"');
-                        string v = chunks[chunks.Length - 2];
+                        string v = chunks[1];
 
                         string[] versionParts = v.Split('.', ',');
                         if (Convert.ToInt32(versionParts[0]) <= 0 && Convert.ToInt32(versionParts[1]) <= 50)

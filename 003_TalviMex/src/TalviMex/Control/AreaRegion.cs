@@ -32,6 +32,15 @@ namespace TalviMex.Control
             Invalidate();
         }
 
+        /// <summary>
+        /// A tap on the bar of an area's top folds or unfolds it.
+        /// </summary>
+        public override void OnMouseDown(MouseEventArgs e)
+        {
+            if (Top)
+                Collapse(!Collapsed);
+        }
+
         public override void OnPaint(PaintEventArgs e)
         {
             e.Graphics.FillRectangle(new SolidBrush(Color.LightGray), e.ClipRectangle.X, e.ClipRectangle.Y + Size.Height / 2 - 1, Size.Width, 3);

@@ -163,17 +163,68 @@ namespace TalviMex.Control
             this.Invalidate();
         }
 
+        /// <summary>
+        /// The regions shown: those between the bar of a collapsed area and its terminator are left out.
+        /// </summary>
+        private IEnumerable<RegionBase> Shown
+        {
+            get
+            {
+                bool folded = false;
+                foreach (var region in Regions)
+                {
+                    var area = region as AreaRegion;
+                    if (area != null && !area.Top && !area.Single)
+                        folded = false;
+                    if (!folded)
+                        yield return region;
+                    if (area != null && area.Top)
+                        folded = area.Collapsed;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Paints each region shown in its own rectangle, and an active description beside its region.
+        /// </summary>
         protected override void OnPaint(PaintEventArgs e)
         {
-            foreach (var region in Regions)
+            foreach (var region in Shown)
             {
-                var bounds = new Rectangle(region.Location, region.Size);
-                if (bounds.IntersectsWith(e.ClipRectangle))
-                {
-                    e.Graphics.Clip = new ClipRegion(bounds);
-                    region.OnPaint(new PaintEventArgs(e.Graphics, bounds));
-                    e.Graphics.Clip = null;
-                }
+                Paint(e, region, new Rectangle(region.Location, region.Size));
+                var evaluable = region as RegionEvaluable;
+                if (evaluable != null && evaluable.ShowDescription && evaluable.Description != null)
+                    Paint(e, evaluable.Description, DescriptionBounds(evaluable));
+            }
+        }
+
+        private static void Paint(PaintEventArgs e, RegionBase region, Rectangle bounds)
+        {
+            if (bounds.IntersectsWith(e.ClipRectangle))
+            {
+                e.Graphics.Clip = new ClipRegion(bounds);
+                region.OnPaint(new PaintEventArgs(e.Graphics, bounds));
+                e.Graphics.Clip = null;
+            }
+        }
+
+        /// <summary>
+        /// The description's rectangle: beside its region, on the side that DescriptionLocation names.
+        /// </summary>
+        private static Rectangle DescriptionBounds(RegionEvaluable region)
+        {
+            region.Description.PrePainter();
+            Size size = region.Description.Size;
+            switch (region.DescriptionLocation)
+            {
+                case ElementPosition.Left:
+                    return new Rectangle(new Point(region.Location.X - size.Width - 4, region.Location.Y), size);
+                case ElementPosition.Top:
+                    return new Rectangle(new Point(region.Location.X, region.Location.Y - size.Height - 4), size);
+                case ElementPosition.Bottom:
+                    return new Rectangle(new Point(region.Location.X, region.Location.Y + region.Size.Height + 4), size);
+                default:
+                    return new Rectangle(new Point(region.Location.X + region.Size.Width + 4, region.Location.Y), size);
             }
         }
 
@@ -186,7 +237,7 @@ namespace TalviMex.Control
 
         protected override void OnMouseDown(MouseEventArgs e)
         {
-            mouseRegion = Regions.LastOrDefault(r => new Rectangle(r.Location, r.Size).Contains(e.X, e.Y));
+            mouseRegion = Shown.LastOrDefault(r => new Rectangle(r.Location, r.Size).Contains(e.X, e.Y));
             if (focused != null && focused != mouseRegion)
                 focused.Focused = false;
             focused = mouseRegion;
