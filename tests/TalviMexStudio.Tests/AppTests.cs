@@ -190,6 +190,25 @@ namespace TalviMexStudio.Tests
         }
 
         [Fact]
+        public void AFractionalFontSizeOpensAndSavingKeepsTheEditStatus()
+        {
+            var path = SheetFile(Formula("2 3 *", "numeric"));
+            File.WriteAllText(path, File.ReadAllText(path).Replace("fontSize=\"10\"", "fontSize=\"10.5\""));
+            using var host = Open(Host.Start(output), path);
+            Assert.Equal("2*3 = 6", Formulas(host));
+            Assert.Equal(10.5f, Sheet(host).Regions[0].FontHeight);
+
+            foreach (var status in new[] { WorksheetEditStatus.Editable, WorksheetEditStatus.Readonly })
+            {
+                var saved = new MemoryStream();
+                DataFiles.SaveFileType(saved, Sheet(host), new FileContext(Sheet(host).SessionProfile, "a.sm") { worksheetStatus = status });
+                var opened = new FileContext(Sheet(host).SessionProfile, "a.sm");
+                DataFiles.OpenFileType(new MemoryStream(saved.ToArray()), Sheet(host), opened);
+                Assert.Equal(status, opened.worksheetStatus);
+            }
+        }
+
+        [Fact]
         public void ResultsShowTheirUnitsOrTheContractsAndAContractOfAnotherDimensionIsAnError()
         {
             using var host = Open(Host.Start(output), SheetFile(

@@ -475,7 +475,7 @@ namespace TalviMexFileType
                 {
                     regionOpen = regions.Count;
                     int left, top, width, height;
-                    int fontSize = 10;
+                    float fontSize = 10;
                     int colorFore = 0, colorBack = 0;
                     bool border = false;
                     List<RegionBase.RegionMetaData> metaData = new List<RegionBase.RegionMetaData>();
@@ -483,10 +483,10 @@ namespace TalviMexFileType
                     top = (int)Math.Round((float)Convert.ToInt32(reader.GetAttribute("top")) * ctrlSize / GlobalProfile.CanvasGridSize) * GlobalProfile.CanvasGridSize;
 
                     if (!string.IsNullOrEmpty(reader.GetAttribute("font-size")))
-                        fontSize = Convert.ToInt16(reader.GetAttribute("font-size").Replace(GlobalProfile.DecimalSymbolStandard, GlobalProfile.DecimalSymbolSystem));
+                        fontSize = Convert.ToSingle(reader.GetAttribute("font-size").Replace(GlobalProfile.DecimalSymbolStandard, GlobalProfile.DecimalSymbolSystem));
                     else
                         if (!string.IsNullOrEmpty(reader.GetAttribute("fontSize")))
-                            fontSize = Convert.ToInt16(reader.GetAttribute("fontSize").Replace(GlobalProfile.DecimalSymbolStandard, GlobalProfile.DecimalSymbolSystem));
+                            fontSize = Convert.ToSingle(reader.GetAttribute("fontSize").Replace(GlobalProfile.DecimalSymbolStandard, GlobalProfile.DecimalSymbolSystem));
                         else
                             fontSize = 10;
 
@@ -660,6 +660,7 @@ namespace TalviMexFileType
 
                                                         using (XmlTextReader read = new XmlTextReader(zip))
                                                         {
+                                                            read.XmlResolver = null;
                                                             if (!ReadRegionsOneByOne(read, regions, context, parsingContext,
                                                                        ref regionOpen, ref regionCurrent, ref functionTypeOpen, true))
                                                             {

@@ -39,8 +39,8 @@ namespace TalviMexFileType
             {
                 writer.WriteStartElement("settings");
                 writer.WriteAttributeString("dpi", GlobalProfile.ScreenDpi.ToString());
-                if (context.worksheetStatus == WorksheetEditStatus.Editable)
-                    writer.WriteElementString("editable", (context.worksheetStatus != WorksheetEditStatus.Editable).ToString().ToLower());
+                if (context.worksheetStatus != WorksheetEditStatus.Editable)
+                    writer.WriteElementString("editable", (context.worksheetStatus == WorksheetEditStatus.Editable).ToString().ToLower());
 					
                 if (!string.IsNullOrEmpty(context.Shortcut))
                     writer.WriteElementString("shortcut", context.Shortcut);
