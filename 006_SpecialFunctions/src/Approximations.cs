@@ -359,6 +359,7 @@ namespace SpecialFunctions
                             }
                             if (double.IsNaN(num7) || num7 == num6 - 1.0 / searchAccuracy)
                             {
+                                flag2 = flag;
                                 continue;
                             }
                             bool flag4 = true;

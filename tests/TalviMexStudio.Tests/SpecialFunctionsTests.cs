@@ -60,6 +60,7 @@ namespace TalviMexStudio.Tests
         [InlineData("transpose(mat(1,2,3,4,5,6,2,3))", "mat(1,4,2,5,3,6,3,2)")]
         [InlineData("try(1/0,7)", "7")]
         [InlineData("(1&0)+(1|0)+(0|0)", "1")]
+        [InlineData("vectorize(mat(1,2,3,3,1)^2)", "mat(1,4,9,3,1)")]
         public void ProgrammingFunctions(string text, string shown)
         {
             Assert.Equal(shown, Show(text));
@@ -91,6 +92,7 @@ namespace TalviMexStudio.Tests
         [InlineData("int(x^2,2,0,3)", Errors.ErrBadArgs)]
         [InlineData("diff(x^3,x,-1)", Errors.ErrBadDiffOrder)]
         [InlineData("solve(x^2<4,x)", Errors.ErrUnableComprare)]
+        [InlineData("vectorize(f(x):x^2)", Errors.ProcedureOutputValueIsUndefined)]
         public void BadCallsRaiseTheirErrorWithTheLanguageText(string text, Errors error)
         {
             var e = Assert.ThrowsAny<GeneralException>(() => Show(text));

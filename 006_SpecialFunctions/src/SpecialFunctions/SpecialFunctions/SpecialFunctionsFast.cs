@@ -404,6 +404,8 @@ namespace SpecialFunctions
                     context.IsUnderVectorization = old_value;
                 }
 
+                if (result == null)
+                    return true;
                 Entry items = new Entry(result.Text, result.Type, new Entry[result.Items.Length]);
                 for (int i = 0; i < result.Items.Length; i++)
                 {
