@@ -90,8 +90,13 @@ namespace TalviMexStudio.Tests
             Keys.Send(sheet.DispatchKeyEvent, Keycode.Del);
             Keys.Send(sheet.DispatchKeyEvent, Keycode.Del);
             Assert.Equal("hllo world", text.Text);
+            int world = 20 + (int)g.MeasureString("hllo", text.Font).Width + (int)g.MeasureString(" ", text.Font).Width + 1;
+            Tap(sheet, world, 24);
+            Tap(sheet, world, 24);
+            Keys.Type(sheet.DispatchKeyEvent, "there");
+            Assert.Equal("hllo there", text.Text);
             Keys.Send(sheet.DispatchKeyEvent, Keycode.Enter);
-            Assert.Equal("h\rllo world", text.Text);
+            Assert.Equal("hllo there\r", text.Text);
             Assert.True(text.Size.Height > oneLine.Height);
             Keys.Type(sheet.DispatchKeyEvent, " and more words");
             Assert.True(text.Size.Width > oneLine.Width);
@@ -99,6 +104,9 @@ namespace TalviMexStudio.Tests
             var screen = Draw(sheet);
             Assert.True(InkIn(screen, new Rectangle(text.Location, new Size(text.Size.Width, text.Size.Height / 2))));
             Assert.True(InkIn(screen, new Rectangle(text.Location.X, text.Location.Y + text.Size.Height / 2, text.Size.Width, text.Size.Height / 2)));
+            text.OnCommandSend("HOME");
+            text.OnCommandSend("SLEFT");
+            Assert.Equal(RegionSelectionStatus.Selected, text.GetSelectionStatus());
         }
 
         [Fact]

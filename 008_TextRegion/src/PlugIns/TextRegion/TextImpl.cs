@@ -60,14 +60,15 @@ namespace TalviMex.Control
             TextRegion textRegion = new TextRegion(sessionProfile);
             try
             {
-                using (FileStream fs = new FileStream(args, FileMode.Open))
+                using (FileStream fs = new FileStream(args, FileMode.Open, FileAccess.Read))
                 {
                     byte[] bytef = new byte[fs.Length];
                     UTF8Encoding utf8 = new UTF8Encoding(true);
                     string strText = string.Empty;
-                    while (fs.Read(bytef, 0, bytef.Length) > 0)
+                    int count;
+                    while ((count = fs.Read(bytef, 0, bytef.Length)) > 0)
                     {
-                        strText += utf8.GetString(bytef, 0, bytef.Length);
+                        strText += utf8.GetString(bytef, 0, count);
                     }
                     textRegion.Text = strText;
                 }

@@ -212,6 +212,8 @@ namespace TalviMex.Control
 					if (!char.IsLetterOrDigit(Text[sel[1] - 1]))
 						break;
 				}
+				this.sl[0] = this.sel[0];
+				this.sl[1] = this.sel[1];
 			}
 			this.dblclick.Enabled = true;
 			if (this.watch != this.tw || selectionChanged)
@@ -363,6 +365,10 @@ namespace TalviMex.Control
 				if (this.Text.Length > 0 && this.watch > 0)
 				{
 					this.watch--;
+					this.sel[0] = this.watch;
+				}
+				if (this.sel[0] == -1)
+				{
 					this.sel[0] = this.watch;
 				}
 				while (this.sel[0] > 0)
