@@ -128,6 +128,11 @@ namespace TalviMexStudio.Tests
             Assert.True(InkIn(screen, new Rectangle(20 + 34, 100 + 24, 3, 3)));
             Assert.True(InkIn(screen, new Rectangle(20 + 85, 100 + 39, 3, 3)));
             Assert.False(InkIn(screen, new Rectangle(20 + 125, 100 + 55, 20, 20)));
+
+            var copy = (PictureRegion)picture.Clone();
+            Drag(copy, picture.Size.Width - 5, picture.Size.Height - 5, picture.Size.Width + 80, picture.Size.Height - 5);
+            Assert.True(copy.Size.Width > picture.Size.Width);
+            Assert.InRange(copy.Size.Height * picture.Size.Width / (double)(copy.Size.Width * picture.Size.Height), 0.98, 1.02);
         }
     
         static XmlElement Saved(RegionBase region)

@@ -39,6 +39,7 @@ namespace TalviMex.Control
 		{
 			this.ImageContainer = new ThreadSafeImageContainer(value.ImageContainer);
 			this.ReadOnly = value.ReadOnly;
+			this.ratio = value.ratio;
 
 			this.LoadImageBitmap(this.ImageContainer.GetImageCopy(), false);
 		}
@@ -261,6 +262,7 @@ namespace TalviMex.Control
 					{
 						var img = this.ImageContainer.GetImageCopy();
 						g.DrawImage(img, 0, 0);
+						img.Dispose();
 					}
 				}
 
@@ -351,7 +353,10 @@ namespace TalviMex.Control
 			byte[] buffer;
 			using (var ms = new System.IO.MemoryStream())
 			{
-				BitmapUtility.BitmapToPngStream(this.ImageContainer.GetImageCopy(), ms);
+				using (var image = this.ImageContainer.GetImageCopy())
+				{
+					BitmapUtility.BitmapToPngStream(image, ms);
+				}
 				ms.Position = 0;
 				buffer = ms.ToArray();
 			}
