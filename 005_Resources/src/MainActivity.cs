@@ -272,6 +272,7 @@ namespace TalviMexStudio_Android
 			var memstream = new MemoryStream();
 			//	It's faster to work with memory buffer
 			stream.CopyTo(memstream);
+			stream.Close();
 			//
 			memstream.Position = 0;
 			//	Deserialize data from memory
