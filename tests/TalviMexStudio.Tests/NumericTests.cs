@@ -34,6 +34,7 @@ namespace TalviMexStudio.Tests
         [InlineData("3!", "6")]
         [InlineData("sin(π/2)", "1")]
         [InlineData("sqrt(-4)", "2*i")]
+        [InlineData("nthroot(-8,-3)", "-0.5")]
         [InlineData("(1+i)^2", "2*i")]
         [InlineData("e^(i*π)", "-1")]
         [InlineData("ln(e)+lg(1000)+log(8,2)", "7")]

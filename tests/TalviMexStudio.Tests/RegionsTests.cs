@@ -167,6 +167,32 @@ namespace TalviMexStudio.Tests
             Assert.Equal(new[] { "0", "0", "1" }, new[] { "rotate_x", "rotate_y", "scale_x" }.Select(view.GetAttribute));
         }
 
+        static int[] Pixels(RegionBase region)
+        {
+            var bitmap = BitmapUtility.CreateBitmap(region.Size.Width, region.Size.Height);
+            region.OnPaint(new PaintEventArgs(TalviMex.Manager.Graphics.FromImage(bitmap), new Rectangle(Point.Empty, region.Size)));
+            return Enumerable.Range(0, bitmap.Width * bitmap.Height).Select(i => bitmap.GetPixel(i % bitmap.Width, i / bitmap.Width)).ToArray();
+        }
+
+        [Fact]
+        public void ClonesTurnAndChangeApartFromTheirOriginals()
+        {
+            var canvas = new Renderer(Session.Profile) { PType = PlotType.Plot3D };
+            canvas.Refresh();
+            var view = Pixels(canvas);
+            var turned = (Renderer)canvas.Clone();
+            turned.Rotate(30, 20, 0);
+            turned.Scale(2, 2, 2);
+            turned.Refresh();
+            Assert.Equal(view, Pixels(canvas));
+
+            var area = new AreaRegion(Session.Profile);
+            var copy = area.Clone();
+            copy.MetaData.Add(new RegionBase.RegionMetaData { Name = "note" });
+            copy.Dispose();
+            Assert.Empty(area.MetaData);
+        }
+
         [Fact]
         public void WorksheetEvaluatesFormulasAndPlotsInOrderAndDrawsThem()
         {

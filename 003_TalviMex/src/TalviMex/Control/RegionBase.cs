@@ -202,7 +202,10 @@ namespace TalviMex.Control
 
         public virtual RegionBase Clone()
         {
-            return (RegionBase)this.MemberwiseClone();
+            var clone = (RegionBase)this.MemberwiseClone();
+            clone.MetaData = new List<RegionMetaData>(MetaData);
+            clone.Init();
+            return clone;
         }
 
         public virtual void Dispose()

@@ -294,15 +294,15 @@ namespace TalviMex.Control {
       PType = value.PType;
       RType = value.RType;
       METype = value.METype;
-      axisX3D = value.axisX3D;
-      axisY3D = value.axisY3D;
-      axisZ3D = value.axisZ3D;
+      axisX3D = new Vertex3D(value.axisX3D.X, value.axisX3D.Y, value.axisX3D.Z);
+      axisY3D = new Vertex3D(value.axisY3D.X, value.axisY3D.Y, value.axisY3D.Z);
+      axisZ3D = new Vertex3D(value.axisZ3D.X, value.axisZ3D.Y, value.axisZ3D.Z);
       limits_x = value.limits_x;
       limits_y = value.limits_y;
       limits_z = value.limits_z;
-      ortX3D = value.ortX3D;
-      ortY3D = value.ortY3D;
-      ortZ3D = value.ortZ3D;
+      ortX3D = new Vertex3D(value.ortX3D.X, value.ortX3D.Y, value.ortX3D.Z);
+      ortY3D = new Vertex3D(value.ortY3D.X, value.ortY3D.Y, value.ortY3D.Z);
+      ortZ3D = new Vertex3D(value.ortZ3D.X, value.ortZ3D.Y, value.ortZ3D.Z);
       DrawGrid = value.DrawGrid;
       DrawAxes = value.DrawAxes;
 

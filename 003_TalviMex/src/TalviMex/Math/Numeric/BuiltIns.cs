@@ -60,7 +60,7 @@ namespace TalviMex.Math.Numeric
                     case Functions.Nthroot:
                         var n = RealValue(y, node);
                         var a = Arithmetic.Number(x, node);
-                        result = a.Value.Imaginary == 0 && a.Value.Real < 0 && n % 2 == 1
+                        result = a.Value.Imaginary == 0 && a.Value.Real < 0 && System.Math.Abs(n % 2) == 1
                             ? Arithmetic.Negate(Arithmetic.Power(Arithmetic.Negate(a, node), new TDouble(1 / n), node, null), node)
                             : Arithmetic.Power(a, new TDouble(1 / n), node, null);
                         return true;
