@@ -213,10 +213,12 @@ namespace TalviMex.Control
 
         public override void OnMouseDown(MouseEventArgs e)
         {
-            var g = Graphics.FromImage(BitmapUtility.CreateBitmap(1, 1));
+            var bitmap = BitmapUtility.CreateBitmap(1, 1);
+            var g = Graphics.FromImage(bitmap);
             caret = 0;
             while (caret < text.Length && g.MeasureString(text.Substring(0, caret + 1), Font).Width < e.X - 2)
                 caret++;
+            bitmap.Dispose();
             this.Invalidate();
         }
 
@@ -224,8 +226,10 @@ namespace TalviMex.Control
         {
             if (!AutoSize)
                 return;
-            var g = Graphics.FromImage(BitmapUtility.CreateBitmap(1, 1));
+            var bitmap = BitmapUtility.CreateBitmap(1, 1);
+            var g = Graphics.FromImage(bitmap);
             int width = (int)System.Math.Max(g.MeasureString(DisplayText, Font).Width, ErrorText.Length > 0 ? g.MeasureString(ErrorText, Font).Width : 0) + 8;
+            bitmap.Dispose();
             int height = ((int)Font.Height + 4) * (ErrorText.Length > 0 ? 2 : 1) + 4;
             if (Size.Width != width || Size.Height != height)
                 Size = new Size(System.Math.Max(width, 20), height);

@@ -112,7 +112,7 @@ namespace TalviMex.Control
 			if((animaStep % (1000.0 / animaTimer.Interval / this.frameRate)) != 0)
 				return;
 			if(this.Repeat != 0)
-			if(realSteps >= System.Math.Max(this.vertexes2D.Length, this.vertexes3D.Length) * this.Repeat)
+			if(realSteps >= System.Math.Max(this.vertexes2D.Length, this.vertexes3D.Length) * System.Math.Abs(this.Repeat))
 			{
 				realSteps = 0;
 				vertexIndex = -1;
@@ -778,12 +778,12 @@ namespace TalviMex.Control
 		
 		public override void OnKeyDown(KeyEventArgs e)
 		{
-			if(e.Alt && (e.KeyData & Keys.Right) == Keys.Right)
+			if(e.Alt && (e.KeyData & ~(Keys.Alt | Keys.Control)) == Keys.Right)
 			{
 				ShowNextStep(true);
 				e.Handled = true;
 			}
-			else if(e.Alt && (e.KeyData & Keys.Left) == Keys.Left)
+			else if(e.Alt && (e.KeyData & ~(Keys.Alt | Keys.Control)) == Keys.Left)
 			{
 				ShowNextStep(false);
 				e.Handled = true;
@@ -900,7 +900,10 @@ namespace TalviMex.Control
 				{
 					this.ShowError(e, e.Element);
 				}
-				catch { }
+				catch
+				{
+					canv.v2d = null; canv.v3d = null;
+				}
 				finally
 				{
 					if(count < store.Count)

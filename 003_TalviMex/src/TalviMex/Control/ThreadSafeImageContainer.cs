@@ -57,7 +57,10 @@ namespace TalviMex.Control
             {
                 if (image == null || rect.Width <= 0 || rect.Height <= 0)
                     return;
-                g.DrawImage(Bitmap.CreateScaledBitmap(image, rect.Width, rect.Height, true), rect.X, rect.Y);
+                var scaled = Bitmap.CreateScaledBitmap(image, rect.Width, rect.Height, true);
+                g.DrawImage(scaled, rect.X, rect.Y);
+                if (scaled != image)
+                    scaled.Dispose();
             }
         }
 

@@ -216,7 +216,10 @@ namespace TalviMex.Control {
     /// Defines the color of the canvas.
     /// </summary>
     public Color Color_Canvas {
-      set { color_canvas = value; }
+      set {
+        color_canvas = value;
+        brush_canvas = new SolidBrush(color_canvas);
+      }
     }
     /// <summary>
     /// Specifies whether to draw grid, applicable for 2D.
@@ -910,7 +913,7 @@ namespace TalviMex.Control {
               if (v2ds[z][x] != null)
                 for (int ij = v2ds[z][x].Length - 1; ij >= 0; --ij)
                   if (v2ds[z][x][ij] != null)
-                    v2ds[z][x][ij].Scale(_a, _b, StartPoint2D);
+                    v2ds[z][x][ij].Scale(_b, _a, StartPoint2D);
       }
     }
 
