@@ -29,6 +29,26 @@ namespace TalviMexStudio.Tests
             Assert.Equal(expected, Simplify(text));
         }
 
+        /// <summary>A number as one item, the way calculated values are made.</summary>
+        static MItem Number(double value) =>
+            new MItem(System.Math.Abs(value).ToString(System.Globalization.CultureInfo.InvariantCulture), TermType.Variable, TermOrigin.Calculated, value < 0, false);
+
+        static MItem Product(params MItem[] items) => new MItem(items, "*", TermType.Operator, TermOrigin.Calculated, false, false);
+
+        [Fact]
+        public void ItemArithmetic()
+        {
+            MItem x = ToMItem("x"), y = ToMItem("y"), z = ToMItem("z");
+            MItem zero = new MItem("∞", TermType.Variable, TermOrigin.Builtin, false, true), infinity = new MItem("∞");
+
+            Assert.Equal("5", TermsConverter.ToString((zero + 5.0).ToTerms()));
+            Assert.Equal("y*x^5*z", TermsConverter.ToString((Product(y, -(x ^ 2.0)) * Product(z, -(x ^ 3.0))).ToTerms()));
+            Assert.Equal("x^2.5-y^2.5", TermsConverter.ToString(((x ^ Number(2.5)) - (y ^ Number(2.5))).ToTerms()));
+            Assert.Equal("-2", TermsConverter.ToString(Expression.SimplifyEx(new MItem(new[] { Number(-2.5) }, Functions.Trunc, TermType.Function, TermOrigin.Calculated, false, false), new ActionContext(Session.Profile)).ToTerms()));
+            Assert.Equal(Errors.DivisionByZero, Assert.Throws<GeneralException>(() => Constants.Zero / Constants.Zero).ErrorId);
+            Assert.Equal(Errors.IndeterminateForm, Assert.Throws<GeneralException>(() => infinity / infinity).ErrorId);
+        }
+
         [Theory]
         [InlineData("x^2", "2*x")]
         [InlineData("sin(x)", "cos(x)")]
@@ -49,7 +69,21 @@ namespace TalviMexStudio.Tests
         [InlineData("mat(1,2,3,4,2,2)^2", "mat(7,10,15,22,2,2)")]
         [InlineData("det(mat(a,b,c,d,2,2))", "a*d-b*c")]
         [InlineData("transpose(mat(1,2,3,4,5,6,2,3))", "mat(1,4,2,5,3,6,3,2)")]
+        [InlineData("vminor(mat(1,2,3,4,2,2),1,1)", "4")]
+        [InlineData("minor(mat(1,2,3,4,5,6,7,8,9,3,3),1,2)", "mat(4,6,7,9,2,2)")]
+        [InlineData("alg(mat(1,2,3,4,2,2),1,2)", "-3")]
+        [InlineData("vminor(A,1,2)", "vminor(A,1,2)")]
         public void MatrixArithmetic(string text, string expected)
+        {
+            Assert.Equal(expected, Simplify(text));
+        }
+
+        [Theory]
+        [InlineData("arccos(-sin(x))", "{π+2*arcsin(sin(x))}/2")]
+        [InlineData("arccos(-x)", "{π+2*arcsin(x)}/2")]
+        [InlineData("arccot(-x)", "π-arccot(x)")]
+        [InlineData("arccos(-1/2)", "{2*π}/3")]
+        public void ArcFunctionsOfANegatedArgument(string text, string expected)
         {
             Assert.Equal(expected, Simplify(text));
         }

@@ -20,6 +20,7 @@ namespace TalviMex.Math.Symbolic
                 && c2.Text == "^" 
                 && c1[1] == c2[1] 
                 && c1[1].IsDouble() 
+                && c1[1].ToDouble() % 1.0 == 0.0
                 && c1[1].GetItemWithOptions(true, false).ToDouble() >= 2.0)
             {
                 MItem op1, op2;
@@ -524,6 +525,7 @@ namespace TalviMex.Math.Symbolic
             {
                 bool flag;
                 bool flagDouble = false;
+                bool negative = item.Negative;
 
                 List<MItem[]> bases = new List<MItem[]>(item.Items.Length);
 
@@ -543,7 +545,7 @@ namespace TalviMex.Math.Symbolic
                         e = t[1];
 
                         if (t.Negative == true) 
-                            b = -b;
+                            negative = !negative;
 
                         if((t[0].Inverse ^ t.Inverse) == true)
                             e = -e;
@@ -603,7 +605,7 @@ namespace TalviMex.Math.Symbolic
                 {
                     result = Constants.OneCopy;
 
-                    if (item.Negative == true)
+                    if (negative == true)
                         result = -result;
 
                     if (item.Inverse == true)
@@ -613,7 +615,7 @@ namespace TalviMex.Math.Symbolic
                 {
                     result = items[0];
 
-                    if (item.Negative == true)
+                    if (negative == true)
                         result = -result;
 
                     if (item.Inverse == true)
@@ -621,7 +623,7 @@ namespace TalviMex.Math.Symbolic
                 }
                 else 
                 {
-                    result = new MItem(item.Text, item.Type, item.Origin, item.Negative, item.Inverse);
+                    result = new MItem(item.Text, item.Type, item.Origin, negative, item.Inverse);
 
                     result.Items = items.ToArray();
 

@@ -178,6 +178,7 @@ namespace TalviMex.Math.Symbolic
                         throw new GeneralException(Errors.IndeterminateForm);
                     return new MItem(c1);
                 }
+                return new MItem(c1.Inverse ? c2 : c1);
             }
             else
             {
@@ -186,14 +187,14 @@ namespace TalviMex.Math.Symbolic
                     if (!c1.Inverse)
                         return new MItem("∞", TermType.Variable, TermOrigin.Builtin, 
                                          c1.Negative, false);
-                    return Constants.Zero;
+                    return new MItem(c2);
                 }
                 if (c2.Text == "∞" && c2.Type == TermType.Variable)
                 {
                     if (!c2.Inverse)
                         return new MItem("∞", TermType.Variable, TermOrigin.Builtin, 
                                          c2.Negative, false);
-                    return Constants.Zero;
+                    return new MItem(c1);
                 }
             }
             
@@ -553,8 +554,8 @@ namespace TalviMex.Math.Symbolic
                     result.Negative = !result.Negative;
                 return result;
             }
-            if (c1.Text == "0") return Constants.ZeroCopy;
-            if (c1.MathEqual(c2)) return Constants.OneCopy;
+            if (c1.Text == "0" && c2.Text != "0") return Constants.ZeroCopy;
+            if (c1.MathEqual(c2) && c2.Text != "0" && c2.Text != "∞") return Constants.OneCopy;
             MItem result2 = Create(c2.Items, c2.Text, c2.Type, c2.Origin, c2.Negative, !c2.Inverse);
             return c1*result2;
         }

@@ -38,7 +38,7 @@ namespace TalviMex.Math.Symbolic
         }
         private static MItem DiffNthroot(MItem item, MItem variable)
         {
-            return Differentiate(item.Items[0], variable) / (item.Items[1] * Expression.Nthroot(item.Items[0], item.Items[1] - 1.0));
+            return Differentiate(item.Items[0], variable) / (item.Items[1] * (Expression.Nthroot(item.Items[0], item.Items[1]) ^ (item.Items[1] - 1.0)));
         }
         private static MItem DiffTan(MItem item, MItem variable)
         {
@@ -321,7 +321,7 @@ namespace TalviMex.Math.Symbolic
         private static MItem Trunc(MItem item)
         {
             if (item.IsDouble())
-                return new MItem(System.Math.Floor(item.ToDouble()).ToString());
+                return new MItem(System.Math.Truncate(item.ToDouble()).ToString());
             if (item.Inverse && item.Origin == TermOrigin.Calculated)
                 return new MItem(MathMethods.LongNumberSystem(System.Math.Floor(1.0 / System.Convert.ToDouble(item.Text))), TermType.Variable, TermOrigin.Calculated, item.Negative, false);
             if (item.Type == TermType.Operator && item.Text == "*")
@@ -340,7 +340,7 @@ namespace TalviMex.Math.Symbolic
                 }
                 if (i == -1)
                 {
-                    var mItem = new MItem(MathMethods.LongNumberSystem(System.Math.Floor(dVal)));
+                    var mItem = new MItem(MathMethods.LongNumberSystem(System.Math.Truncate(dVal)));
                     if (item.Negative)
                         mItem.Negative = !mItem.Negative;
                     return mItem;
@@ -628,7 +628,7 @@ namespace TalviMex.Math.Symbolic
         private static MItem ArcCos(MItem item)
         {
             if (item.Negative)
-                return GetCorner180 / 2.0 - MItem.Create(new[]
+                return GetCorner180 / 2.0 + MItem.Create(new[]
                 {
                     item.GetItemWithOptions(true, false)
                 }, Functions.Arcsin, TermType.Function, TermOrigin.Entered, false, false);
@@ -1753,7 +1753,7 @@ namespace TalviMex.Math.Symbolic
                         item.Items[0]
                     }, item.Text, TermType.Function, TermOrigin.Entered, false, false);
             }
-            else if (item.Text == Functions.Vminor && item.Items.Length == 1)
+            else if (item.Text == Functions.Vminor && item.Items.Length == 3)
             {
                 item.Items[0] = Simplify(item.Items[0]);
 
@@ -1765,11 +1765,11 @@ namespace TalviMex.Math.Symbolic
                     {
                         item.Items[0]
                     }, item.Text, TermType.Function, TermOrigin.Entered, false, false);
-                    temp.Items = MItem.ItemsAddRange(temp.Items, Simplify(item.Items[1]).Items);
-                    temp.Items = MItem.ItemsAddRange(temp.Items, Simplify(item.Items[2]).Items);
+                    temp.Items = MItem.ItemsAddRange(temp.Items, new[] { Simplify(item.Items[1]) });
+                    temp.Items = MItem.ItemsAddRange(temp.Items, new[] { Simplify(item.Items[2]) });
                 }
             }
-            else if (item.Text == Functions.Minor && item.Items.Length == 1)
+            else if (item.Text == Functions.Minor && item.Items.Length == 3)
             {
                 item.Items[0] = Simplify(item.Items[0]);
 
@@ -1781,11 +1781,11 @@ namespace TalviMex.Math.Symbolic
                     {
                         item.Items[0]
                     }, item.Text, TermType.Function, TermOrigin.Entered, false, false);
-                    temp.Items = MItem.ItemsAddRange(temp.Items, Simplify(item.Items[1]).Items);
-                    temp.Items = MItem.ItemsAddRange(temp.Items, Simplify(item.Items[2]).Items);
+                    temp.Items = MItem.ItemsAddRange(temp.Items, new[] { Simplify(item.Items[1]) });
+                    temp.Items = MItem.ItemsAddRange(temp.Items, new[] { Simplify(item.Items[2]) });
                 }
             }
-            else if (item.Text == Functions.Alg && item.Items.Length == 1)
+            else if (item.Text == Functions.Alg && item.Items.Length == 3)
             {
                 item.Items[0] = Simplify(item.Items[0]);
 
@@ -1797,8 +1797,8 @@ namespace TalviMex.Math.Symbolic
                     {
                         item.Items[0]
                     }, item.Text, TermType.Function, TermOrigin.Entered, false, false);
-                    temp.Items = MItem.ItemsAddRange(temp.Items, Simplify(item.Items[1]).Items);
-                    temp.Items = MItem.ItemsAddRange(temp.Items, Simplify(item.Items[2]).Items);
+                    temp.Items = MItem.ItemsAddRange(temp.Items, new[] { Simplify(item.Items[1]) });
+                    temp.Items = MItem.ItemsAddRange(temp.Items, new[] { Simplify(item.Items[2]) });
                 }
             }
 
@@ -2269,7 +2269,7 @@ namespace TalviMex.Math.Symbolic
                 else if (temp - GetOne == Constants.Zero)
                     value = 0.0;
 
-                if (value.Text != Functions.Arccos && item.Negative)
+                if (!value.ContainsSymbolicEntries() && item.Negative)
                     value = GetCorner180 - value;
             }
             return value;
@@ -2392,7 +2392,7 @@ namespace TalviMex.Math.Symbolic
                 else if (temp == Constants.Zero)
                     value = GetCorner180 / 2.0;
 
-                if (value.Text != Functions.Arcctg && item.Negative)
+                if (!value.ContainsSymbolicEntries() && item.Negative)
                     value = GetCorner180 - value;
             }
             return value;
