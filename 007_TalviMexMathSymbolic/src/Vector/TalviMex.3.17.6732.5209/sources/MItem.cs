@@ -895,7 +895,7 @@ namespace TalviMex.Math.Symbolic
                                 mark[j] = -1;
                             }
                         }
-                        else
+                        else if (invs && flags[i] != -1 && mark[j] != -1)
                         {
                             if ((this[i].Inverse != value[j].Inverse) &&
                                 (EqualWithoutInverse(this[i],value[j])))

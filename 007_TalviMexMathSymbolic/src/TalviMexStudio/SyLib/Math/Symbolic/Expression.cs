@@ -775,7 +775,7 @@ namespace TalviMex.Math.Symbolic
                     }
                     return res;
                 }
-                catch (InterruptCalculationException)
+                catch (GeneralException)
                 {
                     throw;
                 }
@@ -811,7 +811,7 @@ namespace TalviMex.Math.Symbolic
                         res[i, 0] = m[i, index - 1];
                     return res;
                 }
-                catch (InterruptCalculationException)
+                catch (GeneralException)
                 {
                     throw;
                 }
@@ -1594,15 +1594,15 @@ namespace TalviMex.Math.Symbolic
             else if (item.Text == Functions.Arcsin && item.Items.Length == 1) // ArcSin
                 temp = SimplifyArcSin(Simplify(item.Items[0]));
             else if (item.Text == Functions.Arccos && item.Items.Length == 1) // ArcCos
-                temp = SimplifyArcCos(item.Items[0]);
+                temp = SimplifyArcCos(Simplify(item.Items[0]));
             else if (item.Text == Functions.Arcsec && item.Items.Length == 1) // ArcSec
-                temp = SimplifyArcSec(item.Items[0]);
+                temp = SimplifyArcSec(Simplify(item.Items[0]));
             else if (item.Text == Functions.Arccosec && item.Items.Length == 1) // ArcCosec
-                temp = SimplifyArcCosec(item.Items[0]);
+                temp = SimplifyArcCosec(Simplify(item.Items[0]));
             else if (item.Text == Functions.Arctg && item.Items.Length == 1) // ArcTg
                 temp = SimplifyArcTg(Simplify(item.Items[0]));
             else if (item.Text == Functions.Arcctg && item.Items.Length == 1) // ArcCtg
-                temp = SimplifyArcCtg(item.Items[0]);
+                temp = SimplifyArcCtg(Simplify(item.Items[0]));
             else if (item.Text == Functions.Numden && item.Items.Length == 1) // numden
                 temp = Numden(Simplify(item.Items[0]));
             else if (item.Text == Functions.El && item.Items.Length == 2)
