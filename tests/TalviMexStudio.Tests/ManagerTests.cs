@@ -2,7 +2,9 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using Android.App;
 using Android.Graphics;
+using AndroidStandIn.Host;
 using TalviMex.Manager;
 using Xunit;
 
@@ -91,6 +93,26 @@ namespace TalviMexStudio.Tests
             var back = BitmapUtility.StreamToBitmap(png);
             Assert.Equal(bitmap.GetPixel(100, 80), back.GetPixel(100, 80));
             Assert.Null(BitmapUtility.StreamToBitmap(new MemoryStream(new byte[] { 1, 2, 3 })));
+        }
+
+        [Theory]
+        [InlineData(false)]
+        public void UserControlDrawsItsMenuButtonOnItsOwnCanvas(bool densityUnset)
+        {
+            Assert.NotNull(Session.Profile);
+            var view = new UserControl(Application.Context);
+            Screen.Layout(view, 200, 300);
+            var bitmap = Bitmap.CreateBitmap(200, 300, Bitmap.Config.Argb8888);
+            using (var canvas = new Canvas(bitmap))
+            {
+                // a view's own canvas, as a hardware-accelerated view records into: nothing saved, density unset
+                if (densityUnset)
+                    canvas.Density = 0;
+                view.Draw(canvas);
+            }
+
+            int dp = Screen.DensityDpi / 10;
+            Assert.Equal(System.Drawing.Color.FromArgb(200, 10, 10).ToArgb(), bitmap.GetPixel(200 - 5 * dp / 2 - dp, 300 - 5 * dp / 2));
         }
     }
 }

@@ -63,6 +63,7 @@ namespace TalviMex.Manager {
             base.OnDraw(canvas);
 
             canvas.DrawColor(Android.Graphics.Color.White);
+            canvas.Save();
             canvas.Translate(p.X, p.Y);
             canvas.Scale(mScaleFactor, mScaleFactor);
             Graphics g = new Graphics(canvas);

@@ -6,7 +6,7 @@ namespace Android.Graphics
 {
 	/// <summary>
 	/// Draws into a mutable Bitmap. ClipBounds follows Android (the device clip mapped back through the
-	/// inverse matrix and rounded); DrawColor blends SRC_OVER; an unmatched Restore() is ignored (Skia).
+	/// inverse matrix and rounded); DrawColor blends SRC_OVER; a Restore() with no matching Save() throws, as on Android.
 	/// </summary>
 	public class Canvas : IDisposable
 	{
@@ -48,7 +48,12 @@ namespace Android.Graphics
 		static int Round(float v) => (int)Math.Floor(v + 0.5f);
 
 		public int Save() => canvas.Save();
-		public void Restore() => canvas.Restore();
+		public void Restore()
+		{
+			if (canvas.SaveCount <= 1)
+				throw new InvalidOperationException("Underflow in restore - more restores than saves");
+			canvas.Restore();
+		}
 		public void RestoreToCount(int saveCount) => canvas.RestoreToCount(saveCount);
 
 		public void Translate(float dx, float dy) => canvas.Translate(dx, dy);

@@ -9,8 +9,7 @@ namespace AndroidStandIn.Host
 {
 	/// <summary>
 	/// The device screen. Set Width/Height/DensityDpi before creating views (bitmaps, slops and the
-	/// canvas density read them). Draw saves the canvas before View.Draw and restores to that count
-	/// after, as Android's drawChild does (UserControl.OnDraw restores once without saving).
+	/// canvas density read them).
 	/// </summary>
 	public static class Screen
 	{
@@ -51,9 +50,7 @@ namespace AndroidStandIn.Host
 		public static void DrawInto(View view, Bitmap bitmap)
 		{
 			using var canvas = new Canvas(bitmap);
-			int save = canvas.Save();
 			view.Draw(canvas);
-			canvas.RestoreToCount(save);
 		}
 
 		/// <summary>Writes a bitmap as PNG (creating the folder).</summary>
