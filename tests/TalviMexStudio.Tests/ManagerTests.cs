@@ -97,6 +97,7 @@ namespace TalviMexStudio.Tests
 
         [Theory]
         [InlineData(false)]
+        [InlineData(true)]
         public void UserControlDrawsItsMenuButtonOnItsOwnCanvas(bool densityUnset)
         {
             Assert.NotNull(Session.Profile);

@@ -84,7 +84,7 @@ namespace TalviMex.Manager {
         }
 
         private void DrawMenuButton(Canvas canvas, Graphics g) {
-            density = canvas.Density;
+            density = (int)Resources.DisplayMetrics.DensityDpi;
             int dp = density / 10;
             int x = Width - 4 * dp;
             int y = Height - 4 * dp;

@@ -9,7 +9,7 @@ using Android.Views.InputMethods;
 
 namespace Android.Content
 {
-	/// <summary>Base of Activity and Application. All contexts share one AssetManager and one ContentResolver.</summary>
+	/// <summary>Base of Activity and Application. All contexts share one AssetManager, one ContentResolver and one Resources.</summary>
 	public abstract class Context
 	{
 		public const string InputMethodService = "input_method";
@@ -27,6 +27,9 @@ namespace Android.Content
 		public virtual AssetManager Assets => AssetManager.Shared;
 
 		public virtual ContentResolver ContentResolver => sharedResolver;
+
+		/// <summary>The process-wide Resources (only the display metrics).</summary>
+		public virtual Resources Resources => Resources.Shared;
 
 		/// <summary>"input_method" gives the InputMethodManager; any other name gives null.</summary>
 		public virtual object GetSystemService(string name)

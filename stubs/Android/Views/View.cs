@@ -42,6 +42,7 @@ namespace Android.Views
 		}
 
 		public Context Context { get; }
+		public Android.Content.Res.Resources Resources => Context.Resources;
 		public IViewParent Parent => parent;
 		public ViewGroup.LayoutParams LayoutParameters { get; set; }
 
