@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text;
 using Android.App;
 using Android.Graphics;
 using AndroidStandIn.Host;
@@ -34,6 +36,37 @@ namespace TalviMexStudio.Tests
             var profile = SessionsManager.FetchProfile("other", new SessionOptions(new CultureInfo("fi-FI")));
 
             Assert.Equal("ENG", profile.CurrentLanguage.Abbr);
+            Session.Profile.MakeGlobal();
+        }
+
+        /// <summary>The assets' Units.xml and one extension file.</summary>
+        class UnitsWithExtension : SessionsManager
+        {
+            public string Extension;
+
+            public override List<string> GetFilesByExtension(string extension) => new List<string> { "Units.xml", "More.xml" };
+
+            public override Stream GetFileByName(string fileName) =>
+                fileName == "More.xml" ? new MemoryStream(Encoding.UTF8.GetBytes(Extension)) : Application.Context.Assets.Open(fileName);
+        }
+
+        [Fact]
+        public void AUnitsExtensionFileOverridesAndAddsUnitsEachWithItsOwnDimension()
+        {
+            Assert.NotNull(Session.Profile);
+            var profile = SessionsManager.FetchProfile("units", new SessionOptions(CultureInfo.InvariantCulture));
+            new UnitsWithExtension { Extension = @"<entries xmlns=""http://talvimex.info/schemas/entries/1.0""><units>
+                <override name=""s""><synonym name=""s"" /><synonym name=""sec"" /></override>
+                <add title=""foot"" factor=""0.3048"" connection=""m""><synonym name=""ft"" /></add>
+                <add title=""percent"" factor=""0.01""><synonym name=""pct"" /></add>
+                </units></entries>" }.LoadUnitsInt(profile);
+
+            UnitInfo sec, ft, pct;
+            Assert.True(UnitsManager.TryGetUnit(profile, "'sec", out sec, true));
+            Assert.True(UnitsManager.TryGetUnit(profile, "'ft", out ft, true));
+            Assert.True(UnitsManager.TryGetUnit(profile, "'pct", out pct, true));
+            Assert.Equal("'m", TermsConverter.ToString(ft.Connection));
+            Assert.Equal("1", TermsConverter.ToString(pct.Connection));
             Session.Profile.MakeGlobal();
         }
 

@@ -669,12 +669,13 @@ namespace TalviMex.Manager
             return defaultDescription;
         }
 
-        void IterateThroughItems(SessionProfile sessionProfile, XmlNode entries, List<Unit> units, Dictionary<string, Dictionary<string, UnitPrefix>> prefixes, UnitProperty unitProperties = null)
+        void IterateThroughItems(SessionProfile sessionProfile, XmlNode entries, List<Unit> units, Dictionary<string, Dictionary<string, UnitPrefix>> prefixes, UnitProperty sectionProperties = null)
         {
             foreach (System.Xml.XmlNode entry in entries)
             {
                 if (entry.NodeType == System.Xml.XmlNodeType.Element && (entry.Name == "add" || entry.Name == "override"))
                 {
+                    UnitProperty unitProperties = sectionProperties;
                     Dictionary<string, Dictionary<string, List<UnitExtension>>> exts = new Dictionary<string, Dictionary<string, List<UnitExtension>>>();
                     foreach (XmlNode extension in entry.SelectNodes("ns:extension", nsManager))
                     {
@@ -783,6 +784,10 @@ namespace TalviMex.Manager
                         if (initialUnit == null)
                         {
                             throw new Exception("No unit found to override.");
+                        }
+                        if (unitProperties == null)
+                        {
+                            unitProperties = new UnitProperty(string.Empty, initialUnit.Dimension);
                         }
                     }
 
