@@ -493,7 +493,7 @@ namespace TalviMex.Manager {
 		kBadDataType = ArgumentDoesNotMatchToExpectedKind, kDifferentSizeArray = DimensionsDifferent,
 		kIRregularArgumentValue = ArgumentMustBeRealNumber, kInvalidArgumentName = WrongArguments, kSyntaxError = WrongArguments,
 		kMixingUiits = UnitsDontMatch, ErrMissingArgs = WrongArguments, ErrUnableComprare = InequalitiesNotSupported,
-		ErrInternalError = NoRealRoots, ErrBadArgs = VariableOfIntegrationNotSpecified, ErrBadSolveVar = VariableOfIntegrationNotSpecified,
+		ErrInternalError = CriticalError, ErrBadArgs = VariableOfIntegrationNotSpecified, ErrBadSolveVar = VariableOfIntegrationNotSpecified,
 		ErrBadLimits = LimitsMustBeReal, ErrGammaFuncNotDef = RealPartMustBeMoreThanZero, ErrBadDiffOrder = ArgumentMustBePositiveInteger,
 		Break = ProcessingInterruptedByUser, Size = CanNotCalculate, FileNeedsNewerTalviMex = FileRequiresNewerProgram,
 	}
