@@ -79,7 +79,7 @@ namespace TalviMex.Manager
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return (Text == null ? 0 : Text.GetHashCode()) + Type.GetHashCode() + ArgsCount;
         }
 
         #region Public Methods

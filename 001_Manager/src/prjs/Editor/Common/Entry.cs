@@ -137,6 +137,12 @@ namespace TalviMex.Manager
                 stack.Push(new Entry(term.Text, term.Type, items));
             }
 
+            //empty operand
+            if (stack.Count == 0)
+            {
+                entry = null;
+                return false;
+            }
             entry = stack.Pop();
             int cntB;
             bool wasChanged = entry.TryCorrectParenthesis(out cntB);
