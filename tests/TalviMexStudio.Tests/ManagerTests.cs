@@ -102,6 +102,34 @@ namespace TalviMexStudio.Tests
             Assert.Equal("*", entry.Text);
             Assert.Equal("+", entry.Items[0].Text);
             Assert.Equal(new[] { "2", "3", "+(2)", "4", "*(2)" }, entry.ToTermsList().Select(t => t.ToString()));
+            Entry empty;
+            Assert.False(Entry.TryFixStructure(new Term[0], out empty));
+            Assert.Null(empty);
+        }
+
+        [Fact]
+        public void EqualTermsAreOneKey()
+        {
+            Assert.Single(new HashSet<Term> { new Term("x", TermType.Operand), new Term("x", TermType.Operand) });
+        }
+
+        [Fact]
+        public void TheInternalErrorAliasShowsTheInternalErrorText()
+        {
+            Assert.Equal("Internal error.", new GeneralException(Errors.ErrInternalError).GetErrorText(Session.Profile));
+        }
+
+        [Fact]
+        public void FontsKeepTheirFamilyAndAnExplicitStyleOff()
+        {
+            var family = new FontFamily("Courier");
+            Assert.Same(family, new Font(family, 10, FontStyle.Regular).FontFamily);
+
+            var drawing = new DrawingManager(Session.Profile);
+            drawing.Load(new MemoryStream(Encoding.UTF8.GetBytes("<representation><drawing name=\"Default\"><generic><font strikeout=\"true\" /></generic>"
+                + "<math><entry type=\"number\"><font strikeout=\"false\" /></entry></math></drawing></representation>")), "Default", null);
+            Assert.Equal(FontStyle.Strikeout, drawing.DefaultTerm.FontStyle);
+            Assert.Equal(FontStyle.Regular, drawing.Number.FontStyle);
         }
 
         [Fact]

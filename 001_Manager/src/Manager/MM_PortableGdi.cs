@@ -100,7 +100,7 @@ namespace TalviMex.Manager
 
         public Font(FontFamily Name, float Size, FontStyle FontStyle)
             : this("Arial", Size, FontStyle) {
-
+            FontFamily = Name;
         }
 
         public Font(string Name, float Size, FontStyle FontStyle) {

@@ -266,10 +266,10 @@ namespace TalviMex.Manager
             }
 
             FontStyle fStyle = FontStyle.Regular;
-            fStyle |= (string.IsNullOrEmpty(bold) ? (parent != null ? (parent.FontStyle & FontStyle.Bold) : (defaultFormat.FontStyle & FontStyle.Bold)) : (bool.Parse(bold) ? FontStyle.Bold : (defaultFormat.FontStyle & FontStyle.Bold)));
-            fStyle |= (string.IsNullOrEmpty(italic) ? (parent != null ? (parent.FontStyle & FontStyle.Italic) : (defaultFormat.FontStyle & FontStyle.Italic)) : (bool.Parse(italic) ? FontStyle.Italic : (defaultFormat.FontStyle & FontStyle.Italic)));
-            fStyle |= (string.IsNullOrEmpty(underline) ? (parent != null ? (parent.FontStyle & FontStyle.Underline) : (defaultFormat.FontStyle & FontStyle.Underline)) : (bool.Parse(underline) ? FontStyle.Underline : (defaultFormat.FontStyle & FontStyle.Underline)));
-            fStyle |= (string.IsNullOrEmpty(strikeout) ? (parent != null ? (parent.FontStyle & FontStyle.Strikeout) : (defaultFormat.FontStyle & FontStyle.Strikeout)) : (bool.Parse(strikeout) ? FontStyle.Strikeout : (defaultFormat.FontStyle & FontStyle.Strikeout)));
+            fStyle |= (string.IsNullOrEmpty(bold) ? (parent != null ? (parent.FontStyle & FontStyle.Bold) : (defaultFormat.FontStyle & FontStyle.Bold)) : (bool.Parse(bold) ? FontStyle.Bold : FontStyle.Regular));
+            fStyle |= (string.IsNullOrEmpty(italic) ? (parent != null ? (parent.FontStyle & FontStyle.Italic) : (defaultFormat.FontStyle & FontStyle.Italic)) : (bool.Parse(italic) ? FontStyle.Italic : FontStyle.Regular));
+            fStyle |= (string.IsNullOrEmpty(underline) ? (parent != null ? (parent.FontStyle & FontStyle.Underline) : (defaultFormat.FontStyle & FontStyle.Underline)) : (bool.Parse(underline) ? FontStyle.Underline : FontStyle.Regular));
+            fStyle |= (string.IsNullOrEmpty(strikeout) ? (parent != null ? (parent.FontStyle & FontStyle.Strikeout) : (defaultFormat.FontStyle & FontStyle.Strikeout)) : (bool.Parse(strikeout) ? FontStyle.Strikeout : FontStyle.Regular));
             return new TermFormat(fSize, fFamily, fStyle, fColor, bgColor);
         }
     }
