@@ -167,7 +167,9 @@ namespace TalviMex.Manager {
             }
 
             public override bool OnDoubleTap(MotionEvent e) {
-                view.DoZoom(2, e.RawX, e.RawY);
+                var ca = new Int32[2];
+                view.GetLocationOnScreen(ca);
+                view.DoZoom(2, e.RawX - ca[0], e.RawY - ca[1]);
 
                 return true;
             }
