@@ -198,7 +198,7 @@ namespace TalviMex.Manager
                 typeface_style |= TypefaceStyle.Bold;
             }
 
-            mPaint.SetTypeface(font.FontFamily.Family);
+            mPaint.SetTypeface(Typeface.Create(font.FontFamily.Family, typeface_style));
 
             mPaint.SetStyle(Paint.Style.Fill);
 
@@ -282,7 +282,7 @@ namespace TalviMex.Manager
                 typeface_style |= TypefaceStyle.Bold;
             }
 
-            mPaint.SetTypeface(font.FontFamily.Family);
+            mPaint.SetTypeface(Typeface.Create(font.FontFamily.Family, typeface_style));
 
             Android.Graphics.Rect bounds = new Android.Graphics.Rect();
             mPaint.GetTextBounds(text, 0, text.Length, bounds);
@@ -290,6 +290,8 @@ namespace TalviMex.Manager
             return new SizeF(bounds.Width() + 2, font.Height + 4);
         }
         void IDisposable.Dispose() {
+            mPaint.Dispose();
+            canvas.Dispose();
         }
     }
 }

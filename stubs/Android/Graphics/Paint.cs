@@ -166,6 +166,16 @@ namespace Android.Graphics
 			}
 		}
 
+		/// <summary>The family's face in the given style (Bold: the family's bold face, else the family's face).</summary>
+		public static Typeface Create(Typeface family, TypefaceStyle style)
+		{
+			family = family ?? Default;
+			if (style != TypefaceStyle.Bold)
+				return family;
+			var sk = SKFontManager.Default.MatchFamily(family.SK.FamilyName, SKFontStyle.Bold);
+			return sk == null ? family : new Typeface(sk);
+		}
+
 		public static Typeface CreateFromAsset(AssetManager mgr, string path)
 		{
 			if (mgr == null)
