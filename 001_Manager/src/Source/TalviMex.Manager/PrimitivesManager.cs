@@ -221,6 +221,7 @@ namespace TalviMex.Manager {
 				}
 				catch (Exception ex) {
 					GlobalProfile.AppendToLog(ex.Message, "b9e17d70-7e66-43b5-af64-13a5e0d94825");
+					Reset();
 				}
 
 				Dictionary<IPrimitive, PrimitiveInfo> currentDict = null;

@@ -110,6 +110,7 @@ namespace TalviMex.Manager
 
         internal bool RedrawRequired
         {
+            get { return redrawRequired; }
             set { redrawRequired = value; }
         }
         #endregion

@@ -491,7 +491,7 @@ namespace TalviMex.Manager
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return (Text == null ? 0 : Text.GetHashCode()) + Type.GetHashCode() + Items.Length;
         }
     }
 }
