@@ -63,6 +63,7 @@ namespace TalviMex.Manager {
             base.OnDraw(canvas);
 
             canvas.DrawColor(Android.Graphics.Color.White);
+            canvas.Save();
             canvas.Translate(p.X, p.Y);
             canvas.Scale(mScaleFactor, mScaleFactor);
             Graphics g = new Graphics(canvas);
@@ -83,7 +84,7 @@ namespace TalviMex.Manager {
         }
 
         private void DrawMenuButton(Canvas canvas, Graphics g) {
-            density = canvas.Density;
+            density = (int)Resources.DisplayMetrics.DensityDpi;
             int dp = density / 10;
             int x = Width - 4 * dp;
             int y = Height - 4 * dp;
@@ -166,7 +167,9 @@ namespace TalviMex.Manager {
             }
 
             public override bool OnDoubleTap(MotionEvent e) {
-                view.DoZoom(2, e.RawX, e.RawY);
+                var ca = new Int32[2];
+                view.GetLocationOnScreen(ca);
+                view.DoZoom(2, e.RawX - ca[0], e.RawY - ca[1]);
 
                 return true;
             }

@@ -137,6 +137,12 @@ namespace TalviMex.Manager
                 stack.Push(new Entry(term.Text, term.Type, items));
             }
 
+            //empty operand
+            if (stack.Count == 0)
+            {
+                entry = null;
+                return false;
+            }
             entry = stack.Pop();
             int cntB;
             bool wasChanged = entry.TryCorrectParenthesis(out cntB);
@@ -485,7 +491,7 @@ namespace TalviMex.Manager
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return (Text == null ? 0 : Text.GetHashCode()) + Type.GetHashCode() + Items.Length;
         }
     }
 }
