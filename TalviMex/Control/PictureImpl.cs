@@ -73,13 +73,13 @@ namespace TalviMex.Control
 			}
 		}
 
-		private PictureRegion InsertPictureFromFile(SessionProfile sessionProfile, string args)
+		private PictureRegion InsertPictureFromFile(SessionProfile sessionProfile, string fileName)
 		{
 			PictureRegion r = new PictureRegion(sessionProfile);
 
 			try
 			{
-				r.LoadImage(args);
+				r.LoadImage(fileName);
 			}
 			catch (Exception ex)
 			{

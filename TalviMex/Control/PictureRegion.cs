@@ -152,7 +152,7 @@ namespace TalviMex.Control
 			{
 				if (this.sizeChanging)
 				{
-					Size sizeDelta = new Size();
+					Size newSize = new Size();
 
 					if (this.sizeDirection == SizeChangeDirection.Both)
 					{
@@ -161,28 +161,28 @@ namespace TalviMex.Control
 						if (e.X - (Size.Width - 9) < e.Y - (Size.Height - 9))
 						{
 							height = e.Y + 9;
-							width = (int)((double)height / ratio);
+							width = (int)(height / ratio);
 						}
 						else
 						{
 							width = e.X + 9;
-							height = (int)((double)width * ratio);
+							height = (int)(width * ratio);
 						}
-						sizeDelta = new Size(width, height);
+						newSize = new Size(width, height);
 					}
 					else if (this.sizeDirection == SizeChangeDirection.Vertical)
 					{
-						sizeDelta = new Size(Size.Width, Size.Height + e.Y - sizeStart.Y);
-						ratio = (double)sizeDelta.Height / (double)sizeDelta.Width;
+						newSize = new Size(Size.Width, Size.Height + e.Y - sizeStart.Y);
+						ratio = (double)newSize.Height / (double)newSize.Width;
 					}
 					else if (this.sizeDirection == SizeChangeDirection.Horizontal)
 					{
-						sizeDelta = new Size(Size.Width + e.X - sizeStart.X, Size.Height);
-						ratio = (double)sizeDelta.Height / (double)sizeDelta.Width;
+						newSize = new Size(Size.Width + e.X - sizeStart.X, Size.Height);
+						ratio = (double)newSize.Height / (double)newSize.Width;
 					}
 
-					Size = new Size(sizeDelta.Width >= 20 ? sizeDelta.Width : 20,
-					sizeDelta.Height >= 20 ? sizeDelta.Height : 20);
+					Size = new Size(newSize.Width >= 20 ? newSize.Width : 20,
+					newSize.Height >= 20 ? newSize.Height : 20);
 
 					this.sizeStart = new Point(e.X, e.Y);
 
@@ -317,12 +317,11 @@ namespace TalviMex.Control
 		{
 			try
 			{
-				var image = bmp;
-				this.ImageContainer.SetImage(image);
+				this.ImageContainer.SetImage(bmp);
 
 				if (resize)
 				{
-					this.Size = new Size(image.Width + GlobalProfile.ScreenFactorAccept(8), image.Height + GlobalProfile.ScreenFactorAccept(8));
+					this.Size = new Size(bmp.Width + GlobalProfile.ScreenFactorAccept(8), bmp.Height + GlobalProfile.ScreenFactorAccept(8));
 					ratio = (double)Size.Height / (double)Size.Width;
 				}
 
