@@ -171,25 +171,25 @@ namespace TalviMexStudio_Android
 		#region Initialize Ported Plugins
 		void LoadPlugIns()
 		{
-			var plugInFileType2 = new TalviMexFileType.TalviMexFileType ();
-			((IPlugin)plugInFileType2).Initialize ();
-			TalviMex.Manager.GlobalProfile.Plugins.Insert (0, new PluginInfo (plugInFileType2, new AssemblyInfo ("TalviMex Studio Files Plugin", "Save and open TalviMex Studio files types support plugin for TalviMex Studio.", "Fensanix Alsanor", new System.Version (9999, 9999), new Guid ("8ec52daf-bcdb-4e5c-8e07-fade44a14e50")), ""));
-			var plugIn = new Text ();
-			((IPlugin)plugIn).Initialize ();
-			GlobalProfile.Plugins.Insert (0, new PluginInfo (plugIn, new AssemblyInfo ("Text Region", "Extends TalviMex Studio with a Text Region. Provides an ability to work with Text inside the Worksheet.", "Fensanix Alsanor", new System.Version (9999, 9999), new Guid ("485d28c5-349a-48b6-93be-12a35a1c1e39")), ""));
-			var plugIn2 = new Picture ();
-			((IPlugin)plugIn2).Initialize ();
-			GlobalProfile.Plugins.Insert (0, new PluginInfo (plugIn2, new AssemblyInfo ("Picture Region", "Extends TalviMex Studio with a Picture Region. Provides an ability to work with Images inside the Worksheet.", "Fensanix Alsanor", new System.Version (9999, 9999), new Guid ("06b5df04-393e-4be7-9107-305196fcb861")), ""));
-			var plugIn3 = new Plot ();
-			((IPlugin)plugIn3).Initialize ();
-			GlobalProfile.Plugins.Insert (0, new PluginInfo (plugIn3, new AssemblyInfo ("Plot Region", "Extends TalviMex Studio with a Plot Region. Provides an ability to work with graphs inside the Worksheet.", "Fensanix Alsanor", new System.Version (9999, 9999), new Guid ("c451c2b5-798b-4f08-b9ec-b90963d1ddaa")), ""));
+			var fileTypePlugin = new TalviMexFileType.TalviMexFileType ();
+			((IPlugin)fileTypePlugin).Initialize ();
+			TalviMex.Manager.GlobalProfile.Plugins.Insert (0, new PluginInfo (fileTypePlugin, new AssemblyInfo ("TalviMex Studio Files Plugin", "Save and open TalviMex Studio files types support plugin for TalviMex Studio.", "Fensanix Alsanor", new System.Version (9999, 9999), new Guid ("8ec52daf-bcdb-4e5c-8e07-fade44a14e50")), ""));
+			var textPlugin = new Text ();
+			((IPlugin)textPlugin).Initialize ();
+			GlobalProfile.Plugins.Insert (0, new PluginInfo (textPlugin, new AssemblyInfo ("Text Region", "Extends TalviMex Studio with a Text Region. Provides an ability to work with Text inside the Worksheet.", "Fensanix Alsanor", new System.Version (9999, 9999), new Guid ("485d28c5-349a-48b6-93be-12a35a1c1e39")), ""));
+			var picturePlugin = new Picture ();
+			((IPlugin)picturePlugin).Initialize ();
+			GlobalProfile.Plugins.Insert (0, new PluginInfo (picturePlugin, new AssemblyInfo ("Picture Region", "Extends TalviMex Studio with a Picture Region. Provides an ability to work with Images inside the Worksheet.", "Fensanix Alsanor", new System.Version (9999, 9999), new Guid ("06b5df04-393e-4be7-9107-305196fcb861")), ""));
+			var plotPlugin = new Plot ();
+			((IPlugin)plotPlugin).Initialize ();
+			GlobalProfile.Plugins.Insert (0, new PluginInfo (plotPlugin, new AssemblyInfo ("Plot Region", "Extends TalviMex Studio with a Plot Region. Provides an ability to work with graphs inside the Worksheet.", "Fensanix Alsanor", new System.Version (9999, 9999), new Guid ("c451c2b5-798b-4f08-b9ec-b90963d1ddaa")), ""));
 			//
 			var functionsPlugin = new SpecialFunctionsFast ();
 			functionsPlugin.Initialize ();
 			GlobalProfile.Plugins.Insert (0, new PluginInfo (functionsPlugin, new AssemblyInfo ("Special Functions", "Special Functions built-in plugin for TalviMex Studio.", "Fensanix Alsanor", new System.Version (9999, 9999), new Guid ("2814e667-4e12-48b1-8d51-194e480eabc5")), ""));
-			var functionsPlugin2 = new SpecialFunctions.SpecialFunctions ();
-			functionsPlugin2.Initialize ();
-			GlobalProfile.Plugins.Insert (0, new PluginInfo (functionsPlugin2, new AssemblyInfo ("Special Functions", "Special Functions built-in plugin for TalviMex Studio.", "Fensanix Alsanor", new System.Version (9999, 9999), new Guid ("2814e667-4e12-48b1-8d51-194e480eabc5")), ""));
+			var specialFunctionsPlugin = new SpecialFunctions.SpecialFunctions ();
+			specialFunctionsPlugin.Initialize ();
+			GlobalProfile.Plugins.Insert (0, new PluginInfo (specialFunctionsPlugin, new AssemblyInfo ("Special Functions", "Special Functions built-in plugin for TalviMex Studio.", "Fensanix Alsanor", new System.Version (9999, 9999), new Guid ("2814e667-4e12-48b1-8d51-194e480eabc5")), ""));
 		}
 		#endregion
 		#region Deserialize Worksheet
