@@ -841,7 +841,7 @@ namespace TalviMexFileType
             }
         }
 
-        private string GetNormilizedName(string value, bool str, bool unit, FileContext context, FileParsingContext parsingContext)
+        private string GetNormalizedName(string value, bool str, bool unit, FileContext context, FileParsingContext parsingContext)
         {
             string result = value;
             if (!str)
@@ -990,7 +990,7 @@ namespace TalviMexFileType
                     {
                         case "operand":
                             {
-                                string value = GetNormilizedName(reader.Value, itemTypeString, itemTypeUnit, context, parsingContext);
+                                string value = GetNormalizedName(reader.Value, itemTypeString, itemTypeUnit, context, parsingContext);
                                 tempTerms.Add(new Term(value, TermType.Operand, 0));
                                 continue;
                             }
@@ -1015,7 +1015,7 @@ namespace TalviMexFileType
                             }
                         case "function":
                             {
-                                string value = GetNormilizedName(reader.Value, itemTypeString, itemTypeUnit, context, parsingContext);
+                                string value = GetNormalizedName(reader.Value, itemTypeString, itemTypeUnit, context, parsingContext);
                                 Term funct = new Term( value, TermType.Function, itemArgs);
                                 tempTerms.Add(funct);
                                 continue;
