@@ -39,14 +39,14 @@ namespace TalviMexFileType
             return image;
         }
 
-        float ctrlSize = 1;
+        float dpiScale = 1;
 
         /// <summary>Parses the xml worksheet source.</summary>
         public bool ReadRegionsOneByOne(XmlTextReader reader, List<RegionBase> regions,
                                         FileContext context, FileParsingContext parsingContext,
                                         ref int regionOpen, ref int regionCurrent, ref Guid functionTypeOpen, bool fromStartArea)
         {
-            string rowType = "";
+            string elementName = "";
 
             while (reader.Read())
             {
@@ -76,14 +76,14 @@ namespace TalviMexFileType
                     string attrDpi = reader.GetAttribute("dpi");
                     if (!string.IsNullOrEmpty(attrDpi))
                         int.TryParse(attrDpi, out dpi);
-                    ctrlSize = (float)GlobalProfile.ScreenDpi / dpi;
+                    dpiScale = (float)GlobalProfile.ScreenDpi / dpi;
 
                     while (reader.Read())
                     {
                         reader.MoveToContent();
                         if (reader.NodeType == XmlNodeType.Element)
                         {
-                            rowType = reader.Name;
+                            elementName = reader.Name;
                         }
                         else
                         {
@@ -102,25 +102,25 @@ namespace TalviMexFileType
                             {                                
                                 if (reader.NodeType == XmlNodeType.Text)
                                 {
-                                    if (rowType.Equals("editable", StringComparison.InvariantCultureIgnoreCase))
+                                    if (elementName.Equals("editable", StringComparison.InvariantCultureIgnoreCase))
                                     {
                                         context.worksheetStatus = Convert.ToBoolean(reader.Value) ? WorksheetEditStatus.Editable : WorksheetEditStatus.Readonly;
                                     }
                                     else
                                     {
-                                        if (rowType.Equals("shortcut", StringComparison.InvariantCultureIgnoreCase))
+                                        if (elementName.Equals("shortcut", StringComparison.InvariantCultureIgnoreCase))
                                         {
                                             context.Shortcut = reader.Value;
                                         }
                                         else
                                         {
-                                            if (rowType.Equals("home", StringComparison.InvariantCultureIgnoreCase))
+                                            if (elementName.Equals("home", StringComparison.InvariantCultureIgnoreCase))
                                             {
                                                 context.homeFile = reader.Value;
                                             }
                                             else
                                             {
-                                                if (rowType.Equals("back", StringComparison.InvariantCultureIgnoreCase))
+                                                if (elementName.Equals("back", StringComparison.InvariantCultureIgnoreCase))
                                                 {
                                                     context.backFile = reader.Value;
                                                 }
@@ -131,14 +131,14 @@ namespace TalviMexFileType
                             }
                         }
 
-                        if (rowType == "identity" && reader.NodeType == XmlNodeType.Element)
+                        if (elementName == "identity" && reader.NodeType == XmlNodeType.Element)
                         {
                             while (reader.Read())
                             {
                                 reader.MoveToContent();
                                 if (reader.NodeType == XmlNodeType.Element)
                                 {
-                                    rowType = reader.Name;
+                                    elementName = reader.Name;
                                 }
                                 else
                                 {
@@ -150,13 +150,13 @@ namespace TalviMexFileType
                                     {
                                         if (reader.NodeType == XmlNodeType.Text)
                                         {
-                                            if (rowType == "id")
+                                            if (elementName == "id")
                                             {
                                                 context.Id = new Guid(reader.Value);
                                             }
                                             else
                                             {
-                                                if (rowType == "revision")
+                                                if (elementName == "revision")
                                                 {
                                                     context.Revision = Convert.ToInt32(reader.Value);
                                                 }
@@ -167,7 +167,7 @@ namespace TalviMexFileType
                             }
                         }
                         else
-                            if (rowType == "metadata" && reader.NodeType == XmlNodeType.Element)
+                            if (elementName == "metadata" && reader.NodeType == XmlNodeType.Element)
                             {
                                 string lang = reader.GetAttribute("lang");
                                 if (String.IsNullOrEmpty(lang))
@@ -180,7 +180,7 @@ namespace TalviMexFileType
                                     reader.MoveToContent();
                                     if (reader.NodeType == XmlNodeType.Element)
                                     {
-                                        rowType = reader.Name;
+                                        elementName = reader.Name;
                                     }
                                     else
                                     {
@@ -192,36 +192,36 @@ namespace TalviMexFileType
                                         {
                                             if (reader.NodeType == XmlNodeType.Text)
                                             {
-                                                if (rowType == "title")
+                                                if (elementName == "title")
                                                 {
                                                     wsHeader.Title = reader.Value;
                                                 }
                                                 else
                                                 {
-                                                    if (rowType == "author")
+                                                    if (elementName == "author")
                                                     {
                                                         wsHeader.Author = reader.Value;
                                                     }
                                                     else
                                                     {
-                                                        if (rowType == "translator")
+                                                        if (elementName == "translator")
                                                         {
                                                             wsHeader.Translator = reader.Value;
                                                         }
                                                         else {
-                                                            if (rowType == "description")
+                                                            if (elementName == "description")
                                                             {
                                                                 wsHeader.Description = reader.Value;
                                                             }
                                                             else
                                                             {
-                                                                if (rowType == "company")
+                                                                if (elementName == "company")
                                                                 {
                                                                     wsHeader.Company = reader.Value;
                                                                 }
                                                                 else
                                                                 {
-                                                                    if (rowType == "keywords")
+                                                                    if (elementName == "keywords")
                                                                     {
                                                                         wsHeader.Keywords = reader.Value;
                                                                     }
@@ -237,14 +237,14 @@ namespace TalviMexFileType
                                 context.MetaData.Add(wsHeader.LanguageAbbr, wsHeader);
                             }
                             else
-                                if (rowType == "calculation" && reader.NodeType == XmlNodeType.Element)
+                                if (elementName == "calculation" && reader.NodeType == XmlNodeType.Element)
                                 {
                                     while (reader.Read())
                                     {
                                         reader.MoveToContent();
                                         if (reader.NodeType == XmlNodeType.Element)
                                         {
-                                            rowType = reader.Name;
+                                            elementName = reader.Name;
                                         }
                                         else
                                         {
@@ -256,42 +256,42 @@ namespace TalviMexFileType
                                             {
                                                 if (reader.NodeType == XmlNodeType.Text)
                                                 {
-                                                    if (rowType == "functions")
+                                                    if (elementName == "functions")
                                                     {
                                                         int funtype=Convert.ToInt32(reader.Value);
                                                         functionTypeOpen = funtype == 0 ? GlobalProfile.namingEuro : GlobalProfile.namingWorld;
                                                     }
                                                     else
                                                     {
-                                                        if (rowType == "precision")
+                                                        if (elementName == "precision")
                                                         {
                                                             parsingContext.DecimalPlaces = Convert.ToInt32(reader.Value);
                                                         }
                                                         else
                                                         {
-                                                            if (rowType == "exponentialThreshold")
+                                                            if (elementName == "exponentialThreshold")
                                                             {
                                                                 parsingContext.ExponentialThreshold = Convert.ToInt32(reader.Value);
                                                             }
                                                             else
                                                             {
-                                                                if (rowType == "trailingZeros")
+                                                                if (elementName == "trailingZeros")
                                                                 {
                                                                     parsingContext.TrailingZeros = Convert.ToBoolean(reader.Value);
                                                                 }
                                                                 else
                                                                 {
-                                                                    if (rowType == "significantDigitsMode")
+                                                                    if (elementName == "significantDigitsMode")
                                                                     {
                                                                         parsingContext.SignificantDigitsMode = Convert.ToBoolean(reader.Value);
                                                                     }
                                                                     else
                                                                     {
-                                                                        if (rowType == "roundingMode")
+                                                                        if (elementName == "roundingMode")
                                                                         {
                                                                             parsingContext.Rounding = (MidpointRounding)Convert.ToInt32(reader.Value);
                                                                         }
-                                                                        else if (rowType == "fractions")
+                                                                        else if (elementName == "fractions")
                                                                         {
                                                                             switch (reader.Value)
                                                                             {
@@ -310,7 +310,7 @@ namespace TalviMexFileType
                                         }
                                     }
                                 } 
-                                else if (string.Equals(rowType, "pageModel", StringComparison.OrdinalIgnoreCase) && reader.NodeType == XmlNodeType.Element)
+                                else if (string.Equals(elementName, "pageModel", StringComparison.OrdinalIgnoreCase) && reader.NodeType == XmlNodeType.Element)
                                 {
                                     bool active = true;
                                     if (!string.IsNullOrEmpty(reader.GetAttribute("active")))
@@ -345,27 +345,27 @@ namespace TalviMexFileType
                                     {
                                         reader.MoveToContent();
                                         if (reader.NodeType == XmlNodeType.Element)
-                                            rowType = reader.Name;
+                                            elementName = reader.Name;
                                         else
                                             if (reader.NodeType == XmlNodeType.EndElement && string.Equals(reader.Name, "pageModel", StringComparison.InvariantCultureIgnoreCase))
                                                 break;
 
                                         if (reader.NodeType == XmlNodeType.Element)
                                         {
-                                            if (rowType.Equals("paper", StringComparison.InvariantCultureIgnoreCase))
+                                            if (elementName.Equals("paper", StringComparison.InvariantCultureIgnoreCase))
                                             {
                                                 context.PageModel.PaperId = Convert.ToInt32(reader.GetAttribute("id"));
                                                 context.PageModel.Orientation = (PageOrientation)Enum.Parse(typeof(PageOrientation), reader.GetAttribute("orientation"), true);
                                                 context.PageModel.Size = new System.Drawing.Size(Convert.ToInt32(reader.GetAttribute("width")), Convert.ToInt32(reader.GetAttribute("height")));
                                             }
-                                            else if (rowType.Equals("margins", StringComparison.InvariantCultureIgnoreCase))
+                                            else if (elementName.Equals("margins", StringComparison.InvariantCultureIgnoreCase))
                                             {
                                                 context.PageModel.Margins.Left = Convert.ToInt32(reader.GetAttribute("left"));
                                                 context.PageModel.Margins.Right = Convert.ToInt32(reader.GetAttribute("right"));
                                                 context.PageModel.Margins.Top = Convert.ToInt32(reader.GetAttribute("top"));
                                                 context.PageModel.Margins.Bottom = Convert.ToInt32(reader.GetAttribute("bottom"));
                                             }
-                                            else if (rowType.Equals("header", StringComparison.InvariantCultureIgnoreCase))
+                                            else if (elementName.Equals("header", StringComparison.InvariantCultureIgnoreCase))
                                             {
                                                 TextAlignment align;
                                                 if (!string.IsNullOrEmpty(reader.GetAttribute("alignment")))
@@ -381,7 +381,7 @@ namespace TalviMexFileType
 
                                                 context.PageModel.Header = new RunningTitle(reader.ReadElementContentAsString(), color, align);
                                             }
-                                            else if (rowType.Equals("footer", StringComparison.InvariantCultureIgnoreCase))
+                                            else if (elementName.Equals("footer", StringComparison.InvariantCultureIgnoreCase))
                                             {
                                                 TextAlignment align;
                                                 if (!string.IsNullOrEmpty(reader.GetAttribute("alignment")))
@@ -397,7 +397,7 @@ namespace TalviMexFileType
 
                                                 context.PageModel.Footer = new RunningTitle(reader.ReadElementContentAsString(), color, align);
                                             }
-                                            else if (rowType.Equals("image", StringComparison.InvariantCultureIgnoreCase))
+                                            else if (elementName.Equals("image", StringComparison.InvariantCultureIgnoreCase))
                                             {
                                                 BackgroundImageSize size = BackgroundImageSize.StretchPage;
                                                 if (!string.IsNullOrEmpty(reader.GetAttribute("size")))
@@ -411,7 +411,7 @@ namespace TalviMexFileType
                                         }
                                     }
                                 }
-                                else if (rowType == "dependencies" || rowType == "dependences")
+                                else if (elementName == "dependencies" || elementName == "dependences")
                                 {
                                     if (reader.NodeType == XmlNodeType.Element)
                                     {
@@ -479,8 +479,8 @@ namespace TalviMexFileType
                     int colorFore = 0, colorBack = 0;
                     bool border = false;
                     List<RegionBase.RegionMetaData> metaData = new List<RegionBase.RegionMetaData>();
-                    left = (int)Math.Round((float)Convert.ToInt32(reader.GetAttribute("left")) * ctrlSize / GlobalProfile.CanvasGridSize) * GlobalProfile.CanvasGridSize;
-                    top = (int)Math.Round((float)Convert.ToInt32(reader.GetAttribute("top")) * ctrlSize / GlobalProfile.CanvasGridSize) * GlobalProfile.CanvasGridSize;
+                    left = (int)Math.Round((float)Convert.ToInt32(reader.GetAttribute("left")) * dpiScale / GlobalProfile.CanvasGridSize) * GlobalProfile.CanvasGridSize;
+                    top = (int)Math.Round((float)Convert.ToInt32(reader.GetAttribute("top")) * dpiScale / GlobalProfile.CanvasGridSize) * GlobalProfile.CanvasGridSize;
 
                     if (!string.IsNullOrEmpty(reader.GetAttribute("font-size")))
                         fontSize = Convert.ToSingle(reader.GetAttribute("font-size").Replace(GlobalProfile.DecimalSymbolStandard, GlobalProfile.DecimalSymbolSystem));
@@ -508,11 +508,11 @@ namespace TalviMexFileType
                     }
 
                     if (!string.IsNullOrEmpty(reader.GetAttribute("width")))
-                        width = (int)Math.Round((float)Convert.ToInt32(reader.GetAttribute("width")) * ctrlSize);
+                        width = (int)Math.Round((float)Convert.ToInt32(reader.GetAttribute("width")) * dpiScale);
                     else
                         width = 0;
 
-                    height = (int)Math.Round((float)Convert.ToInt32(reader.GetAttribute("height")) * ctrlSize);
+                    height = (int)Math.Round((float)Convert.ToInt32(reader.GetAttribute("height")) * dpiScale);
 
                     string attrOldBorder = reader.GetAttribute("border");
                     if (!string.IsNullOrEmpty(attrOldBorder))
