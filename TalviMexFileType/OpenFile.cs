@@ -405,8 +405,8 @@ namespace TalviMexFileType
                                                 int page = -1;
                                                 if (!string.IsNullOrEmpty(reader.GetAttribute("page")))
                                                     page = Int16.Parse(reader.GetAttribute("page"));
-                                                Bitmap temppic = ReadImage(reader);
-                                                context.PagesOptions.SetBackground(temppic, page - 1, size);
+                                                Bitmap image = ReadImage(reader);
+                                                context.PagesOptions.SetBackground(image, page - 1, size);
                                             }
                                         }
                                     }
@@ -565,20 +565,20 @@ namespace TalviMexFileType
                             if (reader.NodeType == XmlNodeType.Element && reader.Name.ToLower() == "area")
                             {
                                 // we add the area top region
-                                AreaRegion regTmp = new AreaRegion(context.SessionProfile);
-                                regTmp.ResetColors(Color.FromArgb(colorFore), Color.FromArgb(colorBack));
-                                regTmp.FontHeight = fontSize;
-                                regTmp.Size = new System.Drawing.Size(context.WorksheetSize.Width, GlobalProfile.ScreenFactorAccept(17));
-                                regTmp.Border = border;
+                                AreaRegion area = new AreaRegion(context.SessionProfile);
+                                area.ResetColors(Color.FromArgb(colorFore), Color.FromArgb(colorBack));
+                                area.FontHeight = fontSize;
+                                area.Size = new System.Drawing.Size(context.WorksheetSize.Width, GlobalProfile.ScreenFactorAccept(17));
+                                area.Border = border;
                                 bool isProtected = false;
                                 if (reader.GetAttribute("single") == "true")
                                 {
                                     if (!string.IsNullOrEmpty(reader.GetAttribute("name")))
                                     {
-                                        regTmp.Label = reader.GetAttribute("name");
+                                        area.Label = reader.GetAttribute("name");
                                     }
-                                    regTmp.Collapse(true);
-                                    regTmp.Single = true;
+                                    area.Collapse(true);
+                                    area.Single = true;
                                 }
                                 else
                                 {
@@ -586,11 +586,11 @@ namespace TalviMexFileType
                                     {
                                         if (!string.IsNullOrEmpty(reader.GetAttribute("name")))
                                         {
-                                            regTmp.Label = reader.GetAttribute("name");
+                                            area.Label = reader.GetAttribute("name");
                                         }
                                         if (!string.IsNullOrEmpty(reader.GetAttribute("evaluate")))
                                         {
-                                            regTmp.Evaluable = Convert.ToBoolean(reader.GetAttribute("evaluate"));
+                                            area.Evaluable = Convert.ToBoolean(reader.GetAttribute("evaluate"));
                                         }
                                         if (!string.IsNullOrEmpty(reader.GetAttribute("protected")))
                                         {
@@ -608,21 +608,21 @@ namespace TalviMexFileType
                                                 collapsed = Convert.ToBoolean(reader.GetAttribute("collapsed"));
                                             }
                                         }
-                                        regTmp.Collapse(collapsed);
-                                        regTmp.Top = true;
+                                        area.Collapse(collapsed);
+                                        area.Top = true;
                                     }
                                 }
-                                regTmp.Location = new System.Drawing.Point(0, top);
-                                regTmp.MetaData = metaData;
+                                area.Location = new System.Drawing.Point(0, top);
+                                area.MetaData = metaData;
 
-                                regions.Add(regTmp); // we add the top region to the worksheet
+                                regions.Add(area); // we add the top region to the worksheet
                                 regionCurrent = regions.Count - 1;
 
                                 if (reader.GetAttribute("single") != "true")
                                 {
                                     if (reader.GetAttribute("terminator") == "true")
                                     {
-                                        regTmp.Invalidate();
+                                        area.Invalidate();
                                         if (fromStartArea)
                                         {
                                             return true;
@@ -630,7 +630,7 @@ namespace TalviMexFileType
                                     }
                                     else
                                     {
-                                        RetrieveAreaTitles(reader, regTmp, parsingContext, reader.Name, context.outside);
+                                        RetrieveAreaTitles(reader, area, parsingContext, reader.Name, context.outside);
                                         if (!isProtected)
                                         {
                                             if (!ReadRegionsOneByOne(reader, regions, context, parsingContext,
@@ -642,26 +642,26 @@ namespace TalviMexFileType
                                         else
                                         {
                                             reader.Read();
-                                            byte[] b = Convert.FromBase64String(reader.Value);
+                                            byte[] archiveBytes = Convert.FromBase64String(reader.Value);
                                             using (MemoryStream ms = new MemoryStream())
                                             {
-                                                ms.Write(b, 0, b.Length);
+                                                ms.Write(archiveBytes, 0, archiveBytes.Length);
                                                 ms.Flush();
                                                 ms.Position = 0;
 
-                                                using (Archiver za = Archiver.Open(ms, FileAccess.Read))
+                                                using (Archiver archiver = Archiver.Open(ms, FileAccess.Read))
                                                 {
-                                                    Archiver.FileEntry fe = za.ReadCentralDir()[0];
-                                                    regTmp.Password = fe.FileName;
-                                                    using (MemoryStream zip = za.ExtractFile(fe))
+                                                    Archiver.FileEntry entry = archiver.ReadCentralDir()[0];
+                                                    area.Password = entry.FileName;
+                                                    using (MemoryStream content = archiver.ExtractFile(entry))
                                                     {
-                                                        zip.Flush();
-                                                        zip.Position = 0;
+                                                        content.Flush();
+                                                        content.Position = 0;
 
-                                                        using (XmlTextReader read = new XmlTextReader(zip))
+                                                        using (XmlTextReader innerReader = new XmlTextReader(content))
                                                         {
-                                                            read.XmlResolver = null;
-                                                            if (!ReadRegionsOneByOne(read, regions, context, parsingContext,
+                                                            innerReader.XmlResolver = null;
+                                                            if (!ReadRegionsOneByOne(innerReader, regions, context, parsingContext,
                                                                        ref regionOpen, ref regionCurrent, ref functionTypeOpen, true))
                                                             {
                                                                 return false;
@@ -676,7 +676,7 @@ namespace TalviMexFileType
                                 }
                                 else // valid for zero length area
                                 {
-                                    RetrieveAreaTitles(reader, regTmp, parsingContext, reader.Name, context.outside);
+                                    RetrieveAreaTitles(reader, area, parsingContext, reader.Name, context.outside);
                                 }
                             }
                             else // if the region is a scripted tag
@@ -684,11 +684,11 @@ namespace TalviMexFileType
                                 {
                                     bool isCustomRegion = false;
                                     // we check all the formula plugins
-                                    foreach (PluginInfo pi in Worksheet.CustomRegionPlugins)
+                                    foreach (PluginInfo pluginInfo in Worksheet.CustomRegionPlugins)
                                     {
-                                        if (pi.Enabled)
+                                        if (pluginInfo.Enabled)
                                         {
-                                            IPluginCustomRegion plugin = (IPluginCustomRegion)pi.Plugin;
+                                            IPluginCustomRegion plugin = (IPluginCustomRegion)pluginInfo.Plugin;
 
                                             if (plugin.TagName == reader.Name)
                                             {
