@@ -1016,8 +1016,7 @@ namespace TalviMexFileType
                         case "function":
                             {
                                 string value = GetNormalizedName(reader.Value, itemTypeString, itemTypeUnit, context, parsingContext);
-                                Term funct = new Term( value, TermType.Function, itemArgs);
-                                tempTerms.Add(funct);
+                                tempTerms.Add(new Term(value, TermType.Function, itemArgs));
                                 continue;
                             }
                         case "bracket":
