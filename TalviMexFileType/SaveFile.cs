@@ -204,11 +204,11 @@ namespace TalviMexFileType
             writer.WriteBase64(buffer, 0, buffer.Length);
         }
 		
-		private void WriteRegionsOneByOne(XmlTextWriter writer, RegionsEnumerator regions, FileParsingContext parsingContext, bool fromStartArea, Point temppoint)
+		private void WriteRegionsOneByOne(XmlTextWriter writer, RegionsEnumerator regions, FileParsingContext parsingContext, bool fromStartArea, Point regionsLocation)
         {
-            bool flag = false;
+            bool areaEnded = false;
 
-            while (!flag && regions.MoveNext())
+            while (!areaEnded && regions.MoveNext())
             {
                 RegionBase region = regions.Current;
 				
@@ -216,9 +216,9 @@ namespace TalviMexFileType
                 writer.WriteAttributeString("id", System.Convert.ToString(regions.CurrentIndex));
                 if (!(region is AreaRegion))
                 {                        
-                    writer.WriteAttributeString("left", System.Convert.ToString(regions.AbsoluteLocation.X - temppoint.X));
+                    writer.WriteAttributeString("left", System.Convert.ToString(regions.AbsoluteLocation.X - regionsLocation.X));
                 }
-                writer.WriteAttributeString("top", System.Convert.ToString(regions.AbsoluteLocation.Y - temppoint.Y));
+                writer.WriteAttributeString("top", System.Convert.ToString(regions.AbsoluteLocation.Y - regionsLocation.Y));
                 if (!(region is AreaRegion))
                 {
                     writer.WriteAttributeString("width", System.Convert.ToString(region.BaseSize.Width));
@@ -250,7 +250,7 @@ namespace TalviMexFileType
                         {
                             MakeAreaDescription((AreaRegion)region, writer, parsingContext);
                             writer.WriteEndElement();
-                            WriteRegionsOneByOne(writer, regions, parsingContext, true,temppoint);
+                            WriteRegionsOneByOne(writer, regions, parsingContext, true,regionsLocation);
                         }
                         else
                         {
@@ -263,7 +263,7 @@ namespace TalviMexFileType
                                 {
                                     innerWriter.WriteStartDocument(true);
                                     innerWriter.WriteStartElement("regions", "http://talvimex.info/schemas/worksheet/1.0");
-                                    WriteRegionsOneByOne(innerWriter, regions, parsingContext, true,temppoint);
+                                    WriteRegionsOneByOne(innerWriter, regions, parsingContext, true,regionsLocation);
                                     innerWriter.WriteEndElement();
                                     innerWriter.Flush();
 
@@ -272,17 +272,17 @@ namespace TalviMexFileType
                                     
                                     using (MemoryStream targetStream = new MemoryStream())
                                     {
-                                        byte[] stream;
+                                        byte[] archiveBytes;
                                         using (Archiver archiver = Archiver.Create(targetStream, string.Empty))
                                         {
                                             archiver.AddStream(((AreaRegion)region).Password, memoryStream, DateTime.Now, string.Empty);
                                             archiver.Flush();
                                             targetStream.Flush();
                                             targetStream.Position = 0;
-                                            stream = new byte[targetStream.Length];
-                                            targetStream.Read(stream, 0, stream.Length);
+                                            archiveBytes = new byte[targetStream.Length];
+                                            targetStream.Read(archiveBytes, 0, archiveBytes.Length);
                                         }
-                                        writer.WriteCData(Convert.ToBase64String(stream));
+                                        writer.WriteCData(Convert.ToBase64String(archiveBytes));
                                     }
                                 }
                             }
@@ -292,7 +292,7 @@ namespace TalviMexFileType
                     {
                         writer.WriteAttributeString("terminator", "true");
                         writer.WriteEndElement();
-                        flag = fromStartArea;
+                        areaEnded = fromStartArea;
                     }
                 }
                 else
