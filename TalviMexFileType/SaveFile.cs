@@ -329,7 +329,7 @@ namespace TalviMexFileType
                         
                         if (!regionEvaluable.Evaluable)
                             writer.WriteAttributeString("evaluate", regionEvaluable.Evaluable.ToString().ToLower());
-                        if ((int)regionEvaluable.ErrorId != -1)
+                        if (regionEvaluable.ErrorId != Errors.NoError)
                             writer.WriteAttributeString("error", ((int)regionEvaluable.ErrorId).ToString());
 
                         RegionToXml(region, writer, parsingContext);
@@ -388,7 +388,7 @@ namespace TalviMexFileType
         private void MakeAreaDescription(AreaRegion control, System.Xml.XmlTextWriter writer, FileParsingContext parsingContext)
         {
             int i;
-            RegionTranslatable label = ((AreaRegion)control).LabelRegion;
+            RegionTranslatable label = control.LabelRegion;
             for (i = GlobalProfile.AvailableLanguages.GetLength(0) - 1; i >= 0; i--)
             {
                 if (label.ContainsTranslationValue(GlobalProfile.AvailableLanguages[i].Abbr))
