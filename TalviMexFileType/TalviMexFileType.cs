@@ -26,8 +26,8 @@ namespace TalviMexFileType
             FileParsingContext parsingContext = new FileParsingContext(context.SessionProfile);
             parsingContext.FractionType = GlobalProfile.FractionsTypeNumeric;
 
-            int terminator = -1, selected = -1;
-            Guid id = Guid.Empty;
+            int regionOpen = -1, regionCurrent = -1;
+            Guid functionTypeOpen = Guid.Empty;
 
             OpenFile open = new OpenFile();
 
@@ -37,7 +37,7 @@ namespace TalviMexFileType
 			    {
                     reader.XmlResolver = null;
 				    reader.Read();
-				    if (!open.ReadRegionsOneByOne(reader, controls, context, parsingContext, ref terminator, ref selected, ref id, false))
+				    if (!open.ReadRegionsOneByOne(reader, controls, context, parsingContext, ref regionOpen, ref regionCurrent, ref functionTypeOpen, false))
 					    return false;
 			    }
             }
@@ -50,7 +50,7 @@ namespace TalviMexFileType
                     {
                         reader.XmlResolver = null;
                         reader.Read();
-                        if (!open.ReadRegionsOneByOne(reader, controls, context, parsingContext, ref terminator, ref selected, ref id, false))
+                        if (!open.ReadRegionsOneByOne(reader, controls, context, parsingContext, ref regionOpen, ref regionCurrent, ref functionTypeOpen, false))
                             return false;
                     }
                 }
