@@ -39,14 +39,14 @@ namespace TalviMexFileType
             return image;
         }
 
-        float ctrlSize = 1;
+        float dpiScale = 1;
 
         /// <summary>Parses the xml worksheet source.</summary>
         public bool ReadRegionsOneByOne(XmlTextReader reader, List<RegionBase> regions,
                                         FileContext context, FileParsingContext parsingContext,
                                         ref int regionOpen, ref int regionCurrent, ref Guid functionTypeOpen, bool fromStartArea)
         {
-            string rowType = "";
+            string elementName = "";
 
             while (reader.Read())
             {
@@ -76,14 +76,14 @@ namespace TalviMexFileType
                     string attrDpi = reader.GetAttribute("dpi");
                     if (!string.IsNullOrEmpty(attrDpi))
                         int.TryParse(attrDpi, out dpi);
-                    ctrlSize = (float)GlobalProfile.ScreenDpi / dpi;
+                    dpiScale = (float)GlobalProfile.ScreenDpi / dpi;
 
                     while (reader.Read())
                     {
                         reader.MoveToContent();
                         if (reader.NodeType == XmlNodeType.Element)
                         {
-                            rowType = reader.Name;
+                            elementName = reader.Name;
                         }
                         else
                         {
@@ -102,25 +102,25 @@ namespace TalviMexFileType
                             {                                
                                 if (reader.NodeType == XmlNodeType.Text)
                                 {
-                                    if (rowType.Equals("editable", StringComparison.InvariantCultureIgnoreCase))
+                                    if (elementName.Equals("editable", StringComparison.InvariantCultureIgnoreCase))
                                     {
                                         context.worksheetStatus = Convert.ToBoolean(reader.Value) ? WorksheetEditStatus.Editable : WorksheetEditStatus.Readonly;
                                     }
                                     else
                                     {
-                                        if (rowType.Equals("shortcut", StringComparison.InvariantCultureIgnoreCase))
+                                        if (elementName.Equals("shortcut", StringComparison.InvariantCultureIgnoreCase))
                                         {
                                             context.Shortcut = reader.Value;
                                         }
                                         else
                                         {
-                                            if (rowType.Equals("home", StringComparison.InvariantCultureIgnoreCase))
+                                            if (elementName.Equals("home", StringComparison.InvariantCultureIgnoreCase))
                                             {
                                                 context.homeFile = reader.Value;
                                             }
                                             else
                                             {
-                                                if (rowType.Equals("back", StringComparison.InvariantCultureIgnoreCase))
+                                                if (elementName.Equals("back", StringComparison.InvariantCultureIgnoreCase))
                                                 {
                                                     context.backFile = reader.Value;
                                                 }
@@ -131,14 +131,14 @@ namespace TalviMexFileType
                             }
                         }
 
-                        if (rowType == "identity" && reader.NodeType == XmlNodeType.Element)
+                        if (elementName == "identity" && reader.NodeType == XmlNodeType.Element)
                         {
                             while (reader.Read())
                             {
                                 reader.MoveToContent();
                                 if (reader.NodeType == XmlNodeType.Element)
                                 {
-                                    rowType = reader.Name;
+                                    elementName = reader.Name;
                                 }
                                 else
                                 {
@@ -150,13 +150,13 @@ namespace TalviMexFileType
                                     {
                                         if (reader.NodeType == XmlNodeType.Text)
                                         {
-                                            if (rowType == "id")
+                                            if (elementName == "id")
                                             {
                                                 context.Id = new Guid(reader.Value);
                                             }
                                             else
                                             {
-                                                if (rowType == "revision")
+                                                if (elementName == "revision")
                                                 {
                                                     context.Revision = Convert.ToInt32(reader.Value);
                                                 }
@@ -167,7 +167,7 @@ namespace TalviMexFileType
                             }
                         }
                         else
-                            if (rowType == "metadata" && reader.NodeType == XmlNodeType.Element)
+                            if (elementName == "metadata" && reader.NodeType == XmlNodeType.Element)
                             {
                                 string lang = reader.GetAttribute("lang");
                                 if (String.IsNullOrEmpty(lang))
@@ -180,7 +180,7 @@ namespace TalviMexFileType
                                     reader.MoveToContent();
                                     if (reader.NodeType == XmlNodeType.Element)
                                     {
-                                        rowType = reader.Name;
+                                        elementName = reader.Name;
                                     }
                                     else
                                     {
@@ -192,36 +192,36 @@ namespace TalviMexFileType
                                         {
                                             if (reader.NodeType == XmlNodeType.Text)
                                             {
-                                                if (rowType == "title")
+                                                if (elementName == "title")
                                                 {
                                                     wsHeader.Title = reader.Value;
                                                 }
                                                 else
                                                 {
-                                                    if (rowType == "author")
+                                                    if (elementName == "author")
                                                     {
                                                         wsHeader.Author = reader.Value;
                                                     }
                                                     else
                                                     {
-                                                        if (rowType == "translator")
+                                                        if (elementName == "translator")
                                                         {
                                                             wsHeader.Translator = reader.Value;
                                                         }
                                                         else {
-                                                            if (rowType == "description")
+                                                            if (elementName == "description")
                                                             {
                                                                 wsHeader.Description = reader.Value;
                                                             }
                                                             else
                                                             {
-                                                                if (rowType == "company")
+                                                                if (elementName == "company")
                                                                 {
                                                                     wsHeader.Company = reader.Value;
                                                                 }
                                                                 else
                                                                 {
-                                                                    if (rowType == "keywords")
+                                                                    if (elementName == "keywords")
                                                                     {
                                                                         wsHeader.Keywords = reader.Value;
                                                                     }
@@ -237,14 +237,14 @@ namespace TalviMexFileType
                                 context.MetaData.Add(wsHeader.LanguageAbbr, wsHeader);
                             }
                             else
-                                if (rowType == "calculation" && reader.NodeType == XmlNodeType.Element)
+                                if (elementName == "calculation" && reader.NodeType == XmlNodeType.Element)
                                 {
                                     while (reader.Read())
                                     {
                                         reader.MoveToContent();
                                         if (reader.NodeType == XmlNodeType.Element)
                                         {
-                                            rowType = reader.Name;
+                                            elementName = reader.Name;
                                         }
                                         else
                                         {
@@ -256,42 +256,42 @@ namespace TalviMexFileType
                                             {
                                                 if (reader.NodeType == XmlNodeType.Text)
                                                 {
-                                                    if (rowType == "functions")
+                                                    if (elementName == "functions")
                                                     {
                                                         int funtype=Convert.ToInt32(reader.Value);
                                                         functionTypeOpen = funtype == 0 ? GlobalProfile.namingEuro : GlobalProfile.namingWorld;
                                                     }
                                                     else
                                                     {
-                                                        if (rowType == "precision")
+                                                        if (elementName == "precision")
                                                         {
                                                             parsingContext.DecimalPlaces = Convert.ToInt32(reader.Value);
                                                         }
                                                         else
                                                         {
-                                                            if (rowType == "exponentialThreshold")
+                                                            if (elementName == "exponentialThreshold")
                                                             {
                                                                 parsingContext.ExponentialThreshold = Convert.ToInt32(reader.Value);
                                                             }
                                                             else
                                                             {
-                                                                if (rowType == "trailingZeros")
+                                                                if (elementName == "trailingZeros")
                                                                 {
                                                                     parsingContext.TrailingZeros = Convert.ToBoolean(reader.Value);
                                                                 }
                                                                 else
                                                                 {
-                                                                    if (rowType == "significantDigitsMode")
+                                                                    if (elementName == "significantDigitsMode")
                                                                     {
                                                                         parsingContext.SignificantDigitsMode = Convert.ToBoolean(reader.Value);
                                                                     }
                                                                     else
                                                                     {
-                                                                        if (rowType == "roundingMode")
+                                                                        if (elementName == "roundingMode")
                                                                         {
                                                                             parsingContext.Rounding = (MidpointRounding)Convert.ToInt32(reader.Value);
                                                                         }
-                                                                        else if (rowType == "fractions")
+                                                                        else if (elementName == "fractions")
                                                                         {
                                                                             switch (reader.Value)
                                                                             {
@@ -310,7 +310,7 @@ namespace TalviMexFileType
                                         }
                                     }
                                 } 
-                                else if (string.Equals(rowType, "pageModel", StringComparison.OrdinalIgnoreCase) && reader.NodeType == XmlNodeType.Element)
+                                else if (string.Equals(elementName, "pageModel", StringComparison.OrdinalIgnoreCase) && reader.NodeType == XmlNodeType.Element)
                                 {
                                     bool active = true;
                                     if (!string.IsNullOrEmpty(reader.GetAttribute("active")))
@@ -345,27 +345,27 @@ namespace TalviMexFileType
                                     {
                                         reader.MoveToContent();
                                         if (reader.NodeType == XmlNodeType.Element)
-                                            rowType = reader.Name;
+                                            elementName = reader.Name;
                                         else
                                             if (reader.NodeType == XmlNodeType.EndElement && string.Equals(reader.Name, "pageModel", StringComparison.InvariantCultureIgnoreCase))
                                                 break;
 
                                         if (reader.NodeType == XmlNodeType.Element)
                                         {
-                                            if (rowType.Equals("paper", StringComparison.InvariantCultureIgnoreCase))
+                                            if (elementName.Equals("paper", StringComparison.InvariantCultureIgnoreCase))
                                             {
                                                 context.PageModel.PaperId = Convert.ToInt32(reader.GetAttribute("id"));
                                                 context.PageModel.Orientation = (PageOrientation)Enum.Parse(typeof(PageOrientation), reader.GetAttribute("orientation"), true);
                                                 context.PageModel.Size = new System.Drawing.Size(Convert.ToInt32(reader.GetAttribute("width")), Convert.ToInt32(reader.GetAttribute("height")));
                                             }
-                                            else if (rowType.Equals("margins", StringComparison.InvariantCultureIgnoreCase))
+                                            else if (elementName.Equals("margins", StringComparison.InvariantCultureIgnoreCase))
                                             {
                                                 context.PageModel.Margins.Left = Convert.ToInt32(reader.GetAttribute("left"));
                                                 context.PageModel.Margins.Right = Convert.ToInt32(reader.GetAttribute("right"));
                                                 context.PageModel.Margins.Top = Convert.ToInt32(reader.GetAttribute("top"));
                                                 context.PageModel.Margins.Bottom = Convert.ToInt32(reader.GetAttribute("bottom"));
                                             }
-                                            else if (rowType.Equals("header", StringComparison.InvariantCultureIgnoreCase))
+                                            else if (elementName.Equals("header", StringComparison.InvariantCultureIgnoreCase))
                                             {
                                                 TextAlignment align;
                                                 if (!string.IsNullOrEmpty(reader.GetAttribute("alignment")))
@@ -381,7 +381,7 @@ namespace TalviMexFileType
 
                                                 context.PageModel.Header = new RunningTitle(reader.ReadElementContentAsString(), color, align);
                                             }
-                                            else if (rowType.Equals("footer", StringComparison.InvariantCultureIgnoreCase))
+                                            else if (elementName.Equals("footer", StringComparison.InvariantCultureIgnoreCase))
                                             {
                                                 TextAlignment align;
                                                 if (!string.IsNullOrEmpty(reader.GetAttribute("alignment")))
@@ -397,7 +397,7 @@ namespace TalviMexFileType
 
                                                 context.PageModel.Footer = new RunningTitle(reader.ReadElementContentAsString(), color, align);
                                             }
-                                            else if (rowType.Equals("image", StringComparison.InvariantCultureIgnoreCase))
+                                            else if (elementName.Equals("image", StringComparison.InvariantCultureIgnoreCase))
                                             {
                                                 BackgroundImageSize size = BackgroundImageSize.StretchPage;
                                                 if (!string.IsNullOrEmpty(reader.GetAttribute("size")))
@@ -405,13 +405,13 @@ namespace TalviMexFileType
                                                 int page = -1;
                                                 if (!string.IsNullOrEmpty(reader.GetAttribute("page")))
                                                     page = Int16.Parse(reader.GetAttribute("page"));
-                                                Bitmap temppic = ReadImage(reader);
-                                                context.PagesOptions.SetBackground(temppic, page - 1, size);
+                                                Bitmap image = ReadImage(reader);
+                                                context.PagesOptions.SetBackground(image, page - 1, size);
                                             }
                                         }
                                     }
                                 }
-                                else if (rowType == "dependencies" || rowType == "dependences")
+                                else if (elementName == "dependencies" || elementName == "dependences")
                                 {
                                     if (reader.NodeType == XmlNodeType.Element)
                                     {
@@ -479,8 +479,8 @@ namespace TalviMexFileType
                     int colorFore = 0, colorBack = 0;
                     bool border = false;
                     List<RegionBase.RegionMetaData> metaData = new List<RegionBase.RegionMetaData>();
-                    left = (int)Math.Round((float)Convert.ToInt32(reader.GetAttribute("left")) * ctrlSize / GlobalProfile.CanvasGridSize) * GlobalProfile.CanvasGridSize;
-                    top = (int)Math.Round((float)Convert.ToInt32(reader.GetAttribute("top")) * ctrlSize / GlobalProfile.CanvasGridSize) * GlobalProfile.CanvasGridSize;
+                    left = (int)Math.Round((float)Convert.ToInt32(reader.GetAttribute("left")) * dpiScale / GlobalProfile.CanvasGridSize) * GlobalProfile.CanvasGridSize;
+                    top = (int)Math.Round((float)Convert.ToInt32(reader.GetAttribute("top")) * dpiScale / GlobalProfile.CanvasGridSize) * GlobalProfile.CanvasGridSize;
 
                     if (!string.IsNullOrEmpty(reader.GetAttribute("font-size")))
                         fontSize = Convert.ToSingle(reader.GetAttribute("font-size").Replace(GlobalProfile.DecimalSymbolStandard, GlobalProfile.DecimalSymbolSystem));
@@ -508,11 +508,11 @@ namespace TalviMexFileType
                     }
 
                     if (!string.IsNullOrEmpty(reader.GetAttribute("width")))
-                        width = (int)Math.Round((float)Convert.ToInt32(reader.GetAttribute("width")) * ctrlSize);
+                        width = (int)Math.Round((float)Convert.ToInt32(reader.GetAttribute("width")) * dpiScale);
                     else
                         width = 0;
 
-                    height = (int)Math.Round((float)Convert.ToInt32(reader.GetAttribute("height")) * ctrlSize);
+                    height = (int)Math.Round((float)Convert.ToInt32(reader.GetAttribute("height")) * dpiScale);
 
                     string attrOldBorder = reader.GetAttribute("border");
                     if (!string.IsNullOrEmpty(attrOldBorder))
@@ -565,20 +565,20 @@ namespace TalviMexFileType
                             if (reader.NodeType == XmlNodeType.Element && reader.Name.ToLower() == "area")
                             {
                                 // we add the area top region
-                                AreaRegion regTmp = new AreaRegion(context.SessionProfile);
-                                regTmp.ResetColors(Color.FromArgb(colorFore), Color.FromArgb(colorBack));
-                                regTmp.FontHeight = fontSize;
-                                regTmp.Size = new System.Drawing.Size(context.WorksheetSize.Width, GlobalProfile.ScreenFactorAccept(17));
-                                regTmp.Border = border;
+                                AreaRegion area = new AreaRegion(context.SessionProfile);
+                                area.ResetColors(Color.FromArgb(colorFore), Color.FromArgb(colorBack));
+                                area.FontHeight = fontSize;
+                                area.Size = new System.Drawing.Size(context.WorksheetSize.Width, GlobalProfile.ScreenFactorAccept(17));
+                                area.Border = border;
                                 bool isProtected = false;
                                 if (reader.GetAttribute("single") == "true")
                                 {
                                     if (!string.IsNullOrEmpty(reader.GetAttribute("name")))
                                     {
-                                        regTmp.Label = reader.GetAttribute("name");
+                                        area.Label = reader.GetAttribute("name");
                                     }
-                                    regTmp.Collapse(true);
-                                    regTmp.Single = true;
+                                    area.Collapse(true);
+                                    area.Single = true;
                                 }
                                 else
                                 {
@@ -586,11 +586,11 @@ namespace TalviMexFileType
                                     {
                                         if (!string.IsNullOrEmpty(reader.GetAttribute("name")))
                                         {
-                                            regTmp.Label = reader.GetAttribute("name");
+                                            area.Label = reader.GetAttribute("name");
                                         }
                                         if (!string.IsNullOrEmpty(reader.GetAttribute("evaluate")))
                                         {
-                                            regTmp.Evaluable = Convert.ToBoolean(reader.GetAttribute("evaluate"));
+                                            area.Evaluable = Convert.ToBoolean(reader.GetAttribute("evaluate"));
                                         }
                                         if (!string.IsNullOrEmpty(reader.GetAttribute("protected")))
                                         {
@@ -608,21 +608,21 @@ namespace TalviMexFileType
                                                 collapsed = Convert.ToBoolean(reader.GetAttribute("collapsed"));
                                             }
                                         }
-                                        regTmp.Collapse(collapsed);
-                                        regTmp.Top = true;
+                                        area.Collapse(collapsed);
+                                        area.Top = true;
                                     }
                                 }
-                                regTmp.Location = new System.Drawing.Point(0, top);
-                                regTmp.MetaData = metaData;
+                                area.Location = new System.Drawing.Point(0, top);
+                                area.MetaData = metaData;
 
-                                regions.Add(regTmp); // we add the top region to the worksheet
+                                regions.Add(area); // we add the top region to the worksheet
                                 regionCurrent = regions.Count - 1;
 
                                 if (reader.GetAttribute("single") != "true")
                                 {
                                     if (reader.GetAttribute("terminator") == "true")
                                     {
-                                        regTmp.Invalidate();
+                                        area.Invalidate();
                                         if (fromStartArea)
                                         {
                                             return true;
@@ -630,7 +630,7 @@ namespace TalviMexFileType
                                     }
                                     else
                                     {
-                                        RetrieveAreaTitles(reader, regTmp, parsingContext, reader.Name, context.outside);
+                                        RetrieveAreaTitles(reader, area, parsingContext, reader.Name, context.outside);
                                         if (!isProtected)
                                         {
                                             if (!ReadRegionsOneByOne(reader, regions, context, parsingContext,
@@ -642,26 +642,26 @@ namespace TalviMexFileType
                                         else
                                         {
                                             reader.Read();
-                                            byte[] b = Convert.FromBase64String(reader.Value);
+                                            byte[] archiveBytes = Convert.FromBase64String(reader.Value);
                                             using (MemoryStream ms = new MemoryStream())
                                             {
-                                                ms.Write(b, 0, b.Length);
+                                                ms.Write(archiveBytes, 0, archiveBytes.Length);
                                                 ms.Flush();
                                                 ms.Position = 0;
 
-                                                using (Archiver za = Archiver.Open(ms, FileAccess.Read))
+                                                using (Archiver archiver = Archiver.Open(ms, FileAccess.Read))
                                                 {
-                                                    Archiver.FileEntry fe = za.ReadCentralDir()[0];
-                                                    regTmp.Password = fe.FileName;
-                                                    using (MemoryStream zip = za.ExtractFile(fe))
+                                                    Archiver.FileEntry entry = archiver.ReadCentralDir()[0];
+                                                    area.Password = entry.FileName;
+                                                    using (MemoryStream content = archiver.ExtractFile(entry))
                                                     {
-                                                        zip.Flush();
-                                                        zip.Position = 0;
+                                                        content.Flush();
+                                                        content.Position = 0;
 
-                                                        using (XmlTextReader read = new XmlTextReader(zip))
+                                                        using (XmlTextReader innerReader = new XmlTextReader(content))
                                                         {
-                                                            read.XmlResolver = null;
-                                                            if (!ReadRegionsOneByOne(read, regions, context, parsingContext,
+                                                            innerReader.XmlResolver = null;
+                                                            if (!ReadRegionsOneByOne(innerReader, regions, context, parsingContext,
                                                                        ref regionOpen, ref regionCurrent, ref functionTypeOpen, true))
                                                             {
                                                                 return false;
@@ -676,7 +676,7 @@ namespace TalviMexFileType
                                 }
                                 else // valid for zero length area
                                 {
-                                    RetrieveAreaTitles(reader, regTmp, parsingContext, reader.Name, context.outside);
+                                    RetrieveAreaTitles(reader, area, parsingContext, reader.Name, context.outside);
                                 }
                             }
                             else // if the region is a scripted tag
@@ -684,11 +684,11 @@ namespace TalviMexFileType
                                 {
                                     bool isCustomRegion = false;
                                     // we check all the formula plugins
-                                    foreach (PluginInfo pi in Worksheet.CustomRegionPlugins)
+                                    foreach (PluginInfo pluginInfo in Worksheet.CustomRegionPlugins)
                                     {
-                                        if (pi.Enabled)
+                                        if (pluginInfo.Enabled)
                                         {
-                                            IPluginCustomRegion plugin = (IPluginCustomRegion)pi.Plugin;
+                                            IPluginCustomRegion plugin = (IPluginCustomRegion)pluginInfo.Plugin;
 
                                             if (plugin.TagName == reader.Name)
                                             {
@@ -841,7 +841,7 @@ namespace TalviMexFileType
             }
         }
 
-        private string GetNormilizedName(string value, bool str, bool unit, FileContext context, FileParsingContext parsingContext)
+        private string GetNormalizedName(string value, bool str, bool unit, FileContext context, FileParsingContext parsingContext)
         {
             string result = value;
             if (!str)
@@ -990,7 +990,7 @@ namespace TalviMexFileType
                     {
                         case "operand":
                             {
-                                string value = GetNormilizedName(reader.Value, itemTypeString, itemTypeUnit, context, parsingContext);
+                                string value = GetNormalizedName(reader.Value, itemTypeString, itemTypeUnit, context, parsingContext);
                                 tempTerms.Add(new Term(value, TermType.Operand, 0));
                                 continue;
                             }
@@ -1015,9 +1015,8 @@ namespace TalviMexFileType
                             }
                         case "function":
                             {
-                                string value = GetNormilizedName(reader.Value, itemTypeString, itemTypeUnit, context, parsingContext);
-                                Term funct = new Term( value, TermType.Function, itemArgs);
-                                tempTerms.Add(funct);
+                                string value = GetNormalizedName(reader.Value, itemTypeString, itemTypeUnit, context, parsingContext);
+                                tempTerms.Add(new Term(value, TermType.Function, itemArgs));
                                 continue;
                             }
                         case "bracket":
