@@ -9,12 +9,12 @@ namespace TalviMex.Control
 {
     public class TextRegion : RegionTranslatable, IRegionFormatable, IRegionWithEditableText
 	{
-		private int carriageReturnHeigth, emphasize, spaceAndTab, Vert, Hor, LC, tw, X, Y;
+		private int textBrushIndex, emphasize, backBrushIndex, Vert, Hor, caretPenIndex, tw, X, Y;
 		private bool isclicked;		
 		private string text, fontName;
 		private bool bold, italic, underline;
 
-		private Point[] wor;
+		private Point[] wordPositions;
 		private int[] sl;
 		public int[] sel;
 		public int watch;
@@ -143,9 +143,9 @@ namespace TalviMex.Control
 		private void Init()
 		{
 			this.emphasize = 0;
-			this.spaceAndTab = 1; 
-			this.carriageReturnHeigth = 0;
-			this.LC = 0;
+			this.backBrushIndex = 1; 
+			this.textBrushIndex = 0;
+			this.caretPenIndex = 0;
 			this.cur = Point.Empty;
 			isclicked = false;
 			watch = 0;
@@ -489,36 +489,36 @@ namespace TalviMex.Control
 			{
 				this.PrePainter();
 			}
-			this.LC = 0;
+			this.caretPenIndex = 0;
 			for (int i = 0; i < this.words.Length; i++)
 			{
 				if (this.selected[i] && base.Focused)
 				{
-					this.LC = this.emphasize;
+					this.caretPenIndex = this.emphasize;
 					this.emphasize = 1;
-					this.spaceAndTab = 2;
-					this.carriageReturnHeigth = 3;
+					this.backBrushIndex = 2;
+					this.textBrushIndex = 3;
 					SizeF spaceSize = e.Graphics.MeasureString(" ", this.Font);
 					SizeF wordSize = (this.words[i].Length > 0) ? e.Graphics.MeasureString(this.words[i], this.Font) : spaceSize;
 					if (this.words.Length - 1 > i && this.words[i + 1] != "\r")
 					{
 						wordSize.Width += spaceSize.Width;
 					}
-					e.Graphics.FillRectangle(this.brush[this.spaceAndTab], e.ClipRectangle.X + this.wor[i].X, e.ClipRectangle.Y + this.wor[i].Y, (int)wordSize.Width, (int)wordSize.Height);
+					e.Graphics.FillRectangle(this.brush[this.backBrushIndex], e.ClipRectangle.X + this.wordPositions[i].X, e.ClipRectangle.Y + this.wordPositions[i].Y, (int)wordSize.Width, (int)wordSize.Height);
 				}
 				if (this.Underline || !string.IsNullOrEmpty(this.Link))
 				{
 					int underscoreWidth = (int)e.Graphics.MeasureString("_", this.Font).Width;
-					if (this.wor[i].X - underscoreWidth >= 0)
+					if (this.wordPositions[i].X - underscoreWidth >= 0)
 					{
-						e.Graphics.DrawString("_", this.Font, this.brush[this.carriageReturnHeigth], e.ClipRectangle.X + this.wor[i].X - underscoreWidth, e.ClipRectangle.Y + this.wor[i].Y);
-						e.Graphics.DrawString("_", this.Font, this.brush[this.carriageReturnHeigth], e.ClipRectangle.X + this.wor[i].X - underscoreWidth / 2, e.ClipRectangle.Y + this.wor[i].Y);
+						e.Graphics.DrawString("_", this.Font, this.brush[this.textBrushIndex], e.ClipRectangle.X + this.wordPositions[i].X - underscoreWidth, e.ClipRectangle.Y + this.wordPositions[i].Y);
+						e.Graphics.DrawString("_", this.Font, this.brush[this.textBrushIndex], e.ClipRectangle.X + this.wordPositions[i].X - underscoreWidth / 2, e.ClipRectangle.Y + this.wordPositions[i].Y);
 					}
 				}
-				e.Graphics.DrawString(this.words[i].ToString(), this.Font, this.brush[this.carriageReturnHeigth], e.ClipRectangle.X + this.wor[i].X, e.ClipRectangle.Y + this.wor[i].Y);
+				e.Graphics.DrawString(this.words[i].ToString(), this.Font, this.brush[this.textBrushIndex], e.ClipRectangle.X + this.wordPositions[i].X, e.ClipRectangle.Y + this.wordPositions[i].Y);
 				this.emphasize = 0;
-				this.spaceAndTab = 1;
-				this.carriageReturnHeigth = 0;
+				this.backBrushIndex = 1;
+				this.textBrushIndex = 0;
 			}
 			if (this.watch >= 0 && base.Focused)
 			{
@@ -526,7 +526,7 @@ namespace TalviMex.Control
 				{
 					this.emphasize = 1;
 				}
-                e.Graphics.DrawLine(this.pen[this.LC], e.ClipRectangle.X + this.cur.X, e.ClipRectangle.Y + this.cur.Y, e.ClipRectangle.X + this.cur.X, e.ClipRectangle.Y + this.cur.Y + this.Vert - 1);
+                e.Graphics.DrawLine(this.pen[this.caretPenIndex], e.ClipRectangle.X + this.cur.X, e.ClipRectangle.Y + this.cur.Y, e.ClipRectangle.X + this.cur.X, e.ClipRectangle.Y + this.cur.Y + this.Vert - 1);
 			}
 		}
         public override void PrePainter()
@@ -542,7 +542,7 @@ namespace TalviMex.Control
         private void PrePainter(Graphics g)
         {
             this.words = this.text.Replace("\r", " \r ").Split(' ');
-            this.wor = new Point[this.words.Length];
+            this.wordPositions = new Point[this.words.Length];
             this.selected = new bool[this.words.Length];
             this.cur = Point.Empty;
             int selStart = System.Math.Min(this.sel[0], this.sel[1]), selEnd = System.Math.Max(this.sel[0], this.sel[1]);
@@ -550,7 +550,7 @@ namespace TalviMex.Control
             int x = 0, y = 0, width = 0, start = 0;
             for (int i = 0; i < this.words.Length; i++)
             {
-                this.wor[i] = new Point(x, y);
+                this.wordPositions[i] = new Point(x, y);
                 if (this.words[i] == "\r")
                 {
                     this.selected[i] = selStart != -1 && selStart < start && start - 1 < selEnd;
