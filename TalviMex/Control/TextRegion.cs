@@ -9,13 +9,13 @@ namespace TalviMex.Control
 {
     public class TextRegion : RegionTranslatable, IRegionFormatable, IRegionWithEditableText
 	{
-		private int textBrushIndex, emphasize, backBrushIndex, Vert, Hor, caretPenIndex, tw, X, Y;
+		private int textBrushIndex, emphasize, backBrushIndex, Vert, Hor, caretPenIndex, anchorIndex, mouseDownX, mouseDownY;
 		private bool isclicked;		
 		private string text, fontName;
 		private bool bold, italic, underline;
 
 		private Point[] wordPositions;
-		private int[] sl;
+		private int[] lastSelection;
 		public int[] sel;
 		public int watch;
 
@@ -150,7 +150,7 @@ namespace TalviMex.Control
 			isclicked = false;
 			watch = 0;
 			sel = new int[] {-1, -1};
-			sl = new int[] {-1, -1};
+			lastSelection = new int[] {-1, -1};
 			this.g = Graphics.FromImage(BitmapUtility.CreateBitmap(1, 1));
 			this.Vert = (int)g.MeasureString("Х", this.Font).Height;
 			this.Hor = (int)g.MeasureString(" ", this.Font).Width + 1;
@@ -158,13 +158,13 @@ namespace TalviMex.Control
 		public override void OnMouseMove(MouseEventArgs e)
 		{
 			if (isclicked)
-				if (e.X < X - 2 || e.X > X + 2 || e.Y < Y - 2 || e.Y > Y + 2)
+				if (e.X < mouseDownX - 2 || e.X > mouseDownX + 2 || e.Y < mouseDownY - 2 || e.Y > mouseDownY + 2)
 			{
 				this.watch = this.MousePlace(e.X, e.Y);
-				if (this.watch < tw)
+				if (this.watch < anchorIndex)
 				{
 					this.sel[0] = this.watch;
-					this.sel[1] = tw;
+					this.sel[1] = anchorIndex;
 					while(this.sel[0] > 0)
 						if (!char.IsLetterOrDigit(Text[this.sel[0] - 1]))
 							break;
@@ -173,7 +173,7 @@ namespace TalviMex.Control
 				}
 				else
 				{
-					this.sel[0] = tw;
+					this.sel[0] = anchorIndex;
 					this.sel[1] = this.watch;
 				}
 				while(this.sel[1] < Text.Length)
@@ -182,10 +182,10 @@ namespace TalviMex.Control
 					if (!char.IsLetterOrDigit(Text[this.sel[1] - 1]))
 						break;
 				}
-				if (this.sl[0] == this.sel[0] && this.sl[1] == this.sel[1])
+				if (this.lastSelection[0] == this.sel[0] && this.lastSelection[1] == this.sel[1])
 					return;
-				this.sl[0] = this.sel[0];
-				this.sl[1] = this.sel[1];
+				this.lastSelection[0] = this.sel[0];
+				this.lastSelection[1] = this.sel[1];
 				this.PrePainter();
 				Invalidate();
 			}
@@ -196,29 +196,29 @@ namespace TalviMex.Control
 			if (sel[0] != -1 || sel[1] != -1)
 				selectionChanged = true;
 			this.isclicked = true;
-			this.sel[0] = this.sel[1] = this.sl[0] = this.sl[1] = -1;
-			this.X = e.X;
-			this.Y = e.Y;
-			this.tw = this.MousePlace(e.X, e.Y);
+			this.sel[0] = this.sel[1] = this.lastSelection[0] = this.lastSelection[1] = -1;
+			this.mouseDownX = e.X;
+			this.mouseDownY = e.Y;
+			this.anchorIndex = this.MousePlace(e.X, e.Y);
 			if (this.dblclick.Enabled && this.watch >= 0)
-				if (this.tw == this.watch)
+				if (this.anchorIndex == this.watch)
 			{
 				selectionChanged = true;
 				dblclick.Enabled = false;
-				this.sel = new int[] {tw, tw};
+				this.sel = new int[] {anchorIndex, anchorIndex};
 				while(sel[1] < Text.Length)
 				{
 					sel[1]++;
 					if (!char.IsLetterOrDigit(Text[sel[1] - 1]))
 						break;
 				}
-				this.sl[0] = this.sel[0];
-				this.sl[1] = this.sel[1];
+				this.lastSelection[0] = this.sel[0];
+				this.lastSelection[1] = this.sel[1];
 			}
 			this.dblclick.Enabled = true;
-			if (this.watch != this.tw || selectionChanged)
+			if (this.watch != this.anchorIndex || selectionChanged)
 			{
-				this.watch = this.tw;
+				this.watch = this.anchorIndex;
 				this.PrePainter();
 				Invalidate();
 			}
@@ -294,12 +294,12 @@ namespace TalviMex.Control
 			value = this.StringModifier(value);
 			if (value == "DELETE" || value == "\b" || value == "BACK" || value == "CUT")
 			{
-				if (this.sl[0] != -1 && this.sl[1] != -1 && this.sl[0] != this.sl[1])
+				if (this.lastSelection[0] != -1 && this.lastSelection[1] != -1 && this.lastSelection[0] != this.lastSelection[1])
 				{
 					if (this.Text.Length > 0)
 					{
-						int length = this.sl[1] - this.sl[0];
-						this.watch = ((this.sl[0] >= 0) ? this.sl[0] : 0);
+						int length = this.lastSelection[1] - this.lastSelection[0];
+						this.watch = ((this.lastSelection[0] >= 0) ? this.lastSelection[0] : 0);
 						this.Text = this.Text.Remove(this.watch, length);
 					}
 				}
@@ -444,22 +444,22 @@ namespace TalviMex.Control
 			}
 			else
 			{
-				if (this.sl[0] != -1 && this.sl[1] != -1 && this.sl[0] != this.sl[1])
+				if (this.lastSelection[0] != -1 && this.lastSelection[1] != -1 && this.lastSelection[0] != this.lastSelection[1])
 				{
-					int removeLength = this.sl[1] - this.sl[0];
-					this.Text = this.Text.Remove((this.sl[0] >= 0) ? this.sl[0] : 0, removeLength);
-					this.watch = this.sl[0];
+					int removeLength = this.lastSelection[1] - this.lastSelection[0];
+					this.Text = this.Text.Remove((this.lastSelection[0] >= 0) ? this.lastSelection[0] : 0, removeLength);
+					this.watch = this.lastSelection[0];
 				}
 				this.Text = this.Text.Insert((this.watch < 0) ? 0 : this.watch, value);
 				this.watch += value.Length;
 			}
-			this.tw = this.watch;
+			this.anchorIndex = this.watch;
 			if (value != "SLEFT" && value != "SRIGHT" && value != "SELECTALL")
 			{
 				this.sel[0] = (this.sel[1] = -1);
 			}
-			this.sl[0] = this.sel[0];
-			this.sl[1] = this.sel[1];
+			this.lastSelection[0] = this.sel[0];
+			this.lastSelection[1] = this.sel[1];
 		}
 		private string GetSelectedItems()
 		{
