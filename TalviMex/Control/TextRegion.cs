@@ -9,7 +9,7 @@ namespace TalviMex.Control
 {
     public class TextRegion : RegionTranslatable, IRegionFormatable, IRegionWithEditableText
 	{
-		private int textBrushIndex, emphasize, backBrushIndex, Vert, Hor, caretPenIndex, anchorIndex, mouseDownX, mouseDownY;
+		private int textBrushIndex, emphasize, backBrushIndex, lineHeight, wordSpacing, caretPenIndex, anchorIndex, mouseDownX, mouseDownY;
 		private bool isclicked;		
 		private string text, fontName;
 		private bool bold, italic, underline;
@@ -152,8 +152,8 @@ namespace TalviMex.Control
 			sel = new int[] {-1, -1};
 			lastSelection = new int[] {-1, -1};
 			this.g = Graphics.FromImage(BitmapUtility.CreateBitmap(1, 1));
-			this.Vert = (int)g.MeasureString("Х", this.Font).Height;
-			this.Hor = (int)g.MeasureString(" ", this.Font).Width + 1;
+			this.lineHeight = (int)g.MeasureString("Х", this.Font).Height;
+			this.wordSpacing = (int)g.MeasureString(" ", this.Font).Width + 1;
 		}
 		public override void OnMouseMove(MouseEventArgs e)
 		{
@@ -246,18 +246,18 @@ namespace TalviMex.Control
 				if (tokens[i] == "\r")
 				{
 					point.X = 0;
-					point.Y += this.Vert;
+					point.Y += this.lineHeight;
 				}
 				else
 				{
 					SizeF tokenSize = this.g.MeasureString(tokens[i].ToString(), this.Font);
-					if (y >= point.Y && y <= point.Y + this.Vert && x >= point.X - (this.Hor + 1) * 3 / 2 && x <= point.X + tokenSize.Width + (float)((this.Hor + 1) / 2))
+					if (y >= point.Y && y <= point.Y + this.lineHeight && x >= point.X - (this.wordSpacing + 1) * 3 / 2 && x <= point.X + tokenSize.Width + (this.wordSpacing + 1) / 2)
 					{
 						bool found = false;
 						for (int j = 0; j <= tokens[i].Length; j++)
 						{
 							int offset = (j > 0) ? ((int)this.g.MeasureString(tokens[i].Substring(0, j), this.Font).Width) : 0;
-							if (x >= point.X + offset - (this.Hor + 1) * 3 / 2 && x <= point.X + offset + (this.Hor + 1) / 2)
+							if (x >= point.X + offset - (this.wordSpacing + 1) * 3 / 2 && x <= point.X + offset + (this.wordSpacing + 1) / 2)
 							{
 								position = tokenStart + j;
 								found = true;
@@ -273,12 +273,12 @@ namespace TalviMex.Control
 					}
 					else
 					{
-						if (y >= point.Y && y <= point.Y + this.Vert)
+						if (y >= point.Y && y <= point.Y + this.lineHeight)
 						{
 							position = tokenStart + tokens[i].Length;
 						}
 						point.X += (int)tokenSize.Width;
-						point.X += this.Hor;
+						point.X += this.wordSpacing;
 						tokenStart += tokens[i].Length + 1;
 					}
 				}
@@ -526,7 +526,7 @@ namespace TalviMex.Control
 				{
 					this.emphasize = 1;
 				}
-                e.Graphics.DrawLine(this.pen[this.caretPenIndex], e.ClipRectangle.X + this.cur.X, e.ClipRectangle.Y + this.cur.Y, e.ClipRectangle.X + this.cur.X, e.ClipRectangle.Y + this.cur.Y + this.Vert - 1);
+                e.Graphics.DrawLine(this.pen[this.caretPenIndex], e.ClipRectangle.X + this.cur.X, e.ClipRectangle.Y + this.cur.Y, e.ClipRectangle.X + this.cur.X, e.ClipRectangle.Y + this.cur.Y + this.lineHeight - 1);
 			}
 		}
         public override void PrePainter()
@@ -555,7 +555,7 @@ namespace TalviMex.Control
                 {
                     this.selected[i] = selStart != -1 && selStart < start && start - 1 < selEnd;
                     x = 0;
-                    y += this.Vert;
+                    y += this.lineHeight;
                     continue;
                 }
                 this.selected[i] = selStart != -1 && selStart < start + System.Math.Max(this.words[i].Length, 1) && start < selEnd;
@@ -564,11 +564,11 @@ namespace TalviMex.Control
                     this.cur = new Point(x + (this.watch > start ? (int)g.MeasureString(this.words[i].Substring(0, this.watch - start), this.Font).Width : 0), y);
                     caretFound = true;
                 }
-                x += (int)g.MeasureString(this.words[i], this.Font).Width + this.Hor;
+                x += (int)g.MeasureString(this.words[i], this.Font).Width + this.wordSpacing;
                 width = System.Math.Max(width, x);
                 start += this.words[i].Length + 1;
             }
-            this.Size = new Size(System.Math.Max(width, this.Hor) + this.Hor, y + this.Vert + 2);
+            this.Size = new Size(System.Math.Max(width, this.wordSpacing) + this.wordSpacing, y + this.lineHeight + 2);
         }
 
 
