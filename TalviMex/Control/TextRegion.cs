@@ -250,7 +250,7 @@ namespace TalviMex.Control
 				}
 				else
 				{
-					SizeF tokenSize = this.g.MeasureString(tokens[i].ToString(), this.Font);
+					SizeF tokenSize = this.g.MeasureString(tokens[i], this.Font);
 					if (y >= point.Y && y <= point.Y + this.lineHeight && x >= point.X - (this.wordSpacing + 1) * 3 / 2 && x <= point.X + tokenSize.Width + (this.wordSpacing + 1) / 2)
 					{
 						bool found = false;
@@ -515,7 +515,7 @@ namespace TalviMex.Control
 						e.Graphics.DrawString("_", this.Font, this.brush[this.textBrushIndex], e.ClipRectangle.X + this.wordPositions[i].X - underscoreWidth / 2, e.ClipRectangle.Y + this.wordPositions[i].Y);
 					}
 				}
-				e.Graphics.DrawString(this.words[i].ToString(), this.Font, this.brush[this.textBrushIndex], e.ClipRectangle.X + this.wordPositions[i].X, e.ClipRectangle.Y + this.wordPositions[i].Y);
+				e.Graphics.DrawString(this.words[i], this.Font, this.brush[this.textBrushIndex], e.ClipRectangle.X + this.wordPositions[i].X, e.ClipRectangle.Y + this.wordPositions[i].Y);
 				this.emphasize = 0;
 				this.backBrushIndex = 1;
 				this.textBrushIndex = 0;
@@ -608,12 +608,12 @@ namespace TalviMex.Control
 
                 if (!string.IsNullOrEmpty(this.FontName) && !this.FontName.Equals("Courier New", StringComparison.CurrentCultureIgnoreCase))
                 {
-                    writer.WriteAttributeString("fontName", this.FontName.ToString());
+                    writer.WriteAttributeString("fontName", this.FontName);
                 }
             }
             if (!string.IsNullOrEmpty(this.Link))
 			{
-                writer.WriteAttributeString("href", this.Link.ToString());
+                writer.WriteAttributeString("href", this.Link);
 			}
             writer.WriteString(this.GetTranslationValue(parsingContext.Language).ToString());            
             writer.WriteEndElement();
