@@ -55,20 +55,20 @@ namespace TalviMex.Control
             args.CurrentRegion = textRegion;
         }
 
-        private RegionBase InsertTextFromFile(SessionProfile sessionProfile, string args)
+        private RegionBase InsertTextFromFile(SessionProfile sessionProfile, string path)
         {
             TextRegion textRegion = new TextRegion(sessionProfile);
             try
             {
-                using (FileStream fs = new FileStream(args, FileMode.Open, FileAccess.Read))
+                using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read))
                 {
-                    byte[] bytef = new byte[fs.Length];
+                    byte[] buffer = new byte[fs.Length];
                     UTF8Encoding utf8 = new UTF8Encoding(true);
                     string strText = string.Empty;
                     int count;
-                    while ((count = fs.Read(bytef, 0, bytef.Length)) > 0)
+                    while ((count = fs.Read(buffer, 0, buffer.Length)) > 0)
                     {
-                        strText += utf8.GetString(bytef, 0, count);
+                        strText += utf8.GetString(buffer, 0, count);
                     }
                     textRegion.Text = strText;
                 }
