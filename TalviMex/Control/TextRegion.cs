@@ -9,13 +9,13 @@ namespace TalviMex.Control
 {
     public class TextRegion : RegionTranslatable, IRegionFormatable, IRegionWithEditableText
 	{
-		private int carriageReturnHeigth, emphasize, spaceAndTab, Vert, Hor, LC, tw, X, Y;
+		private int textBrushIndex, emphasize, backBrushIndex, lineHeight, wordSpacing, caretPenIndex, anchorIndex, mouseDownX, mouseDownY;
 		private bool isclicked;		
 		private string text, fontName;
 		private bool bold, italic, underline;
 
-		private Point[] wor;
-		private int[] sl;
+		private Point[] wordPositions;
+		private int[] lastSelection;
 		public int[] sel;
 		public int watch;
 
@@ -143,28 +143,28 @@ namespace TalviMex.Control
 		private void Init()
 		{
 			this.emphasize = 0;
-			this.spaceAndTab = 1; 
-			this.carriageReturnHeigth = 0;
-			this.LC = 0;
+			this.backBrushIndex = 1; 
+			this.textBrushIndex = 0;
+			this.caretPenIndex = 0;
 			this.cur = Point.Empty;
 			isclicked = false;
 			watch = 0;
 			sel = new int[] {-1, -1};
-			sl = new int[] {-1, -1};
+			lastSelection = new int[] {-1, -1};
 			this.g = Graphics.FromImage(BitmapUtility.CreateBitmap(1, 1));
-			this.Vert = (int)g.MeasureString("Х", this.Font).Height;
-			this.Hor = (int)g.MeasureString(" ", this.Font).Width + 1;
+			this.lineHeight = (int)g.MeasureString("Х", this.Font).Height;
+			this.wordSpacing = (int)g.MeasureString(" ", this.Font).Width + 1;
 		}
 		public override void OnMouseMove(MouseEventArgs e)
 		{
 			if (isclicked)
-				if (e.X < X - 2 || e.X > X + 2 || e.Y < Y - 2 || e.Y > Y + 2)
+				if (e.X < mouseDownX - 2 || e.X > mouseDownX + 2 || e.Y < mouseDownY - 2 || e.Y > mouseDownY + 2)
 			{
 				this.watch = this.MousePlace(e.X, e.Y);
-				if (this.watch < tw)
+				if (this.watch < anchorIndex)
 				{
 					this.sel[0] = this.watch;
-					this.sel[1] = tw;
+					this.sel[1] = anchorIndex;
 					while(this.sel[0] > 0)
 						if (!char.IsLetterOrDigit(Text[this.sel[0] - 1]))
 							break;
@@ -173,7 +173,7 @@ namespace TalviMex.Control
 				}
 				else
 				{
-					this.sel[0] = tw;
+					this.sel[0] = anchorIndex;
 					this.sel[1] = this.watch;
 				}
 				while(this.sel[1] < Text.Length)
@@ -182,10 +182,10 @@ namespace TalviMex.Control
 					if (!char.IsLetterOrDigit(Text[this.sel[1] - 1]))
 						break;
 				}
-				if (this.sl[0] == this.sel[0] && this.sl[1] == this.sel[1])
+				if (this.lastSelection[0] == this.sel[0] && this.lastSelection[1] == this.sel[1])
 					return;
-				this.sl[0] = this.sel[0];
-				this.sl[1] = this.sel[1];
+				this.lastSelection[0] = this.sel[0];
+				this.lastSelection[1] = this.sel[1];
 				this.PrePainter();
 				Invalidate();
 			}
@@ -196,29 +196,29 @@ namespace TalviMex.Control
 			if (sel[0] != -1 || sel[1] != -1)
 				selectionChanged = true;
 			this.isclicked = true;
-			this.sel[0] = this.sel[1] = this.sl[0] = this.sl[1] = -1;
-			this.X = e.X;
-			this.Y = e.Y;
-			this.tw = this.MousePlace(e.X, e.Y);
+			this.sel[0] = this.sel[1] = this.lastSelection[0] = this.lastSelection[1] = -1;
+			this.mouseDownX = e.X;
+			this.mouseDownY = e.Y;
+			this.anchorIndex = this.MousePlace(e.X, e.Y);
 			if (this.dblclick.Enabled && this.watch >= 0)
-				if (this.tw == this.watch)
+				if (this.anchorIndex == this.watch)
 			{
 				selectionChanged = true;
 				dblclick.Enabled = false;
-				this.sel = new int[] {tw, tw};
+				this.sel = new int[] {anchorIndex, anchorIndex};
 				while(sel[1] < Text.Length)
 				{
 					sel[1]++;
 					if (!char.IsLetterOrDigit(Text[sel[1] - 1]))
 						break;
 				}
-				this.sl[0] = this.sel[0];
-				this.sl[1] = this.sel[1];
+				this.lastSelection[0] = this.sel[0];
+				this.lastSelection[1] = this.sel[1];
 			}
 			this.dblclick.Enabled = true;
-			if (this.watch != this.tw || selectionChanged)
+			if (this.watch != this.anchorIndex || selectionChanged)
 			{
-				this.watch = this.tw;
+				this.watch = this.anchorIndex;
 				this.PrePainter();
 				Invalidate();
 			}
@@ -246,18 +246,18 @@ namespace TalviMex.Control
 				if (tokens[i] == "\r")
 				{
 					point.X = 0;
-					point.Y += this.Vert;
+					point.Y += this.lineHeight;
 				}
 				else
 				{
-					SizeF tokenSize = this.g.MeasureString(tokens[i].ToString(), this.Font);
-					if (y >= point.Y && y <= point.Y + this.Vert && x >= point.X - (this.Hor + 1) * 3 / 2 && x <= point.X + tokenSize.Width + (float)((this.Hor + 1) / 2))
+					SizeF tokenSize = this.g.MeasureString(tokens[i], this.Font);
+					if (y >= point.Y && y <= point.Y + this.lineHeight && x >= point.X - (this.wordSpacing + 1) * 3 / 2 && x <= point.X + tokenSize.Width + (this.wordSpacing + 1) / 2)
 					{
 						bool found = false;
 						for (int j = 0; j <= tokens[i].Length; j++)
 						{
 							int offset = (j > 0) ? ((int)this.g.MeasureString(tokens[i].Substring(0, j), this.Font).Width) : 0;
-							if (x >= point.X + offset - (this.Hor + 1) * 3 / 2 && x <= point.X + offset + (this.Hor + 1) / 2)
+							if (x >= point.X + offset - (this.wordSpacing + 1) * 3 / 2 && x <= point.X + offset + (this.wordSpacing + 1) / 2)
 							{
 								position = tokenStart + j;
 								found = true;
@@ -273,12 +273,12 @@ namespace TalviMex.Control
 					}
 					else
 					{
-						if (y >= point.Y && y <= point.Y + this.Vert)
+						if (y >= point.Y && y <= point.Y + this.lineHeight)
 						{
 							position = tokenStart + tokens[i].Length;
 						}
 						point.X += (int)tokenSize.Width;
-						point.X += this.Hor;
+						point.X += this.wordSpacing;
 						tokenStart += tokens[i].Length + 1;
 					}
 				}
@@ -294,12 +294,12 @@ namespace TalviMex.Control
 			value = this.StringModifier(value);
 			if (value == "DELETE" || value == "\b" || value == "BACK" || value == "CUT")
 			{
-				if (this.sl[0] != -1 && this.sl[1] != -1 && this.sl[0] != this.sl[1])
+				if (this.lastSelection[0] != -1 && this.lastSelection[1] != -1 && this.lastSelection[0] != this.lastSelection[1])
 				{
 					if (this.Text.Length > 0)
 					{
-						int length = this.sl[1] - this.sl[0];
-						this.watch = ((this.sl[0] >= 0) ? this.sl[0] : 0);
+						int length = this.lastSelection[1] - this.lastSelection[0];
+						this.watch = ((this.lastSelection[0] >= 0) ? this.lastSelection[0] : 0);
 						this.Text = this.Text.Remove(this.watch, length);
 					}
 				}
@@ -444,22 +444,22 @@ namespace TalviMex.Control
 			}
 			else
 			{
-				if (this.sl[0] != -1 && this.sl[1] != -1 && this.sl[0] != this.sl[1])
+				if (this.lastSelection[0] != -1 && this.lastSelection[1] != -1 && this.lastSelection[0] != this.lastSelection[1])
 				{
-					int removeLength = this.sl[1] - this.sl[0];
-					this.Text = this.Text.Remove((this.sl[0] >= 0) ? this.sl[0] : 0, removeLength);
-					this.watch = this.sl[0];
+					int removeLength = this.lastSelection[1] - this.lastSelection[0];
+					this.Text = this.Text.Remove((this.lastSelection[0] >= 0) ? this.lastSelection[0] : 0, removeLength);
+					this.watch = this.lastSelection[0];
 				}
 				this.Text = this.Text.Insert((this.watch < 0) ? 0 : this.watch, value);
 				this.watch += value.Length;
 			}
-			this.tw = this.watch;
+			this.anchorIndex = this.watch;
 			if (value != "SLEFT" && value != "SRIGHT" && value != "SELECTALL")
 			{
 				this.sel[0] = (this.sel[1] = -1);
 			}
-			this.sl[0] = this.sel[0];
-			this.sl[1] = this.sel[1];
+			this.lastSelection[0] = this.sel[0];
+			this.lastSelection[1] = this.sel[1];
 		}
 		private string GetSelectedItems()
 		{
@@ -489,36 +489,36 @@ namespace TalviMex.Control
 			{
 				this.PrePainter();
 			}
-			this.LC = 0;
+			this.caretPenIndex = 0;
 			for (int i = 0; i < this.words.Length; i++)
 			{
 				if (this.selected[i] && base.Focused)
 				{
-					this.LC = this.emphasize;
+					this.caretPenIndex = this.emphasize;
 					this.emphasize = 1;
-					this.spaceAndTab = 2;
-					this.carriageReturnHeigth = 3;
+					this.backBrushIndex = 2;
+					this.textBrushIndex = 3;
 					SizeF spaceSize = e.Graphics.MeasureString(" ", this.Font);
 					SizeF wordSize = (this.words[i].Length > 0) ? e.Graphics.MeasureString(this.words[i], this.Font) : spaceSize;
 					if (this.words.Length - 1 > i && this.words[i + 1] != "\r")
 					{
 						wordSize.Width += spaceSize.Width;
 					}
-					e.Graphics.FillRectangle(this.brush[this.spaceAndTab], e.ClipRectangle.X + this.wor[i].X, e.ClipRectangle.Y + this.wor[i].Y, (int)wordSize.Width, (int)wordSize.Height);
+					e.Graphics.FillRectangle(this.brush[this.backBrushIndex], e.ClipRectangle.X + this.wordPositions[i].X, e.ClipRectangle.Y + this.wordPositions[i].Y, (int)wordSize.Width, (int)wordSize.Height);
 				}
 				if (this.Underline || !string.IsNullOrEmpty(this.Link))
 				{
 					int underscoreWidth = (int)e.Graphics.MeasureString("_", this.Font).Width;
-					if (this.wor[i].X - underscoreWidth >= 0)
+					if (this.wordPositions[i].X - underscoreWidth >= 0)
 					{
-						e.Graphics.DrawString("_", this.Font, this.brush[this.carriageReturnHeigth], e.ClipRectangle.X + this.wor[i].X - underscoreWidth, e.ClipRectangle.Y + this.wor[i].Y);
-						e.Graphics.DrawString("_", this.Font, this.brush[this.carriageReturnHeigth], e.ClipRectangle.X + this.wor[i].X - underscoreWidth / 2, e.ClipRectangle.Y + this.wor[i].Y);
+						e.Graphics.DrawString("_", this.Font, this.brush[this.textBrushIndex], e.ClipRectangle.X + this.wordPositions[i].X - underscoreWidth, e.ClipRectangle.Y + this.wordPositions[i].Y);
+						e.Graphics.DrawString("_", this.Font, this.brush[this.textBrushIndex], e.ClipRectangle.X + this.wordPositions[i].X - underscoreWidth / 2, e.ClipRectangle.Y + this.wordPositions[i].Y);
 					}
 				}
-				e.Graphics.DrawString(this.words[i].ToString(), this.Font, this.brush[this.carriageReturnHeigth], e.ClipRectangle.X + this.wor[i].X, e.ClipRectangle.Y + this.wor[i].Y);
+				e.Graphics.DrawString(this.words[i], this.Font, this.brush[this.textBrushIndex], e.ClipRectangle.X + this.wordPositions[i].X, e.ClipRectangle.Y + this.wordPositions[i].Y);
 				this.emphasize = 0;
-				this.spaceAndTab = 1;
-				this.carriageReturnHeigth = 0;
+				this.backBrushIndex = 1;
+				this.textBrushIndex = 0;
 			}
 			if (this.watch >= 0 && base.Focused)
 			{
@@ -526,7 +526,7 @@ namespace TalviMex.Control
 				{
 					this.emphasize = 1;
 				}
-                e.Graphics.DrawLine(this.pen[this.LC], e.ClipRectangle.X + this.cur.X, e.ClipRectangle.Y + this.cur.Y, e.ClipRectangle.X + this.cur.X, e.ClipRectangle.Y + this.cur.Y + this.Vert - 1);
+                e.Graphics.DrawLine(this.pen[this.caretPenIndex], e.ClipRectangle.X + this.cur.X, e.ClipRectangle.Y + this.cur.Y, e.ClipRectangle.X + this.cur.X, e.ClipRectangle.Y + this.cur.Y + this.lineHeight - 1);
 			}
 		}
         public override void PrePainter()
@@ -542,7 +542,7 @@ namespace TalviMex.Control
         private void PrePainter(Graphics g)
         {
             this.words = this.text.Replace("\r", " \r ").Split(' ');
-            this.wor = new Point[this.words.Length];
+            this.wordPositions = new Point[this.words.Length];
             this.selected = new bool[this.words.Length];
             this.cur = Point.Empty;
             int selStart = System.Math.Min(this.sel[0], this.sel[1]), selEnd = System.Math.Max(this.sel[0], this.sel[1]);
@@ -550,12 +550,12 @@ namespace TalviMex.Control
             int x = 0, y = 0, width = 0, start = 0;
             for (int i = 0; i < this.words.Length; i++)
             {
-                this.wor[i] = new Point(x, y);
+                this.wordPositions[i] = new Point(x, y);
                 if (this.words[i] == "\r")
                 {
                     this.selected[i] = selStart != -1 && selStart < start && start - 1 < selEnd;
                     x = 0;
-                    y += this.Vert;
+                    y += this.lineHeight;
                     continue;
                 }
                 this.selected[i] = selStart != -1 && selStart < start + System.Math.Max(this.words[i].Length, 1) && start < selEnd;
@@ -564,11 +564,11 @@ namespace TalviMex.Control
                     this.cur = new Point(x + (this.watch > start ? (int)g.MeasureString(this.words[i].Substring(0, this.watch - start), this.Font).Width : 0), y);
                     caretFound = true;
                 }
-                x += (int)g.MeasureString(this.words[i], this.Font).Width + this.Hor;
+                x += (int)g.MeasureString(this.words[i], this.Font).Width + this.wordSpacing;
                 width = System.Math.Max(width, x);
                 start += this.words[i].Length + 1;
             }
-            this.Size = new Size(System.Math.Max(width, this.Hor) + this.Hor, y + this.Vert + 2);
+            this.Size = new Size(System.Math.Max(width, this.wordSpacing) + this.wordSpacing, y + this.lineHeight + 2);
         }
 
 
@@ -608,12 +608,12 @@ namespace TalviMex.Control
 
                 if (!string.IsNullOrEmpty(this.FontName) && !this.FontName.Equals("Courier New", StringComparison.CurrentCultureIgnoreCase))
                 {
-                    writer.WriteAttributeString("fontName", this.FontName.ToString());
+                    writer.WriteAttributeString("fontName", this.FontName);
                 }
             }
             if (!string.IsNullOrEmpty(this.Link))
 			{
-                writer.WriteAttributeString("href", this.Link.ToString());
+                writer.WriteAttributeString("href", this.Link);
 			}
             writer.WriteString(this.GetTranslationValue(parsingContext.Language).ToString());            
             writer.WriteEndElement();
