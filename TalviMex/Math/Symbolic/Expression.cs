@@ -1118,7 +1118,7 @@ namespace TalviMex.Math.Symbolic
         private static MItem Numden(MItem item)
         {
             List<MItem> num = item.GetNumeratorList();
-            List<MItem> denum = item.GetDenumeratorList();
+            List<MItem> denum = item.GetDenominatorList();
 
             MItem mNum;
             if (num.Count == 0)

@@ -213,8 +213,8 @@ namespace TalviMex.Math.Symbolic
             // Проверка дробей
             if (c1.Text == "*" || c2.Text == "*" || c1.Inverse || c2.Inverse)
             {   
-                var denominatorList1 = c1.GetDenumeratorList();
-                var denominatorList2 = c2.GetDenumeratorList();
+                var denominatorList1 = c1.GetDenominatorList();
+                var denominatorList2 = c2.GetDenominatorList();
                 
                 if (denominatorList1.Count != 0 || denominatorList2.Count != 0)
                 {
@@ -1047,18 +1047,18 @@ namespace TalviMex.Math.Symbolic
             return numeratorList;
         }
         
-        public List<MItem> GetDenumeratorList()
+        public List<MItem> GetDenominatorList()
         {
-            List<MItem> numeratorList = new List<MItem>(Items.Length);
+            List<MItem> denominatorList = new List<MItem>(Items.Length);
             bool inv = Inverse;
             if (Text == "*")
             {
                 for (int i = 0; i < Items.Length; i++)
-                    if (Items[i].Inverse == !inv) numeratorList.Add(Items[i].GetItemWithOptions(false, true));
+                    if (Items[i].Inverse == !inv) denominatorList.Add(Items[i].GetItemWithOptions(false, true));
             }
             else if (inv) 
-                numeratorList.Add(GetItemWithOptions(true,true));
-            return numeratorList;
+                denominatorList.Add(GetItemWithOptions(true,true));
+            return denominatorList;
         }
         
         public void GetVariablesList(ref List<MItem> variables)

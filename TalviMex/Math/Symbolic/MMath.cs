@@ -121,7 +121,7 @@ namespace TalviMex.Math.Symbolic
         public static MItem NumberSimplifierAfter(MItem item)
         {
             List<MItem> num = item.GetNumeratorList();
-            List<MItem> den = item.GetDenumeratorList();
+            List<MItem> den = item.GetDenominatorList();
 
             double DNum = 1.0;
             double DDen = 1.0;
