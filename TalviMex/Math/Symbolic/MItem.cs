@@ -556,8 +556,7 @@ namespace TalviMex.Math.Symbolic
             }
             if (c1.Text == "0" && c2.Text != "0") return Constants.ZeroCopy;
             if (c1.MathEqual(c2) && c2.Text != "0" && c2.Text != "∞") return Constants.OneCopy;
-            MItem result2 = Create(c2.Items, c2.Text, c2.Type, c2.Origin, c2.Negative, !c2.Inverse);
-            return c1*result2;
+            return c1*Create(c2.Items, c2.Text, c2.Type, c2.Origin, c2.Negative, !c2.Inverse);
         }
 
         public static MItem operator ^(MItem c1, MItem c2)
@@ -634,16 +633,16 @@ namespace TalviMex.Math.Symbolic
             {
                 if(c2.IsDouble()) 
                 {
-                    double o = c2.ToDouble();
-                    if (o == (int)o) {
-                        if (o % 2 == 0) { 
-                            if ((o/2)%2 == 0)
-                                return (MItem)1d;
+                    double exponent = c2.ToDouble();
+                    if (exponent == (int)exponent) {
+                        if (exponent % 2 == 0) { 
+                            if ((exponent/2)%2 == 0)
+                                return 1d;
                             else
-                                return (MItem)(-1d);
+                                return -1d;
                         }
                         else {
-                            if (((o+1)/2)%2==0)
+                            if (((exponent+1)/2)%2==0)
                                 return new MItem("-i");
                             else
                                 return new MItem("i");
@@ -658,10 +657,10 @@ namespace TalviMex.Math.Symbolic
 
             if (c1.Text == "^" && !c1.Negative)
             {
-                bool constacntIsBuiltInVarialble = 
+                bool constantIsBuiltInVariable = 
                     GlobalProfile.IsBuiltInVariable(c1[0]) && !c1[0].Negative;
                 bool constantIsMeasureUnits = 
-                    constacntIsBuiltInVarialble || (c1[0].Text[0] == '\'' && !c1[0].Negative);
+                    constantIsBuiltInVariable || (c1[0].Text[0] == '\'' && !c1[0].Negative);
                 bool constantIsPositiveDouble =
                     constantIsMeasureUnits || (c1[0].IsDouble() && !c1[0].Negative);
                 
@@ -813,13 +812,13 @@ namespace TalviMex.Math.Symbolic
                             {
                                 if (!result[1][i].Inverse && result[1][i].Type == TermType.Function && result[1][i].Text == lnOrLg && result[1][i].Items.Length == 1)
                                 {
-                                    MItem uselessFactor = result[1][i][0];
+                                    MItem logArgument = result[1][i][0];
                                     result[1].Negative = result[1][i].Negative ? !result[1].Negative : result[1].Negative;
                                     result[1].Items = ItemsRemoveAt(result[1].Items, i);
                                     if (result[1].Items.Length >= 2)
-                                        result = uselessFactor ^ result[1];
+                                        result = logArgument ^ result[1];
                                     else
-                                        result = uselessFactor ^ result[1][0];
+                                        result = logArgument ^ result[1][0];
                                     break;
                                 }
                             }
@@ -1014,14 +1013,14 @@ namespace TalviMex.Math.Symbolic
             return ItemsRemoveRange(items, index, 1);
         }
         
-        public static MItem[] ItemsRemoveRange(MItem[] items, int index, int countNo)
+        public static MItem[] ItemsRemoveRange(MItem[] items, int index, int count)
         {
-            MItem[] newItems = new MItem[items.Length-countNo];
+            MItem[] newItems = new MItem[items.Length-count];
             int correction = 0;
             for (int i=0; i < newItems.Length; i++)
             {
                 if (i == index) 
-                    correction = countNo;
+                    correction = count;
                 newItems[i] = items[i+correction];
             }
             
@@ -1165,9 +1164,9 @@ namespace TalviMex.Math.Symbolic
         
         public List<Term> ToTermsList()
         {   
-            List<Term> ternms = new List<Term>();
-            ToTerms(ternms, false, false);
-            return ternms;
+            List<Term> terms = new List<Term>();
+            ToTerms(terms, false, false);
+            return terms;
         }
         
         private void ToTerms(List<Term> terms, bool nonInv, bool nonNeg)
