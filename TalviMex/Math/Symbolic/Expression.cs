@@ -1158,7 +1158,7 @@ namespace TalviMex.Math.Symbolic
         // more operads in multiplication
         private static bool IsMoreOperandMultiplication(MItem item1, MItem item2)
         {
-            if (MMatrix.CheckForVar(item1) && MMatrix.CheckForVar(item2))
+            if (item1.ContainsVariable() && item2.ContainsVariable())
                 return false;
             if (item1.Type == item2.Type && item1.Type == TermType.Variable)
             {

@@ -674,7 +674,7 @@ namespace TalviMex.Math.Symbolic
             }
             else if (c1.Text == "*")
             {
-                bool c2HasNoText = !MMatrix.CheckForVar(c2);
+                bool c2HasNoText = !c2.ContainsVariable();
                 bool c2IsInteger = c2.IsDouble() && (c2.ToDouble() == (int)c2.ToDouble());
                 bool c2CouldBeParsedAsInteger = c2HasNoText && c2IsInteger;
                 
@@ -702,7 +702,7 @@ namespace TalviMex.Math.Symbolic
                 {
                     for (int i = 0; i < c1_.Items.Length; i++)
                     {
-                        bool itemContainsVar = MMatrix.CheckForVar(c1_[i]);
+                        bool itemContainsVar = c1_[i].ContainsVariable();
                         if (c2CouldBeParsedAsInteger || !itemContainsVar || (c1_[i].IsDouble() && !c1_[i].Negative))
                         {
                             items.Add(c1_[i] ^ c2);

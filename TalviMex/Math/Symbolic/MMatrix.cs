@@ -49,11 +49,6 @@ namespace TalviMex.Math.Symbolic
             set { Items[row * Cols + col] = Create(value); }
         }
 
-        public static bool CheckForVar(MItem item)
-        {
-            return item.ContainsVariable();
-        }
-
         #region Operators
 
         public static MItem operator +(MMatrix c1, MMatrix c2)
