@@ -941,7 +941,7 @@ namespace TalviMex.Math.Symbolic
             return MItem.Create(items, Functions.Mat, TermType.Function, TermOrigin.Entered, false, false);
         }
 
-        private static bool NomalizeItem(MItem item, int n, int nCount, out MMatrix matrix)
+        private static bool NormalizeItem(MItem item, int n, int nCount, out MMatrix matrix)
         {
             if (item.ContainsSymbolicEntries())
             {
@@ -992,7 +992,7 @@ namespace TalviMex.Math.Symbolic
                     }
                 }
 
-                if (!NomalizeItem(item, n, cElem, out res1))
+                if (!NormalizeItem(item, n, cElem, out res1))
                 {
                     res = null;
                     count = -1;
@@ -1011,7 +1011,7 @@ namespace TalviMex.Math.Symbolic
                 res[i] = value[i] as MMatrix;
                 if (res[i] == null)
                 {
-                    if (!NomalizeItem(value[i], n, cElem, out MMatrix tMat))
+                    if (!NormalizeItem(value[i], n, cElem, out MMatrix tMat))
                     {
                         count = -1;
                         return false;
@@ -1221,7 +1221,7 @@ namespace TalviMex.Math.Symbolic
             }
         }
 
-        private static MItem SummaOfTwoItem(MItem item1, MItem item2)
+        private static MItem SumOfTwoItems(MItem item1, MItem item2)
         {
             if (item1.Negative == item2.Negative)
             {
@@ -1277,7 +1277,7 @@ namespace TalviMex.Math.Symbolic
                 int j = i + 1;
                 while (j < item.Items.Length)
                 {
-                    MItem temp = SummaOfTwoItem(itm, item.Items[j]);
+                    MItem temp = SumOfTwoItems(itm, item.Items[j]);
                     if (temp.Text != Operators.Plus)
                     {
                         itm = temp;
