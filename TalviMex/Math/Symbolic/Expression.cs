@@ -269,20 +269,19 @@ namespace TalviMex.Math.Symbolic
                 return item.GetItemWithOptions(true, false);
             if (item.Type == TermType.Operator && item.Text == "*")
             {
-                var dVal = default(double);
-                dVal = 1.0;
+                double product = 1.0;
                 int i = item.Items.Length - 1;
                 for (; i >= 0; i += -1)
                 {
                     if (item.Items[i].Type != TermType.Variable || item.Items[i].Origin != TermOrigin.Calculated)
                         break;
                     if (item.Items[i].Inverse)
-                        dVal *= 1.0 / item.Items[i].ToDouble();
+                        product *= 1.0 / item.Items[i].ToDouble();
                     else
-                        dVal *= item.Items[i].ToDouble();
+                        product *= item.Items[i].ToDouble();
                 }
                 if (i == -1)
-                    return new MItem(MathMethods.LongNumberSystem(System.Math.Abs(dVal)));
+                    return new MItem(MathMethods.LongNumberSystem(System.Math.Abs(product)));
             }
             return MItem.Create(new[]
             {
@@ -305,9 +304,8 @@ namespace TalviMex.Math.Symbolic
         {
             if (c1.IsDouble() && c2.IsDouble())
             {
-                var dVal = default(double);
-                dVal = c2.ToDouble();
-                if ((int) dVal != dVal)
+                double digits = c2.ToDouble();
+                if ((int) digits != digits)
                     throw new GeneralException(Errors.InvalidValue);
                 return new MItem(MathMethods.LongNumberSystem(System.Math.Round(c1.ToDouble(), (int) c2.ToDouble())));
             }
@@ -326,21 +324,20 @@ namespace TalviMex.Math.Symbolic
                 return new MItem(MathMethods.LongNumberSystem(System.Math.Floor(1.0 / System.Convert.ToDouble(item.Text))), TermType.Variable, TermOrigin.Calculated, item.Negative, false);
             if (item.Type == TermType.Operator && item.Text == "*")
             {
-                var dVal = default(double);
-                dVal = 1.0;
+                double product = 1.0;
                 int i = item.Items.Length - 1;
                 for (; i >= 0; i += -1)
                 {
                     if (item.Items[i].Type != TermType.Variable || item.Items[i].Origin != TermOrigin.Calculated)
                         break;
                     if (item.Items[i].Inverse)
-                        dVal *= 1.0 / item.Items[i].ToDouble();
+                        product *= 1.0 / item.Items[i].ToDouble();
                     else
-                        dVal *= item.Items[i].ToDouble();
+                        product *= item.Items[i].ToDouble();
                 }
                 if (i == -1)
                 {
-                    var mItem = new MItem(MathMethods.LongNumberSystem(System.Math.Truncate(dVal)));
+                    var mItem = new MItem(MathMethods.LongNumberSystem(System.Math.Truncate(product)));
                     if (item.Negative)
                         mItem.Negative = !mItem.Negative;
                     return mItem;
@@ -429,19 +426,18 @@ namespace TalviMex.Math.Symbolic
             }
             if (item.IsDouble())
             {
-                var dVal = default(double);
                 int count = 0;
-                dVal = item.ToDouble();
-                while (dVal > 1)
+                double value = item.ToDouble();
+                while (value > 1)
                 {
-                    dVal /= 10.0;
+                    value /= 10.0;
                     count += 1;
                 }
-                if (dVal == 1.0)
+                if (value == 1.0)
                 {
-                    MItem mItem2 = count;
-                    mItem2.Negative = inv;
-                    return mItem2;
+                    MItem exponent = count;
+                    exponent.Negative = inv;
+                    return exponent;
                 }
             }
             return MItem.Create(new[]
@@ -688,8 +684,7 @@ namespace TalviMex.Math.Symbolic
                 double indVal = item1.ToDouble();
                 if (indVal != (int)indVal)
                     throw new GeneralException(Errors.InvalidRowColumnMatrixIndex);
-                var index = default(int);
-                index = (int) indVal;
+                int index = (int) indVal;
                 m = (MMatrix) item0;
                 if (index < 1 || index > m.Rows || m.Cols != 1)
                     throw new GeneralException(Errors.InvalidRowColumnMatrixIndex);
@@ -713,10 +708,8 @@ namespace TalviMex.Math.Symbolic
                 double indCol = item2.ToDouble();
                 if (indRow != (int)indRow || indCol != (int)indCol)
                     throw new GeneralException(Errors.InvalidRowColumnMatrixIndex);
-                var index1 = default(int);
-                int index2 = default(int);
-                index1 = (int) indRow;
-                index2 = (int) indCol;
+                int index1 = (int) indRow;
+                int index2 = (int) indCol;
                 m = (MMatrix) item0;
                 if (index1 < 1 || index2 < 1 || index1 > m.Rows || index2 > m.Cols)
                     throw new GeneralException(Errors.InvalidRowColumnMatrixIndex);
@@ -840,8 +833,8 @@ namespace TalviMex.Math.Symbolic
         {
             double indVal1;
             double indVal2;
-            int nor = 0;
-            int noc = 0;
+            int rows = 0;
+            int cols = 0;
             MItem[] items;
             try
             {
@@ -849,8 +842,8 @@ namespace TalviMex.Math.Symbolic
                 indVal2 = item2.ToDouble();
                 if (indVal1 < 1.0 || indVal2 < 1.0 || indVal1 != (int)indVal1 || indVal2 != (int)indVal2)
                     throw new Exception();
-                nor = (int)indVal1;
-                noc = (int)indVal2;
+                rows = (int)indVal1;
+                cols = (int)indVal2;
             }
             catch (InterruptCalculationException)
             {
@@ -864,14 +857,14 @@ namespace TalviMex.Math.Symbolic
                     item2
                 }, Functions.Matrix, TermType.Function, TermOrigin.Entered, false, false);
             }
-            items = new MItem[nor * noc + 2];
-            for (int i = 0; i < nor; i += 1)
+            items = new MItem[rows * cols + 2];
+            for (int i = 0; i < rows; i += 1)
             {
-                for (int j = 0; j < noc; j += 1)
-                    items[j + i * noc] = Constants.ZeroCopy;
+                for (int j = 0; j < cols; j += 1)
+                    items[j + i * cols] = Constants.ZeroCopy;
             }
-            items[nor * noc] = nor;
-            items[nor * noc + 1] = noc;
+            items[rows * cols] = rows;
+            items[rows * cols + 1] = cols;
             return MItem.Create(items, Functions.Mat, TermType.Function, TermOrigin.Entered, false, false);
         }
 
@@ -1352,14 +1345,13 @@ namespace TalviMex.Math.Symbolic
             MItem s = Simplify(item.Items[0]);
             if (s.IsDouble())
             {
-                double sum = 1.0;
-                var lVal = default(double);
-                lVal = (long)s.ToDouble();
-                if (lVal < 0.0)
+                double factorial = 1.0;
+                double n = (long)s.ToDouble();
+                if (n < 0.0)
                     throw new GeneralException(Errors.InvalidFactorialArgument);
-                for (int i = 2; i <= lVal; i++)
-                    sum *= i;
-                return new MItem(MathMethods.LongNumberSystem(sum));
+                for (int i = 2; i <= n; i++)
+                    factorial *= i;
+                return new MItem(MathMethods.LongNumberSystem(factorial));
             }
             else
             {
@@ -1892,14 +1884,12 @@ namespace TalviMex.Math.Symbolic
 
         public static MItem SimplifyEx(Term[] value, ActionContext store)
         {
-            var res = SimplifyEx(Converter.ToMItem(value), store);
-            return res;
+            return SimplifyEx(Converter.ToMItem(value), store);
         }
 
         public static MItem SimplifyEx(Entry value, ActionContext store)
         {
-            var res = SimplifyEx(Converter.ToMItem(value), store);
-            return res;
+            return SimplifyEx(Converter.ToMItem(value), store);
         }
 
         public static MItem SimplifyEx(MItem value, ActionContext store)
