@@ -624,7 +624,7 @@ namespace TalviMex.Math.Symbolic
         private static MItem ArcCos(MItem item)
         {
             if (item.Negative)
-                return GetCorner180 / 2.0 + MItem.Create(new[]
+                return Pi / 2.0 + MItem.Create(new[]
                 {
                     item.GetItemWithOptions(true, false)
                 }, Functions.Arcsin, TermType.Function, TermOrigin.Entered, false, false);
@@ -666,7 +666,7 @@ namespace TalviMex.Math.Symbolic
         private static MItem ArcCtg(MItem item)
         {
             if (item.Negative)
-                return GetCorner180 - MItem.Create(new[]
+                return Pi - MItem.Create(new[]
                 {
                     item.GetItemWithOptions(true, false)
                 }, Functions.Arcctg, TermType.Function, TermOrigin.Entered, false, false);
@@ -1246,9 +1246,9 @@ namespace TalviMex.Math.Symbolic
                         if (item1.Items[0].MathEqual(item2.Items[0]))
                         {
                             if (!item1.Negative)
-                                return GetCorner180 / 2.0;
+                                return Pi / 2.0;
                             else
-                                return -GetCorner180 / 2.0;
+                                return -Pi / 2.0;
                         }
                     }
                 }
@@ -1939,21 +1939,21 @@ namespace TalviMex.Math.Symbolic
                 var temp = item.GetItemWithOptions(true, false);
                 if (temp == Constants.Zero)
                     value = new MItem("0");
-                else if (temp - (GetCorner180 / 6.0) == Constants.Zero)
+                else if (temp - (Pi / 6.0) == Constants.Zero)
                     value = new MItem("1") / 2.0;
-                else if (temp - (GetCorner180 / 4.0) == Constants.Zero)
+                else if (temp - (Pi / 4.0) == Constants.Zero)
                     value = 1.0 / ConvertToPower(new MItem("2"), 2.0);
-                else if (temp - (GetCorner180 / 3.0) == Constants.Zero)
+                else if (temp - (Pi / 3.0) == Constants.Zero)
                     value = ConvertToPower(new MItem("3"), 2.0) / 2.0;
-                else if (temp - (GetCorner180 / 2.0) == Constants.Zero)
+                else if (temp - (Pi / 2.0) == Constants.Zero)
                     value = 1.0;
-                else if (temp - (2.0 * GetCorner180 / 3.0) == Constants.Zero)
+                else if (temp - (2.0 * Pi / 3.0) == Constants.Zero)
                     value = ConvertToPower(new MItem("3"), 2.0) / 2.0;
-                else if (temp - (3.0 * GetCorner180 / 4.0) == Constants.Zero)
+                else if (temp - (3.0 * Pi / 4.0) == Constants.Zero)
                     value = 1.0 / ConvertToPower(new MItem("2"), 2.0);
-                else if (temp - (5.0 * GetCorner180 / 6.0) == Constants.Zero)
+                else if (temp - (5.0 * Pi / 6.0) == Constants.Zero)
                     value = new MItem("1") / 2.0;
-                else if (temp - GetCorner180 == Constants.Zero)
+                else if (temp - Pi == Constants.Zero)
                     value = new MItem("0");
             }
 
@@ -1987,21 +1987,21 @@ namespace TalviMex.Math.Symbolic
                 var temp = item.GetItemWithOptions(true, false);
                 if (temp == Constants.Zero)
                     value = new MItem("1");
-                else if (temp - (GetCorner180 / 6.0) == Constants.Zero)
+                else if (temp - (Pi / 6.0) == Constants.Zero)
                     value = ConvertToPower(new MItem("3"), 2.0) / 2.0;
-                else if (temp - (GetCorner180 / 4.0) == Constants.Zero)
+                else if (temp - (Pi / 4.0) == Constants.Zero)
                     value = 1.0 / ConvertToPower(2.0, 2.0);
-                else if (temp - (GetCorner180 / 3.0) == Constants.Zero)
+                else if (temp - (Pi / 3.0) == Constants.Zero)
                     value = new MItem("1") / 2.0;
-                else if (temp - (GetCorner180 / 2.0) == Constants.Zero)
+                else if (temp - (Pi / 2.0) == Constants.Zero)
                     value = 0.0;
-                else if (temp - (2.0 * GetCorner180 / 3.0) == Constants.Zero)
+                else if (temp - (2.0 * Pi / 3.0) == Constants.Zero)
                     value = -new MItem("1") / 2.0;
-                else if (temp - (3.0 * GetCorner180 / 4.0) == Constants.Zero)
+                else if (temp - (3.0 * Pi / 4.0) == Constants.Zero)
                     value = -1.0 / ConvertToPower(new MItem("2"), 2.0);
-                else if (temp - (5.0 * GetCorner180 / 6.0) == Constants.Zero)
+                else if (temp - (5.0 * Pi / 6.0) == Constants.Zero)
                     value = -ConvertToPower(new MItem("3"), 2.0) / 2.0;
-                else if (temp - GetCorner180 == Constants.Zero)
+                else if (temp - Pi == Constants.Zero)
                     value = -new MItem("1");
             }
 
@@ -2033,21 +2033,21 @@ namespace TalviMex.Math.Symbolic
                 var temp = item.GetItemWithOptions(true, false);
                 if (temp == Constants.Zero)
                     value = new MItem("0");
-                else if (temp - (GetCorner180 / 6.0) == Constants.Zero)
+                else if (temp - (Pi / 6.0) == Constants.Zero)
                     value = new MItem("1") / ConvertToPower(new MItem("3"), 2.0);
-                else if (temp - (GetCorner180 / 4.0) == Constants.Zero)
+                else if (temp - (Pi / 4.0) == Constants.Zero)
                     value = new MItem("1");
-                else if (temp - (GetCorner180 / 3.0) == Constants.Zero)
+                else if (temp - (Pi / 3.0) == Constants.Zero)
                     value = ConvertToPower(new MItem("3"), 2.0);
-                else if (temp - (GetCorner180 / 2.0) == Constants.Zero)
+                else if (temp - (Pi / 2.0) == Constants.Zero)
                     throw new GeneralException(Errors.InvalidTangentTerm);
-                else if (temp - (2.0 * GetCorner180 / 3.0) == Constants.Zero)
+                else if (temp - (2.0 * Pi / 3.0) == Constants.Zero)
                     value = -ConvertToPower(new MItem("3"), 2.0);
-                else if (temp - (3.0 * GetCorner180 / 4.0) == Constants.Zero)
+                else if (temp - (3.0 * Pi / 4.0) == Constants.Zero)
                     value = -new MItem("1");
-                else if (temp - (5.0 * GetCorner180 / 6.0) == Constants.Zero)
+                else if (temp - (5.0 * Pi / 6.0) == Constants.Zero)
                     value = -new MItem("1") / ConvertToPower(new MItem("3"), 2.0);
-                else if (temp - GetCorner180 == Constants.Zero)
+                else if (temp - Pi == Constants.Zero)
                     value = new MItem("0");
             }
 
@@ -2081,21 +2081,21 @@ namespace TalviMex.Math.Symbolic
                 var temp = item.GetItemWithOptions(true, false);
                 if (temp == Constants.Zero)
                     throw new GeneralException(Errors.InvalidTangentTerm);
-                else if (temp - (GetCorner180 / 6.0) == Constants.Zero)
+                else if (temp - (Pi / 6.0) == Constants.Zero)
                     value = ConvertToPower(new MItem("3"), 2.0);
-                else if (temp - (GetCorner180 / 4.0) == Constants.Zero)
+                else if (temp - (Pi / 4.0) == Constants.Zero)
                     value = new MItem("1");
-                else if (temp - (GetCorner180 / 3.0) == Constants.Zero)
+                else if (temp - (Pi / 3.0) == Constants.Zero)
                     value = new MItem("1") / ConvertToPower(new MItem("3"), 2.0);
-                else if (temp - (GetCorner180 / 2.0) == Constants.Zero)
+                else if (temp - (Pi / 2.0) == Constants.Zero)
                     value = new MItem("0");
-                else if (temp - (2.0 * GetCorner180 / 3.0) == Constants.Zero)
+                else if (temp - (2.0 * Pi / 3.0) == Constants.Zero)
                     value = -new MItem("1") / ConvertToPower(new MItem("3"), 2.0);
-                else if (temp - (3.0 * GetCorner180 / 4.0) == Constants.Zero)
+                else if (temp - (3.0 * Pi / 4.0) == Constants.Zero)
                     value = -new MItem("1");
-                else if (temp - (5.0 * GetCorner180 / 6.0) == Constants.Zero)
+                else if (temp - (5.0 * Pi / 6.0) == Constants.Zero)
                     value = -ConvertToPower(new MItem("3"), 2.0);
-                else if (temp - GetCorner180 == Constants.Zero)
+                else if (temp - Pi == Constants.Zero)
                     throw new GeneralException(Errors.InvalidTangentTerm);
             }
 
@@ -2107,87 +2107,87 @@ namespace TalviMex.Math.Symbolic
             return value;
         }
 
-        // Get 180 corner as MItem
-        private static MItem getCorner180;
-        private static MItem GetCorner180
+        // Get 180° (π) as MItem
+        private static MItem pi;
+        private static MItem Pi
         {
             get
             {
-                if (getCorner180 is null)
-                    getCorner180 = new MItem("π");
-                return getCorner180;
+                if (pi is null)
+                    pi = new MItem("π");
+                return pi;
             }
         }
 
         // Get 1
-        private static MItem getOne;
-        private static MItem GetOne
+        private static MItem one;
+        private static MItem One
         {
             get
             {
-                if (getOne is null)
-                    getOne = new MItem("1");
-                return getOne;
+                if (one is null)
+                    one = new MItem("1");
+                return one;
             }
         }
 
         // Get 1/2
-        private static MItem getOneToTwo;
-        private static MItem GetOneToTwo
+        private static MItem half;
+        private static MItem Half
         {
             get
             {
-                if (getOneToTwo is null)
-                    getOneToTwo = new MItem("2", TermType.Variable, TermOrigin.Calculated, false, true);
-                return getOneToTwo;
+                if (half is null)
+                    half = new MItem("2", TermType.Variable, TermOrigin.Calculated, false, true);
+                return half;
             }
         }
 
         // Get sqrt(2) / 2
-        private static MItem getSquareTwoToTwo;
-        private static MItem GetSquareTwoToTwo
+        private static MItem sqrtTwoByTwo;
+        private static MItem SqrtTwoByTwo
         {
             get
             {
-                if (getSquareTwoToTwo is null)
-                    getSquareTwoToTwo = ConvertToPower(new MItem("2"), 2.0) * GetOneToTwo;
-                return getSquareTwoToTwo;
+                if (sqrtTwoByTwo is null)
+                    sqrtTwoByTwo = ConvertToPower(new MItem("2"), 2.0) * Half;
+                return sqrtTwoByTwo;
             }
         }
 
         // Get sqrt(3) / 2
-        private static MItem getSquareThreeToTwo;
-        private static MItem GetSquareThreeToTwo
+        private static MItem sqrtThreeByTwo;
+        private static MItem SqrtThreeByTwo
         {
             get
             {
-                if (getSquareThreeToTwo is null)
-                    getSquareThreeToTwo = ConvertToPower(new MItem("3"), 2.0) * GetOneToTwo;
-                return getSquareThreeToTwo;
+                if (sqrtThreeByTwo is null)
+                    sqrtThreeByTwo = ConvertToPower(new MItem("3"), 2.0) * Half;
+                return sqrtThreeByTwo;
             }
         }
 
         // Get sqrt(3)
-        private static MItem getSquareThree;
-        private static MItem GetSquareThree
+        private static MItem sqrtThree;
+        private static MItem SqrtThree
         {
             get
             {
-                if (getSquareThree is null)
-                    getSquareThree = ConvertToPower(new MItem("3"), 2.0);
-                return getSquareThree;
+                if (sqrtThree is null)
+                    sqrtThree = ConvertToPower(new MItem("3"), 2.0);
+                return sqrtThree;
             }
         }
 
         // Get 1 / sqrt(3)
-        private static MItem getOneToSquareThree;
-        private static MItem GetOneToSquareThree
+        private static MItem oneBySqrtThree;
+        private static MItem OneBySqrtThree
         {
             get
             {
-                if (getOneToSquareThree is null)
-                    getOneToSquareThree = 1.0 / ConvertToPower(new MItem("3"), 2.0);
-                return getOneToSquareThree;
+                if (oneBySqrtThree is null)
+                    oneBySqrtThree = 1.0 / ConvertToPower(new MItem("3"), 2.0);
+                return oneBySqrtThree;
             }
         }
 
@@ -2212,14 +2212,14 @@ namespace TalviMex.Math.Symbolic
                 {
                     value = 0.0;
                 }
-                else if (temp - GetOneToTwo == Constants.Zero)
-                    value = GetCorner180 / 6.0;
-                else if (temp - GetSquareTwoToTwo == Constants.Zero)
-                    value = GetCorner180 / 4.0;
-                else if (temp - GetSquareThreeToTwo == Constants.Zero)
-                    value = GetCorner180 / 3.0;
-                else if (temp - GetOne == Constants.Zero)
-                    value = GetCorner180 / 2.0;
+                else if (temp - Half == Constants.Zero)
+                    value = Pi / 6.0;
+                else if (temp - SqrtTwoByTwo == Constants.Zero)
+                    value = Pi / 4.0;
+                else if (temp - SqrtThreeByTwo == Constants.Zero)
+                    value = Pi / 3.0;
+                else if (temp - One == Constants.Zero)
+                    value = Pi / 2.0;
 
                 if (value.Text != Functions.Arcsin)
                     value.Negative = item.Negative;
@@ -2237,7 +2237,7 @@ namespace TalviMex.Math.Symbolic
                 if (item.Text == Functions.Cos && !item.Inverse)
                 {
                     if (item.Negative)
-                        value = GetCorner180 - item.Items[0];
+                        value = Pi - item.Items[0];
                     else
                         value = item.Items[0];
                 }
@@ -2248,19 +2248,19 @@ namespace TalviMex.Math.Symbolic
                 var temp = item.GetItemWithOptions(true, false);
                 if (temp == Constants.Zero)
                 {
-                    value = GetCorner180 / 2.0;
+                    value = Pi / 2.0;
                 }
-                else if (temp - GetOneToTwo == Constants.Zero)
-                    value = GetCorner180 / 3.0;
-                else if (temp - GetSquareTwoToTwo == Constants.Zero)
-                    value = GetCorner180 / 4.0;
-                else if (temp - GetSquareThreeToTwo == Constants.Zero)
-                    value = GetCorner180 / 6.0;
-                else if (temp - GetOne == Constants.Zero)
+                else if (temp - Half == Constants.Zero)
+                    value = Pi / 3.0;
+                else if (temp - SqrtTwoByTwo == Constants.Zero)
+                    value = Pi / 4.0;
+                else if (temp - SqrtThreeByTwo == Constants.Zero)
+                    value = Pi / 6.0;
+                else if (temp - One == Constants.Zero)
                     value = 0.0;
 
                 if (!value.ContainsSymbolicEntries() && item.Negative)
-                    value = GetCorner180 - value;
+                    value = Pi - value;
             }
             return value;
         }
@@ -2274,19 +2274,19 @@ namespace TalviMex.Math.Symbolic
                 var temp = item.GetItemWithOptions(true, false);
                 if (temp.ToString() == "∞")
                 {
-                    value = GetCorner180 / 2.0;
+                    value = Pi / 2.0;
                 }
-                else if (Simplify(1.0 / temp) - GetOneToTwo == Constants.Zero)
-                    value = GetCorner180 / 3.0;
-                else if (Simplify(1.0 / temp) - GetSquareTwoToTwo == Constants.Zero)
-                    value = GetCorner180 / 4.0;
-                else if (Simplify(1.0 / temp) - GetSquareThreeToTwo == Constants.Zero)
-                    value = GetCorner180 / 6.0;
-                else if (Simplify(1.0 / temp) - GetOne == Constants.Zero)
+                else if (Simplify(1.0 / temp) - Half == Constants.Zero)
+                    value = Pi / 3.0;
+                else if (Simplify(1.0 / temp) - SqrtTwoByTwo == Constants.Zero)
+                    value = Pi / 4.0;
+                else if (Simplify(1.0 / temp) - SqrtThreeByTwo == Constants.Zero)
+                    value = Pi / 6.0;
+                else if (Simplify(1.0 / temp) - One == Constants.Zero)
                     value = 0.0;
 
                 if (value.Text != Functions.Arcsec && item.Negative)
-                    value = GetCorner180 - value;
+                    value = Pi - value;
             }
             return value;
         }
@@ -2302,14 +2302,14 @@ namespace TalviMex.Math.Symbolic
                 {
                     value = 0.0;
                 }
-                else if (Simplify(1.0 / temp) - GetOneToTwo == Constants.Zero)
-                    value = GetCorner180 / 6.0;
-                else if (Simplify(1.0 / temp) - GetSquareTwoToTwo == Constants.Zero)
-                    value = GetCorner180 / 4.0;
-                else if (Simplify(1.0 / temp) - GetSquareThreeToTwo == Constants.Zero)
-                    value = GetCorner180 / 3.0;
-                else if (Simplify(1.0 / temp) - GetOne == Constants.Zero)
-                    value = GetCorner180 / 2.0;
+                else if (Simplify(1.0 / temp) - Half == Constants.Zero)
+                    value = Pi / 6.0;
+                else if (Simplify(1.0 / temp) - SqrtTwoByTwo == Constants.Zero)
+                    value = Pi / 4.0;
+                else if (Simplify(1.0 / temp) - SqrtThreeByTwo == Constants.Zero)
+                    value = Pi / 3.0;
+                else if (Simplify(1.0 / temp) - One == Constants.Zero)
+                    value = Pi / 2.0;
 
                 if (value.Text != Functions.Arccosec)
                     value.Negative = item.Negative;
@@ -2337,14 +2337,14 @@ namespace TalviMex.Math.Symbolic
                 {
                     value = 0.0;
                 }
-                else if (temp - GetOneToSquareThree == Constants.Zero)
-                    value = GetCorner180 / 6.0;
-                else if (temp - GetOne == Constants.Zero)
-                    value = GetCorner180 / 4.0;
-                else if (temp - GetSquareThree == Constants.Zero)
-                    value = GetCorner180 / 3.0;
+                else if (temp - OneBySqrtThree == Constants.Zero)
+                    value = Pi / 6.0;
+                else if (temp - One == Constants.Zero)
+                    value = Pi / 4.0;
+                else if (temp - SqrtThree == Constants.Zero)
+                    value = Pi / 3.0;
                 else if (temp.Text == "∞")
-                    value = GetCorner180 / 2.0;
+                    value = Pi / 2.0;
 
                 if (item.Text != Functions.Arctg)
                     value.Negative = item.Negative;
@@ -2360,7 +2360,7 @@ namespace TalviMex.Math.Symbolic
                 if (item.Text == Functions.Ctg && !item.Inverse)
                 {
                     if (item.Negative)
-                        value = GetCorner180 - item.Items[0];
+                        value = Pi - item.Items[0];
                     else
                         value = item.Items[0];
                 }
@@ -2373,17 +2373,17 @@ namespace TalviMex.Math.Symbolic
                 {
                     value = 0.0;
                 }
-                else if (temp - GetSquareThree == Constants.Zero)
-                    value = GetCorner180 / 6.0;
-                else if (temp - GetOne == Constants.Zero)
-                    value = GetCorner180 / 4.0;
-                else if (temp - GetOneToSquareThree == Constants.Zero)
-                    value = GetCorner180 / 3.0;
+                else if (temp - SqrtThree == Constants.Zero)
+                    value = Pi / 6.0;
+                else if (temp - One == Constants.Zero)
+                    value = Pi / 4.0;
+                else if (temp - OneBySqrtThree == Constants.Zero)
+                    value = Pi / 3.0;
                 else if (temp == Constants.Zero)
-                    value = GetCorner180 / 2.0;
+                    value = Pi / 2.0;
 
                 if (!value.ContainsSymbolicEntries() && item.Negative)
-                    value = GetCorner180 - value;
+                    value = Pi - value;
             }
             return value;
         }
