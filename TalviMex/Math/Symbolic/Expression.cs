@@ -126,130 +126,130 @@ namespace TalviMex.Math.Symbolic
         }
         private static MItem DifferentiateOperator(MItem item, MItem variable)
         {
-            MItem mItem;
+            MItem derivative;
             if (item.Text == "+")
             {
-                mItem = Differentiate(item.Items[0], variable);
+                derivative = Differentiate(item.Items[0], variable);
                 for (int i = 1, iLoopTo = item.Items.Length; i < iLoopTo; i += 1)
-                    mItem += Differentiate(item.Items[i], variable);
+                    derivative += Differentiate(item.Items[i], variable);
             }
             else if (item.Text == "*")
             {
-                mItem = 0.0;
-                MItem mItem1;
+                derivative = 0.0;
+                MItem term;
                 int i = 0;
                 int iLoopTo = item.Items.Length;
                 while (i < iLoopTo)
                 {
                     int j = 0;
-                    mItem1 = 1.0;
+                    term = 1.0;
                     for (; j < iLoopTo; j += 1)
-                        mItem1 *= j == i ? Differentiate(item.Items[j], variable) : item.Items[j];
+                        term *= j == i ? Differentiate(item.Items[j], variable) : item.Items[j];
                     i += 1;
-                    mItem += mItem1;
+                    derivative += term;
                 }
             }
             else if (item.Text == "/" && item.Items.Length == 2)
-                mItem = (Differentiate(item.Items[0], variable) * item.Items[1] - item.Items[0] * Differentiate(item.Items[1], variable)) / (item.Items[1] ^ 2.0);
+                derivative = (Differentiate(item.Items[0], variable) * item.Items[1] - item.Items[0] * Differentiate(item.Items[1], variable)) / (item.Items[1] ^ 2.0);
             else if (item.Text == "^" && item.Items.Length == 2)
-                mItem = (item.Items[0] ^ item.Items[1]) * (Differentiate(item.Items[1], variable) * Expression.Ln(item.Items[0]) + Differentiate(item.Items[0], variable) * item.Items[1] / item.Items[0]);
+                derivative = (item.Items[0] ^ item.Items[1]) * (Differentiate(item.Items[1], variable) * Expression.Ln(item.Items[0]) + Differentiate(item.Items[0], variable) * item.Items[1] / item.Items[0]);
             else
                 throw new GeneralException(Errors.InvalidVariableTerm);
-            return mItem;
+            return derivative;
         }
         private static MItem DifferentiateFunction(MItem item, MItem variable)
         {
-            MItem mItem;
+            MItem derivative;
             if (item.Text == Functions.Ln)
-                mItem = Expression.DiffLn(item, variable);
+                derivative = Expression.DiffLn(item, variable);
             else if (item.Text == Functions.Lg)
-                mItem = Expression.DiffLg(item, variable);
+                derivative = Expression.DiffLg(item, variable);
             else if (item.Text == Functions.Log)
-                mItem = Expression.DiffLog(item, variable);
+                derivative = Expression.DiffLog(item, variable);
             else if (item.Text == Functions.Abs)
-                mItem = Expression.DiffAbs(item, variable);
+                derivative = Expression.DiffAbs(item, variable);
             else if (item.Text == Functions.Sin)
-                mItem = Expression.DiffSin(item, variable);
+                derivative = Expression.DiffSin(item, variable);
             else if (item.Text == Functions.Cos)
-                mItem = Expression.DiffCos(item, variable);
+                derivative = Expression.DiffCos(item, variable);
             else if (item.Text == Functions.Sqrt)
-                mItem = Expression.DiffSqrt(item, variable);
+                derivative = Expression.DiffSqrt(item, variable);
             else if (item.Text == Functions.Nthroot)
-                mItem = Expression.DiffNthroot(item, variable);
+                derivative = Expression.DiffNthroot(item, variable);
             else if (item.Text == Functions.Tg)
-                mItem = Expression.DiffTan(item, variable);
+                derivative = Expression.DiffTan(item, variable);
             else if (item.Text == Functions.Ctg)
-                mItem = Expression.DiffCotan(item, variable);
+                derivative = Expression.DiffCotan(item, variable);
             else if (item.Text == Functions.Sec)
-                mItem = Expression.DiffSec(item, variable);
+                derivative = Expression.DiffSec(item, variable);
             else if (item.Text == Functions.Cosec)
-                mItem = Expression.DiffCosec(item, variable);
+                derivative = Expression.DiffCosec(item, variable);
             else if (item.Text == Functions.Sh)
-                mItem = Expression.DiffSinh(item, variable);
+                derivative = Expression.DiffSinh(item, variable);
             else if (item.Text == Functions.Ch)
-                mItem = Expression.DiffCosh(item, variable);
+                derivative = Expression.DiffCosh(item, variable);
             else if (item.Text == Functions.Th)
-                mItem = Expression.DiffTanh(item, variable);
+                derivative = Expression.DiffTanh(item, variable);
             else if (item.Text == Functions.Cth)
-                mItem = Expression.DiffCotanh(item, variable);
+                derivative = Expression.DiffCotanh(item, variable);
             else if (item.Text == Functions.Sech)
-                mItem = Expression.DiffSech(item, variable);
+                derivative = Expression.DiffSech(item, variable);
             else if (item.Text == Functions.CosecH)
-                mItem = Expression.DiffCosech(item, variable);
+                derivative = Expression.DiffCosech(item, variable);
             else if (item.Text == Functions.Arcsin)
-                mItem = Expression.DiffAsin(item, variable);
+                derivative = Expression.DiffAsin(item, variable);
             else if (item.Text == Functions.Arccos)
-                mItem = Expression.DiffAcos(item, variable);
+                derivative = Expression.DiffAcos(item, variable);
             else if (item.Text == Functions.Arctg)
-                mItem = Expression.DiffAtan(item, variable);
+                derivative = Expression.DiffAtan(item, variable);
             else if (item.Text == Functions.Arcctg)
-                mItem = Expression.DiffAcot(item, variable);
+                derivative = Expression.DiffAcot(item, variable);
             else if (item.Text == Functions.Arcsec)
-                mItem = Expression.DiffAsec(item, variable);
+                derivative = Expression.DiffAsec(item, variable);
             else if (item.Text == Functions.Arccosec)
-                mItem = Expression.DiffAcsc(item, variable);
+                derivative = Expression.DiffAcsc(item, variable);
             else if (item.Text == Functions.Arsh)
-                mItem = Expression.DiffArsh(item, variable);
+                derivative = Expression.DiffArsh(item, variable);
             else if (item.Text == Functions.Arch)
-                mItem = Expression.DiffArch(item, variable);
+                derivative = Expression.DiffArch(item, variable);
             else if (item.Text == Functions.Arth)
-                mItem = Expression.DiffArth(item, variable);
+                derivative = Expression.DiffArth(item, variable);
             else if (item.Text == Functions.Arcth)
-                mItem = Expression.DiffArcth(item, variable);
+                derivative = Expression.DiffArcth(item, variable);
             else if (item.Text == Functions.Exp)
-                mItem = Expression.DiffExp(item, variable);
+                derivative = Expression.DiffExp(item, variable);
             else if (item.Text == Functions.El && item.Items.Length == 2 && item.Items[1].IsDouble() && variable.Text == item.Text && variable.Items.Length == item.Items.Length && variable.Items[1].IsDouble())
-                mItem = (variable == item.GetItemWithOptions(true, false) ? 1 : 0);
+                derivative = (variable == item.GetItemWithOptions(true, false) ? 1 : 0);
             else
-                mItem = new MItem(new[]
+                derivative = new MItem(new[]
                 {
                     item,
                     variable
                 }, Functions.Diff, TermType.Function, TermOrigin.Entered, item.Negative, false);
-            return mItem;
+            return derivative;
         }
         private static MItem Differentiate(MItem item, MItem variable)
         {
-            MItem mItem;
+            MItem derivative;
             if (item.Inverse)
             {
-                var mItem1 = item.GetItemWithOptions(false, true);
-                mItem = -Differentiate(mItem1, variable) / (mItem1 ^ 2.0);
+                var denominator = item.GetItemWithOptions(false, true);
+                derivative = -Differentiate(denominator, variable) / (denominator ^ 2.0);
             }
             else
             {
                 if (item.Type == TermType.Operator)
-                    mItem = Expression.DifferentiateOperator(item, variable);
+                    derivative = Expression.DifferentiateOperator(item, variable);
                 else if (item.Type == TermType.Function)
-                    mItem = Expression.DifferentiateFunction(item, variable);
+                    derivative = Expression.DifferentiateFunction(item, variable);
                 else if (item.Type == TermType.Variable)
-                    mItem = (variable.Type == TermType.Variable && variable.Text == item.Text ? 1 : 0);
+                    derivative = (variable.Type == TermType.Variable && variable.Text == item.Text ? 1 : 0);
                 else
                     throw new GeneralException(Errors.InvalidVariableTerm);
                 if (item.Negative)
-                    mItem = -mItem;
+                    derivative = -derivative;
             }
-            return mItem;
+            return derivative;
         }
         public static MItem DifferentiateEx(MItem value, MItem variable, ActionContext store)
         {
