@@ -222,14 +222,14 @@ namespace TalviMex.Math.Symbolic
 
                     opDen.Inverse = !opDen.Inverse;
 
-                    bool OneNum = (opNum != Constants.One);
-                    bool OneDen = (opDen != Constants.One);
+                    bool numIsNotOne = (opNum != Constants.One);
+                    bool denIsNotOne = (opDen != Constants.One);
 
-                    if (OneNum == true && OneDen == true)
+                    if (numIsNotOne == true && denIsNotOne == true)
                         result = new MItem(new MItem[] { opNum, opDen }, "*", TermType.operation, TermOrigin.memory, false, false, true);
                     else
                     {
-                        if (OneNum == true)
+                        if (numIsNotOne == true)
                             result = opNum;
                         else
                             result = opDen;
@@ -474,7 +474,7 @@ namespace TalviMex.Math.Symbolic
 
                 for (int i = 0; i < item.Items.Length; i++)
                 {
-                    bool linear = (item[i].Negative);
+                    bool factorNegative = (item[i].Negative);
 
                     if (item[i].GetItemWithOptions(true, false).MathEqual(multiplier))
                     {
@@ -499,7 +499,7 @@ namespace TalviMex.Math.Symbolic
 
                         //---
 
-                        if (linear == true)
+                        if (factorNegative == true)
                             item.Negative = !item.Negative;
 
                         flagDone = true;
@@ -523,8 +523,8 @@ namespace TalviMex.Math.Symbolic
                 return item;
             else
             {
-                bool flag;
-                bool flagDouble = false;
+                bool found;
+                bool baseRepeated = false;
                 bool negative = item.Negative;
 
                 List<MItem[]> bases = new List<MItem[]>(item.Items.Length);
@@ -563,7 +563,7 @@ namespace TalviMex.Math.Symbolic
                             e = -e;
                     }
 
-                    flag = false;
+                    found = false;
 
                     foreach (MItem[] p in bases)
                     {
@@ -571,24 +571,24 @@ namespace TalviMex.Math.Symbolic
                         {
                             p[1] = p[1] + e;
 
-                            flag = true;
+                            found = true;
 
                             break;
                         }
                     }
 
-                    if (flag == false)
+                    if (found == false)
                         bases.Add(new MItem[] { b, e });
                     else
                     {
-                        if (flagDouble == false)
-                            flagDouble = true;
+                        if (baseRepeated == false)
+                            baseRepeated = true;
                     }
                 }
 
                 //---
 
-                if (flagDouble == false)
+                if (baseRepeated == false)
                     return item;
 
                 List<MItem> items = new List<MItem>(bases.Count);
