@@ -18,11 +18,11 @@ namespace TalviMex.Math.Symbolic
                 (rule.Origin != TermOrigin.HardText || rule.Text.StartsWith("'")) && 
                 item.Inverse == rule.Inverse)
             {
-                MItem ac = (item.Inverse ? item.GetItemWithOptions(false, true) : item);
-                MItem dst;
-                if (!args.TryGetValue(rule.Text, out dst))
-                    args.Add(rule.Text, ac);
-                else if (ac.GetItemWithOptions(true, false) != dst.GetItemWithOptions(true, false))
+                MItem matched = (item.Inverse ? item.GetItemWithOptions(false, true) : item);
+                MItem bound;
+                if (!args.TryGetValue(rule.Text, out bound))
+                    args.Add(rule.Text, matched);
+                else if (matched.GetItemWithOptions(true, false) != bound.GetItemWithOptions(true, false))
                     return false; 
             }
             else if (item.Type != rule.Type ||

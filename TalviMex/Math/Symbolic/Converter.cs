@@ -14,29 +14,29 @@ namespace TalviMex.Math.Symbolic
 		/// </summary>
 		public static MItem ToMItem(Term[] value)
 		{
-			Stack<MItem> stItm = new Stack<MItem>();
+			Stack<MItem> stack = new Stack<MItem>();
 			foreach (Term t in value)
 			{
-				MItem[] arr = new MItem[t.ArgsCount];
-				for (int i = arr.Length - 1; i >= 0; i--)
-					arr[i] = stItm.Pop();
+				MItem[] args = new MItem[t.ArgsCount];
+				for (int i = args.Length - 1; i >= 0; i--)
+					args[i] = stack.Pop();
 				switch (t.Type)
 				{
 					case TermType.operation:
-						stItm.Push(new MItem(arr, t.Text, TermType.operation, TermOrigin.HardText, false, false, true));
+						stack.Push(new MItem(args, t.Text, TermType.operation, TermOrigin.HardText, false, false, true));
 						break;
 					case TermType.function:
-						stItm.Push(MItem.Create(arr, t.Text, TermType.function, TermOrigin.Default, false, false, true));
+						stack.Push(MItem.Create(args, t.Text, TermType.function, TermOrigin.Default, false, false, true));
 						break;
 					case TermType.caption:
-						stItm.Push(arr[0]);
+						stack.Push(args[0]);
 						break;
 					case TermType.identificator:
-						stItm.Push(new MItem(MathMethods.SetSystemSeparator(t.Text))); 
+						stack.Push(new MItem(MathMethods.SetSystemSeparator(t.Text))); 
 						break;
 				}
 			}
-			return Expansion.Prepare(stItm.Pop());
+			return Expansion.Prepare(stack.Pop());
 		}
 
 		/// <summary>
