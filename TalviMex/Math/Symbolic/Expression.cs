@@ -126,130 +126,130 @@ namespace TalviMex.Math.Symbolic
         }
         private static MItem DifferentiateOperator(MItem item, MItem variable)
         {
-            MItem mItem;
+            MItem derivative;
             if (item.Text == "+")
             {
-                mItem = Differentiate(item.Items[0], variable);
+                derivative = Differentiate(item.Items[0], variable);
                 for (int i = 1, iLoopTo = item.Items.Length; i < iLoopTo; i += 1)
-                    mItem += Differentiate(item.Items[i], variable);
+                    derivative += Differentiate(item.Items[i], variable);
             }
             else if (item.Text == "*")
             {
-                mItem = 0.0;
-                MItem mItem1;
+                derivative = 0.0;
+                MItem term;
                 int i = 0;
                 int iLoopTo = item.Items.Length;
                 while (i < iLoopTo)
                 {
                     int j = 0;
-                    mItem1 = 1.0;
+                    term = 1.0;
                     for (; j < iLoopTo; j += 1)
-                        mItem1 *= j == i ? Differentiate(item.Items[j], variable) : item.Items[j];
+                        term *= j == i ? Differentiate(item.Items[j], variable) : item.Items[j];
                     i += 1;
-                    mItem += mItem1;
+                    derivative += term;
                 }
             }
             else if (item.Text == "/" && item.Items.Length == 2)
-                mItem = (Differentiate(item.Items[0], variable) * item.Items[1] - item.Items[0] * Differentiate(item.Items[1], variable)) / (item.Items[1] ^ 2.0);
+                derivative = (Differentiate(item.Items[0], variable) * item.Items[1] - item.Items[0] * Differentiate(item.Items[1], variable)) / (item.Items[1] ^ 2.0);
             else if (item.Text == "^" && item.Items.Length == 2)
-                mItem = (item.Items[0] ^ item.Items[1]) * (Differentiate(item.Items[1], variable) * Expression.Ln(item.Items[0]) + Differentiate(item.Items[0], variable) * item.Items[1] / item.Items[0]);
+                derivative = (item.Items[0] ^ item.Items[1]) * (Differentiate(item.Items[1], variable) * Expression.Ln(item.Items[0]) + Differentiate(item.Items[0], variable) * item.Items[1] / item.Items[0]);
             else
                 throw new GeneralException(Errors.InvalidVariableTerm);
-            return mItem;
+            return derivative;
         }
         private static MItem DifferentiateFunction(MItem item, MItem variable)
         {
-            MItem mItem;
+            MItem derivative;
             if (item.Text == Functions.Ln)
-                mItem = Expression.DiffLn(item, variable);
+                derivative = Expression.DiffLn(item, variable);
             else if (item.Text == Functions.Lg)
-                mItem = Expression.DiffLg(item, variable);
+                derivative = Expression.DiffLg(item, variable);
             else if (item.Text == Functions.Log)
-                mItem = Expression.DiffLog(item, variable);
+                derivative = Expression.DiffLog(item, variable);
             else if (item.Text == Functions.Abs)
-                mItem = Expression.DiffAbs(item, variable);
+                derivative = Expression.DiffAbs(item, variable);
             else if (item.Text == Functions.Sin)
-                mItem = Expression.DiffSin(item, variable);
+                derivative = Expression.DiffSin(item, variable);
             else if (item.Text == Functions.Cos)
-                mItem = Expression.DiffCos(item, variable);
+                derivative = Expression.DiffCos(item, variable);
             else if (item.Text == Functions.Sqrt)
-                mItem = Expression.DiffSqrt(item, variable);
+                derivative = Expression.DiffSqrt(item, variable);
             else if (item.Text == Functions.Nthroot)
-                mItem = Expression.DiffNthroot(item, variable);
+                derivative = Expression.DiffNthroot(item, variable);
             else if (item.Text == Functions.Tg)
-                mItem = Expression.DiffTan(item, variable);
+                derivative = Expression.DiffTan(item, variable);
             else if (item.Text == Functions.Ctg)
-                mItem = Expression.DiffCotan(item, variable);
+                derivative = Expression.DiffCotan(item, variable);
             else if (item.Text == Functions.Sec)
-                mItem = Expression.DiffSec(item, variable);
+                derivative = Expression.DiffSec(item, variable);
             else if (item.Text == Functions.Cosec)
-                mItem = Expression.DiffCosec(item, variable);
+                derivative = Expression.DiffCosec(item, variable);
             else if (item.Text == Functions.Sh)
-                mItem = Expression.DiffSinh(item, variable);
+                derivative = Expression.DiffSinh(item, variable);
             else if (item.Text == Functions.Ch)
-                mItem = Expression.DiffCosh(item, variable);
+                derivative = Expression.DiffCosh(item, variable);
             else if (item.Text == Functions.Th)
-                mItem = Expression.DiffTanh(item, variable);
+                derivative = Expression.DiffTanh(item, variable);
             else if (item.Text == Functions.Cth)
-                mItem = Expression.DiffCotanh(item, variable);
+                derivative = Expression.DiffCotanh(item, variable);
             else if (item.Text == Functions.Sech)
-                mItem = Expression.DiffSech(item, variable);
+                derivative = Expression.DiffSech(item, variable);
             else if (item.Text == Functions.CosecH)
-                mItem = Expression.DiffCosech(item, variable);
+                derivative = Expression.DiffCosech(item, variable);
             else if (item.Text == Functions.Arcsin)
-                mItem = Expression.DiffAsin(item, variable);
+                derivative = Expression.DiffAsin(item, variable);
             else if (item.Text == Functions.Arccos)
-                mItem = Expression.DiffAcos(item, variable);
+                derivative = Expression.DiffAcos(item, variable);
             else if (item.Text == Functions.Arctg)
-                mItem = Expression.DiffAtan(item, variable);
+                derivative = Expression.DiffAtan(item, variable);
             else if (item.Text == Functions.Arcctg)
-                mItem = Expression.DiffAcot(item, variable);
+                derivative = Expression.DiffAcot(item, variable);
             else if (item.Text == Functions.Arcsec)
-                mItem = Expression.DiffAsec(item, variable);
+                derivative = Expression.DiffAsec(item, variable);
             else if (item.Text == Functions.Arccosec)
-                mItem = Expression.DiffAcsc(item, variable);
+                derivative = Expression.DiffAcsc(item, variable);
             else if (item.Text == Functions.Arsh)
-                mItem = Expression.DiffArsh(item, variable);
+                derivative = Expression.DiffArsh(item, variable);
             else if (item.Text == Functions.Arch)
-                mItem = Expression.DiffArch(item, variable);
+                derivative = Expression.DiffArch(item, variable);
             else if (item.Text == Functions.Arth)
-                mItem = Expression.DiffArth(item, variable);
+                derivative = Expression.DiffArth(item, variable);
             else if (item.Text == Functions.Arcth)
-                mItem = Expression.DiffArcth(item, variable);
+                derivative = Expression.DiffArcth(item, variable);
             else if (item.Text == Functions.Exp)
-                mItem = Expression.DiffExp(item, variable);
+                derivative = Expression.DiffExp(item, variable);
             else if (item.Text == Functions.El && item.Items.Length == 2 && item.Items[1].IsDouble() && variable.Text == item.Text && variable.Items.Length == item.Items.Length && variable.Items[1].IsDouble())
-                mItem = (variable == item.GetItemWithOptions(true, false) ? 1 : 0);
+                derivative = (variable == item.GetItemWithOptions(true, false) ? 1 : 0);
             else
-                mItem = new MItem(new[]
+                derivative = new MItem(new[]
                 {
                     item,
                     variable
                 }, Functions.Diff, TermType.Function, TermOrigin.Entered, item.Negative, false);
-            return mItem;
+            return derivative;
         }
         private static MItem Differentiate(MItem item, MItem variable)
         {
-            MItem mItem;
+            MItem derivative;
             if (item.Inverse)
             {
-                var mItem1 = item.GetItemWithOptions(false, true);
-                mItem = -Differentiate(mItem1, variable) / (mItem1 ^ 2.0);
+                var denominator = item.GetItemWithOptions(false, true);
+                derivative = -Differentiate(denominator, variable) / (denominator ^ 2.0);
             }
             else
             {
                 if (item.Type == TermType.Operator)
-                    mItem = Expression.DifferentiateOperator(item, variable);
+                    derivative = Expression.DifferentiateOperator(item, variable);
                 else if (item.Type == TermType.Function)
-                    mItem = Expression.DifferentiateFunction(item, variable);
+                    derivative = Expression.DifferentiateFunction(item, variable);
                 else if (item.Type == TermType.Variable)
-                    mItem = (variable.Type == TermType.Variable && variable.Text == item.Text ? 1 : 0);
+                    derivative = (variable.Type == TermType.Variable && variable.Text == item.Text ? 1 : 0);
                 else
                     throw new GeneralException(Errors.InvalidVariableTerm);
                 if (item.Negative)
-                    mItem = -mItem;
+                    derivative = -derivative;
             }
-            return mItem;
+            return derivative;
         }
         public static MItem DifferentiateEx(MItem value, MItem variable, ActionContext store)
         {
@@ -269,20 +269,19 @@ namespace TalviMex.Math.Symbolic
                 return item.GetItemWithOptions(true, false);
             if (item.Type == TermType.Operator && item.Text == "*")
             {
-                var dVal = default(double);
-                dVal = 1.0;
+                double product = 1.0;
                 int i = item.Items.Length - 1;
                 for (; i >= 0; i += -1)
                 {
                     if (item.Items[i].Type != TermType.Variable || item.Items[i].Origin != TermOrigin.Calculated)
                         break;
                     if (item.Items[i].Inverse)
-                        dVal *= 1.0 / item.Items[i].ToDouble();
+                        product *= 1.0 / item.Items[i].ToDouble();
                     else
-                        dVal *= item.Items[i].ToDouble();
+                        product *= item.Items[i].ToDouble();
                 }
                 if (i == -1)
-                    return new MItem(MathMethods.LongNumberSystem(System.Math.Abs(dVal)));
+                    return new MItem(MathMethods.LongNumberSystem(System.Math.Abs(product)));
             }
             return MItem.Create(new[]
             {
@@ -305,9 +304,8 @@ namespace TalviMex.Math.Symbolic
         {
             if (c1.IsDouble() && c2.IsDouble())
             {
-                var dVal = default(double);
-                dVal = c2.ToDouble();
-                if ((int) dVal != dVal)
+                double digits = c2.ToDouble();
+                if ((int) digits != digits)
                     throw new GeneralException(Errors.InvalidValue);
                 return new MItem(MathMethods.LongNumberSystem(System.Math.Round(c1.ToDouble(), (int) c2.ToDouble())));
             }
@@ -326,21 +324,20 @@ namespace TalviMex.Math.Symbolic
                 return new MItem(MathMethods.LongNumberSystem(System.Math.Floor(1.0 / System.Convert.ToDouble(item.Text))), TermType.Variable, TermOrigin.Calculated, item.Negative, false);
             if (item.Type == TermType.Operator && item.Text == "*")
             {
-                var dVal = default(double);
-                dVal = 1.0;
+                double product = 1.0;
                 int i = item.Items.Length - 1;
                 for (; i >= 0; i += -1)
                 {
                     if (item.Items[i].Type != TermType.Variable || item.Items[i].Origin != TermOrigin.Calculated)
                         break;
                     if (item.Items[i].Inverse)
-                        dVal *= 1.0 / item.Items[i].ToDouble();
+                        product *= 1.0 / item.Items[i].ToDouble();
                     else
-                        dVal *= item.Items[i].ToDouble();
+                        product *= item.Items[i].ToDouble();
                 }
                 if (i == -1)
                 {
-                    var mItem = new MItem(MathMethods.LongNumberSystem(System.Math.Truncate(dVal)));
+                    var mItem = new MItem(MathMethods.LongNumberSystem(System.Math.Truncate(product)));
                     if (item.Negative)
                         mItem.Negative = !mItem.Negative;
                     return mItem;
@@ -429,19 +426,18 @@ namespace TalviMex.Math.Symbolic
             }
             if (item.IsDouble())
             {
-                var dVal = default(double);
                 int count = 0;
-                dVal = item.ToDouble();
-                while (dVal > 1)
+                double value = item.ToDouble();
+                while (value > 1)
                 {
-                    dVal /= 10.0;
+                    value /= 10.0;
                     count += 1;
                 }
-                if (dVal == 1.0)
+                if (value == 1.0)
                 {
-                    MItem mItem2 = count;
-                    mItem2.Negative = inv;
-                    return mItem2;
+                    MItem exponent = count;
+                    exponent.Negative = inv;
+                    return exponent;
                 }
             }
             return MItem.Create(new[]
@@ -628,7 +624,7 @@ namespace TalviMex.Math.Symbolic
         private static MItem ArcCos(MItem item)
         {
             if (item.Negative)
-                return GetCorner180 / 2.0 + MItem.Create(new[]
+                return Pi / 2.0 + MItem.Create(new[]
                 {
                     item.GetItemWithOptions(true, false)
                 }, Functions.Arcsin, TermType.Function, TermOrigin.Entered, false, false);
@@ -670,7 +666,7 @@ namespace TalviMex.Math.Symbolic
         private static MItem ArcCtg(MItem item)
         {
             if (item.Negative)
-                return GetCorner180 - MItem.Create(new[]
+                return Pi - MItem.Create(new[]
                 {
                     item.GetItemWithOptions(true, false)
                 }, Functions.Arcctg, TermType.Function, TermOrigin.Entered, false, false);
@@ -688,8 +684,7 @@ namespace TalviMex.Math.Symbolic
                 double indVal = item1.ToDouble();
                 if (indVal != (int)indVal)
                     throw new GeneralException(Errors.InvalidRowColumnMatrixIndex);
-                var index = default(int);
-                index = (int) indVal;
+                int index = (int) indVal;
                 m = (MMatrix) item0;
                 if (index < 1 || index > m.Rows || m.Cols != 1)
                     throw new GeneralException(Errors.InvalidRowColumnMatrixIndex);
@@ -713,10 +708,8 @@ namespace TalviMex.Math.Symbolic
                 double indCol = item2.ToDouble();
                 if (indRow != (int)indRow || indCol != (int)indCol)
                     throw new GeneralException(Errors.InvalidRowColumnMatrixIndex);
-                var index1 = default(int);
-                int index2 = default(int);
-                index1 = (int) indRow;
-                index2 = (int) indCol;
+                int index1 = (int) indRow;
+                int index2 = (int) indCol;
                 m = (MMatrix) item0;
                 if (index1 < 1 || index2 < 1 || index1 > m.Rows || index2 > m.Cols)
                     throw new GeneralException(Errors.InvalidRowColumnMatrixIndex);
@@ -840,8 +833,8 @@ namespace TalviMex.Math.Symbolic
         {
             double indVal1;
             double indVal2;
-            int nor = 0;
-            int noc = 0;
+            int rows = 0;
+            int cols = 0;
             MItem[] items;
             try
             {
@@ -849,8 +842,8 @@ namespace TalviMex.Math.Symbolic
                 indVal2 = item2.ToDouble();
                 if (indVal1 < 1.0 || indVal2 < 1.0 || indVal1 != (int)indVal1 || indVal2 != (int)indVal2)
                     throw new Exception();
-                nor = (int)indVal1;
-                noc = (int)indVal2;
+                rows = (int)indVal1;
+                cols = (int)indVal2;
             }
             catch (InterruptCalculationException)
             {
@@ -864,14 +857,14 @@ namespace TalviMex.Math.Symbolic
                     item2
                 }, Functions.Matrix, TermType.Function, TermOrigin.Entered, false, false);
             }
-            items = new MItem[nor * noc + 2];
-            for (int i = 0; i < nor; i += 1)
+            items = new MItem[rows * cols + 2];
+            for (int i = 0; i < rows; i += 1)
             {
-                for (int j = 0; j < noc; j += 1)
-                    items[j + i * noc] = Constants.ZeroCopy;
+                for (int j = 0; j < cols; j += 1)
+                    items[j + i * cols] = Constants.ZeroCopy;
             }
-            items[nor * noc] = nor;
-            items[nor * noc + 1] = noc;
+            items[rows * cols] = rows;
+            items[rows * cols + 1] = cols;
             return MItem.Create(items, Functions.Mat, TermType.Function, TermOrigin.Entered, false, false);
         }
 
@@ -941,7 +934,7 @@ namespace TalviMex.Math.Symbolic
             return MItem.Create(items, Functions.Mat, TermType.Function, TermOrigin.Entered, false, false);
         }
 
-        private static bool NomalizeItem(MItem item, int n, int nCount, out MMatrix matrix)
+        private static bool NormalizeItem(MItem item, int n, int nCount, out MMatrix matrix)
         {
             if (item.ContainsSymbolicEntries())
             {
@@ -992,7 +985,7 @@ namespace TalviMex.Math.Symbolic
                     }
                 }
 
-                if (!NomalizeItem(item, n, cElem, out res1))
+                if (!NormalizeItem(item, n, cElem, out res1))
                 {
                     res = null;
                     count = -1;
@@ -1011,7 +1004,7 @@ namespace TalviMex.Math.Symbolic
                 res[i] = value[i] as MMatrix;
                 if (res[i] == null)
                 {
-                    if (!NomalizeItem(value[i], n, cElem, out MMatrix tMat))
+                    if (!NormalizeItem(value[i], n, cElem, out MMatrix tMat))
                     {
                         count = -1;
                         return false;
@@ -1118,7 +1111,7 @@ namespace TalviMex.Math.Symbolic
         private static MItem Numden(MItem item)
         {
             List<MItem> num = item.GetNumeratorList();
-            List<MItem> denum = item.GetDenumeratorList();
+            List<MItem> denum = item.GetDenominatorList();
 
             MItem mNum;
             if (num.Count == 0)
@@ -1158,7 +1151,7 @@ namespace TalviMex.Math.Symbolic
         // more operads in multiplication
         private static bool IsMoreOperandMultiplication(MItem item1, MItem item2)
         {
-            if (MMatrix.CheckForVar(item1) && MMatrix.CheckForVar(item2))
+            if (item1.ContainsVariable() && item2.ContainsVariable())
                 return false;
             if (item1.Type == item2.Type && item1.Type == TermType.Variable)
             {
@@ -1221,7 +1214,7 @@ namespace TalviMex.Math.Symbolic
             }
         }
 
-        private static MItem SummaOfTwoItem(MItem item1, MItem item2)
+        private static MItem SumOfTwoItems(MItem item1, MItem item2)
         {
             if (item1.Negative == item2.Negative)
             {
@@ -1253,9 +1246,9 @@ namespace TalviMex.Math.Symbolic
                         if (item1.Items[0].MathEqual(item2.Items[0]))
                         {
                             if (!item1.Negative)
-                                return GetCorner180 / 2.0;
+                                return Pi / 2.0;
                             else
-                                return -GetCorner180 / 2.0;
+                                return -Pi / 2.0;
                         }
                     }
                 }
@@ -1277,7 +1270,7 @@ namespace TalviMex.Math.Symbolic
                 int j = i + 1;
                 while (j < item.Items.Length)
                 {
-                    MItem temp = SummaOfTwoItem(itm, item.Items[j]);
+                    MItem temp = SumOfTwoItems(itm, item.Items[j]);
                     if (temp.Text != Operators.Plus)
                     {
                         itm = temp;
@@ -1352,14 +1345,13 @@ namespace TalviMex.Math.Symbolic
             MItem s = Simplify(item.Items[0]);
             if (s.IsDouble())
             {
-                double sum = 1.0;
-                var lVal = default(double);
-                lVal = (long)s.ToDouble();
-                if (lVal < 0.0)
+                double factorial = 1.0;
+                double n = (long)s.ToDouble();
+                if (n < 0.0)
                     throw new GeneralException(Errors.InvalidFactorialArgument);
-                for (int i = 2; i <= lVal; i++)
-                    sum *= i;
-                return new MItem(MathMethods.LongNumberSystem(sum));
+                for (int i = 2; i <= n; i++)
+                    factorial *= i;
+                return new MItem(MathMethods.LongNumberSystem(factorial));
             }
             else
             {
@@ -1892,14 +1884,12 @@ namespace TalviMex.Math.Symbolic
 
         public static MItem SimplifyEx(Term[] value, ActionContext store)
         {
-            var res = SimplifyEx(Converter.ToMItem(value), store);
-            return res;
+            return SimplifyEx(Converter.ToMItem(value), store);
         }
 
         public static MItem SimplifyEx(Entry value, ActionContext store)
         {
-            var res = SimplifyEx(Converter.ToMItem(value), store);
-            return res;
+            return SimplifyEx(Converter.ToMItem(value), store);
         }
 
         public static MItem SimplifyEx(MItem value, ActionContext store)
@@ -1949,21 +1939,21 @@ namespace TalviMex.Math.Symbolic
                 var temp = item.GetItemWithOptions(true, false);
                 if (temp == Constants.Zero)
                     value = new MItem("0");
-                else if (temp - (GetCorner180 / 6.0) == Constants.Zero)
+                else if (temp - (Pi / 6.0) == Constants.Zero)
                     value = new MItem("1") / 2.0;
-                else if (temp - (GetCorner180 / 4.0) == Constants.Zero)
+                else if (temp - (Pi / 4.0) == Constants.Zero)
                     value = 1.0 / ConvertToPower(new MItem("2"), 2.0);
-                else if (temp - (GetCorner180 / 3.0) == Constants.Zero)
+                else if (temp - (Pi / 3.0) == Constants.Zero)
                     value = ConvertToPower(new MItem("3"), 2.0) / 2.0;
-                else if (temp - (GetCorner180 / 2.0) == Constants.Zero)
+                else if (temp - (Pi / 2.0) == Constants.Zero)
                     value = 1.0;
-                else if (temp - (2.0 * GetCorner180 / 3.0) == Constants.Zero)
+                else if (temp - (2.0 * Pi / 3.0) == Constants.Zero)
                     value = ConvertToPower(new MItem("3"), 2.0) / 2.0;
-                else if (temp - (3.0 * GetCorner180 / 4.0) == Constants.Zero)
+                else if (temp - (3.0 * Pi / 4.0) == Constants.Zero)
                     value = 1.0 / ConvertToPower(new MItem("2"), 2.0);
-                else if (temp - (5.0 * GetCorner180 / 6.0) == Constants.Zero)
+                else if (temp - (5.0 * Pi / 6.0) == Constants.Zero)
                     value = new MItem("1") / 2.0;
-                else if (temp - GetCorner180 == Constants.Zero)
+                else if (temp - Pi == Constants.Zero)
                     value = new MItem("0");
             }
 
@@ -1997,21 +1987,21 @@ namespace TalviMex.Math.Symbolic
                 var temp = item.GetItemWithOptions(true, false);
                 if (temp == Constants.Zero)
                     value = new MItem("1");
-                else if (temp - (GetCorner180 / 6.0) == Constants.Zero)
+                else if (temp - (Pi / 6.0) == Constants.Zero)
                     value = ConvertToPower(new MItem("3"), 2.0) / 2.0;
-                else if (temp - (GetCorner180 / 4.0) == Constants.Zero)
+                else if (temp - (Pi / 4.0) == Constants.Zero)
                     value = 1.0 / ConvertToPower(2.0, 2.0);
-                else if (temp - (GetCorner180 / 3.0) == Constants.Zero)
+                else if (temp - (Pi / 3.0) == Constants.Zero)
                     value = new MItem("1") / 2.0;
-                else if (temp - (GetCorner180 / 2.0) == Constants.Zero)
+                else if (temp - (Pi / 2.0) == Constants.Zero)
                     value = 0.0;
-                else if (temp - (2.0 * GetCorner180 / 3.0) == Constants.Zero)
+                else if (temp - (2.0 * Pi / 3.0) == Constants.Zero)
                     value = -new MItem("1") / 2.0;
-                else if (temp - (3.0 * GetCorner180 / 4.0) == Constants.Zero)
+                else if (temp - (3.0 * Pi / 4.0) == Constants.Zero)
                     value = -1.0 / ConvertToPower(new MItem("2"), 2.0);
-                else if (temp - (5.0 * GetCorner180 / 6.0) == Constants.Zero)
+                else if (temp - (5.0 * Pi / 6.0) == Constants.Zero)
                     value = -ConvertToPower(new MItem("3"), 2.0) / 2.0;
-                else if (temp - GetCorner180 == Constants.Zero)
+                else if (temp - Pi == Constants.Zero)
                     value = -new MItem("1");
             }
 
@@ -2043,21 +2033,21 @@ namespace TalviMex.Math.Symbolic
                 var temp = item.GetItemWithOptions(true, false);
                 if (temp == Constants.Zero)
                     value = new MItem("0");
-                else if (temp - (GetCorner180 / 6.0) == Constants.Zero)
+                else if (temp - (Pi / 6.0) == Constants.Zero)
                     value = new MItem("1") / ConvertToPower(new MItem("3"), 2.0);
-                else if (temp - (GetCorner180 / 4.0) == Constants.Zero)
+                else if (temp - (Pi / 4.0) == Constants.Zero)
                     value = new MItem("1");
-                else if (temp - (GetCorner180 / 3.0) == Constants.Zero)
+                else if (temp - (Pi / 3.0) == Constants.Zero)
                     value = ConvertToPower(new MItem("3"), 2.0);
-                else if (temp - (GetCorner180 / 2.0) == Constants.Zero)
+                else if (temp - (Pi / 2.0) == Constants.Zero)
                     throw new GeneralException(Errors.InvalidTangentTerm);
-                else if (temp - (2.0 * GetCorner180 / 3.0) == Constants.Zero)
+                else if (temp - (2.0 * Pi / 3.0) == Constants.Zero)
                     value = -ConvertToPower(new MItem("3"), 2.0);
-                else if (temp - (3.0 * GetCorner180 / 4.0) == Constants.Zero)
+                else if (temp - (3.0 * Pi / 4.0) == Constants.Zero)
                     value = -new MItem("1");
-                else if (temp - (5.0 * GetCorner180 / 6.0) == Constants.Zero)
+                else if (temp - (5.0 * Pi / 6.0) == Constants.Zero)
                     value = -new MItem("1") / ConvertToPower(new MItem("3"), 2.0);
-                else if (temp - GetCorner180 == Constants.Zero)
+                else if (temp - Pi == Constants.Zero)
                     value = new MItem("0");
             }
 
@@ -2091,21 +2081,21 @@ namespace TalviMex.Math.Symbolic
                 var temp = item.GetItemWithOptions(true, false);
                 if (temp == Constants.Zero)
                     throw new GeneralException(Errors.InvalidTangentTerm);
-                else if (temp - (GetCorner180 / 6.0) == Constants.Zero)
+                else if (temp - (Pi / 6.0) == Constants.Zero)
                     value = ConvertToPower(new MItem("3"), 2.0);
-                else if (temp - (GetCorner180 / 4.0) == Constants.Zero)
+                else if (temp - (Pi / 4.0) == Constants.Zero)
                     value = new MItem("1");
-                else if (temp - (GetCorner180 / 3.0) == Constants.Zero)
+                else if (temp - (Pi / 3.0) == Constants.Zero)
                     value = new MItem("1") / ConvertToPower(new MItem("3"), 2.0);
-                else if (temp - (GetCorner180 / 2.0) == Constants.Zero)
+                else if (temp - (Pi / 2.0) == Constants.Zero)
                     value = new MItem("0");
-                else if (temp - (2.0 * GetCorner180 / 3.0) == Constants.Zero)
+                else if (temp - (2.0 * Pi / 3.0) == Constants.Zero)
                     value = -new MItem("1") / ConvertToPower(new MItem("3"), 2.0);
-                else if (temp - (3.0 * GetCorner180 / 4.0) == Constants.Zero)
+                else if (temp - (3.0 * Pi / 4.0) == Constants.Zero)
                     value = -new MItem("1");
-                else if (temp - (5.0 * GetCorner180 / 6.0) == Constants.Zero)
+                else if (temp - (5.0 * Pi / 6.0) == Constants.Zero)
                     value = -ConvertToPower(new MItem("3"), 2.0);
-                else if (temp - GetCorner180 == Constants.Zero)
+                else if (temp - Pi == Constants.Zero)
                     throw new GeneralException(Errors.InvalidTangentTerm);
             }
 
@@ -2117,87 +2107,87 @@ namespace TalviMex.Math.Symbolic
             return value;
         }
 
-        // Get 180 corner as MItem
-        private static MItem getCorner180;
-        private static MItem GetCorner180
+        // Get 180° (π) as MItem
+        private static MItem pi;
+        private static MItem Pi
         {
             get
             {
-                if (getCorner180 is null)
-                    getCorner180 = new MItem("π");
-                return getCorner180;
+                if (pi is null)
+                    pi = new MItem("π");
+                return pi;
             }
         }
 
         // Get 1
-        private static MItem getOne;
-        private static MItem GetOne
+        private static MItem one;
+        private static MItem One
         {
             get
             {
-                if (getOne is null)
-                    getOne = new MItem("1");
-                return getOne;
+                if (one is null)
+                    one = new MItem("1");
+                return one;
             }
         }
 
         // Get 1/2
-        private static MItem getOneToTwo;
-        private static MItem GetOneToTwo
+        private static MItem half;
+        private static MItem Half
         {
             get
             {
-                if (getOneToTwo is null)
-                    getOneToTwo = new MItem("2", TermType.Variable, TermOrigin.Calculated, false, true);
-                return getOneToTwo;
+                if (half is null)
+                    half = new MItem("2", TermType.Variable, TermOrigin.Calculated, false, true);
+                return half;
             }
         }
 
         // Get sqrt(2) / 2
-        private static MItem getSquareTwoToTwo;
-        private static MItem GetSquareTwoToTwo
+        private static MItem sqrtTwoByTwo;
+        private static MItem SqrtTwoByTwo
         {
             get
             {
-                if (getSquareTwoToTwo is null)
-                    getSquareTwoToTwo = ConvertToPower(new MItem("2"), 2.0) * GetOneToTwo;
-                return getSquareTwoToTwo;
+                if (sqrtTwoByTwo is null)
+                    sqrtTwoByTwo = ConvertToPower(new MItem("2"), 2.0) * Half;
+                return sqrtTwoByTwo;
             }
         }
 
         // Get sqrt(3) / 2
-        private static MItem getSquareThreeToTwo;
-        private static MItem GetSquareThreeToTwo
+        private static MItem sqrtThreeByTwo;
+        private static MItem SqrtThreeByTwo
         {
             get
             {
-                if (getSquareThreeToTwo is null)
-                    getSquareThreeToTwo = ConvertToPower(new MItem("3"), 2.0) * GetOneToTwo;
-                return getSquareThreeToTwo;
+                if (sqrtThreeByTwo is null)
+                    sqrtThreeByTwo = ConvertToPower(new MItem("3"), 2.0) * Half;
+                return sqrtThreeByTwo;
             }
         }
 
         // Get sqrt(3)
-        private static MItem getSquareThree;
-        private static MItem GetSquareThree
+        private static MItem sqrtThree;
+        private static MItem SqrtThree
         {
             get
             {
-                if (getSquareThree is null)
-                    getSquareThree = ConvertToPower(new MItem("3"), 2.0);
-                return getSquareThree;
+                if (sqrtThree is null)
+                    sqrtThree = ConvertToPower(new MItem("3"), 2.0);
+                return sqrtThree;
             }
         }
 
         // Get 1 / sqrt(3)
-        private static MItem getOneToSquareThree;
-        private static MItem GetOneToSquareThree
+        private static MItem oneBySqrtThree;
+        private static MItem OneBySqrtThree
         {
             get
             {
-                if (getOneToSquareThree is null)
-                    getOneToSquareThree = 1.0 / ConvertToPower(new MItem("3"), 2.0);
-                return getOneToSquareThree;
+                if (oneBySqrtThree is null)
+                    oneBySqrtThree = 1.0 / ConvertToPower(new MItem("3"), 2.0);
+                return oneBySqrtThree;
             }
         }
 
@@ -2222,14 +2212,14 @@ namespace TalviMex.Math.Symbolic
                 {
                     value = 0.0;
                 }
-                else if (temp - GetOneToTwo == Constants.Zero)
-                    value = GetCorner180 / 6.0;
-                else if (temp - GetSquareTwoToTwo == Constants.Zero)
-                    value = GetCorner180 / 4.0;
-                else if (temp - GetSquareThreeToTwo == Constants.Zero)
-                    value = GetCorner180 / 3.0;
-                else if (temp - GetOne == Constants.Zero)
-                    value = GetCorner180 / 2.0;
+                else if (temp - Half == Constants.Zero)
+                    value = Pi / 6.0;
+                else if (temp - SqrtTwoByTwo == Constants.Zero)
+                    value = Pi / 4.0;
+                else if (temp - SqrtThreeByTwo == Constants.Zero)
+                    value = Pi / 3.0;
+                else if (temp - One == Constants.Zero)
+                    value = Pi / 2.0;
 
                 if (value.Text != Functions.Arcsin)
                     value.Negative = item.Negative;
@@ -2247,7 +2237,7 @@ namespace TalviMex.Math.Symbolic
                 if (item.Text == Functions.Cos && !item.Inverse)
                 {
                     if (item.Negative)
-                        value = GetCorner180 - item.Items[0];
+                        value = Pi - item.Items[0];
                     else
                         value = item.Items[0];
                 }
@@ -2258,19 +2248,19 @@ namespace TalviMex.Math.Symbolic
                 var temp = item.GetItemWithOptions(true, false);
                 if (temp == Constants.Zero)
                 {
-                    value = GetCorner180 / 2.0;
+                    value = Pi / 2.0;
                 }
-                else if (temp - GetOneToTwo == Constants.Zero)
-                    value = GetCorner180 / 3.0;
-                else if (temp - GetSquareTwoToTwo == Constants.Zero)
-                    value = GetCorner180 / 4.0;
-                else if (temp - GetSquareThreeToTwo == Constants.Zero)
-                    value = GetCorner180 / 6.0;
-                else if (temp - GetOne == Constants.Zero)
+                else if (temp - Half == Constants.Zero)
+                    value = Pi / 3.0;
+                else if (temp - SqrtTwoByTwo == Constants.Zero)
+                    value = Pi / 4.0;
+                else if (temp - SqrtThreeByTwo == Constants.Zero)
+                    value = Pi / 6.0;
+                else if (temp - One == Constants.Zero)
                     value = 0.0;
 
                 if (!value.ContainsSymbolicEntries() && item.Negative)
-                    value = GetCorner180 - value;
+                    value = Pi - value;
             }
             return value;
         }
@@ -2284,19 +2274,19 @@ namespace TalviMex.Math.Symbolic
                 var temp = item.GetItemWithOptions(true, false);
                 if (temp.ToString() == "∞")
                 {
-                    value = GetCorner180 / 2.0;
+                    value = Pi / 2.0;
                 }
-                else if (Simplify(1.0 / temp) - GetOneToTwo == Constants.Zero)
-                    value = GetCorner180 / 3.0;
-                else if (Simplify(1.0 / temp) - GetSquareTwoToTwo == Constants.Zero)
-                    value = GetCorner180 / 4.0;
-                else if (Simplify(1.0 / temp) - GetSquareThreeToTwo == Constants.Zero)
-                    value = GetCorner180 / 6.0;
-                else if (Simplify(1.0 / temp) - GetOne == Constants.Zero)
+                else if (Simplify(1.0 / temp) - Half == Constants.Zero)
+                    value = Pi / 3.0;
+                else if (Simplify(1.0 / temp) - SqrtTwoByTwo == Constants.Zero)
+                    value = Pi / 4.0;
+                else if (Simplify(1.0 / temp) - SqrtThreeByTwo == Constants.Zero)
+                    value = Pi / 6.0;
+                else if (Simplify(1.0 / temp) - One == Constants.Zero)
                     value = 0.0;
 
                 if (value.Text != Functions.Arcsec && item.Negative)
-                    value = GetCorner180 - value;
+                    value = Pi - value;
             }
             return value;
         }
@@ -2312,14 +2302,14 @@ namespace TalviMex.Math.Symbolic
                 {
                     value = 0.0;
                 }
-                else if (Simplify(1.0 / temp) - GetOneToTwo == Constants.Zero)
-                    value = GetCorner180 / 6.0;
-                else if (Simplify(1.0 / temp) - GetSquareTwoToTwo == Constants.Zero)
-                    value = GetCorner180 / 4.0;
-                else if (Simplify(1.0 / temp) - GetSquareThreeToTwo == Constants.Zero)
-                    value = GetCorner180 / 3.0;
-                else if (Simplify(1.0 / temp) - GetOne == Constants.Zero)
-                    value = GetCorner180 / 2.0;
+                else if (Simplify(1.0 / temp) - Half == Constants.Zero)
+                    value = Pi / 6.0;
+                else if (Simplify(1.0 / temp) - SqrtTwoByTwo == Constants.Zero)
+                    value = Pi / 4.0;
+                else if (Simplify(1.0 / temp) - SqrtThreeByTwo == Constants.Zero)
+                    value = Pi / 3.0;
+                else if (Simplify(1.0 / temp) - One == Constants.Zero)
+                    value = Pi / 2.0;
 
                 if (value.Text != Functions.Arccosec)
                     value.Negative = item.Negative;
@@ -2347,14 +2337,14 @@ namespace TalviMex.Math.Symbolic
                 {
                     value = 0.0;
                 }
-                else if (temp - GetOneToSquareThree == Constants.Zero)
-                    value = GetCorner180 / 6.0;
-                else if (temp - GetOne == Constants.Zero)
-                    value = GetCorner180 / 4.0;
-                else if (temp - GetSquareThree == Constants.Zero)
-                    value = GetCorner180 / 3.0;
+                else if (temp - OneBySqrtThree == Constants.Zero)
+                    value = Pi / 6.0;
+                else if (temp - One == Constants.Zero)
+                    value = Pi / 4.0;
+                else if (temp - SqrtThree == Constants.Zero)
+                    value = Pi / 3.0;
                 else if (temp.Text == "∞")
-                    value = GetCorner180 / 2.0;
+                    value = Pi / 2.0;
 
                 if (item.Text != Functions.Arctg)
                     value.Negative = item.Negative;
@@ -2370,7 +2360,7 @@ namespace TalviMex.Math.Symbolic
                 if (item.Text == Functions.Ctg && !item.Inverse)
                 {
                     if (item.Negative)
-                        value = GetCorner180 - item.Items[0];
+                        value = Pi - item.Items[0];
                     else
                         value = item.Items[0];
                 }
@@ -2383,17 +2373,17 @@ namespace TalviMex.Math.Symbolic
                 {
                     value = 0.0;
                 }
-                else if (temp - GetSquareThree == Constants.Zero)
-                    value = GetCorner180 / 6.0;
-                else if (temp - GetOne == Constants.Zero)
-                    value = GetCorner180 / 4.0;
-                else if (temp - GetOneToSquareThree == Constants.Zero)
-                    value = GetCorner180 / 3.0;
+                else if (temp - SqrtThree == Constants.Zero)
+                    value = Pi / 6.0;
+                else if (temp - One == Constants.Zero)
+                    value = Pi / 4.0;
+                else if (temp - OneBySqrtThree == Constants.Zero)
+                    value = Pi / 3.0;
                 else if (temp == Constants.Zero)
-                    value = GetCorner180 / 2.0;
+                    value = Pi / 2.0;
 
                 if (!value.ContainsSymbolicEntries() && item.Negative)
-                    value = GetCorner180 - value;
+                    value = Pi - value;
             }
             return value;
         }
