@@ -11,15 +11,15 @@ namespace SpecialFunctions
     {
         internal static CalculationOptions EmptyOptions = new CalculationOptions() { IgnoreZeroPowerZeroException = true };
 
-        private static TNumber P2F(Term[] value, Term equ, double par, Store store)
+        private static TNumber CalculateAt(Term[] value, Term variable, double point, Store store)
         {
-            Term sp = new Term(MathMethods.LongNumber(par), TermType.Operand, 0);
+            Term pointTerm = new Term(MathMethods.LongNumber(point), TermType.Operand, 0);
             Term[] arr = new Term[value.Length];
             for (int i = 0; i < value.Length; i++)
             {
-                if (value[i].Text == equ.Text && value[i].Type == equ.Type)
+                if (value[i].Text == variable.Text && value[i].Type == variable.Type)
                 {
-                    arr[i] = sp.Clone();
+                    arr[i] = pointTerm.Clone();
                 }
                 else
                 {
@@ -47,7 +47,7 @@ namespace SpecialFunctions
             return array;
         }
 
-        internal static double[] SubstructDoubleArray(double[] from, double[] to)
+        internal static double[] SubtractDoubleArray(double[] from, double[] to)
         {
             double[] array = new double[from.Length];
             for (int i = 0; i < from.Length; i++)
@@ -87,7 +87,7 @@ namespace SpecialFunctions
             return item;
         }
 
-        internal static MMatrix GetJacobMatrix(Term[][] args, out MMatrix equations, out MItem[] variables, out bool singleEqu, ref Store store)
+        internal static MMatrix GetJacobianMatrix(Term[][] args, out MMatrix equations, out MItem[] variables, out bool singleEqu, ref Store store)
         {
             int num = 0;
             Term[][] array;
@@ -277,13 +277,13 @@ namespace SpecialFunctions
             TNumber num12 = (TNumber)0.0;
             for (int k = 1; k < integralAccuracy; k++)
             {
-                num11 += P2F(expression, variable[0], num + (double)k * num9, store);
+                num11 += CalculateAt(expression, variable[0], num + (double)k * num9, store);
             }
             for (int num13 = 1; num13 <= integralAccuracy; num13++)
             {
-                num12 += P2F(expression, variable[0], num10 + (double)num13 * num9, store);
+                num12 += CalculateAt(expression, variable[0], num10 + (double)num13 * num9, store);
             }
-            return (TNumber)(double)(flag2 ? -1 : 1) * ((TNumber)(num9 / 3.0) * ((P2F(expression, variable[0], num, store) + P2F(expression, variable[0], num2, store)) / (TNumber)2.0 + num11 + (TNumber)2.0 * num12));
+            return (TNumber)(double)(flag2 ? -1 : 1) * ((TNumber)(num9 / 3.0) * ((CalculateAt(expression, variable[0], num, store) + CalculateAt(expression, variable[0], num2, store)) / (TNumber)2.0 + num11 + (TNumber)2.0 * num12));
         }
 
         internal static TNumber NumericSolve(SessionProfile sessionProfile, Term[] expression, Term[] variable, Store store)
@@ -332,7 +332,7 @@ namespace SpecialFunctions
                 try
                 {
                     double num4 = Math.Round(a + (double)i / searchAccuracy, 14);
-                    double num5 = P2F(array, term, num4, store).obj.ToDouble();
+                    double num5 = CalculateAt(array, term, num4, store).obj.ToDouble();
                     flag = num5 >= 0.0;
                     if (!flag3)
                     {
@@ -350,8 +350,8 @@ namespace SpecialFunctions
                             for (int l = 0; l < 100; l++)
                             {
                                 num8 = num7;
-                                double num9 = P2F(array, term, num7, store).obj.ToDouble();
-                                num7 -= (num6 - num7) * num9 / (P2F(array, term, num6, store).obj.ToDouble() - num9);
+                                double num9 = CalculateAt(array, term, num7, store).obj.ToDouble();
+                                num7 -= (num6 - num7) * num9 / (CalculateAt(array, term, num6, store).obj.ToDouble() - num9);
                                 if (double.IsNaN(num7) || Math.Abs(num7 - num8) < num3)
                                 {
                                     break;
