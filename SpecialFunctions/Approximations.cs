@@ -180,54 +180,54 @@ namespace SpecialFunctions
             {
                 throw new GeneralException(Errors.ErrBadArgs);
             }
-            double num = 0.0;
-            double num2 = 0.0;
+            double lowerLimit = 0.0;
+            double upperLimit = 0.0;
             try
             {
-                bool flag = false;
+                bool transformed = false;
                 try
                 {
                     if (((TInfinity)TalviMex.Math.Numeric.Expression.Calculate(topLimit, store)).inf == InfType.PlusInf)
                     {
-                        num = TalviMex.Math.Numeric.Expression.Calculate(bottomLimit, store).obj.ToDouble();
-                        if (num == 0.0)
+                        lowerLimit = TalviMex.Math.Numeric.Expression.Calculate(bottomLimit, store).obj.ToDouble();
+                        if (lowerLimit == 0.0)
                         {
-                            int num3 = 0;
+                            int count = 0;
                             int i = 0;
-                            int num4 = expression.Length;
-                            while (i < num4)
+                            int length = expression.Length;
+                            while (i < length)
                             {
                                 if (expression[i].Text == variable[0].Text)
                                 {
-                                    num3++;
+                                    count++;
                                 }
                                 i++;
                             }
-                            num3 = 2 * (expression.Length + num3) + 5;
-                            Term[] array = new Term[num3];
+                            count = 2 * (expression.Length + count) + 5;
+                            Term[] array = new Term[count];
                             int j = 0;
-                            int num5 = expression.Length;
-                            while (j < num5)
+                            int copyEnd = expression.Length;
+                            while (j < copyEnd)
                             {
                                 array[j] = expression[j].Clone();
                                 j++;
                             }
                             j = expression.Length;
-                            int num6 = 0;
-                            int num7 = array.Length - 5;
-                            while (j < num7)
+                            int source = 0;
+                            int insertEnd = array.Length - 5;
+                            while (j < insertEnd)
                             {
-                                if (expression[num6].Text == variable[0].Text && expression[num6].Type == variable[0].Type && expression[num6].ArgsCount == variable[0].ArgsCount)
+                                if (expression[source].Text == variable[0].Text && expression[source].Type == variable[0].Type && expression[source].ArgsCount == variable[0].ArgsCount)
                                 {
                                     array[j++] = new Term("1", TermType.Operand, 0);
-                                    array[j++] = expression[num6].Clone();
+                                    array[j++] = expression[source].Clone();
                                     array[j++] = new Term("/", TermType.Operator, 2);
                                 }
                                 else
                                 {
-                                    array[j++] = expression[num6].Clone();
+                                    array[j++] = expression[source].Clone();
                                 }
-                                num6++;
+                                source++;
                             }
                             array[array.Length - 5] = variable[0].Clone();
                             array[array.Length - 4] = new Term("2", TermType.Operand, 0);
@@ -235,21 +235,21 @@ namespace SpecialFunctions
                             array[array.Length - 2] = new Term("/", TermType.Operator, 2);
                             array[array.Length - 1] = new Term("+", TermType.Operator, 2);
                             expression = array;
-                            num = 1E-14;
-                            num2 = 1.0;
-                            flag = true;
+                            lowerLimit = 1E-14;
+                            upperLimit = 1.0;
+                            transformed = true;
                         }
                     }
                 }
                 catch
                 {
                 }
-                if (!flag)
+                if (!transformed)
                 {
-                    num = TalviMex.Math.Numeric.Expression.Calculate(bottomLimit, store).obj.ToDouble();
-                    num2 = TalviMex.Math.Numeric.Expression.Calculate(topLimit, store).obj.ToDouble();
+                    lowerLimit = TalviMex.Math.Numeric.Expression.Calculate(bottomLimit, store).obj.ToDouble();
+                    upperLimit = TalviMex.Math.Numeric.Expression.Calculate(topLimit, store).obj.ToDouble();
                 }
-                if (double.IsNaN(num) || double.IsNaN(num2))
+                if (double.IsNaN(lowerLimit) || double.IsNaN(upperLimit))
                 {
                     throw new Exception();
                 }
@@ -262,28 +262,28 @@ namespace SpecialFunctions
             {
                 throw new GeneralException(Errors.ErrBadLimits);
             }
-            bool flag2 = false;
-            if (num2 < num)
+            bool swapped = false;
+            if (upperLimit < lowerLimit)
             {
-                double num8 = num2;
-                num2 = num;
-                num = num8;
-                flag2 = true;
+                double temp = upperLimit;
+                upperLimit = lowerLimit;
+                lowerLimit = temp;
+                swapped = true;
             }
             double integralAccuracy = sessionProfile.IntegralAccuracy;
-            double num9 = (num2 - num) / integralAccuracy;
-            double num10 = num - num9 / 2.0;
-            TNumber num11 = (TNumber)0.0;
-            TNumber num12 = (TNumber)0.0;
+            double step = (upperLimit - lowerLimit) / integralAccuracy;
+            double midpointStart = lowerLimit - step / 2.0;
+            TNumber nodeSum = 0.0;
+            TNumber midpointSum = 0.0;
             for (int k = 1; k < integralAccuracy; k++)
             {
-                num11 += CalculateAt(expression, variable[0], num + (double)k * num9, store);
+                nodeSum += CalculateAt(expression, variable[0], lowerLimit + k * step, store);
             }
-            for (int num13 = 1; num13 <= integralAccuracy; num13++)
+            for (int k = 1; k <= integralAccuracy; k++)
             {
-                num12 += CalculateAt(expression, variable[0], num10 + (double)num13 * num9, store);
+                midpointSum += CalculateAt(expression, variable[0], midpointStart + k * step, store);
             }
-            return (TNumber)(double)(flag2 ? -1 : 1) * ((TNumber)(num9 / 3.0) * ((CalculateAt(expression, variable[0], num, store) + CalculateAt(expression, variable[0], num2, store)) / (TNumber)2.0 + num11 + (TNumber)2.0 * num12));
+            return (TNumber)(double)(swapped ? -1 : 1) * ((TNumber)(step / 3.0) * ((CalculateAt(expression, variable[0], lowerLimit, store) + CalculateAt(expression, variable[0], upperLimit, store)) / (TNumber)2.0 + nodeSum + (TNumber)2.0 * midpointSum));
         }
 
         internal static TNumber NumericSolve(SessionProfile sessionProfile, Term[] expression, Term[] variable, Store store)
