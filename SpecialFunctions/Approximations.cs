@@ -288,16 +288,14 @@ namespace SpecialFunctions
 
         internal static TNumber NumericSolve(SessionProfile sessionProfile, Term[] expression, Term[] variable, Store store)
         {
-            int solveFromPoint = sessionProfile.SolveFromPoint;
-            int solveToPoint = sessionProfile.SolveToPoint;
-            return Approximations.NumericSolve(sessionProfile, expression, variable, (double)solveFromPoint, (double)solveToPoint, store);
+            return Approximations.NumericSolve(sessionProfile, expression, variable, sessionProfile.SolveFromPoint, sessionProfile.SolveToPoint, store);
         }
 
         internal static TNumber NumericSolve(SessionProfile sessionProfile, Term[] expression, Term[] variable, Term[] leftLimit, Term[] rightLimit, Store store)
         {
-            double value = TalviMex.Math.Numeric.Expression.Calculate(leftLimit, store).obj.ToDouble();
-            double value2 = TalviMex.Math.Numeric.Expression.Calculate(rightLimit, store).obj.ToDouble();
-            return Approximations.NumericSolve(sessionProfile, expression, variable, value, value2, store);
+            double left = TalviMex.Math.Numeric.Expression.Calculate(leftLimit, store).obj.ToDouble();
+            double right = TalviMex.Math.Numeric.Expression.Calculate(rightLimit, store).obj.ToDouble();
+            return Approximations.NumericSolve(sessionProfile, expression, variable, left, right, store);
         }
 
         private static TNumber NumericSolve(SessionProfile sessionProfile, Term[] expression, Term[] variable, double a, double b, Store store)
@@ -307,12 +305,12 @@ namespace SpecialFunctions
                 throw new GeneralException(Errors.ErrBadSolveVar);
 
             double searchAccuracy = 200 / (b - a);
-            double num2 = (b - a) * searchAccuracy;
-            bool flag = false;
-            bool flag2 = false;
+            double stepCount = (b - a) * searchAccuracy;
+            bool positive = false;
+            bool wasPositive = false;
             Term term = variable[0];
-            List<double> list = new List<double>();
-            bool flag3 = false;
+            List<double> roots = new List<double>();
+            bool zeroFound = false;
             string text = expression[expression.Length - 1].Text;
             if (text == "<" || text == ">" || (text == "≤" || text == "≥") || text == "≠")
                 throw new GeneralException(Errors.ErrUnableComprare);
@@ -326,60 +324,60 @@ namespace SpecialFunctions
                 }
                 array[array.Length - 1].Text = "-";
             }
-            double num3 = Math.Pow(10.0, -sessionProfile.DecimalPlaces);
-            for (i = 0; i < num2; i++)
+            double tolerance = Math.Pow(10.0, -sessionProfile.DecimalPlaces);
+            for (i = 0; i < stepCount; i++)
             {
                 try
                 {
-                    double num4 = Math.Round(a + (double)i / searchAccuracy, 14);
-                    double num5 = CalculateAt(array, term, num4, store).obj.ToDouble();
-                    flag = num5 >= 0.0;
-                    if (!flag3)
+                    double x = Math.Round(a + i / searchAccuracy, 14);
+                    double fx = CalculateAt(array, term, x, store).obj.ToDouble();
+                    positive = fx >= 0.0;
+                    if (!zeroFound)
                     {
-                        if (num5 == 0.0)
+                        if (fx == 0.0)
                         {
-                            list.Add(num4);
-                            flag3 = true;
+                            roots.Add(x);
+                            zeroFound = true;
                             continue;
                         }
-                        if (i > 0 && ((flag && !flag2) || (!flag && flag2)))
+                        if (i > 0 && ((positive && !wasPositive) || (!positive && wasPositive)))
                         {
-                            double num6 = num4;
-                            double num7 = num6 - 1.0 / searchAccuracy;
-                            double num8 = 0.0;
+                            double right = x;
+                            double root = right - 1.0 / searchAccuracy;
+                            double previous = 0.0;
                             for (int l = 0; l < 100; l++)
                             {
-                                num8 = num7;
-                                double num9 = CalculateAt(array, term, num7, store).obj.ToDouble();
-                                num7 -= (num6 - num7) * num9 / (CalculateAt(array, term, num6, store).obj.ToDouble() - num9);
-                                if (double.IsNaN(num7) || Math.Abs(num7 - num8) < num3)
+                                previous = root;
+                                double fRoot = CalculateAt(array, term, root, store).obj.ToDouble();
+                                root -= (right - root) * fRoot / (CalculateAt(array, term, right, store).obj.ToDouble() - fRoot);
+                                if (double.IsNaN(root) || Math.Abs(root - previous) < tolerance)
                                 {
                                     break;
                                 }
                             }
-                            if (double.IsNaN(num7) || num7 == num6 - 1.0 / searchAccuracy)
+                            if (double.IsNaN(root) || root == right - 1.0 / searchAccuracy)
                             {
-                                flag2 = flag;
+                                wasPositive = positive;
                                 continue;
                             }
-                            bool flag4 = true;
+                            bool isNew = true;
                             j = 0;
-                            k = list.Count;
+                            k = roots.Count;
                             while (j < k)
                             {
-                                if (list[j] == num7)
+                                if (roots[j] == root)
                                 {
-                                    flag4 = false;
+                                    isNew = false;
                                     break;
                                 }
                                 j++;
                             }
-                            if (flag4 && num7 >= a && num7 <= b)
-                                list.Add(num7);
+                            if (isNew && root >= a && root <= b)
+                                roots.Add(root);
                         }
                     }
-                    flag3 = false;
-                    flag2 = flag;
+                    zeroFound = false;
+                    wasPositive = positive;
                 }
                 catch (InterruptCalculationException)
                 {
@@ -391,26 +389,26 @@ namespace SpecialFunctions
                 }
                 catch (Exception)
                 {
-                    flag2 = flag;
+                    wasPositive = positive;
                 }
             }
-            if (list.Count == 0)
+            if (roots.Count == 0)
             {
                 throw new GeneralException(Errors.ErrInternalError);
             }
-            if (list.Count == 1)
+            if (roots.Count == 1)
             {
-                return (TNumber)list[0];
+                return roots[0];
             }
-            TNumber[,] array2 = new TNumber[list.Count, 1];
+            TNumber[,] column = new TNumber[roots.Count, 1];
             j = 0;
-            k = list.Count;
+            k = roots.Count;
             while (j < k)
             {
-                array2[j, 0] = (TNumber)list[j];
+                column[j, 0] = roots[j];
                 j++;
             }
-            return (TNumber)new TMatrix(array2);
+            return new TMatrix(column);
         }
 
         internal static TNumber GammaFunction(Term[] value, Store store)
