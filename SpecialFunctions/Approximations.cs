@@ -413,16 +413,16 @@ namespace SpecialFunctions
 
         internal static TNumber GammaFunction(Term[] value, Store store)
         {
-            TNumber tNumber = TalviMex.Math.Numeric.Expression.Calculate(value, store, EmptyOptions);
-            if (!(tNumber.Re() > (TNumber)0.0))
+            TNumber z = TalviMex.Math.Numeric.Expression.Calculate(value, store, EmptyOptions);
+            if (!(z.Re() > (TNumber)0.0))
                 throw new GeneralException(Errors.ErrGammaFuncNotDef);
-            TNumber tNumber2 = tNumber;
-            if (tNumber2.Re() < (TNumber)12.0)
-                tNumber2 += (TNumber)12.0 - tNumber2.Re().Trunc();
-            TNumber tNumber3 = (TNumber)Math.Log(Math.Pow(6.2831853071795862, 0.5)) + (tNumber2 - (TNumber)0.5) * tNumber2.Ln() - tNumber2 + (TNumber)1.0 / ((TNumber)12.0 * tNumber2);
-            for (; tNumber.Re() < (TNumber)12.0; tNumber += (TNumber)1.0)
-                tNumber3 -= tNumber.Ln();
-            return (TNumber)new TDouble(2.7182818284590451).Pow(tNumber3.obj);
+            TNumber shifted = z;
+            if (shifted.Re() < (TNumber)12.0)
+                shifted += (TNumber)12.0 - shifted.Re().Trunc();
+            TNumber logGamma = (TNumber)Math.Log(Math.Pow(Math.Tau, 0.5)) + (shifted - (TNumber)0.5) * shifted.Ln() - shifted + (TNumber)1.0 / ((TNumber)12.0 * shifted);
+            for (; z.Re() < (TNumber)12.0; z += (TNumber)1.0)
+                logGamma -= z.Ln();
+            return (TNumber)new TDouble(Math.E).Pow(logGamma.obj);
         }
 
         internal static Term[] Differentiate(Term[][] args, Store store)
