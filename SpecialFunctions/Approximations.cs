@@ -433,7 +433,7 @@ namespace SpecialFunctions
                 if (item.Type != TermType.Function || !(item.Text == Functions.El) || (item.Items.Length != 2 || item[0].Type != TermType.Operand) || MathMethods.IsNumber(item[0].Text))
                     throw new GeneralException(Errors.ErrBadSolveVar);
             }
-            int num = 1;
+            int order = 1;
             if (args.Length == 3)
             {
                 double value = TalviMex.Math.Numeric.Expression.Calculate(args[2], store).obj.ToDouble();
@@ -441,10 +441,10 @@ namespace SpecialFunctions
                 {
                     throw new GeneralException(Errors.ErrBadDiffOrder);
                 }
-                num = (int)value;
+                order = (int)value;
             }
             MItem mitem = Converter.ToMItem(args[0]);
-            while (num-- > 0)
+            while (order-- > 0)
             {
                 mitem = TalviMex.Math.Symbolic.Expression.DifferentiateEx(mitem, item, store);
                 WorkingThread.Verify(true);
