@@ -480,18 +480,18 @@ namespace SpecialFunctions
                       && itemsHandled.ArgsCount > 2)
                     {
                         int index = Convert.ToInt32(Decision.NumericCalculation(value.Items[1], context).obj.ToDouble()) - 1;
-                        int cols = Convert.ToInt32(itemsHandled.Items[itemsHandled.Items.Length - 2].Text);
-                        int rows = Convert.ToInt32(itemsHandled.Items[itemsHandled.Items.Length - 1].Text);
+                        int rows = Convert.ToInt32(itemsHandled.Items[itemsHandled.Items.Length - 2].Text);
+                        int cols = Convert.ToInt32(itemsHandled.Items[itemsHandled.Items.Length - 1].Text);
 
-                        if (cols <= index || index < 0) throw new GeneralException(Errors.kBadDataType);
+                        if (rows <= index || index < 0) throw new GeneralException(Errors.kBadDataType);
                         
-                        Entry[] rargsMat = new Entry[rows + 2];
+                        Entry[] rargsMat = new Entry[cols + 2];
                         rargsMat[rargsMat.Length - 2] = new Entry("1");
-                        rargsMat[rargsMat.Length - 1] = new Entry(rows.ToString());
+                        rargsMat[rargsMat.Length - 1] = new Entry(cols.ToString());
                         result = new Entry(Functions.Mat, TermType.kFunction, rargsMat);
 
-                        for (int i = 0, j = rows; i < j; i++)
-                            rargsMat[i] = itemsHandled.Items[i + index * rows];
+                        for (int i = 0, j = cols; i < j; i++)
+                            rargsMat[i] = itemsHandled.Items[i + index * cols];
                         return true;
                     }
                 }
