@@ -34,11 +34,11 @@ namespace SpecialFunctions
 
         internal static double[] ToDoubleArray(MItem item, int n, Store store)
         {
-            TNumber item2 = TalviMex.Math.Numeric.Expression.Calculate(item.ToTerms(), store, EmptyOptions);
+            TNumber value = TalviMex.Math.Numeric.Expression.Calculate(item.ToTerms(), store, EmptyOptions);
             double[] array = new double[n];
             for (int i = 0; i < n; i++)
             {
-                array[i] = ((TMatrix)item2.obj).unit[i, 0].obj.ToDouble();
+                array[i] = ((TMatrix)value.obj).unit[i, 0].obj.ToDouble();
                 if (double.IsNaN(array[i]) || double.IsInfinity(array[i]))
                 {
                     throw new GeneralException(Errors.ErrInternalError);
@@ -61,23 +61,23 @@ namespace SpecialFunctions
             {
                 bool negative = item.Negative;
                 bool inverse = item.Inverse;
-                MItem item2 = item;
+                MItem bare = item;
                 if (negative || inverse)
                 {
-                    item2 = item.GetItemWithOptions(negative, inverse);
+                    bare = item.GetItemWithOptions(negative, inverse);
                 }
-                if (item2.MathEqual(from[i]))
+                if (bare.MathEqual(from[i]))
                 {
-                    item2 = new MItem(MathMethods.LongNumberSystem(to[i]));
+                    bare = new MItem(MathMethods.LongNumberSystem(to[i]));
                     if (negative)
                     {
-                        item2 = -item2;
+                        bare = -bare;
                     }
                     if (inverse)
                     {
-                        item2 = (MItem)1.0 / item2;
+                        bare = (MItem)1.0 / bare;
                     }
-                    return item2;
+                    return bare;
                 }
             }
             for (int j = item.Items.Length - 1; j >= 0; j--)
@@ -314,15 +314,15 @@ namespace SpecialFunctions
             string text = expression[expression.Length - 1].Text;
             if (text == "<" || text == ">" || (text == "≤" || text == "≥") || text == "≠")
                 throw new GeneralException(Errors.ErrUnableComprare);
-            Term[] array = expression;
+            Term[] terms = expression;
             if (text == "≡")
             {
-                array = new Term[expression.Length];
-                for (i = 0; i < array.Length; i++)
+                terms = new Term[expression.Length];
+                for (i = 0; i < terms.Length; i++)
                 {
-                    array[i] = expression[i].Clone();
+                    terms[i] = expression[i].Clone();
                 }
-                array[array.Length - 1].Text = "-";
+                terms[terms.Length - 1].Text = "-";
             }
             double tolerance = Math.Pow(10.0, -sessionProfile.DecimalPlaces);
             for (i = 0; i < stepCount; i++)
@@ -330,7 +330,7 @@ namespace SpecialFunctions
                 try
                 {
                     double x = Math.Round(a + i / searchAccuracy, 14);
-                    double fx = CalculateAt(array, term, x, store).obj.ToDouble();
+                    double fx = CalculateAt(terms, term, x, store).obj.ToDouble();
                     positive = fx >= 0.0;
                     if (!zeroFound)
                     {
@@ -348,8 +348,8 @@ namespace SpecialFunctions
                             for (int l = 0; l < 100; l++)
                             {
                                 previous = root;
-                                double fRoot = CalculateAt(array, term, root, store).obj.ToDouble();
-                                root -= (right - root) * fRoot / (CalculateAt(array, term, right, store).obj.ToDouble() - fRoot);
+                                double fRoot = CalculateAt(terms, term, root, store).obj.ToDouble();
+                                root -= (right - root) * fRoot / (CalculateAt(terms, term, right, store).obj.ToDouble() - fRoot);
                                 if (double.IsNaN(root) || Math.Abs(root - previous) < tolerance)
                                 {
                                     break;
