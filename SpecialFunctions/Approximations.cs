@@ -11,15 +11,15 @@ namespace SpecialFunctions
     {
         internal static CalculationOptions EmptyOptions = new CalculationOptions() { IgnoreZeroPowerZeroException = true };
 
-        private static TNumber P2F(Term[] value, Term equ, double par, Store store)
+        private static TNumber CalculateAt(Term[] value, Term variable, double point, Store store)
         {
-            Term sp = new Term(MathMethods.LongNumber(par), TermType.Operand, 0);
+            Term pointTerm = new Term(MathMethods.LongNumber(point), TermType.Operand, 0);
             Term[] arr = new Term[value.Length];
             for (int i = 0; i < value.Length; i++)
             {
-                if (value[i].Text == equ.Text && value[i].Type == equ.Type)
+                if (value[i].Text == variable.Text && value[i].Type == variable.Type)
                 {
-                    arr[i] = sp.Clone();
+                    arr[i] = pointTerm.Clone();
                 }
                 else
                 {
@@ -34,11 +34,11 @@ namespace SpecialFunctions
 
         internal static double[] ToDoubleArray(MItem item, int n, Store store)
         {
-            TNumber item2 = TalviMex.Math.Numeric.Expression.Calculate(item.ToTerms(), store, EmptyOptions);
+            TNumber value = TalviMex.Math.Numeric.Expression.Calculate(item.ToTerms(), store, EmptyOptions);
             double[] array = new double[n];
             for (int i = 0; i < n; i++)
             {
-                array[i] = ((TMatrix)item2.obj).unit[i, 0].obj.ToDouble();
+                array[i] = ((TMatrix)value.obj).unit[i, 0].obj.ToDouble();
                 if (double.IsNaN(array[i]) || double.IsInfinity(array[i]))
                 {
                     throw new GeneralException(Errors.ErrInternalError);
@@ -47,7 +47,7 @@ namespace SpecialFunctions
             return array;
         }
 
-        internal static double[] SubstructDoubleArray(double[] from, double[] to)
+        internal static double[] SubtractDoubleArray(double[] from, double[] to)
         {
             double[] array = new double[from.Length];
             for (int i = 0; i < from.Length; i++)
@@ -61,23 +61,23 @@ namespace SpecialFunctions
             {
                 bool negative = item.Negative;
                 bool inverse = item.Inverse;
-                MItem item2 = item;
+                MItem bare = item;
                 if (negative || inverse)
                 {
-                    item2 = item.GetItemWithOptions(negative, inverse);
+                    bare = item.GetItemWithOptions(negative, inverse);
                 }
-                if (item2.MathEqual(from[i]))
+                if (bare.MathEqual(from[i]))
                 {
-                    item2 = new MItem(MathMethods.LongNumberSystem(to[i]));
+                    bare = new MItem(MathMethods.LongNumberSystem(to[i]));
                     if (negative)
                     {
-                        item2 = -item2;
+                        bare = -bare;
                     }
                     if (inverse)
                     {
-                        item2 = (MItem)1.0 / item2;
+                        bare = (MItem)1.0 / bare;
                     }
-                    return item2;
+                    return bare;
                 }
             }
             for (int j = item.Items.Length - 1; j >= 0; j--)
@@ -87,7 +87,7 @@ namespace SpecialFunctions
             return item;
         }
 
-        internal static MMatrix GetJacobMatrix(Term[][] args, out MMatrix equations, out MItem[] variables, out bool singleEqu, ref Store store)
+        internal static MMatrix GetJacobianMatrix(Term[][] args, out MMatrix equations, out MItem[] variables, out bool singleEqu, ref Store store)
         {
             int num = 0;
             Term[][] array;
@@ -180,54 +180,54 @@ namespace SpecialFunctions
             {
                 throw new GeneralException(Errors.ErrBadArgs);
             }
-            double num = 0.0;
-            double num2 = 0.0;
+            double lowerLimit = 0.0;
+            double upperLimit = 0.0;
             try
             {
-                bool flag = false;
+                bool transformed = false;
                 try
                 {
                     if (((TInfinity)TalviMex.Math.Numeric.Expression.Calculate(topLimit, store)).inf == InfType.PlusInf)
                     {
-                        num = TalviMex.Math.Numeric.Expression.Calculate(bottomLimit, store).obj.ToDouble();
-                        if (num == 0.0)
+                        lowerLimit = TalviMex.Math.Numeric.Expression.Calculate(bottomLimit, store).obj.ToDouble();
+                        if (lowerLimit == 0.0)
                         {
-                            int num3 = 0;
+                            int count = 0;
                             int i = 0;
-                            int num4 = expression.Length;
-                            while (i < num4)
+                            int length = expression.Length;
+                            while (i < length)
                             {
                                 if (expression[i].Text == variable[0].Text)
                                 {
-                                    num3++;
+                                    count++;
                                 }
                                 i++;
                             }
-                            num3 = 2 * (expression.Length + num3) + 5;
-                            Term[] array = new Term[num3];
+                            count = 2 * (expression.Length + count) + 5;
+                            Term[] array = new Term[count];
                             int j = 0;
-                            int num5 = expression.Length;
-                            while (j < num5)
+                            int copyEnd = expression.Length;
+                            while (j < copyEnd)
                             {
                                 array[j] = expression[j].Clone();
                                 j++;
                             }
                             j = expression.Length;
-                            int num6 = 0;
-                            int num7 = array.Length - 5;
-                            while (j < num7)
+                            int source = 0;
+                            int insertEnd = array.Length - 5;
+                            while (j < insertEnd)
                             {
-                                if (expression[num6].Text == variable[0].Text && expression[num6].Type == variable[0].Type && expression[num6].ArgsCount == variable[0].ArgsCount)
+                                if (expression[source].Text == variable[0].Text && expression[source].Type == variable[0].Type && expression[source].ArgsCount == variable[0].ArgsCount)
                                 {
                                     array[j++] = new Term("1", TermType.Operand, 0);
-                                    array[j++] = expression[num6].Clone();
+                                    array[j++] = expression[source].Clone();
                                     array[j++] = new Term("/", TermType.Operator, 2);
                                 }
                                 else
                                 {
-                                    array[j++] = expression[num6].Clone();
+                                    array[j++] = expression[source].Clone();
                                 }
-                                num6++;
+                                source++;
                             }
                             array[array.Length - 5] = variable[0].Clone();
                             array[array.Length - 4] = new Term("2", TermType.Operand, 0);
@@ -235,21 +235,21 @@ namespace SpecialFunctions
                             array[array.Length - 2] = new Term("/", TermType.Operator, 2);
                             array[array.Length - 1] = new Term("+", TermType.Operator, 2);
                             expression = array;
-                            num = 1E-14;
-                            num2 = 1.0;
-                            flag = true;
+                            lowerLimit = 1E-14;
+                            upperLimit = 1.0;
+                            transformed = true;
                         }
                     }
                 }
                 catch
                 {
                 }
-                if (!flag)
+                if (!transformed)
                 {
-                    num = TalviMex.Math.Numeric.Expression.Calculate(bottomLimit, store).obj.ToDouble();
-                    num2 = TalviMex.Math.Numeric.Expression.Calculate(topLimit, store).obj.ToDouble();
+                    lowerLimit = TalviMex.Math.Numeric.Expression.Calculate(bottomLimit, store).obj.ToDouble();
+                    upperLimit = TalviMex.Math.Numeric.Expression.Calculate(topLimit, store).obj.ToDouble();
                 }
-                if (double.IsNaN(num) || double.IsNaN(num2))
+                if (double.IsNaN(lowerLimit) || double.IsNaN(upperLimit))
                 {
                     throw new Exception();
                 }
@@ -262,42 +262,40 @@ namespace SpecialFunctions
             {
                 throw new GeneralException(Errors.ErrBadLimits);
             }
-            bool flag2 = false;
-            if (num2 < num)
+            bool swapped = false;
+            if (upperLimit < lowerLimit)
             {
-                double num8 = num2;
-                num2 = num;
-                num = num8;
-                flag2 = true;
+                double temp = upperLimit;
+                upperLimit = lowerLimit;
+                lowerLimit = temp;
+                swapped = true;
             }
             double integralAccuracy = sessionProfile.IntegralAccuracy;
-            double num9 = (num2 - num) / integralAccuracy;
-            double num10 = num - num9 / 2.0;
-            TNumber num11 = (TNumber)0.0;
-            TNumber num12 = (TNumber)0.0;
+            double step = (upperLimit - lowerLimit) / integralAccuracy;
+            double midpointStart = lowerLimit - step / 2.0;
+            TNumber nodeSum = 0.0;
+            TNumber midpointSum = 0.0;
             for (int k = 1; k < integralAccuracy; k++)
             {
-                num11 += P2F(expression, variable[0], num + (double)k * num9, store);
+                nodeSum += CalculateAt(expression, variable[0], lowerLimit + k * step, store);
             }
-            for (int num13 = 1; num13 <= integralAccuracy; num13++)
+            for (int k = 1; k <= integralAccuracy; k++)
             {
-                num12 += P2F(expression, variable[0], num10 + (double)num13 * num9, store);
+                midpointSum += CalculateAt(expression, variable[0], midpointStart + k * step, store);
             }
-            return (TNumber)(double)(flag2 ? -1 : 1) * ((TNumber)(num9 / 3.0) * ((P2F(expression, variable[0], num, store) + P2F(expression, variable[0], num2, store)) / (TNumber)2.0 + num11 + (TNumber)2.0 * num12));
+            return (TNumber)(double)(swapped ? -1 : 1) * ((TNumber)(step / 3.0) * ((CalculateAt(expression, variable[0], lowerLimit, store) + CalculateAt(expression, variable[0], upperLimit, store)) / (TNumber)2.0 + nodeSum + (TNumber)2.0 * midpointSum));
         }
 
         internal static TNumber NumericSolve(SessionProfile sessionProfile, Term[] expression, Term[] variable, Store store)
         {
-            int solveFromPoint = sessionProfile.SolveFromPoint;
-            int solveToPoint = sessionProfile.SolveToPoint;
-            return Approximations.NumericSolve(sessionProfile, expression, variable, (double)solveFromPoint, (double)solveToPoint, store);
+            return Approximations.NumericSolve(sessionProfile, expression, variable, sessionProfile.SolveFromPoint, sessionProfile.SolveToPoint, store);
         }
 
         internal static TNumber NumericSolve(SessionProfile sessionProfile, Term[] expression, Term[] variable, Term[] leftLimit, Term[] rightLimit, Store store)
         {
-            double value = TalviMex.Math.Numeric.Expression.Calculate(leftLimit, store).obj.ToDouble();
-            double value2 = TalviMex.Math.Numeric.Expression.Calculate(rightLimit, store).obj.ToDouble();
-            return Approximations.NumericSolve(sessionProfile, expression, variable, value, value2, store);
+            double left = TalviMex.Math.Numeric.Expression.Calculate(leftLimit, store).obj.ToDouble();
+            double right = TalviMex.Math.Numeric.Expression.Calculate(rightLimit, store).obj.ToDouble();
+            return Approximations.NumericSolve(sessionProfile, expression, variable, left, right, store);
         }
 
         private static TNumber NumericSolve(SessionProfile sessionProfile, Term[] expression, Term[] variable, double a, double b, Store store)
@@ -307,79 +305,79 @@ namespace SpecialFunctions
                 throw new GeneralException(Errors.ErrBadSolveVar);
 
             double searchAccuracy = 200 / (b - a);
-            double num2 = (b - a) * searchAccuracy;
-            bool flag = false;
-            bool flag2 = false;
+            double stepCount = (b - a) * searchAccuracy;
+            bool positive = false;
+            bool wasPositive = false;
             Term term = variable[0];
-            List<double> list = new List<double>();
-            bool flag3 = false;
+            List<double> roots = new List<double>();
+            bool zeroFound = false;
             string text = expression[expression.Length - 1].Text;
             if (text == "<" || text == ">" || (text == "≤" || text == "≥") || text == "≠")
                 throw new GeneralException(Errors.ErrUnableComprare);
-            Term[] array = expression;
+            Term[] terms = expression;
             if (text == "≡")
             {
-                array = new Term[expression.Length];
-                for (i = 0; i < array.Length; i++)
+                terms = new Term[expression.Length];
+                for (i = 0; i < terms.Length; i++)
                 {
-                    array[i] = expression[i].Clone();
+                    terms[i] = expression[i].Clone();
                 }
-                array[array.Length - 1].Text = "-";
+                terms[terms.Length - 1].Text = "-";
             }
-            double num3 = Math.Pow(10.0, -sessionProfile.DecimalPlaces);
-            for (i = 0; i < num2; i++)
+            double tolerance = Math.Pow(10.0, -sessionProfile.DecimalPlaces);
+            for (i = 0; i < stepCount; i++)
             {
                 try
                 {
-                    double num4 = Math.Round(a + (double)i / searchAccuracy, 14);
-                    double num5 = P2F(array, term, num4, store).obj.ToDouble();
-                    flag = num5 >= 0.0;
-                    if (!flag3)
+                    double x = Math.Round(a + i / searchAccuracy, 14);
+                    double fx = CalculateAt(terms, term, x, store).obj.ToDouble();
+                    positive = fx >= 0.0;
+                    if (!zeroFound)
                     {
-                        if (num5 == 0.0)
+                        if (fx == 0.0)
                         {
-                            list.Add(num4);
-                            flag3 = true;
+                            roots.Add(x);
+                            zeroFound = true;
                             continue;
                         }
-                        if (i > 0 && ((flag && !flag2) || (!flag && flag2)))
+                        if (i > 0 && ((positive && !wasPositive) || (!positive && wasPositive)))
                         {
-                            double num6 = num4;
-                            double num7 = num6 - 1.0 / searchAccuracy;
-                            double num8 = 0.0;
+                            double right = x;
+                            double root = right - 1.0 / searchAccuracy;
+                            double previous = 0.0;
                             for (int l = 0; l < 100; l++)
                             {
-                                num8 = num7;
-                                double num9 = P2F(array, term, num7, store).obj.ToDouble();
-                                num7 -= (num6 - num7) * num9 / (P2F(array, term, num6, store).obj.ToDouble() - num9);
-                                if (double.IsNaN(num7) || Math.Abs(num7 - num8) < num3)
+                                previous = root;
+                                double fRoot = CalculateAt(terms, term, root, store).obj.ToDouble();
+                                root -= (right - root) * fRoot / (CalculateAt(terms, term, right, store).obj.ToDouble() - fRoot);
+                                if (double.IsNaN(root) || Math.Abs(root - previous) < tolerance)
                                 {
                                     break;
                                 }
                             }
-                            if (double.IsNaN(num7) || num7 == num6 - 1.0 / searchAccuracy)
+                            if (double.IsNaN(root) || root == right - 1.0 / searchAccuracy)
                             {
-                                flag2 = flag;
+                                wasPositive = positive;
                                 continue;
                             }
-                            bool flag4 = true;
+                            bool isNew = true;
                             j = 0;
-                            k = list.Count;
+                            k = roots.Count;
                             while (j < k)
                             {
-                                if (list[j] == num7)
+                                if (roots[j] == root)
                                 {
-                                    flag4 = false;
+                                    isNew = false;
                                     break;
                                 }
                                 j++;
                             }
-                            if (flag4 && num7 >= a && num7 <= b)
-                                list.Add(num7);
+                            if (isNew && root >= a && root <= b)
+                                roots.Add(root);
                         }
                     }
-                    flag3 = false;
-                    flag2 = flag;
+                    zeroFound = false;
+                    wasPositive = positive;
                 }
                 catch (InterruptCalculationException)
                 {
@@ -391,40 +389,40 @@ namespace SpecialFunctions
                 }
                 catch (Exception)
                 {
-                    flag2 = flag;
+                    wasPositive = positive;
                 }
             }
-            if (list.Count == 0)
+            if (roots.Count == 0)
             {
                 throw new GeneralException(Errors.ErrInternalError);
             }
-            if (list.Count == 1)
+            if (roots.Count == 1)
             {
-                return (TNumber)list[0];
+                return roots[0];
             }
-            TNumber[,] array2 = new TNumber[list.Count, 1];
+            TNumber[,] column = new TNumber[roots.Count, 1];
             j = 0;
-            k = list.Count;
+            k = roots.Count;
             while (j < k)
             {
-                array2[j, 0] = (TNumber)list[j];
+                column[j, 0] = roots[j];
                 j++;
             }
-            return (TNumber)new TMatrix(array2);
+            return new TMatrix(column);
         }
 
         internal static TNumber GammaFunction(Term[] value, Store store)
         {
-            TNumber tNumber = TalviMex.Math.Numeric.Expression.Calculate(value, store, EmptyOptions);
-            if (!(tNumber.Re() > (TNumber)0.0))
+            TNumber z = TalviMex.Math.Numeric.Expression.Calculate(value, store, EmptyOptions);
+            if (!(z.Re() > (TNumber)0.0))
                 throw new GeneralException(Errors.ErrGammaFuncNotDef);
-            TNumber tNumber2 = tNumber;
-            if (tNumber2.Re() < (TNumber)12.0)
-                tNumber2 += (TNumber)12.0 - tNumber2.Re().Trunc();
-            TNumber tNumber3 = (TNumber)Math.Log(Math.Pow(6.2831853071795862, 0.5)) + (tNumber2 - (TNumber)0.5) * tNumber2.Ln() - tNumber2 + (TNumber)1.0 / ((TNumber)12.0 * tNumber2);
-            for (; tNumber.Re() < (TNumber)12.0; tNumber += (TNumber)1.0)
-                tNumber3 -= tNumber.Ln();
-            return (TNumber)new TDouble(2.7182818284590451).Pow(tNumber3.obj);
+            TNumber shifted = z;
+            if (shifted.Re() < (TNumber)12.0)
+                shifted += (TNumber)12.0 - shifted.Re().Trunc();
+            TNumber logGamma = (TNumber)Math.Log(Math.Pow(Math.Tau, 0.5)) + (shifted - (TNumber)0.5) * shifted.Ln() - shifted + (TNumber)1.0 / ((TNumber)12.0 * shifted);
+            for (; z.Re() < (TNumber)12.0; z += (TNumber)1.0)
+                logGamma -= z.Ln();
+            return (TNumber)new TDouble(Math.E).Pow(logGamma.obj);
         }
 
         internal static Term[] Differentiate(Term[][] args, Store store)
@@ -435,7 +433,7 @@ namespace SpecialFunctions
                 if (item.Type != TermType.Function || !(item.Text == Functions.El) || (item.Items.Length != 2 || item[0].Type != TermType.Operand) || MathMethods.IsNumber(item[0].Text))
                     throw new GeneralException(Errors.ErrBadSolveVar);
             }
-            int num = 1;
+            int order = 1;
             if (args.Length == 3)
             {
                 double value = TalviMex.Math.Numeric.Expression.Calculate(args[2], store).obj.ToDouble();
@@ -443,10 +441,10 @@ namespace SpecialFunctions
                 {
                     throw new GeneralException(Errors.ErrBadDiffOrder);
                 }
-                num = (int)value;
+                order = (int)value;
             }
             MItem mitem = Converter.ToMItem(args[0]);
-            while (num-- > 0)
+            while (order-- > 0)
             {
                 mitem = TalviMex.Math.Symbolic.Expression.DifferentiateEx(mitem, item, store);
                 WorkingThread.Verify(true);
