@@ -27,126 +27,126 @@ namespace SpecialFunctions
         public TermInfo[] GetTermsHandled(SessionProfile sessionProfile)
         {
             List<TermInfo> list = new List<TermInfo>();
-            list.Add(new TermInfo("&", TermType.kOperator, string.Empty, FunctionSections.kNone, true,
+            list.Add(new TermInfo("&", TermType.Operator, string.Empty, FunctionSections.kNone, true,
                                   new ArgumentInfo(ArgumentSections.kX),
                                   new ArgumentInfo(ArgumentSections.kX)));
 
-            list.Add(new TermInfo("|", TermType.kOperator, string.Empty, FunctionSections.kNone, true,
+            list.Add(new TermInfo("|", TermType.Operator, string.Empty, FunctionSections.kNone, true,
                                   new ArgumentInfo(ArgumentSections.kX),
                                   new ArgumentInfo(ArgumentSections.kX)));
 
-            list.Add(new TermInfo(Functions.For, TermType.kFunction,
+            list.Add(new TermInfo(Functions.For, TermType.Function,
                                   sessionProfile.CurrentLanguage.StringsFunctionsDescription[117],
                                   FunctionSections.kSequence, true,
                                   new ArgumentInfo(ArgumentSections.kS),
                                   new ArgumentInfo(ArgumentSections.kOp),
                                   new ArgumentInfo(ArgumentSections.kOp)) { IsUndefinedArgumentsSupported = false });
-            list.Add(new TermInfo(Functions.For, TermType.kFunction,
+            list.Add(new TermInfo(Functions.For, TermType.Function,
                                   sessionProfile.CurrentLanguage.StringsFunctionsDescription[71],
                                   FunctionSections.kSequence, true, new ArgumentInfo(ArgumentSections.kS, true),
                                   new ArgumentInfo(ArgumentSections.kBool, true),
                                   new ArgumentInfo(ArgumentSections.kOp, true),
                                   new ArgumentInfo(ArgumentSections.kOp, true)));
 
-            list.Add(new TermInfo(Functions.While, TermType.kFunction,
+            list.Add(new TermInfo(Functions.While, TermType.Function,
                                   sessionProfile.CurrentLanguage.StringsFunctionsDescription[73],
                                   FunctionSections.kSequence, true,
                                   new ArgumentInfo(ArgumentSections.kBool),
                                   new ArgumentInfo(ArgumentSections.kOp)));
 
-            list.Add(new TermInfo(Functions.Line, TermType.kFunction,
+            list.Add(new TermInfo(Functions.Line, TermType.Function,
                                   sessionProfile.CurrentLanguage.StringsFunctionsDescription[74],
                                   FunctionSections.kSequence, true, new Term[] {
-                                  new Term("#", TermType.kOperand, 0),
-                                  new Term("#", TermType.kOperand, 0),
-                                  new Term("2", TermType.kOperand, 0),
-                                  new Term("1", TermType.kOperand, 0) }) { IsUndefinedArgumentsSupported = true });
+                                  new Term("#", TermType.Operand, 0),
+                                  new Term("#", TermType.Operand, 0),
+                                  new Term("2", TermType.Operand, 0),
+                                  new Term("1", TermType.Operand, 0) }) { IsUndefinedArgumentsSupported = true });
 
-            list.Add(new TermInfo(Functions.If, TermType.kFunction,
+            list.Add(new TermInfo(Functions.If, TermType.Function,
                                   sessionProfile.CurrentLanguage.StringsFunctionsDescription[68],
                                   FunctionSections.kSequence, true,
                                   new ArgumentInfo(ArgumentSections.kBool),
                                   new ArgumentInfo("true", true),
                                   new ArgumentInfo("false", true)));
 
-            list.Add(new TermInfo("try", TermType.kFunction,
+            list.Add(new TermInfo("try", TermType.Function,
                                   sessionProfile.CurrentLanguage.StringsFunctionsDescription[129],
                                   FunctionSections.kSequence, true,
                                   new ArgumentInfo(ArgumentSections.kX),
                                   new ArgumentInfo(ArgumentSections.kX)));
             
-            list.Add(new TermInfo("vectorize", TermType.kFunction,
+            list.Add(new TermInfo("vectorize", TermType.Function,
                                   sessionProfile.CurrentLanguage.StringsFunctionsDescription[125],
                                   FunctionSections.kSystem, true, true,
                                   new ArgumentInfo(ArgumentSections.kOp)));
             
-            list.Add(new TermInfo(Functions.Length, TermType.kFunction,
+            list.Add(new TermInfo(Functions.Length, TermType.Function,
                                   sessionProfile.CurrentLanguage.StringsFunctionsDescription[67],
                                   FunctionSections.kSystem, true, new ArgumentInfo(ArgumentSections.kVM)));
            
-			list.Add(new TermInfo(Functions.Rows, TermType.kFunction,
+			list.Add(new TermInfo(Functions.Rows, TermType.Function,
                                   sessionProfile.CurrentLanguage.StringsFunctionsDescription[49],
 								  FunctionSections.kSystem, true,
                                   new ArgumentInfo(ArgumentSections.kVM)));
             
-			list.Add(new TermInfo(Functions.Cols, TermType.kFunction,
+			list.Add(new TermInfo(Functions.Cols, TermType.Function,
                                   sessionProfile.CurrentLanguage.StringsFunctionsDescription[50],
 								  FunctionSections.kSystem, true,
                                   new ArgumentInfo(ArgumentSections.kVM)));
             
-			list.Add(new TermInfo(Functions.Row, TermType.kFunction,
+			list.Add(new TermInfo(Functions.Row, TermType.Function,
                                   sessionProfile.CurrentLanguage.StringsFunctionsDescription[46],
 								  FunctionSections.kSystem, true, new ArgumentInfo(ArgumentSections.kVM),
                                   new ArgumentInfo(ArgumentSections.kN)) { IsUndefinedArgumentsSupported = false });
             
-			list.Add(new TermInfo(Functions.Col, TermType.kFunction,
+			list.Add(new TermInfo(Functions.Col, TermType.Function,
                                   sessionProfile.CurrentLanguage.StringsFunctionsDescription[47],
 								  FunctionSections.kSystem, true, new ArgumentInfo(ArgumentSections.kVM),
                                   new ArgumentInfo(ArgumentSections.kN)) { IsUndefinedArgumentsSupported = false });
             
-            list.Add(new TermInfo("transpose", TermType.kFunction,
+            list.Add(new TermInfo("transpose", TermType.Function,
                                   sessionProfile.CurrentLanguage.StringsFunctionsDescription[35],
                                   FunctionSections.kSystem, true, new ArgumentInfo(ArgumentSections.kVM, true)));
             
-            list.Add(new TermInfo(Functions.Range, TermType.kFunction,
+            list.Add(new TermInfo(Functions.Range, TermType.Function,
                                   sessionProfile.CurrentLanguage.StringsFunctionsDescription[80], FunctionSections.kNone, true, true, new ArgumentInfo(ArgumentSections.kN),
                                   new ArgumentInfo(ArgumentSections.kN)));
 
-            list.Add(new TermInfo(Functions.Range, TermType.kFunction,
+            list.Add(new TermInfo(Functions.Range, TermType.Function,
                                   sessionProfile.CurrentLanguage.StringsFunctionsDescription[118], FunctionSections.kNone, true, true, new ArgumentInfo(ArgumentSections.kN),
                                   new ArgumentInfo(ArgumentSections.kN),
                                   new ArgumentInfo(ArgumentSections.kN)));
             
-            list.Add(new TermInfo(Functions.Sum, TermType.kFunction,
+            list.Add(new TermInfo(Functions.Sum, TermType.Function,
                                   sessionProfile.CurrentLanguage.StringsFunctionsDescription[121], FunctionSections.kNone, true,
                                   new ArgumentInfo(ArgumentSections.kVM)));
-            list.Add(new TermInfo(Functions.Sum, TermType.kFunction,
+            list.Add(new TermInfo(Functions.Sum, TermType.Function,
                                   sessionProfile.CurrentLanguage.StringsFunctionsDescription[53], FunctionSections.kNone, true,
                                   new ArgumentInfo(ArgumentSections.kOp),
                                   new ArgumentInfo(ArgumentSections.kS),
                                   new ArgumentInfo(ArgumentSections.kN),
                                   new ArgumentInfo(ArgumentSections.kN)) { IsUndefinedArgumentsSupported = false });
 
-            list.Add(new TermInfo(Functions.Product, TermType.kFunction,
+            list.Add(new TermInfo(Functions.Product, TermType.Function,
                                   sessionProfile.CurrentLanguage.StringsFunctionsDescription[54], FunctionSections.kNone, true,
                                   new ArgumentInfo(ArgumentSections.kOp),
                                   new ArgumentInfo(ArgumentSections.kS),
                                   new ArgumentInfo(ArgumentSections.kN),
                                   new ArgumentInfo(ArgumentSections.kN)) { IsUndefinedArgumentsSupported = false });
             
-            list.Add(new TermInfo("UnitsOf", TermType.kFunction,
+            list.Add(new TermInfo("UnitsOf", TermType.Function,
                                   sessionProfile.CurrentLanguage.StringsFunctionsDescription[126], FunctionSections.kNone, true,
                                   new ArgumentInfo(ArgumentSections.kX)));
 
-            list.Add(new TermInfo("appVersion", TermType.kFunction,
+            list.Add(new TermInfo("appVersion", TermType.Function,
                                   sessionProfile.CurrentLanguage.StringsFunctionsDescription[128], FunctionSections.kNone, true,
                                   new ArgumentInfo(ArgumentSections.kX)));
 
-            list.Add(new TermInfo(Functions.Eval, TermType.kFunction,
+            list.Add(new TermInfo(Functions.Eval, TermType.Function,
                                   sessionProfile.CurrentLanguage.StringsFunctionsDescription[86],
                                   FunctionSections.kNone, true, new ArgumentInfo(ArgumentSections.kOp, true)));
             
-            list.Add(new TermInfo("Clear", TermType.kFunction,
+            list.Add(new TermInfo("Clear", TermType.Function,
                                   string.Empty, FunctionSections.kSequence, true));
 
             return list.ToArray();
@@ -169,9 +169,9 @@ namespace SpecialFunctions
         public bool TryEvaluateExpression(Entry value, Store context, out Entry result)
         {
             result = null;
-            if (value.Type == TermType.kFunction)
+            if (value.Type == TermType.Function)
                 return HandleFunction(value, context, ref result);
-            if (value.Type == TermType.kOperator)
+            if (value.Type == TermType.Operator)
                 return HandleOperator(value, context, ref result);
             return false;
         }
@@ -337,12 +337,12 @@ namespace SpecialFunctions
                         foreach(Entry entry in itemsHandled.Items)
                         {
                             Entry itemHandled;
-                            if (!(entry.Type == TermType.kFunction && (entry.Text == Functions.Mat || entry.Text == Functions.Sys)
+                            if (!(entry.Type == TermType.Function && (entry.Text == Functions.Mat || entry.Text == Functions.Sys)
                                 && entry.Items.Length > 2))
                             {
-                                if (entry.Type == TermType.kOperator || entry.Type == TermType.kFunction)
+                                if (entry.Type == TermType.Operator || entry.Type == TermType.Function)
                                 {
-                                    if (entry.Text == Functions.El && entry.Type == TermType.kFunction && entry.ArgsCount > 2)
+                                    if (entry.Text == Functions.El && entry.Type == TermType.Function && entry.ArgsCount > 2)
                                         Elements.TryGetElementByIndex(entry, context, out itemHandled);
                                     else
                                         // In this case we must wait until we receive all the arguments
@@ -355,7 +355,7 @@ namespace SpecialFunctions
                             else
                                 itemHandled = entry;
       
-                            if (itemHandled.Type == TermType.kFunction && (itemHandled.Text == Functions.Mat
+                            if (itemHandled.Type == TermType.Function && (itemHandled.Text == Functions.Mat
                                 || itemHandled.Text == Functions.Sys) && itemHandled.Items.Length > 2)
                             {
                                 int r = Convert.ToInt32(itemHandled.Items[itemHandled.Items.Length - 2].Text);
@@ -374,7 +374,7 @@ namespace SpecialFunctions
                         if (rows * cols > 0)
                         {
                             Entry[] argsMatrix = new Entry[rows * cols + 2];
-                            result = new Entry(Functions.Mat, TermType.kFunction, argsMatrix);
+                            result = new Entry(Functions.Mat, TermType.Function, argsMatrix);
                             argsMatrix[argsMatrix.Length - 2] = new Entry(rows.ToString());
                             argsMatrix[argsMatrix.Length - 1] = new Entry(cols.ToString());
 
@@ -387,7 +387,7 @@ namespace SpecialFunctions
                                 {
                                     Entry item = handled[j];
 
-                                    if (item.Type == TermType.kFunction && (item.Text == Functions.Mat
+                                    if (item.Type == TermType.Function && (item.Text == Functions.Mat
                                       || item.Text == Functions.Sys) && item.Items.Length > 2)
                                         args[j] = item.Items[i];
                                     else
@@ -424,7 +424,7 @@ namespace SpecialFunctions
 
                     Int32 length = itemsHandled.Items.Length;
 
-                    if (itemsHandled.Type == TermType.kFunction && itemsHandled.Text == Functions.Mat
+                    if (itemsHandled.Type == TermType.Function && itemsHandled.Text == Functions.Mat
                       && itemsHandled.ArgsCount > 2)
                     {
                         result = new Entry(Convert.ToString(Convert.ToInt32(itemsHandled.Items[itemsHandled.Items.Length - 1].Text)
@@ -442,7 +442,7 @@ namespace SpecialFunctions
                 try
                 {
                     Entry itemsHandled = Decision.Preprocessing(value.Items[0], context);
-                    if (itemsHandled.Type == TermType.kFunction && itemsHandled.Text == Functions.Mat
+                    if (itemsHandled.Type == TermType.Function && itemsHandled.Text == Functions.Mat
                       && itemsHandled.ArgsCount > 2)
                     {
                         result = itemsHandled.Items[itemsHandled.Items.Length - 2];
@@ -459,7 +459,7 @@ namespace SpecialFunctions
                 try
                 {
                     Entry itemsHandled = Decision.Preprocessing(value.Items[0], context);
-                    if (itemsHandled.Type == TermType.kFunction && itemsHandled.Text == Functions.Mat
+                    if (itemsHandled.Type == TermType.Function && itemsHandled.Text == Functions.Mat
                       && itemsHandled.ArgsCount > 2)
                     {
                         result = itemsHandled.Items[itemsHandled.Items.Length - 1];
@@ -476,7 +476,7 @@ namespace SpecialFunctions
                 try
                 {
                     Entry itemsHandled = Decision.Preprocessing(value.Items[0], context);
-                    if (itemsHandled.Type == TermType.kFunction && itemsHandled.Text == Functions.Mat
+                    if (itemsHandled.Type == TermType.Function && itemsHandled.Text == Functions.Mat
                       && itemsHandled.ArgsCount > 2)
                     {
                         int index = Convert.ToInt32(Decision.NumericCalculation(value.Items[1], context).obj.ToDouble()) - 1;
@@ -488,7 +488,7 @@ namespace SpecialFunctions
                         Entry[] rargsMat = new Entry[rows + 2];
                         rargsMat[rargsMat.Length - 2] = new Entry("1");
                         rargsMat[rargsMat.Length - 1] = new Entry(rows.ToString());
-                        result = new Entry(Functions.Mat, TermType.kFunction, rargsMat);
+                        result = new Entry(Functions.Mat, TermType.Function, rargsMat);
 
                         for (int i = 0, j = rows; i < j; i++)
                             rargsMat[i] = itemsHandled.Items[i + index * rows];
@@ -505,7 +505,7 @@ namespace SpecialFunctions
                 try
                 {
                     Entry itemsHandled = Decision.Preprocessing(value.Items[0], context);
-                    if (itemsHandled.Type == TermType.kFunction && itemsHandled.Text == Functions.Mat
+                    if (itemsHandled.Type == TermType.Function && itemsHandled.Text == Functions.Mat
                       && itemsHandled.ArgsCount > 2)
                     {
                         int index = Convert.ToInt32(Decision.NumericCalculation(value.Items[1], context).obj.ToDouble()) - 1;
@@ -517,7 +517,7 @@ namespace SpecialFunctions
                         Entry[] rargsMat = new Entry[rows + 2];
                         rargsMat[rargsMat.Length - 2] = new Entry(rows.ToString());
                         rargsMat[rargsMat.Length - 1] = new Entry("1");
-                        result = new Entry(Functions.Mat, TermType.kFunction, rargsMat);
+                        result = new Entry(Functions.Mat, TermType.Function, rargsMat);
 
                         for (int i = 0, j = rows; i < j; i++)
                             rargsMat[i] = itemsHandled.Items[index + i * cols];
@@ -575,19 +575,19 @@ namespace SpecialFunctions
 
             else if (value.Text == Functions.Sum && value.ArgsCount == 1)
             {
-                result = ForIterationFunc(value.Items[0], new Term("+", TermType.kOperator, 2), context);
+                result = ForIterationFunc(value.Items[0], new Term("+", TermType.Operator, 2), context);
                 return true;
             }
 
             else if (value.Text == Functions.Sum && value.ArgsCount == 4)
             {
-                result = ForIterationFunc4(value, new Term("+", TermType.kOperator, 2), context, out bool sum);
+                result = ForIterationFunc4(value, new Term("+", TermType.Operator, 2), context, out bool sum);
                 return sum;
             }
 
             else if (value.Text == Functions.Product && value.ArgsCount == 4)
             {
-                result = ForIterationFunc4(value, new Term("*", TermType.kOperator, 2), context, out bool prod);
+                result = ForIterationFunc4(value, new Term("*", TermType.Operator, 2), context, out bool prod);
                 return prod;
             }
             
@@ -669,17 +669,17 @@ namespace SpecialFunctions
         {
             if (!context.IsDefined(item, true))
                 throw new NotDefinedException(item);
-            if (item.Type == TermType.kOperand && item.Text.StartsWith("\""))
+            if (item.Type == TermType.Operand && item.Text.StartsWith("\""))
                 return item;
-            if (item.Type == TermType.kOperand && !item.Text.StartsWith("'"))
+            if (item.Type == TermType.Operand && !item.Text.StartsWith("'"))
                 return Constants.OneCopy;
-            if (item.Type != TermType.kOperand)
+            if (item.Type != TermType.Operand)
             {
                 int count = item.ArgsCount;
-                if (item.Type == TermType.kFunction && item.ArgsCount > 3)
+                if (item.Type == TermType.Function && item.ArgsCount > 3)
                     if (item.Text == Functions.Mat || item.Text == Functions.Sys)
                         count -= 2;
-                if (item.Type == TermType.kOperator && item.Text == "^")
+                if (item.Type == TermType.Operator && item.Text == "^")
                     count--;
                 for (int i = 0; i < count; i++)
                 {
@@ -688,7 +688,7 @@ namespace SpecialFunctions
                 }
                 if (!item.ContainsUnits())
                     return Constants.OneCopy;
-                else if (item.Type == TermType.kOperator && item.Text == "+")
+                else if (item.Type == TermType.Operator && item.Text == "+")
                     throw new MathException(Errors.kMixingUiits, item);
             }
             return item;
@@ -704,7 +704,7 @@ namespace SpecialFunctions
             MItem arg1 = Decision.SymbolicCalculation(c1, store);
             MItem[] range;
             int count;
-            if ((arg1.Type != TermType.kFunction) || (arg1.Text != Functions.Mat))
+            if ((arg1.Type != TermType.Function) || (arg1.Text != Functions.Mat))
             {
                 range = new MItem[] { arg1 };
                 count = range.Length;
@@ -827,9 +827,9 @@ namespace SpecialFunctions
                 beginV += calcStep;
             }
             ltermRet.AddRange(new Term[]{
-                new Term(maxCount.ToString(), TermType.kOperand, 0),
-                new Term("1", TermType.kOperand, 0),
-                new Term(Functions.Mat, TermType.kFunction, maxCount + 2),
+                new Term(maxCount.ToString(), TermType.Operand, 0),
+                new Term("1", TermType.Operand, 0),
+                new Term(Functions.Mat, TermType.Function, maxCount + 2),
             });
             return Entry.Create(ltermRet);
         }
@@ -840,7 +840,7 @@ namespace SpecialFunctions
             Term[] itemsProcessed = Decision.SymbolicCalculation(c0, store).ToTerms();
 
             if (itemsProcessed[itemsProcessed.Length - 1].Text != Functions.Mat
-                || itemsProcessed[itemsProcessed.Length - 1].Type != TermType.kFunction
+                || itemsProcessed[itemsProcessed.Length - 1].Type != TermType.Function
                 || itemsProcessed[itemsProcessed.Length - 1].ArgsCount < 3)
                 throw new GeneralException(Errors.kBadDataType);
 
@@ -876,12 +876,12 @@ namespace SpecialFunctions
             Entry bInit = value.Items[2];
             Entry bEnd = value.Items[3];
 
-            if (expr.Type != TermType.kOperand)
+            if (expr.Type != TermType.Operand)
                 throw new MathException(Errors.kBadDataType, expr);
             if (MathMethods.IsTextOrNumber(expr))
                 throw new MathException(Errors.kInvalidArgumentName, expr);
             if (expr.Text == "#")
-                throw new EmptyPlaceholderException(TermType.kOperand);
+                throw new EmptyPlaceholderException(TermType.Operand);
             Term[] varTerms = expr.ToTermsList().ToArray();
 
             TNumber begin = Decision.NumericCalculation(bInit, context);

@@ -1022,7 +1022,7 @@ namespace TalviMexFileType
                             }
                         case "bracket":
                             {
-                                tempTerms.Add(new Term("(", TermType.OpeningBracket, 1));
+                                tempTerms.Add(new Term("(", TermType.Bracket, 1));
                                 continue;
                             }
                     }

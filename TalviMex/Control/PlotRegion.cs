@@ -313,7 +313,7 @@ namespace TalviMex.Control
 			{
 				if (newIMG.Type == TermType.Function && newIMG.Text == Functions.Sys)
 					mCount = newIMG.Items.Length - 2;
-				else if (newIMG.Type == TermType.Sign)
+				else if (newIMG.Type == TermType.Operator)
 					if (newIMG.Text == "±" || newIMG.Text == "∓")
 					mCount = 2;
 			}
@@ -368,7 +368,7 @@ namespace TalviMex.Control
 					}
 					catch (EmptyPlaceholderException e)
 					{
-						this.ShowError(e, new Term("#", TermType.Constant, 0));
+						this.ShowError(e, new Term("#", TermType.Operand, 0));
 						return null;
 					}
 					catch (Exception e)
@@ -533,7 +533,7 @@ namespace TalviMex.Control
 					return null;
 				if (newIMG.Type == TermType.Function && newIMG.Text == Functions.Sys)
 					mCount = newIMG.Items.Length - 2;
-				else if (newIMG.Type == TermType.Sign)
+				else if (newIMG.Type == TermType.Operator)
 					if (newIMG.Text == "±" || newIMG.Text == "∓")
 					mCount = 2;
 			}
@@ -663,7 +663,7 @@ namespace TalviMex.Control
 			{
 				NotDefinedException ndE = e as NotDefinedException;
 				if (ndE.Element.Text == "x" || (is3D && ndE.Element.Text == "y"))
-				if (ndE.Element.Type == TermType.Constant)
+				if (ndE.Element.Type == TermType.Operand)
 				{
 					return false;
 				}
@@ -828,17 +828,17 @@ namespace TalviMex.Control
 			}
 			if (this.PType == PlotType.Plot2D)
 			{
-				store.AddTerminator(new Term("x", TermType.Constant, 0));
+				store.AddTerminator(new Term("x", TermType.Operand, 0));
 			}
 			else
 			{
-				store.AddTerminator(new Term("x", TermType.Constant, 0));
-				store.AddTerminator(new Term("y", TermType.Constant, 0));
+				store.AddTerminator(new Term("x", TermType.Operand, 0));
+				store.AddTerminator(new Term("y", TermType.Operand, 0));
 			}
 
 			if(!string.IsNullOrEmpty(this.currentAnimationStep))
 			{
-				store.AddTerminator(new Term("t", TermType.Constant, 0));
+				store.AddTerminator(new Term("t", TermType.Operand, 0));
 			}
 
 			this.Reset(true);

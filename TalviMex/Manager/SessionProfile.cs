@@ -102,7 +102,7 @@ namespace TalviMex.Manager
                                         Value = Entry.Create(
                                                     new[]
                                                     {
-                                                        new Term("1", TermType.Numeral, 0),
+                                                        new Term("1", TermType.Operand, 0),
                                                         new Term("-", TermType.Operator, 1),
                                                         new Term(Functions.Sqrt, TermType.Function, 1)
                                                     })
@@ -111,7 +111,7 @@ namespace TalviMex.Manager
                                         Value = Entry.Create(
                                                     new[]
                                                     {
-                                                        new Term("∞", TermType.Numeral, 0),
+                                                        new Term("∞", TermType.Operand, 0),
                                                         new Term("+", TermType.Operator, 1)
                                                     })
             });

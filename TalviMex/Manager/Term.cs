@@ -34,7 +34,7 @@ namespace TalviMex.Manager
             : this(value.Text, value.Type, value.ArgsCount)
         { }
 
-        public static readonly Term Empty = new Term(String.Empty, TermType.Numeral, 0);
+        public static readonly Term Empty = new Term(String.Empty, TermType.Operand, 0);
 
         #endregion
 

@@ -36,11 +36,5 @@ namespace TalviMex.Manager {
 		/// A generalized function (its own kind).
 		/// </summary>
 		GenFunction = 0x05,
-
-		// Names used for the kinds above by other parts.
-		Variable = Operand, identificator = Operand, kOperand = Operand, Constant = Operand, Numeral = Operand,
-		operation = Operator, kOperator = Operator, Sign = Operator,
-		function = Function, kFunction = Function,
-		caption = Bracket, OpeningBracket = Bracket,
 	}
 }

@@ -31,7 +31,7 @@ namespace TalviMexStudio.Tests
 
         /// <summary>A number as one item, the way calculated values are made.</summary>
         static MItem Number(double value) =>
-            new MItem(System.Math.Abs(value).ToString(System.Globalization.CultureInfo.InvariantCulture), TermType.Variable, TermOrigin.Calculated, value < 0, false);
+            new MItem(System.Math.Abs(value).ToString(System.Globalization.CultureInfo.InvariantCulture), TermType.Operand, TermOrigin.Calculated, value < 0, false);
 
         static MItem Product(params MItem[] items) => new MItem(items, "*", TermType.Operator, TermOrigin.Calculated, false, false);
 
@@ -39,7 +39,7 @@ namespace TalviMexStudio.Tests
         public void ItemArithmetic()
         {
             MItem x = ToMItem("x"), y = ToMItem("y"), z = ToMItem("z");
-            MItem zero = new MItem("∞", TermType.Variable, TermOrigin.Builtin, false, true), infinity = new MItem("∞");
+            MItem zero = new MItem("∞", TermType.Operand, TermOrigin.Builtin, false, true), infinity = new MItem("∞");
 
             Assert.Equal("5", TermsConverter.ToString((zero + 5.0).ToTerms()));
             Assert.Equal("y*x^5*z", TermsConverter.ToString((Product(y, -(x ^ 2.0)) * Product(z, -(x ^ 3.0))).ToTerms()));

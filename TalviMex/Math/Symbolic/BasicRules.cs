@@ -14,7 +14,7 @@ namespace TalviMex.Math.Symbolic
 
         private static bool AcceptRuleIn(MItem item, MItem rule, ref Dictionary<string, MItem> args)
         {
-            if (rule.Type == TermType.identificator && 
+            if (rule.Type == TermType.Operand && 
                 (rule.Origin != TermOrigin.HardText || rule.Text.StartsWith("'")) && 
                 item.Inverse == rule.Inverse)
             {
@@ -40,7 +40,7 @@ namespace TalviMex.Math.Symbolic
 
         private static void AcceptRuleOut(Dictionary<string, MItem> args, ref MItem result)
         {
-            if (result.Type == TermType.identificator)
+            if (result.Type == TermType.Operand)
             {
                 foreach (KeyValuePair<string, MItem> kp in args)
                     if (result.Text == kp.Key)

@@ -22,16 +22,16 @@ namespace TalviMex.Math.Symbolic
 					arr[i] = stItm.Pop();
 				switch (t.Type)
 				{
-					case TermType.operation:
-						stItm.Push(new MItem(arr, t.Text, TermType.operation, TermOrigin.HardText, false, false, true));
+					case TermType.Operator:
+						stItm.Push(new MItem(arr, t.Text, TermType.Operator, TermOrigin.HardText, false, false, true));
 						break;
-					case TermType.function:
-						stItm.Push(MItem.Create(arr, t.Text, TermType.function, TermOrigin.Default, false, false, true));
+					case TermType.Function:
+						stItm.Push(MItem.Create(arr, t.Text, TermType.Function, TermOrigin.Default, false, false, true));
 						break;
-					case TermType.caption:
+					case TermType.Bracket:
 						stItm.Push(arr[0]);
 						break;
-					case TermType.identificator:
+					case TermType.Operand:
 						stItm.Push(new MItem(MathMethods.SetSystemSeparator(t.Text))); 
 						break;
 				}
@@ -51,16 +51,16 @@ namespace TalviMex.Math.Symbolic
 			MItem result;
 			switch (value.Type)
 			{
-				case TermType.operation:
-					result = new MItem(children, value.Text, TermType.operation, TermOrigin.HardText, false, false, true);
+				case TermType.Operator:
+					result = new MItem(children, value.Text, TermType.Operator, TermOrigin.HardText, false, false, true);
 					break;
-				case TermType.function:
-					result = MItem.Create(children, value.Text, TermType.function, TermOrigin.Default, false, false, true);
+				case TermType.Function:
+					result = MItem.Create(children, value.Text, TermType.Function, TermOrigin.Default, false, false, true);
 					break;
-				case TermType.caption:
+				case TermType.Bracket:
                     result = children[0];
 					break;
-				case TermType.identificator:
+				case TermType.Operand:
                     result = new MItem(MathMethods.SetSystemSeparator(value.Text)); 
                     break;
                 default:

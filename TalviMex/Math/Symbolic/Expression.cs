@@ -242,8 +242,8 @@ namespace TalviMex.Math.Symbolic
                     mItem = Expression.DifferentiateOperator(item, variable);
                 else if (item.Type == TermType.Function)
                     mItem = Expression.DifferentiateFunction(item, variable);
-                else if (item.Type == TermType.Variable)
-                    mItem = (variable.Type == TermType.Variable && variable.Text == item.Text ? 1 : 0);
+                else if (item.Type == TermType.Operand)
+                    mItem = (variable.Type == TermType.Operand && variable.Text == item.Text ? 1 : 0);
                 else
                     throw new GeneralException(Errors.InvalidVariableTerm);
                 if (item.Negative)
@@ -274,7 +274,7 @@ namespace TalviMex.Math.Symbolic
                 int i = item.Items.Length - 1;
                 for (; i >= 0; i += -1)
                 {
-                    if (item.Items[i].Type != TermType.Variable || item.Items[i].Origin != TermOrigin.Calculated)
+                    if (item.Items[i].Type != TermType.Operand || item.Items[i].Origin != TermOrigin.Calculated)
                         break;
                     if (item.Items[i].Inverse)
                         dVal *= 1.0 / item.Items[i].ToDouble();
@@ -323,7 +323,7 @@ namespace TalviMex.Math.Symbolic
             if (item.IsDouble())
                 return new MItem(System.Math.Truncate(item.ToDouble()).ToString());
             if (item.Inverse && item.Origin == TermOrigin.Calculated)
-                return new MItem(MathMethods.LongNumberSystem(System.Math.Floor(1.0 / System.Convert.ToDouble(item.Text))), TermType.Variable, TermOrigin.Calculated, item.Negative, false);
+                return new MItem(MathMethods.LongNumberSystem(System.Math.Floor(1.0 / System.Convert.ToDouble(item.Text))), TermType.Operand, TermOrigin.Calculated, item.Negative, false);
             if (item.Type == TermType.Operator && item.Text == "*")
             {
                 var dVal = default(double);
@@ -331,7 +331,7 @@ namespace TalviMex.Math.Symbolic
                 int i = item.Items.Length - 1;
                 for (; i >= 0; i += -1)
                 {
-                    if (item.Items[i].Type != TermType.Variable || item.Items[i].Origin != TermOrigin.Calculated)
+                    if (item.Items[i].Type != TermType.Operand || item.Items[i].Origin != TermOrigin.Calculated)
                         break;
                     if (item.Items[i].Inverse)
                         dVal *= 1.0 / item.Items[i].ToDouble();
@@ -382,8 +382,8 @@ namespace TalviMex.Math.Symbolic
             }
             if (item == 1.0)
                 return Constants.Zero;
-            if (item.Type == TermType.Variable && item.Text == "e")
-                return new MItem("1", TermType.Variable, TermOrigin.Calculated, item.Inverse, false);
+            if (item.Type == TermType.Operand && item.Text == "e")
+                return new MItem("1", TermType.Operand, TermOrigin.Calculated, item.Inverse, false);
             return MItem.Create(new[]
             {
                 item
@@ -1144,7 +1144,7 @@ namespace TalviMex.Math.Symbolic
 
         private static bool IsMoreOperand(MItem item1, MItem item2)
         {
-            if (item1.Type == item2.Type && item1.Type == TermType.Variable)
+            if (item1.Type == item2.Type && item1.Type == TermType.Operand)
             {
                 if (item1.Origin == TermOrigin.System && item2.Origin != TermOrigin.System)
                     return true;
@@ -1160,7 +1160,7 @@ namespace TalviMex.Math.Symbolic
         {
             if (MMatrix.CheckForVar(item1) && MMatrix.CheckForVar(item2))
                 return false;
-            if (item1.Type == item2.Type && item1.Type == TermType.Variable)
+            if (item1.Type == item2.Type && item1.Type == TermType.Operand)
             {
                 if (item1.Origin == TermOrigin.System && item2.Origin != TermOrigin.System)
                     return true;
@@ -1436,7 +1436,7 @@ namespace TalviMex.Math.Symbolic
                             else
                                 temp = Constants.ZeroCopy;
                         }
-                        else if (item.Items[0].Type == TermType.Variable && item.Items[1].Type == TermType.Variable &&
+                        else if (item.Items[0].Type == TermType.Operand && item.Items[1].Type == TermType.Operand &&
                             item.Items[0].Text.StartsWith("\"") && item.Items[0].Text.EndsWith("\"") &&
                             item.Items[1].Text.StartsWith("\"") && item.Items[1].Text.EndsWith("\"")) // strings
                         {
@@ -1463,7 +1463,7 @@ namespace TalviMex.Math.Symbolic
                             else
                                 temp = Constants.OneCopy;
                         }
-                        else if (item.Items[0].Type == TermType.Variable && item.Items[1].Type == TermType.Variable &&
+                        else if (item.Items[0].Type == TermType.Operand && item.Items[1].Type == TermType.Operand &&
                             item.Items[0].Text.StartsWith("\"") && item.Items[0].Text.EndsWith("\"") &&
                             item.Items[1].Text.StartsWith("\"") && item.Items[1].Text.EndsWith("\"")) // strings
                         {
@@ -1852,7 +1852,7 @@ namespace TalviMex.Math.Symbolic
 
             switch (item.Type)
             {
-                case TermType.Variable:
+                case TermType.Operand:
                     {
                         if (item.Text == Symbols.Pleceholder)
                         {
@@ -2148,7 +2148,7 @@ namespace TalviMex.Math.Symbolic
             get
             {
                 if (getOneToTwo is null)
-                    getOneToTwo = new MItem("2", TermType.Variable, TermOrigin.Calculated, false, true);
+                    getOneToTwo = new MItem("2", TermType.Operand, TermOrigin.Calculated, false, true);
                 return getOneToTwo;
             }
         }
@@ -2214,7 +2214,7 @@ namespace TalviMex.Math.Symbolic
                         value.Negative = !value.Negative;
                 }
             }
-            else if (item.Type == TermType.Variable || item.Type == TermType.Operator && item.Text == Operators.Multiplication ||
+            else if (item.Type == TermType.Operand || item.Type == TermType.Operator && item.Text == Operators.Multiplication ||
                 item.Text == Functions.Sqrt && item.Items.Length == 1)
             {
                 var temp = item.GetItemWithOptions(true, false);
@@ -2252,7 +2252,7 @@ namespace TalviMex.Math.Symbolic
                         value = item.Items[0];
                 }
             }
-            else if (item.Type == TermType.Variable || item.Type == TermType.Operator && item.Text == Operators.Multiplication ||
+            else if (item.Type == TermType.Operand || item.Type == TermType.Operator && item.Text == Operators.Multiplication ||
                 item.Text == Functions.Sqrt && item.Items.Length == 1)
             {
                 var temp = item.GetItemWithOptions(true, false);
@@ -2278,7 +2278,7 @@ namespace TalviMex.Math.Symbolic
         private static MItem SimplifyArcSec(MItem item)
         {
             MItem value = ArcSec(item);
-            if (item.Type == TermType.Variable || item.Type == TermType.Operator && item.Text == Operators.Multiplication ||
+            if (item.Type == TermType.Operand || item.Type == TermType.Operator && item.Text == Operators.Multiplication ||
                 item.Text == Functions.Sqrt && item.Items.Length == 1)
             {
                 var temp = item.GetItemWithOptions(true, false);
@@ -2304,7 +2304,7 @@ namespace TalviMex.Math.Symbolic
         private static MItem SimplifyArcCosec(MItem item)
         {
             MItem value = ArcCosec(item);
-            if (item.Type == TermType.Variable || item.Type == TermType.Operator && item.Text == Operators.Multiplication ||
+            if (item.Type == TermType.Operand || item.Type == TermType.Operator && item.Text == Operators.Multiplication ||
                 item.Text == Functions.Sqrt && item.Items.Length == 1)
             {
                 var temp = item.GetItemWithOptions(true, false);
@@ -2339,7 +2339,7 @@ namespace TalviMex.Math.Symbolic
                         value.Negative = !value.Negative;
                 }
             }
-            else if (item.Type == TermType.Variable || item.Type == TermType.Operator && item.Text == Operators.Multiplication ||
+            else if (item.Type == TermType.Operand || item.Type == TermType.Operator && item.Text == Operators.Multiplication ||
                 item.Text == Functions.Sqrt && item.Items.Length == 1)
             {
                 var temp = item.GetItemWithOptions(true, false);
@@ -2375,7 +2375,7 @@ namespace TalviMex.Math.Symbolic
                         value = item.Items[0];
                 }
             }
-            else if (item.Type == TermType.Variable || item.Type == TermType.Operator && item.Text == Operators.Multiplication ||
+            else if (item.Type == TermType.Operand || item.Type == TermType.Operator && item.Text == Operators.Multiplication ||
                 item.Text == Functions.Sqrt && item.Items.Length == 1)
             {
                 var temp = item.GetItemWithOptions(true, false);

@@ -40,7 +40,7 @@ namespace TalviMex.Math.Symbolic
         internal MItem (string text, TermOrigin origin)
         {
             Text = text;
-            Type = TermType.Variable;
+            Type = TermType.Operand;
             Items = new MItem[0];
             Origin = origin;
         }
@@ -106,14 +106,14 @@ namespace TalviMex.Math.Symbolic
                         
                         return;
                     }
-                    Type = TermType.Variable; Text = number;
+                    Type = TermType.Operand; Text = number;
                     return;
                 }
             }
             else 
                 Origin = TermOrigin.Builtin;
 
-            Type = TermType.Variable;
+            Type = TermType.Operand;
             Text = text;
         }
         
@@ -170,7 +170,7 @@ namespace TalviMex.Math.Symbolic
                 return c1 + (MMatrix)c2;
              
             // Строка проверки выражения на "∞"
-            if (c1.Text == "∞" && c2.Text == "∞" && c1.Type == c2.Type && c1.Type == TermType.Variable)
+            if (c1.Text == "∞" && c2.Text == "∞" && c1.Type == c2.Type && c1.Type == TermType.Operand)
             {
                 if (!c1.Inverse && !c2.Inverse)
                 {
@@ -182,17 +182,17 @@ namespace TalviMex.Math.Symbolic
             }
             else
             {
-                if (c1.Text == "∞" && c1.Type == TermType.Variable)
+                if (c1.Text == "∞" && c1.Type == TermType.Operand)
                 {
                     if (!c1.Inverse)
-                        return new MItem("∞", TermType.Variable, TermOrigin.Builtin, 
+                        return new MItem("∞", TermType.Operand, TermOrigin.Builtin, 
                                          c1.Negative, false);
                     return new MItem(c2);
                 }
-                if (c2.Text == "∞" && c2.Type == TermType.Variable)
+                if (c2.Text == "∞" && c2.Type == TermType.Operand)
                 {
                     if (!c2.Inverse)
-                        return new MItem("∞", TermType.Variable, TermOrigin.Builtin, 
+                        return new MItem("∞", TermType.Operand, TermOrigin.Builtin, 
                                          c2.Negative, false);
                     return new MItem(c1);
                 }
@@ -332,7 +332,7 @@ namespace TalviMex.Math.Symbolic
         public static MItem operator *(MItem c1, MItem c2)
         {
             if (c1.Text == "1" && c2.Text == "1")
-                return new MItem("1",TermType.Variable,TermOrigin.UserInput,c1.Negative != c2.Negative,false);
+                return new MItem("1",TermType.Operand,TermOrigin.UserInput,c1.Negative != c2.Negative,false);
             
             if ((c1.Inverse && c1.Text == "0") || (c2.Inverse && c2.Text == "0"))
             {
@@ -364,7 +364,7 @@ namespace TalviMex.Math.Symbolic
             }
             
             // Строка проверки выражения на "∞"
-            if (c1.Text == "∞" && c2.Text == "∞" && c1.Type == c2.Type && c1.Type == TermType.Variable)
+            if (c1.Text == "∞" && c2.Text == "∞" && c1.Type == c2.Type && c1.Type == TermType.Operand)
             {
                 if (!c1.Inverse && !c2.Inverse)
                     return new MItem(c1.Items,c1.Text,c1.Type,c1.Origin,c1.Negative != c2.Negative,false);
@@ -375,7 +375,7 @@ namespace TalviMex.Math.Symbolic
             }
             else
             {
-                if (c1.Text == "∞" && c1.Type == TermType.Variable)
+                if (c1.Text == "∞" && c1.Type == TermType.Operand)
                 {
                     if (!c1.Inverse)
                     {
@@ -383,12 +383,12 @@ namespace TalviMex.Math.Symbolic
                             throw new GeneralException(Errors.IndeterminateForm);
                         if (c2.Text.StartsWith("\""))
                             throw new GeneralException(Errors.ThisOperationCanNotBeUsedInString);
-                        return new MItem("∞", TermType.Variable, TermOrigin.Builtin,
+                        return new MItem("∞", TermType.Operand, TermOrigin.Builtin,
                                          c1.Negative != c2.Negative, false);
                     }
                     return Constants.Zero;
                 }
-                if (c2.Text == "∞" && c2.Type == TermType.Variable)
+                if (c2.Text == "∞" && c2.Type == TermType.Operand)
                 {
                     if (!c2.Inverse)
                     {
@@ -396,7 +396,7 @@ namespace TalviMex.Math.Symbolic
                             throw new GeneralException(Errors.IndeterminateForm);
                         if (c1.Text.StartsWith("\""))
                             throw new GeneralException(Errors.ThisOperationCanNotBeUsedInString);
-                        return new MItem("∞", TermType.Variable, TermOrigin.Builtin,
+                        return new MItem("∞", TermType.Operand, TermOrigin.Builtin,
                                          c1.Negative != c2.Negative, false);
                     }
                     return Constants.Zero;
@@ -568,7 +568,7 @@ namespace TalviMex.Math.Symbolic
             if (c1.Text == "1" && !c1.Negative)
                 return Constants.OneCopy;
 
-            if (c2.Text == "∞" && c2.Type == TermType.Variable)
+            if (c2.Text == "∞" && c2.Type == TermType.Operand)
             {
                 if (c1 == Constants.Zero)
                 {
@@ -586,7 +586,7 @@ namespace TalviMex.Math.Symbolic
             }
             else
             {
-                if (c1.Text == "∞" && c1.Type == TermType.Variable)
+                if (c1.Text == "∞" && c1.Type == TermType.Operand)
                 {
                     if (c2 == Constants.Zero)
                         throw new GeneralException(Errors.IndeterminateForm);
@@ -630,7 +630,7 @@ namespace TalviMex.Math.Symbolic
             
             #region Специальное создание для i
             
-            if (c1.Type == TermType.Variable && c1.Text == "i")
+            if (c1.Type == TermType.Operand && c1.Text == "i")
             {
                 if(c2.IsDouble()) 
                 {
@@ -799,7 +799,7 @@ namespace TalviMex.Math.Symbolic
                         lnOrLg = Functions.Lg;
                     }
                     
-                    if (!result[0].Negative && !result[0].Inverse && result[0].Type == TermType.Variable && result[0].Text == baseText && !result[1].Inverse)
+                    if (!result[0].Negative && !result[0].Inverse && result[0].Type == TermType.Operand && result[0].Text == baseText && !result[1].Inverse)
                     {    
                         if (result[1].Items.Length == 1 && result[1].Type == TermType.Function && result[1].Text == lnOrLg)
                         {
@@ -1063,7 +1063,7 @@ namespace TalviMex.Math.Symbolic
         
         public void GetVariablesList(ref List<MItem> variables)
         {
-           if (Type == TermType.Variable && Origin != TermOrigin.UserInput) 
+           if (Type == TermType.Operand && Origin != TermOrigin.UserInput) 
                 variables.Add(this);
             
             for (int i = Items.Length-1; i >= 0; i--)
@@ -1081,7 +1081,7 @@ namespace TalviMex.Math.Symbolic
         
         public bool IsDouble()
         {
-            return Type == TermType.Variable && !Inverse && Origin == TermOrigin.UserInput;
+            return Type == TermType.Operand && !Inverse && Origin == TermOrigin.UserInput;
         }
         
         public double ToDouble()
@@ -1096,7 +1096,7 @@ namespace TalviMex.Math.Symbolic
                 if (ArgsCount <= 2 || Text != Functions.Sys)
                     return true;
             }
-            if (Type == TermType.Variable)
+            if (Type == TermType.Operand)
             {
                 if (Text.StartsWith("'")) return false; // Данный литерал является единицей измерения
                 if (Text.StartsWith("\"") && Text.EndsWith("\"")) return false; // Текст внутри кавычек, все ок
@@ -1110,7 +1110,7 @@ namespace TalviMex.Math.Symbolic
         
         public bool ContainsVariable()
         {
-            if (Type == TermType.Variable && Origin != TermOrigin.UserInput)
+            if (Type == TermType.Operand && Origin != TermOrigin.UserInput)
                 return true;
             
             for (int i = Items.Length-1; i >= 0; i--)
@@ -1120,7 +1120,7 @@ namespace TalviMex.Math.Symbolic
         
         public bool ContainsVariable(List<MItem> variables)
         {
-            if (Type == TermType.Variable && Origin != TermOrigin.UserInput)
+            if (Type == TermType.Operand && Origin != TermOrigin.UserInput)
                 for (int i = variables.Count-1; i >= 0; i--)
                     if (Type == variables[i].Type && 
                         Origin == variables[i].Origin &&
@@ -1134,7 +1134,7 @@ namespace TalviMex.Math.Symbolic
         
         public bool ContainsUnits()
         {
-            if (Type == TermType.Variable && Text.StartsWith("'"))
+            if (Type == TermType.Operand && Text.StartsWith("'"))
                 return true;
             
             for (int i = Items.Length - 1; i >= 0; --i)
@@ -1190,7 +1190,7 @@ namespace TalviMex.Math.Symbolic
                         c--;
                     }
                 }
-                if (c == 0) terms.Add(new Term("1", TermType.Variable, 0));
+                if (c == 0) terms.Add(new Term("1", TermType.Operand, 0));
                 c = 0;i = 0;
                 for (; i < Items.Length;i++)
                 {
@@ -1211,7 +1211,7 @@ namespace TalviMex.Math.Symbolic
             else
             {
                 if (inv && Text != "1")
-                    terms.Add(new Term("1", TermType.Variable, 0));
+                    terms.Add(new Term("1", TermType.Operand, 0));
 
                 if (Items.Length > 1 && Text == "+")
                 {

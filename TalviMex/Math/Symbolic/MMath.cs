@@ -74,7 +74,7 @@ namespace TalviMex.Math.Symbolic
                 else if (n % 2 != 0)
                 {
 
-                    MItem sigma = new MItem("+",  TermType.operation, TermOrigin.memory, false, false);
+                    MItem sigma = new MItem("+",  TermType.Operator, TermOrigin.memory, false, false);
 
                     bool neg = minus;
 
@@ -95,10 +95,10 @@ namespace TalviMex.Math.Symbolic
                     result = (minus == true ? (op1 - op2) : (op1 + op2)) * sigma;
                 }
                 else
-                    result = new MItem(new MItem[] { c1, c2 }, "+", TermType.operation, TermOrigin.memory, false, false);
+                    result = new MItem(new MItem[] { c1, c2 }, "+", TermType.Operator, TermOrigin.memory, false, false);
             }
             else
-                result = new MItem(new MItem[] { c1, c2 }, "+", TermType.operation, TermOrigin.memory, false, false);
+                result = new MItem(new MItem[] { c1, c2 }, "+", TermType.Operator, TermOrigin.memory, false, false);
 
             return result;
         }
@@ -110,7 +110,7 @@ namespace TalviMex.Math.Symbolic
             for (int i = 0; i < item.Items.Length; i++)
                 item[i] = RecurseSimplify(item[i]);
 
-            if (item.Type == TermType.operation && item.Text == "*")
+            if (item.Type == TermType.Operator && item.Text == "*")
                 return NumberSimplifierAfter(item);
             else
                 return item;
@@ -207,7 +207,7 @@ namespace TalviMex.Math.Symbolic
                     result = operands[0];
                 else
                 {
-                    result = new MItem("*", TermType.operation, TermOrigin.memory, false, false);
+                    result = new MItem("*", TermType.Operator, TermOrigin.memory, false, false);
                     result.Items = operands.ToArray();
                 }
             }
@@ -226,7 +226,7 @@ namespace TalviMex.Math.Symbolic
                     bool OneDen = (opDen != Constants.One);
 
                     if (OneNum == true && OneDen == true)
-                        result = new MItem(new MItem[] { opNum, opDen }, "*", TermType.operation, TermOrigin.memory, false, false, true);
+                        result = new MItem(new MItem[] { opNum, opDen }, "*", TermType.Operator, TermOrigin.memory, false, false, true);
                     else
                     {
                         if (OneNum == true)
@@ -429,13 +429,13 @@ namespace TalviMex.Math.Symbolic
                                 list[j] = MMath.SmartFactorizationPart(factor[i], list[j]);
                             }
 
-                        result = new MItem(list.ToArray(), "+", TermType.operation, TermOrigin.memory, (c >= 0) ? value.Negative : !value.Negative, value.Inverse);
+                        result = new MItem(list.ToArray(), "+", TermType.Operator, TermOrigin.memory, (c >= 0) ? value.Negative : !value.Negative, value.Inverse);
 
                         result = multiplier * Expression.Simplify(result);
                     }
                     else
                     {
-                        result = new MItem("+", TermType.operation, TermOrigin.memory, (c >= 0) ? value.Negative : !value.Negative, value.Inverse);
+                        result = new MItem("+", TermType.Operator, TermOrigin.memory, (c >= 0) ? value.Negative : !value.Negative, value.Inverse);
 
                         result.Items = list.ToArray();
                     }

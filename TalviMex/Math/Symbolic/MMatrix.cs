@@ -297,7 +297,7 @@ namespace TalviMex.Math.Symbolic
         private static double Number(MItem item)
         {
             double v;
-            if (item.Type == TermType.Variable && item.Origin == TermOrigin.UserInput)
+            if (item.Type == TermType.Operand && item.Origin == TermOrigin.UserInput)
                 v = item.GetItemWithOptions(false, true).ToDouble();
             else if (item.Type == TermType.Operator && item.Text == "*")
             {
