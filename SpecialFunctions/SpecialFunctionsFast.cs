@@ -27,36 +27,36 @@ namespace SpecialFunctions
         public TermInfo[] GetTermsHandled(SessionProfile sessionProfile)
         {
             List<TermInfo> list = new List<TermInfo>();
-            list.Add(new TermInfo("&", TermType.Operator, string.Empty, FunctionSections.kNone, true,
-                                  new ArgumentInfo(ArgumentSections.kX),
-                                  new ArgumentInfo(ArgumentSections.kX)));
+            list.Add(new TermInfo("&", TermType.Operator, string.Empty, FunctionSections.Unknown, true,
+                                  new ArgumentInfo(ArgumentSections.Expression),
+                                  new ArgumentInfo(ArgumentSections.Expression)));
 
-            list.Add(new TermInfo("|", TermType.Operator, string.Empty, FunctionSections.kNone, true,
-                                  new ArgumentInfo(ArgumentSections.kX),
-                                  new ArgumentInfo(ArgumentSections.kX)));
+            list.Add(new TermInfo("|", TermType.Operator, string.Empty, FunctionSections.Unknown, true,
+                                  new ArgumentInfo(ArgumentSections.Expression),
+                                  new ArgumentInfo(ArgumentSections.Expression)));
 
             list.Add(new TermInfo(Functions.For, TermType.Function,
                                   sessionProfile.CurrentLanguage.StringsFunctionsDescription[117],
-                                  FunctionSections.kSequence, true,
-                                  new ArgumentInfo(ArgumentSections.kS),
-                                  new ArgumentInfo(ArgumentSections.kOp),
-                                  new ArgumentInfo(ArgumentSections.kOp)) { IsUndefinedArgumentsSupported = false });
+                                  FunctionSections.Programming, true,
+                                  new ArgumentInfo(ArgumentSections.Variable),
+                                  new ArgumentInfo(ArgumentSections.Action),
+                                  new ArgumentInfo(ArgumentSections.Action)) { IsUndefinedArgumentsSupported = false });
             list.Add(new TermInfo(Functions.For, TermType.Function,
                                   sessionProfile.CurrentLanguage.StringsFunctionsDescription[71],
-                                  FunctionSections.kSequence, true, new ArgumentInfo(ArgumentSections.kS, true),
-                                  new ArgumentInfo(ArgumentSections.kBool, true),
-                                  new ArgumentInfo(ArgumentSections.kOp, true),
-                                  new ArgumentInfo(ArgumentSections.kOp, true)));
+                                  FunctionSections.Programming, true, new ArgumentInfo(ArgumentSections.Variable, true),
+                                  new ArgumentInfo(ArgumentSections.Condition, true),
+                                  new ArgumentInfo(ArgumentSections.Action, true),
+                                  new ArgumentInfo(ArgumentSections.Action, true)));
 
             list.Add(new TermInfo(Functions.While, TermType.Function,
                                   sessionProfile.CurrentLanguage.StringsFunctionsDescription[73],
-                                  FunctionSections.kSequence, true,
-                                  new ArgumentInfo(ArgumentSections.kBool),
-                                  new ArgumentInfo(ArgumentSections.kOp)));
+                                  FunctionSections.Programming, true,
+                                  new ArgumentInfo(ArgumentSections.Condition),
+                                  new ArgumentInfo(ArgumentSections.Action)));
 
             list.Add(new TermInfo(Functions.Line, TermType.Function,
                                   sessionProfile.CurrentLanguage.StringsFunctionsDescription[74],
-                                  FunctionSections.kSequence, true, new Term[] {
+                                  FunctionSections.Programming, true, new Term[] {
                                   new Term("#", TermType.Operand, 0),
                                   new Term("#", TermType.Operand, 0),
                                   new Term("2", TermType.Operand, 0),
@@ -64,90 +64,90 @@ namespace SpecialFunctions
 
             list.Add(new TermInfo(Functions.If, TermType.Function,
                                   sessionProfile.CurrentLanguage.StringsFunctionsDescription[68],
-                                  FunctionSections.kSequence, true,
-                                  new ArgumentInfo(ArgumentSections.kBool),
+                                  FunctionSections.Programming, true,
+                                  new ArgumentInfo(ArgumentSections.Condition),
                                   new ArgumentInfo("true", true),
                                   new ArgumentInfo("false", true)));
 
             list.Add(new TermInfo("try", TermType.Function,
                                   sessionProfile.CurrentLanguage.StringsFunctionsDescription[129],
-                                  FunctionSections.kSequence, true,
-                                  new ArgumentInfo(ArgumentSections.kX),
-                                  new ArgumentInfo(ArgumentSections.kX)));
+                                  FunctionSections.Programming, true,
+                                  new ArgumentInfo(ArgumentSections.Expression),
+                                  new ArgumentInfo(ArgumentSections.Expression)));
             
             list.Add(new TermInfo("vectorize", TermType.Function,
                                   sessionProfile.CurrentLanguage.StringsFunctionsDescription[125],
-                                  FunctionSections.kSystem, true, true,
-                                  new ArgumentInfo(ArgumentSections.kOp)));
+                                  FunctionSections.MatricesAndVectors, true, true,
+                                  new ArgumentInfo(ArgumentSections.Action)));
             
             list.Add(new TermInfo(Functions.Length, TermType.Function,
                                   sessionProfile.CurrentLanguage.StringsFunctionsDescription[67],
-                                  FunctionSections.kSystem, true, new ArgumentInfo(ArgumentSections.kVM)));
+                                  FunctionSections.MatricesAndVectors, true, new ArgumentInfo(ArgumentSections.MatrixOrVector)));
            
 			list.Add(new TermInfo(Functions.Rows, TermType.Function,
                                   sessionProfile.CurrentLanguage.StringsFunctionsDescription[49],
-								  FunctionSections.kSystem, true,
-                                  new ArgumentInfo(ArgumentSections.kVM)));
+								  FunctionSections.MatricesAndVectors, true,
+                                  new ArgumentInfo(ArgumentSections.MatrixOrVector)));
             
 			list.Add(new TermInfo(Functions.Cols, TermType.Function,
                                   sessionProfile.CurrentLanguage.StringsFunctionsDescription[50],
-								  FunctionSections.kSystem, true,
-                                  new ArgumentInfo(ArgumentSections.kVM)));
+								  FunctionSections.MatricesAndVectors, true,
+                                  new ArgumentInfo(ArgumentSections.MatrixOrVector)));
             
 			list.Add(new TermInfo(Functions.Row, TermType.Function,
                                   sessionProfile.CurrentLanguage.StringsFunctionsDescription[46],
-								  FunctionSections.kSystem, true, new ArgumentInfo(ArgumentSections.kVM),
-                                  new ArgumentInfo(ArgumentSections.kN)) { IsUndefinedArgumentsSupported = false });
+								  FunctionSections.MatricesAndVectors, true, new ArgumentInfo(ArgumentSections.MatrixOrVector),
+                                  new ArgumentInfo(ArgumentSections.RealNumber)) { IsUndefinedArgumentsSupported = false });
             
 			list.Add(new TermInfo(Functions.Col, TermType.Function,
                                   sessionProfile.CurrentLanguage.StringsFunctionsDescription[47],
-								  FunctionSections.kSystem, true, new ArgumentInfo(ArgumentSections.kVM),
-                                  new ArgumentInfo(ArgumentSections.kN)) { IsUndefinedArgumentsSupported = false });
+								  FunctionSections.MatricesAndVectors, true, new ArgumentInfo(ArgumentSections.MatrixOrVector),
+                                  new ArgumentInfo(ArgumentSections.RealNumber)) { IsUndefinedArgumentsSupported = false });
             
             list.Add(new TermInfo("transpose", TermType.Function,
                                   sessionProfile.CurrentLanguage.StringsFunctionsDescription[35],
-                                  FunctionSections.kSystem, true, new ArgumentInfo(ArgumentSections.kVM, true)));
+                                  FunctionSections.MatricesAndVectors, true, new ArgumentInfo(ArgumentSections.MatrixOrVector, true)));
             
             list.Add(new TermInfo(Functions.Range, TermType.Function,
-                                  sessionProfile.CurrentLanguage.StringsFunctionsDescription[80], FunctionSections.kNone, true, true, new ArgumentInfo(ArgumentSections.kN),
-                                  new ArgumentInfo(ArgumentSections.kN)));
+                                  sessionProfile.CurrentLanguage.StringsFunctionsDescription[80], FunctionSections.Unknown, true, true, new ArgumentInfo(ArgumentSections.RealNumber),
+                                  new ArgumentInfo(ArgumentSections.RealNumber)));
 
             list.Add(new TermInfo(Functions.Range, TermType.Function,
-                                  sessionProfile.CurrentLanguage.StringsFunctionsDescription[118], FunctionSections.kNone, true, true, new ArgumentInfo(ArgumentSections.kN),
-                                  new ArgumentInfo(ArgumentSections.kN),
-                                  new ArgumentInfo(ArgumentSections.kN)));
+                                  sessionProfile.CurrentLanguage.StringsFunctionsDescription[118], FunctionSections.Unknown, true, true, new ArgumentInfo(ArgumentSections.RealNumber),
+                                  new ArgumentInfo(ArgumentSections.RealNumber),
+                                  new ArgumentInfo(ArgumentSections.RealNumber)));
             
             list.Add(new TermInfo(Functions.Sum, TermType.Function,
-                                  sessionProfile.CurrentLanguage.StringsFunctionsDescription[121], FunctionSections.kNone, true,
-                                  new ArgumentInfo(ArgumentSections.kVM)));
+                                  sessionProfile.CurrentLanguage.StringsFunctionsDescription[121], FunctionSections.Unknown, true,
+                                  new ArgumentInfo(ArgumentSections.MatrixOrVector)));
             list.Add(new TermInfo(Functions.Sum, TermType.Function,
-                                  sessionProfile.CurrentLanguage.StringsFunctionsDescription[53], FunctionSections.kNone, true,
-                                  new ArgumentInfo(ArgumentSections.kOp),
-                                  new ArgumentInfo(ArgumentSections.kS),
-                                  new ArgumentInfo(ArgumentSections.kN),
-                                  new ArgumentInfo(ArgumentSections.kN)) { IsUndefinedArgumentsSupported = false });
+                                  sessionProfile.CurrentLanguage.StringsFunctionsDescription[53], FunctionSections.Unknown, true,
+                                  new ArgumentInfo(ArgumentSections.Action),
+                                  new ArgumentInfo(ArgumentSections.Variable),
+                                  new ArgumentInfo(ArgumentSections.RealNumber),
+                                  new ArgumentInfo(ArgumentSections.RealNumber)) { IsUndefinedArgumentsSupported = false });
 
             list.Add(new TermInfo(Functions.Product, TermType.Function,
-                                  sessionProfile.CurrentLanguage.StringsFunctionsDescription[54], FunctionSections.kNone, true,
-                                  new ArgumentInfo(ArgumentSections.kOp),
-                                  new ArgumentInfo(ArgumentSections.kS),
-                                  new ArgumentInfo(ArgumentSections.kN),
-                                  new ArgumentInfo(ArgumentSections.kN)) { IsUndefinedArgumentsSupported = false });
+                                  sessionProfile.CurrentLanguage.StringsFunctionsDescription[54], FunctionSections.Unknown, true,
+                                  new ArgumentInfo(ArgumentSections.Action),
+                                  new ArgumentInfo(ArgumentSections.Variable),
+                                  new ArgumentInfo(ArgumentSections.RealNumber),
+                                  new ArgumentInfo(ArgumentSections.RealNumber)) { IsUndefinedArgumentsSupported = false });
             
             list.Add(new TermInfo("UnitsOf", TermType.Function,
-                                  sessionProfile.CurrentLanguage.StringsFunctionsDescription[126], FunctionSections.kNone, true,
-                                  new ArgumentInfo(ArgumentSections.kX)));
+                                  sessionProfile.CurrentLanguage.StringsFunctionsDescription[126], FunctionSections.Unknown, true,
+                                  new ArgumentInfo(ArgumentSections.Expression)));
 
             list.Add(new TermInfo("appVersion", TermType.Function,
-                                  sessionProfile.CurrentLanguage.StringsFunctionsDescription[128], FunctionSections.kNone, true,
-                                  new ArgumentInfo(ArgumentSections.kX)));
+                                  sessionProfile.CurrentLanguage.StringsFunctionsDescription[128], FunctionSections.Unknown, true,
+                                  new ArgumentInfo(ArgumentSections.Expression)));
 
             list.Add(new TermInfo(Functions.Eval, TermType.Function,
                                   sessionProfile.CurrentLanguage.StringsFunctionsDescription[86],
-                                  FunctionSections.kNone, true, new ArgumentInfo(ArgumentSections.kOp, true)));
+                                  FunctionSections.Unknown, true, new ArgumentInfo(ArgumentSections.Action, true)));
             
             list.Add(new TermInfo("Clear", TermType.Function,
-                                  string.Empty, FunctionSections.kSequence, true));
+                                  string.Empty, FunctionSections.Programming, true));
 
             return list.ToArray();
         }

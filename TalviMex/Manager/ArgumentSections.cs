@@ -123,7 +123,9 @@ namespace TalviMex.Manager {
 		/// </summary>
 		Currency			= 0x200000,
 
-		// Names used for the sections above by other parts.
-		kX = Expression, kS = Variable, kOp = Action, kBool = Condition, kVM = Matrix | RowVector | ColumnVector, kN = RealNumber,
+		/// <summary>
+		/// Matrix or vector.
+		/// </summary>
+		MatrixOrVector		= Matrix | RowVector | ColumnVector,
 	}
 }

@@ -47,8 +47,5 @@ namespace TalviMex.Manager {
 		/// Files functions.
 		/// </summary>
 		Files = 0x40,
-
-		// Names used for the sections above by other parts.
-		kNone = Unknown, kSequence = Programming, kSystem = MatricesAndVectors,
 	}
 }
