@@ -186,7 +186,7 @@ namespace SpecialFunctions
                 OptimizationType save_opt = context.Optimization;
                 try
                 {
-                    context.Optimization = OptimizationType.kNumbers;
+                    context.Optimization = OptimizationType.Numeric;
                     for (int i = 0; i < value.ArgsCount; i++)
                     {
                         if (Decision.NumericCalculation(value.Items[i], context) == 0.0)
@@ -213,7 +213,7 @@ namespace SpecialFunctions
                 OptimizationType save_opt = context.Optimization;
                 try
                 {
-                    context.Optimization = OptimizationType.kNumbers;
+                    context.Optimization = OptimizationType.Numeric;
                     for (int i = 0; i < value.ArgsCount; i++)
                     {
                         if (Decision.NumericCalculation(value.Items[i], context) != 0.0)
@@ -271,7 +271,7 @@ namespace SpecialFunctions
                 OptimizationType save_opt = context.Optimization;
                 try
                 {
-                    context.Optimization = OptimizationType.kNumbers;
+                    context.Optimization = OptimizationType.Numeric;
                     TNumber exprval = Decision.NumericCalculation(value.Items[0], context);
 
                     if (exprval == 0.0)
@@ -295,9 +295,9 @@ namespace SpecialFunctions
                 context.SkipClearOnError = true;
                 try
                 {
-                    if (context.Optimization == OptimizationType.kNumbers)
+                    if (context.Optimization == OptimizationType.Numeric)
                         result = Entry.Create(Decision.NumericCalculation(value.Items[0], context).obj.ToTerms());
-                    else if (context.Optimization == OptimizationType.kSymbolics)
+                    else if (context.Optimization == OptimizationType.Symbolic)
                         result = Decision.SymbolicCalculation(value.Items[0], context).ToEntry();
                     else
                         result = Decision.Preprocessing(value.Items[0], context);
@@ -548,7 +548,7 @@ namespace SpecialFunctions
                 OptimizationType save_opt = context.Optimization;
                 try
                 {
-                    context.Optimization = OptimizationType.kNumbers;
+                    context.Optimization = OptimizationType.Numeric;
                     result = Range(value.Items[0], value.Items[1], null, context);
                     return true;
                 }
@@ -563,7 +563,7 @@ namespace SpecialFunctions
                 OptimizationType save_opt = context.Optimization;
                 try
                 {
-                    context.Optimization = OptimizationType.kNumbers;
+                    context.Optimization = OptimizationType.Numeric;
                     result = Range(value.Items[0], value.Items[1], value.Items[2], context);
                     return true;
                 }
@@ -625,7 +625,7 @@ namespace SpecialFunctions
                 Entry item;
                 try
                 {
-                    context.Optimization = OptimizationType.kNumbers;
+                    context.Optimization = OptimizationType.Numeric;
                     context.IsDefProcessing = false;                   
                     item = Decision.Preprocessing(value.Items[0], context);
                 }
@@ -927,7 +927,7 @@ namespace SpecialFunctions
                         catch (Exception ex)
                         {
                             if (ex is NotDefinedException)
-                                if (context.IsDefProcessing || context.Optimization == OptimizationType.kNumbers)
+                                if (context.IsDefProcessing || context.Optimization == OptimizationType.Numeric)
                                     throw;
 
                             toIterate = false;

@@ -296,7 +296,7 @@ namespace TalviMexFileType
                                                                             switch (reader.Value)
                                                                             {
                                                                                 case "auto": parsingContext.FractionType = FractionsType.Auto; break;
-                                                                                case "fraction": parsingContext.FractionType = FractionsType.Fractional; break;
+                                                                                case "fraction": parsingContext.FractionType = FractionsType.Fraction; break;
                                                                                 case "decimal": parsingContext.FractionType = FractionsType.Decimal; break;
                                                                             }
                                                                         }

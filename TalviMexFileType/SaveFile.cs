@@ -94,11 +94,11 @@ namespace TalviMexFileType
                 writer.WriteElementString("trailingZeros", context.SessionProfile.TrailingZeros.ToString().ToLower());
                 writer.WriteElementString("significantDigitsMode", context.SessionProfile.SignificantDigits.ToString().ToLower());
                 writer.WriteElementString("roundingMode", ((int)context.SessionProfile.RoundingMode).ToString());
-                writer.WriteElementString("fractions", GlobalProfile.FractionsTypeNumeric == FractionsType.Auto ? "auto" : GlobalProfile.FractionsTypeNumeric == FractionsType.Fractions ? "fraction" : "decimal");
+                writer.WriteElementString("fractions", GlobalProfile.FractionsTypeNumeric == FractionsType.Auto ? "auto" : GlobalProfile.FractionsTypeNumeric == FractionsType.Fraction ? "fraction" : "decimal");
                 writer.WriteEndElement();
 
                 writer.WriteStartElement("pageModel");
-                writer.WriteAttributeString("active", (context.PageModel.Mode == PageModelViewMode.Normal).ToString().ToLower());
+                writer.WriteAttributeString("active", (context.PageModel.Mode == PageModelViewMode.PrintingBounds).ToString().ToLower());
                 writer.WriteAttributeString("viewMode", ((int)context.PageModel.Mode).ToString());
                 writer.WriteAttributeString("printGrid", context.PageModel.PrintGrid.ToString());
                 writer.WriteAttributeString("printAreas", context.PageModel.PrintAreas.ToString());
@@ -323,7 +323,7 @@ namespace TalviMexFileType
 
                         writer.WriteStartElement(Worksheet.AssemblyFileName(region));
                         
-                        if (Expression.IndexOf(regionEvaluable.Terms, new Term[] { new Term("=", TermType.Operator, 2) }) == -1 && regionEvaluable.Optimization != OptimizationType.Standard)
+                        if (Expression.IndexOf(regionEvaluable.Terms, new Term[] { new Term("=", TermType.Operator, 2) }) == -1 && regionEvaluable.Optimization != OptimizationType.Symbolic)
                             writer.WriteAttributeString("optimize", ((int)regionEvaluable.Optimization).ToString());
                         
                         

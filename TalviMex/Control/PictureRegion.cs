@@ -47,7 +47,7 @@ namespace TalviMex.Control
 		public override void InitLayout()
 		{
 			// auto-resizing for printing: we make the picture-container wide as the page
-			if (this.ResizeToPrintBounds && this.Parent != null && ((WorksheetControl)this.Parent).PageModel.Mode != PageModelViewMode.View)
+			if (this.ResizeToPrintBounds && this.Parent != null && ((WorksheetControl)this.Parent).PageModel.Mode != PageModelViewMode.None)
 			{
 				var pageWidth = ((WorksheetControl)this.Parent).PageModel.Size.Width - ((WorksheetControl)this.Parent).PageModel.Margins.Left - ((WorksheetControl)this.Parent).PageModel.Margins.Right;
 				if (this.Size.Width > pageWidth && (int)(pageWidth * ratio) > 6)
@@ -73,7 +73,7 @@ namespace TalviMex.Control
 			// the corresponding area is drawn...
 			ImageContainer.DrawImage(e.Graphics, new Rectangle(e.ClipRectangle.X, e.ClipRectangle.Y, Size.Width - GlobalProfile.ScreenFactorAccept(8), Size.Height - GlobalProfile.ScreenFactorAccept(8)));
 
-			if (!FixedLayout && Focused && GlobalProfile.Platform != PlatformType.Android)
+			if (!FixedLayout && Focused && GlobalProfile.Platform != PlatformType.Smartphone)
 			{
 				e.Graphics.FillRectangle(brush[0], e.ClipRectangle.X + Size.Width - GlobalProfile.ScreenFactorAccept(13), e.ClipRectangle.Y + Size.Height - GlobalProfile.ScreenFactorAccept(13), GlobalProfile.ScreenFactorAccept(6), GlobalProfile.ScreenFactorAccept(6));
 				e.Graphics.FillRectangle(brush[0], e.ClipRectangle.X + Size.Width - GlobalProfile.ScreenFactorAccept(13), e.ClipRectangle.Y + (Size.Height / 2) - GlobalProfile.ScreenFactorAccept(11), GlobalProfile.ScreenFactorAccept(6), GlobalProfile.ScreenFactorAccept(6));

@@ -45,7 +45,7 @@ namespace TalviMex.Control
         {
             PlotRegion eqn = new PlotRegion(args.SessionProfile);
             int size = 350;
-            if (GlobalProfile.Platform != PlatformType.Desktop)
+            if (GlobalProfile.Platform != PlatformType.PC)
                 size = 220;
             eqn.Size = new Size(GlobalProfile.ScreenFactorAccept(size), GlobalProfile.ScreenFactorAccept((int)(size / 1.5)));
             eqn.OnCommandSend("PLOT3|0");
@@ -55,7 +55,7 @@ namespace TalviMex.Control
         {
             PlotRegion eqn = new PlotRegion(args.SessionProfile);
             int size = 350;
-            if (GlobalProfile.Platform != PlatformType.Desktop)
+            if (GlobalProfile.Platform != PlatformType.PC)
                 size = 220;
             eqn.Size = new Size(GlobalProfile.ScreenFactorAccept(size), GlobalProfile.ScreenFactorAccept((int)(size / 1.5)));
             eqn.OnCommandSend("PLOT3|1");

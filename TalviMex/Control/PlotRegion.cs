@@ -515,7 +515,7 @@ namespace TalviMex.Control
 		private Vertex3D[][,] Calculate3DPoints(Entry newIMG, Store store)
 		{
 			Vertex3D[][,] res;
-			double f = (GlobalProfile.Platform == PlatformType.Mobile ? 0.5 : 1);
+			double f = (GlobalProfile.Platform == PlatformType.Smartphone ? 0.5 : 1);
 			TNumber temp;
 			int mCount = 1;
 
@@ -808,7 +808,7 @@ namespace TalviMex.Control
 
 		public override void OnEvaluation(Store store)
 		{
-			store.Optimization = OptimizationType.Permanent;
+			store.Optimization = OptimizationType.None;
 
 			possibleSteps.Clear();
 			for (int i = 0; i < store.Count; i++)
@@ -843,7 +843,7 @@ namespace TalviMex.Control
 
 			this.Reset(true);
 			realSteps = 0;
-			store.FractionsTypeNumeric = FractionsType.Numeric;
+			store.FractionsTypeNumeric = FractionsType.Decimal;
 			if (PType == PlotType.Plot3D)
 			{
 				if (this.prefs)

@@ -23,7 +23,7 @@ namespace TalviMex.Control
 
         protected RegionEvaluable(SessionProfile sessionProfile) : base(sessionProfile)
         {
-            this.Optimization = OptimizationType.Standard;
+            this.Optimization = OptimizationType.Symbolic;
             this.Evaluable = true;
             this.ErrorId = Errors.NoError;
             this.ErrorText = string.Empty;

@@ -147,7 +147,7 @@ namespace TalviMex.Control
                     continue;
                 int count = store.Count;
                 region.ClearError();
-                store.Optimization = OptimizationType.Standard;
+                store.Optimization = OptimizationType.Symbolic;
                 store.FractionsTypeNumeric = GlobalProfile.FractionsTypeNumeric;
                 try
                 {

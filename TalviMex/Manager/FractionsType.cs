@@ -24,8 +24,5 @@ namespace TalviMex.Manager {
 		/// Undefined value.
 		/// </summary>
 		Undefined,
-
-		// Names used for the types above by other parts.
-		Fractions = Fraction, Fractional = Fraction, Numeric = Decimal,
 	}
 }

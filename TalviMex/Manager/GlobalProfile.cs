@@ -48,7 +48,7 @@ namespace TalviMex.Manager
             "Presentation settings could not be loaded: {0}"
         };
 
-        public static PlatformType Platform { get { return PlatformType.Android; } }
+        public static PlatformType Platform { get { return PlatformType.Smartphone; } }
 
         public static Boolean IsWebApplication { get { return false; } }
 

@@ -24,8 +24,5 @@ namespace TalviMex.Manager {
 		/// A file's result with no known action: evaluated numerically, told apart from Symbolic.
 		/// </summary>
 		Default,
-
-		// Names used for the types above by other parts.
-		kNumbers = Numeric, kSymbolics = Symbolic, Standard = Symbolic, Permanent = None,
 	}
 }

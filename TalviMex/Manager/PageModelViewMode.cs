@@ -20,8 +20,5 @@ namespace TalviMex.Manager {
 		/// Show pages bounds.
 		/// </summary>
 		Pages,
-
-		// Names used for the modes above by other parts.
-		Normal = PrintingBounds, View = None,
 	}
 }

@@ -24,8 +24,5 @@ namespace TalviMex.Manager {
 		/// Smartphone
 		/// </summary>
 		Smartphone = 3,
-
-		// Names used for the platforms above by other parts.
-		Desktop = PC, Mobile = Smartphone, Android = Smartphone,
 	}
 }
