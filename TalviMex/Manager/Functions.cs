@@ -124,7 +124,7 @@ namespace TalviMex.Manager
     /// </summary>
     public static class Symbols
     {
-        public const String Pleceholder = "#";
-        public const String PleceholderDollar = "$";
+        public const String Placeholder = "#";
+        public const String PlaceholderDollar = "$";
     }
 }

@@ -67,7 +67,7 @@ namespace TalviMex.Math
         public void Clear(Entry value)
         {
             foreach (var definition in definitions.Where(d => d.Name == value.Text))
-                definition.Name = Symbols.Pleceholder;
+                definition.Name = Symbols.Placeholder;
         }
 
         /// <summary>

@@ -56,7 +56,7 @@ namespace TalviMex.Math.Numeric
         static TObject Operand(Entry node, Store store, CalculationOptions options)
         {
             var text = node.Text;
-            if (text == Symbols.Pleceholder)
+            if (text == Symbols.Placeholder)
                 throw new EmptyPlaceholderException(TermType.Operand);
             if (IsNumber(text))
                 return new TDouble(ParseNumber(node));
@@ -114,7 +114,7 @@ namespace TalviMex.Math.Numeric
                     throw new MathException(Errors.ProcedureOutputValueIsUndefined, node);
                 return Evaluate(value, store, options);
             }
-            if (node.Text == Symbols.Pleceholder)
+            if (node.Text == Symbols.Placeholder)
                 throw new EmptyPlaceholderException(TermType.Operator);
             var a = Evaluate(node.Items[0], store, options);
             if (node.ArgsCount == 1)

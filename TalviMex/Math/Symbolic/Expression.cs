@@ -1854,7 +1854,7 @@ namespace TalviMex.Math.Symbolic
             {
                 case TermType.Operand:
                     {
-                        if (item.Text == Symbols.Pleceholder)
+                        if (item.Text == Symbols.Placeholder)
                         {
                             throw new EmptyPlaceholderException(item.Type);
                         }
@@ -1864,7 +1864,7 @@ namespace TalviMex.Math.Symbolic
                     }
                 case TermType.Operator:
                     {
-                        if (item.Text == Symbols.PleceholderDollar)
+                        if (item.Text == Symbols.PlaceholderDollar)
                         {
                             throw new EmptyPlaceholderException(item.Type);
                         }
