@@ -200,7 +200,7 @@ namespace TalviMexStudio_Android
 				Async = true
 			};
 
-			ctx.ErrorOccured += Ctx_ErrorOccured;
+			ctx.ErrorOccurred += Ctx_ErrorOccured;
 			ctx.PluginsRequested += Ctx_PluginsRequested;
 			ctx.OnActionCompleted += Ctx_OnActionCompleted;
 			//	Create a new empty worksheet

@@ -12,7 +12,7 @@ namespace TalviMex.Control
     {
         /// <summary>
         /// Reads the regions of <paramref name="stream"/> into <paramref name="sheet"/> and evaluates them when the
-        /// sheet evaluates automatically. Problems go to the context's ErrorOccured; OnActionCompleted is raised once.
+        /// sheet evaluates automatically. Problems go to the context's ErrorOccurred; OnActionCompleted is raised once.
         /// </summary>
         public static bool OpenFileType(Stream stream, Worksheet sheet, FileContext context)
         {

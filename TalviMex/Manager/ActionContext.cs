@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace TalviMex.Manager {
     public class ActionContext : IDisposable {
         public event PluginsRequestEventHandler PluginsRequested;
-        public event ErrorOccuredEventHandler ErrorOccured;
+        public event ErrorOccurredEventHandler ErrorOccurred;
         public string Action { get; set; }
         public string FileName { get; set; }
         public Version GeneratorVersion { get; set; }
@@ -22,7 +22,7 @@ namespace TalviMex.Manager {
             if (!Dependencies.Contains(info)) Dependencies.Add(info);
         }
         public bool RaiseError(string message) {
-            if(ErrorOccured != null) ErrorOccured(this, message);
+            if(ErrorOccurred != null) ErrorOccurred(this, message);
             return false;
         }
         public bool RequestPlugins() {

@@ -5,5 +5,5 @@ namespace TalviMex.Manager {
 	/// </summary>
 	/// <param name="context">Action context.</param>
 	/// <param name="message">Error message.</param>
-	public delegate void ErrorOccuredEventHandler(ActionContext context, string message);
+	public delegate void ErrorOccurredEventHandler(ActionContext context, string message);
 }
