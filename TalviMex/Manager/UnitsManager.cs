@@ -156,14 +156,14 @@ namespace TalviMex.Manager
 
             protected SessionProfile sessionProfile { get; set; }
 
-            public DescriptionContainer(SessionProfile sessionProfile, int id, string defaultDesctiption)
+            public DescriptionContainer(SessionProfile sessionProfile, int id, string defaultDescription)
             {
                 this.sessionProfile = sessionProfile;
 
                 Id = id;
-                if (Id == 0 || !string.IsNullOrEmpty(defaultDesctiption))
+                if (Id == 0 || !string.IsNullOrEmpty(defaultDescription))
                 {
-                    Description = defaultDesctiption;
+                    Description = defaultDescription;
                 }
                 else
                 {
@@ -437,7 +437,7 @@ namespace TalviMex.Manager
         }
 
         delegate void HandleTranslationDelegate(TranslationValue transValue, string lang, string defaultName, string defaultNameIndexed);
-        delegate void MyDelegateType(Unit unit, string name, string lang);
+        delegate void HandleUnitDelegate(Unit unit, string name, string lang);
 
         TranslationValue[] GetTranslationValues(XmlAttribute arg, bool doSplitBySpaces)
         {
@@ -445,20 +445,20 @@ namespace TalviMex.Manager
             {
                 return new TranslationValue[0];
             }
-            string[] strs2 = null;
+            string[] names = null;
             if (doSplitBySpaces)
             {
-                strs2 = ((string)arg.Value).Split(new char[] { ' ' });
+                names = arg.Value.Split(new char[] { ' ' });
             }
             else
             {
-                strs2 = new string[] { ((string)arg.Value) };
+                names = new string[] { arg.Value };
             }
 
-            TranslationValue[] result = new TranslationValue[strs2.Length];
-            for (int i = 0; i < strs2.Length; i++)
+            TranslationValue[] result = new TranslationValue[names.Length];
+            for (int i = 0; i < names.Length; i++)
             {
-                string s = strs2[i];
+                string s = names[i];
                 if (doSplitBySpaces)
                 {
                     s = s.Replace('_', ' ');
@@ -486,7 +486,7 @@ namespace TalviMex.Manager
             return result;
         }
 
-        void InterateThroughTranslations(XmlAttributeCollection attrs, string attrName, HandleTranslationDelegate action)
+        void IterateThroughTranslations(XmlAttributeCollection attrs, string attrName, HandleTranslationDelegate action)
         {
             Dictionary<string, TranslationValue[]> translations = GetTranslations(attrs, attrName);
 
@@ -547,11 +547,11 @@ namespace TalviMex.Manager
             return defaultUnitDefinition;
         }
 
-        void StartHandlingUnit(SessionProfile sessionProfile, List<Unit> units, Unit initialUnit, XmlAttributeCollection attrs, string prefix, string factor, string id, string defaultDescription, int exp, string offset, UnitProperty unitProperty, string system, MyDelegateType action)
+        void StartHandlingUnit(SessionProfile sessionProfile, List<Unit> units, Unit initialUnit, XmlAttributeCollection attrs, string prefix, string factor, string id, string defaultDescription, int exp, string offset, UnitProperty unitProperty, string system, HandleUnitDelegate action)
         {
             Unit defaultUnitDefinition = null;
 
-            InterateThroughTranslations(attrs, "name", delegate(TranslationValue transValue, string lang, string defaultName, string defaultNameIndexed)
+            IterateThroughTranslations(attrs, "name", delegate(TranslationValue transValue, string lang, string defaultName, string defaultNameIndexed)
             {
                 if (string.IsNullOrEmpty(prefix))
                 {
@@ -583,7 +583,7 @@ namespace TalviMex.Manager
                 string factor = node.Attributes["factor"].Value;
                 string exp = node.Attributes["exp"] != null ? node.Attributes["exp"].Value : "0";
 
-                InterateThroughTranslations(node.Attributes, "name", delegate(TranslationValue transValue, string lang, string defaultName, string defaultNameIndexed)
+                IterateThroughTranslations(node.Attributes, "name", delegate(TranslationValue transValue, string lang, string defaultName, string defaultNameIndexed)
                 {
                     if (string.IsNullOrEmpty(defaultNameIndexed))
                     {
@@ -654,7 +654,7 @@ namespace TalviMex.Manager
         {
             string defaultDescription = string.Empty;
             string availableDescription = string.Empty;
-            InterateThroughTranslations(attr, "title", delegate(TranslationValue transValue, string lang, string defaultName, string defaultNameIndexed)
+            IterateThroughTranslations(attr, "title", delegate(TranslationValue transValue, string lang, string defaultName, string defaultNameIndexed)
             {
                 availableDescription = transValue.Name;
                 if (sessionProfile.CurrentLanguage.Abbr.Equals(lang, StringComparison.InvariantCultureIgnoreCase) || lang.Equals("ENG", StringComparison.InvariantCultureIgnoreCase))
@@ -679,7 +679,7 @@ namespace TalviMex.Manager
                     Dictionary<string, Dictionary<string, List<UnitExtension>>> exts = new Dictionary<string, Dictionary<string, List<UnitExtension>>>();
                     foreach (XmlNode extension in entry.SelectNodes("ns:extension", nsManager))
                     {
-                        InterateThroughTranslations(extension.Attributes, "for", delegate(TranslationValue transValue, string lang, string defaultName, string defaultNameIndexed)
+                        IterateThroughTranslations(extension.Attributes, "for", delegate(TranslationValue transValue, string lang, string defaultName, string defaultNameIndexed)
                         {
                             Dictionary<string, List<UnitExtension>> ex = null;
                             if (exts.ContainsKey(lang))
@@ -841,10 +841,10 @@ namespace TalviMex.Manager
 
         public static string GetCurrentUnitName(SessionProfile sessionProfile, string name, bool standard)
         {
-            UnitInfo dummy;
-            if (TryGetUnit(sessionProfile, name, out dummy, standard))
+            UnitInfo unitInfo;
+            if (TryGetUnit(sessionProfile, name, out unitInfo, standard))
             {
-                return standard ? dummy.Text.Replace(GlobalProfile.DecimalSymbolStandard, sessionProfile.DecimalSymbol) : dummy.GetDefaultName();
+                return standard ? unitInfo.Text.Replace(GlobalProfile.DecimalSymbolStandard, sessionProfile.DecimalSymbol) : unitInfo.GetDefaultName();
             }
             return name;
         }
@@ -943,7 +943,7 @@ namespace TalviMex.Manager
             Term[] initFct = NormTerms(sessionProfile, CurrentUnitsLanguage, unit.Factor, map);
             Term[] initOffset = NormTerms(sessionProfile, CurrentUnitsLanguage, unit.Offset, map);
             Term[] initConn = NormTerms(sessionProfile, CurrentUnitsLanguage, unit.Dimension.Connection ?? new Term[] { new Term(unit.Dimension.BaseUnit, TermType.Operand) }, map);
-            UnitInfo prev = null;
+            UnitInfo firstUnit = null;
             foreach (string name in currentSynonyms)
             {
                 Term[] conn = initConn;
@@ -1003,9 +1003,9 @@ namespace TalviMex.Manager
 
                 }
 
-                if (prev == null)
+                if (firstUnit == null)
                 {
-                    prev = newUnit;
+                    firstUnit = newUnit;
                 }
             }
 
@@ -1021,7 +1021,7 @@ namespace TalviMex.Manager
                     dim = new DimensionInfo(unit.Dimension.Description);
                     set.UnitsDimensions.Add(unit.Dimension.Id, dim);
                 }
-                string name = prev.Text;
+                string name = firstUnit.Text;
                 if (set.NonLinearUnitsCurrent != null && set.NonLinearUnitsCurrent.ContainsKey(name))
                 {
                     dim.TryInsertBaseUnit(set.NonLinearUnitsCurrent[name]);
