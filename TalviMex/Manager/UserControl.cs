@@ -15,10 +15,10 @@ using PointF = System.Drawing.PointF;
 namespace TalviMex.Manager {
     public class UserControl : View, View.IOnTouchListener, IJavaObject, IDisposable {
         public class InvokeHelper {
-            public static SynchronizationContext mainSyncronisationContext = SynchronizationContext.Current;
+            public static SynchronizationContext mainSynchronizationContext = SynchronizationContext.Current;
             public static void Invoke(Action action) {
-                if (mainSyncronisationContext != null) {
-                    mainSyncronisationContext.Post(_ => {
+                if (mainSynchronizationContext != null) {
+                    mainSynchronizationContext.Post(_ => {
                         action();
                     }, null);
                 }
@@ -28,7 +28,7 @@ namespace TalviMex.Manager {
 
         private PointF point;
         private float mScaleFactor;
-        private PointF startPntStore;
+        private PointF startPoint;
         private float startScaleFactor;
 
         private ScaleGestureDetector mScaleDetector;
@@ -119,10 +119,10 @@ namespace TalviMex.Manager {
             }
 
             public override bool OnSingleTapUp(MotionEvent e) {
-                var ca = new Int32[2];
-                view.GetLocationOnScreen(ca);
+                var location = new Int32[2];
+                view.GetLocationOnScreen(location);
                 if (view.OnMenuTapEvent != null) {
-                    if (view.GetMenuButtonBounds().Contains(e.RawX - ca[0], e.RawY - ca[1])) {
+                    if (view.GetMenuButtonBounds().Contains(e.RawX - location[0], e.RawY - location[1])) {
                         menuOpened = true;
                         view.OnMenuTapEvent(e, null);
                         return true;
@@ -137,13 +137,13 @@ namespace TalviMex.Manager {
                     menuOpened = false;
                     return false;
                 }
-                var ca = new Int32[2];
-                view.GetLocationOnScreen(ca);
+                var location = new Int32[2];
+                view.GetLocationOnScreen(location);
                 MouseEventArgs ea = new MouseEventArgs(
                     MouseButtons.Left,
                     1,
-                    (int)((e.RawX - view.point.X - ca[0]) / view.mScaleFactor),
-                    (int)((e.RawY - view.point.Y - ca[1]) / view.mScaleFactor),
+                    (int)((e.RawX - view.point.X - location[0]) / view.mScaleFactor),
+                    (int)((e.RawY - view.point.Y - location[1]) / view.mScaleFactor),
                     0);
                 view.OnMouseDown(ea);
                 view.OnMouseUp(ea);
@@ -153,23 +153,23 @@ namespace TalviMex.Manager {
             }
 
             public override bool OnScroll(MotionEvent e1, MotionEvent e2, float distanceX, float distanceY) {
-                var ca = new Int32[2];
-                view.GetLocationOnScreen(ca);
+                var location = new Int32[2];
+                view.GetLocationOnScreen(location);
                 view.point.X -= distanceX;
                 view.point.Y -= distanceY;
                 view.Invalidate();
                 view.HideKeyboard();
 
                 view.startScaleFactor = view.mScaleFactor;
-                view.startPntStore = view.point;
+                view.startPoint = view.point;
 
                 return true;
             }
 
             public override bool OnDoubleTap(MotionEvent e) {
-                var ca = new Int32[2];
-                view.GetLocationOnScreen(ca);
-                view.DoZoom(2, e.RawX - ca[0], e.RawY - ca[1]);
+                var location = new Int32[2];
+                view.GetLocationOnScreen(location);
+                view.DoZoom(2, e.RawX - location[0], e.RawY - location[1]);
 
                 return true;
             }
@@ -212,12 +212,12 @@ namespace TalviMex.Manager {
 
         private void DoZoom(float scaleFactor, float focusX, float focusY) {
             mScaleFactor *= scaleFactor;
-            float dw = ((float)this.Width / startScaleFactor) * mScaleFactor - this.Width;
-            float dh = ((float)this.Height / startScaleFactor) * mScaleFactor - this.Height;
+            float dw = (this.Width / startScaleFactor) * mScaleFactor - this.Width;
+            float dh = (this.Height / startScaleFactor) * mScaleFactor - this.Height;
 
             PointF newPoint = new PointF(
-                (startPntStore.X / startScaleFactor) * mScaleFactor - (dw / (this.Width / focusX)),
-                (startPntStore.Y / startScaleFactor) * mScaleFactor - (dh / (this.Height / focusY)));
+                (startPoint.X / startScaleFactor) * mScaleFactor - (dw / (this.Width / focusX)),
+                (startPoint.Y / startScaleFactor) * mScaleFactor - (dh / (this.Height / focusY)));
             point = newPoint;
 
             this.Invalidate();
@@ -227,7 +227,7 @@ namespace TalviMex.Manager {
             point = new PointF();
             mScaleFactor = 2;
 
-            startPntStore = PointF.Empty;
+            startPoint = PointF.Empty;
             startScaleFactor = 2;
         }
 
@@ -304,7 +304,7 @@ namespace TalviMex.Manager {
 
         }
 
-        protected virtual void OnResize(EventArgs eventg) {
+        protected virtual void OnResize(EventArgs e) {
 
         }
 
