@@ -89,16 +89,14 @@ namespace TalviMex.Manager
 
         void PrepareBuiltInVariables()
         {
-            SessionProfile SP = this;
-
-            List<BuiltInVarInfo> la = new List<BuiltInVarInfo>
+            List<BuiltInVarInfo> variables = new List<BuiltInVarInfo>
             {
                 new BuiltInVarInfo { Name = "e", Description = CurrentLanguage.StringsToolTip[125],
                                      Value = new Entry("2.7182818284590452") },
                 new BuiltInVarInfo { Name = "π", Description = CurrentLanguage.StringsToolTip[42],
                                      Value = new Entry("3.1415926535897932") }
             };
-            la.Add(new BuiltInVarInfo { Name = "i", Description = CurrentLanguage.StringsToolTip[43],
+            variables.Add(new BuiltInVarInfo { Name = "i", Description = CurrentLanguage.StringsToolTip[43],
                                         Value = Entry.Create(
                                                     new[]
                                                     {
@@ -107,7 +105,7 @@ namespace TalviMex.Manager
                                                         new Term(Functions.Sqrt, TermType.Function, 1)
                                                     })
             });
-            la.Add(new BuiltInVarInfo { Name = "∞", Description = CurrentLanguage.StringsToolTip[41],
+            variables.Add(new BuiltInVarInfo { Name = "∞", Description = CurrentLanguage.StringsToolTip[41],
                                         Value = Entry.Create(
                                                     new[]
                                                     {
@@ -115,10 +113,10 @@ namespace TalviMex.Manager
                                                         new Term("+", TermType.Operator, 1)
                                                     })
             });
-            la.Add(new BuiltInVarInfo { Name = "continue", Description = CurrentLanguage.StringsToolTip[152], Value = null });
-            la.Add(new BuiltInVarInfo { Name = "break", Description = CurrentLanguage.StringsToolTip[151], Value = null });
+            variables.Add(new BuiltInVarInfo { Name = "continue", Description = CurrentLanguage.StringsToolTip[152], Value = null });
+            variables.Add(new BuiltInVarInfo { Name = "break", Description = CurrentLanguage.StringsToolTip[151], Value = null });
 
-            SP.builtInVariables = la;
+            builtInVariables = variables;
         }
 
         List<BuiltInVarInfo> builtInSpecialVariables;
@@ -127,15 +125,13 @@ namespace TalviMex.Manager
 
         void PrepareBuiltInSpecialVariables()
         {
-            SessionProfile SP = this;
-
-            List<BuiltInVarInfo> la = new List<BuiltInVarInfo>
+            List<BuiltInVarInfo> variables = new List<BuiltInVarInfo>
             {
                 new BuiltInVarInfo { Name = "lastError", Description = CurrentLanguage.StringsFunctionsDescription[124],
                                      Value = new Entry("\"" + String.Empty + "\"") }
             };
 
-            SP.builtInSpecialVariables = la;
+            builtInSpecialVariables = variables;
         }
 
         public TermInfo[] BuiltInFunctions { get; internal set; }
