@@ -28,12 +28,10 @@ namespace TalviMex.Manager {
             if (Family == null) {
                 return null;
             }
-            Font ret= new Font(this.Font.FontFamily, fontSize, this.Font.Style, GraphicsUnit.Point);
-            return ret;
+            return new Font(this.Font.FontFamily, fontSize, this.Font.Style, GraphicsUnit.Point);
         }
         public float PrepareSize(SessionProfile sessionProfile, float fontSize) {
-            fontSize = fontSize * Size / sessionProfile.Drawing.FontSize;
-            return fontSize;
+            return fontSize * Size / sessionProfile.Drawing.FontSize;
         }
     }
 }
