@@ -21,10 +21,10 @@ public class GeneralException : Exception {
 			return sessionProfile.CurrentLanguage.StringsErrors[(int)ErrorId];
 	}
 
-	public static string GetErrorText(SessionProfile sessionProfile, Errors inc) {
-		if (inc == Errors.NoError) return string.Empty;
+	public static string GetErrorText(SessionProfile sessionProfile, Errors errorId) {
+		if (errorId == Errors.NoError) return string.Empty;
 		else
-			return sessionProfile.CurrentLanguage.StringsErrors[(int)inc];
+			return sessionProfile.CurrentLanguage.StringsErrors[(int)errorId];
 	}
 
 	public static Errors GetErrorId(Exception e) {
@@ -63,8 +63,8 @@ public class EmptyPlaceholderException : MathException {
 }
 
 public class NotDefinedException : MathException {
-	public NotDefinedException(IPrimitive Variable)
-		: base(Variable.Type == TermType.Function ? Errors.UnknownFunction : Errors.UndefinedVariable, Variable) {
+	public NotDefinedException(IPrimitive variable)
+		: base(variable.Type == TermType.Function ? Errors.UnknownFunction : Errors.UndefinedVariable, variable) {
 	}
 }
 

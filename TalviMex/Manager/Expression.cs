@@ -2,14 +2,14 @@ using System.Collections.Generic;
 namespace TalviMex.Manager {
     public class Expression {
         public static Term[][] Split(Term[] values, int index) {
-            int argsCount;
-            return Split(values, index, out argsCount);
+            int termsCount;
+            return Split(values, index, out termsCount);
         }
-        public static Term[][] Split(Term[] values, int index, out int globalrev) {
-            return Split(values, index, out globalrev, 0);
+        public static Term[][] Split(Term[] values, int index, out int termsCount) {
+            return Split(values, index, out termsCount, 0);
         }
-        public static Term[][] Split(Term[] values, int index, out int globalrev, int argsToReturn) {
-            globalrev = 0;
+        public static Term[][] Split(Term[] values, int index, out int termsCount, int argsToReturn) {
+            termsCount = 0;
             int argsCount = argsToReturn <= 0 ? values[index].ArgsCount : argsToReturn;
             int fixArgsCount = argsCount - 1;
             int argIndex = fixArgsCount;
@@ -20,7 +20,7 @@ namespace TalviMex.Manager {
                     args[argIndex] = new Term[last - i + 1];
                     for (int j = i; j <= last; j++) {
                         args[argIndex][j-i] = values[j];
-                        globalrev++;
+                        termsCount++;
                     }
                     fixArgsCount--;
                     argIndex--;
