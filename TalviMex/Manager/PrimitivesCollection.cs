@@ -48,10 +48,10 @@ namespace TalviMex.Manager
 
             if ((parentTermInfo != null) && (parentTermInfo.Behavior == TermInfoBehavior.SupportUndefinedVariables) && (parentTermInfo.ArgsCount == -1))
             {
-                foreach (Entry value2 in value.GetRevertedEnumerator())
+                foreach (Entry item in value.GetRevertedEnumerator())
                 {
-                    Definition output;
-                    if ((ctx.Contains(value2, out output) == false) && (output != null) && output.IsArgument)
+                    Definition definition;
+                    if ((ctx.Contains(item, out definition) == false) && (definition != null) && definition.IsArgument)
                     {
                         return HandlerHelperOutputType.Unhandled;
                     }
@@ -62,17 +62,17 @@ namespace TalviMex.Manager
             {
 
                 int i = -1;
-                foreach (Entry value2 in value.Items)
+                foreach (Entry argument in value.Items)
                 {
                     i++;
                     TermInfo valueTermInfo;
                     PluginInfo pluginInfo;
                     if ((parentTermInfo != null) && (parentTermInfo.Arguments.Length > 0) && parentTermInfo.Arguments[i].IsUndefinedArgumentSupported)
                     {
-                        foreach (Entry value3 in value2.GetRevertedEnumerator())
+                        foreach (Entry item in argument.GetRevertedEnumerator())
                         {
-                            Definition output;
-                            if ((ctx.Contains(value3, out output) == false) && (output != null) && output.IsArgument)
+                            Definition definition;
+                            if ((ctx.Contains(item, out definition) == false) && (definition != null) && definition.IsArgument)
                             {
                                 return HandlerHelperOutputType.Unhandled;
                             }
@@ -81,15 +81,15 @@ namespace TalviMex.Manager
                     else
                     {
                         valueTermInfo = null;
-                        handled = ((value2.Type == TermType.Operator) ||
-                            (value2.Type == TermType.Bracket) ||
-                            (MathMethods.IsTextOrNumber(value2)) ||
-                            (ctx.Contains(value2)) ||
-                            (TermInfo.dataBuiltIn.Contains(sessionProfile, value2, out pluginInfo, out valueTermInfo, standard)) ||
-                            (TermInfo.dataPlugIns.Contains(sessionProfile, value2, out pluginInfo, out valueTermInfo, standard)));
+                        handled = ((argument.Type == TermType.Operator) ||
+                            (argument.Type == TermType.Bracket) ||
+                            (MathMethods.IsTextOrNumber(argument)) ||
+                            (ctx.Contains(argument)) ||
+                            (TermInfo.dataBuiltIn.Contains(sessionProfile, argument, out pluginInfo, out valueTermInfo, standard)) ||
+                            (TermInfo.dataPlugIns.Contains(sessionProfile, argument, out pluginInfo, out valueTermInfo, standard)));
 
-                        bool cond = (valueTermInfo != null) && (valueTermInfo.Behavior == TermInfoBehavior.SupportUndefinedVariables);
-                        if (!handled || (!cond && (IsHandledHelper(value2, valueTermInfo, ctx, sessionProfile, standard) != HandlerHelperOutputType.Handled)))
+                        bool supportsUndefined = (valueTermInfo != null) && (valueTermInfo.Behavior == TermInfoBehavior.SupportUndefinedVariables);
+                        if (!handled || (!supportsUndefined && (IsHandledHelper(argument, valueTermInfo, ctx, sessionProfile, standard) != HandlerHelperOutputType.Handled)))
                         {
                             return HandlerHelperOutputType.UnhandledButOk;
                         }

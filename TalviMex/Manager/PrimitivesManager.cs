@@ -58,8 +58,7 @@ namespace TalviMex.Manager {
 
 				// adding built-in functions (from the standard language profile)
 				foreach (var term in GlobalProfile.BuiltInFunctions) {
-					var type = term.Type;
-					switch (type) {
+					switch (term.Type) {
 						case TermType.Function:
 							if (!functionsStandard.ContainsKey(term))
 								functionsStandard.Add(term, term);
@@ -68,8 +67,7 @@ namespace TalviMex.Manager {
 				}
 				// adding built-in functions (from the current language profile)
 				foreach (var term in sessionProfile.BuiltInFunctions) {
-					var type = term.Type;
-					switch (type) {
+					switch (term.Type) {
 						case TermType.Function:
 							if (!functionsUser.ContainsKey(term))
 								functionsUser.Add(term, term);
@@ -121,10 +119,10 @@ namespace TalviMex.Manager {
 				}
 
 				if (currentDict != null) {
-					TermInfo value2;
-					if (currentDict.TryGetValue(value, out value2)) {
+					TermInfo info;
+					if (currentDict.TryGetValue(value, out info)) {
 						pluginInfo = null;
-						termInfo = value2;
+						termInfo = info;
 						return true;
 					}
 				}
@@ -238,11 +236,11 @@ namespace TalviMex.Manager {
 						break;
 				}
 				if (currentDict != null) {
-					PrimitiveInfo value2;
-					if (currentDict.TryGetValue(value, out value2)) {
+					PrimitiveInfo info;
+					if (currentDict.TryGetValue(value, out info)) {
 
-						plugin = value2.pInfo;
-						term = value2.tInfo;
+						plugin = info.pInfo;
+						term = info.tInfo;
 						return true;
 					}
 				}
