@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace TalviMex.Manager {
     public class Conversion<T> {
         private Stack<T> stack = null;
-        protected Stack<int> stk = null;
+        protected Stack<int> argsCounts = null;
         protected Stack<T> result = null;
         private int prior = 0;
         protected virtual T CreateOperand(ref string value) {
@@ -34,7 +34,7 @@ namespace TalviMex.Manager {
             if (string.IsNullOrEmpty(value)) value = "#";
             prior = 0;
             this.stack = new Stack<T>();
-            this.stk = new Stack<int>();
+            this.argsCounts = new Stack<int>();
             this.result = new Stack<T>();
             string previousV = " ";
             string v = " ";
@@ -46,19 +46,19 @@ namespace TalviMex.Manager {
             bool isQuote = false;
             int prev = 0;
             int cur;
-            for (int i = 0, lvl = 0, len = value.Length; i < len; i++) {
+            for (int i = 0, paramStart = 0, len = value.Length; i < len; i++) {
                 if (c == '\"') isQuote = !isQuote;
                 isParam = isQuote | nextIsParam;
                 if (!isParam) v = c.ToString();
                 c = i == len - 1 ? ' ' : value[i + 1];
                 nextIsParam = isQuote || MathMethods.IsParam(ref c);
                 if (isParam) {
-                    if (isParam != wasParam) lvl = i;
+                    if (isParam != wasParam) paramStart = i;
                     if (nextIsParam) {
                         wasParam = isParam;
                         continue;
                     }
-                    v = value.Substring(lvl, i - lvl + 1);
+                    v = value.Substring(paramStart, i - paramStart + 1);
                 }
                 cur = MathMethods.Priority(v);
                 if (cur == 0) {//brackets ( and , and )
@@ -71,7 +71,7 @@ namespace TalviMex.Manager {
                         PushFromStack();
                     }
                     else if(v == GlobalProfile.ArgumentsSeparatorStandard.ToString()) {
-                        stk.Push(stk.Pop() + 1);
+                        argsCounts.Push(argsCounts.Pop() + 1);
                         while (prior > 0) PushFromStack();
                     }
                 } else if (cur < 12) {//operators + - * /, etc
@@ -84,7 +84,7 @@ namespace TalviMex.Manager {
                     prior = MathMethods.Priority(v);
                 } else if (c == '(' || c == '{') {//func
                     c = '{';
-                    this.stk.Push(1);
+                    this.argsCounts.Push(1);
                     while (prior >= cur) PushFromStack();
                     stack.Push(CreateFunction(ref v));
                     prior = MathMethods.Priority(v);

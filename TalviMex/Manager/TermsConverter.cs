@@ -44,8 +44,8 @@ namespace TalviMex.Manager
                     if (term.Type == TermType.Function || term.Type == TermType.Operand)
                         if (!MathMethods.IsNumber(term.Text[0].ToString()))
                         {
-                            int fnd = term.Text.IndexOf(GlobalProfile.DecimalSymbolStandard);
-                            if (fnd == term.Text.LastIndexOf(GlobalProfile.DecimalSymbolStandard) && term.Text.Length == fnd + 1)
+                            int pointIndex = term.Text.IndexOf(GlobalProfile.DecimalSymbolStandard);
+                            if (pointIndex == term.Text.LastIndexOf(GlobalProfile.DecimalSymbolStandard) && term.Text.Length == pointIndex + 1)
                                 term.Text = term.Text.TrimEnd(GlobalProfile.DecimalSymbolStandard);
                         }
                 }
@@ -66,27 +66,27 @@ namespace TalviMex.Manager
             private int finishNum;
             private class FinImage
             {
-                public int inc;
-                public bool scob;
+                public int invisibleBrackets;
+                public bool visibleBrackets;
                 public string equ;
                 public string prev;
                 public FinImage(string equ)
                 {
                     this.equ = equ;
-                    this.scob = false;
-                    this.inc = 0;
+                    this.visibleBrackets = false;
+                    this.invisibleBrackets = 0;
                 }
-                public FinImage(StringBuilder equ, bool scob, string prev)
+                public FinImage(StringBuilder equ, bool visibleBrackets, string prev)
                 {
                     this.equ = equ.ToString();
-                    this.scob = scob;
+                    this.visibleBrackets = visibleBrackets;
                     this.prev = prev;
-                    this.inc++;
+                    this.invisibleBrackets++;
                 }
             }
             private void InvisBrackets(StringBuilder tstr, FinImage value)
             {
-                if (value.inc > 0)
+                if (value.invisibleBrackets > 0)
                 {
                     tstr.Append("{");
                     tstr.Append(value.equ);
@@ -97,7 +97,7 @@ namespace TalviMex.Manager
             }
             private void VisBrackets(StringBuilder tstr, FinImage value)
             {
-                if (value.scob)
+                if (value.visibleBrackets)
                 {
                     tstr.Append("(");
                     tstr.Append(value.equ);
@@ -129,8 +129,8 @@ namespace TalviMex.Manager
                                     finish[finishNum - 2] = new FinImage(tstr, false, value.Text);
                                     break;
                                 case "^":
-                                    if (!finish[finishNum - 2].scob && finish[finishNum - 2].prev != null)
-                                        finish[finishNum - 2].scob = true;
+                                    if (!finish[finishNum - 2].visibleBrackets && finish[finishNum - 2].prev != null)
+                                        finish[finishNum - 2].visibleBrackets = true;
                                     VisBrackets(tstr, finish[finishNum - 2]);
                                     tstr.Append(value.Text);
                                     InvisBrackets(tstr, finish[finishNum - 1]);
@@ -170,7 +170,7 @@ namespace TalviMex.Manager
                         tstr.Append(finish[finishNum - 1].equ);
                         tstr.Append(")");
                         finish[finishNum - 1] = new FinImage(tstr, false, null);
-                        finish[finishNum - value.ArgsCount].inc = 0;
+                        finish[finishNum - value.ArgsCount].invisibleBrackets = 0;
                         break;
                     case TermType.Function:
                         tstr.Append(value.Text);
@@ -183,7 +183,7 @@ namespace TalviMex.Manager
                         }
                         tstr.Append(")");
                         finish[finishNum - value.ArgsCount] = new FinImage(tstr, false, value.Text);
-                        finish[finishNum - value.ArgsCount].inc = 0;
+                        finish[finishNum - value.ArgsCount].invisibleBrackets = 0;
                         break;
                     default: 
                         break;
@@ -234,7 +234,7 @@ namespace TalviMex.Manager
             protected override int PushFromStack(Term last, Term prev)
             {
                 if (last.Type == TermType.Bracket && prev.Type == TermType.Function)
-                    prev.SetArgsCount(stk.Pop());
+                    prev.SetArgsCount(argsCounts.Pop());
                 return MathMethods.Priority(prev.Text);
             }
             public static Term[] Convert(string value)
