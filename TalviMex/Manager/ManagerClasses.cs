@@ -91,14 +91,14 @@ namespace TalviMex.Manager
         }
 
         public void TryInsertBaseUnit(UnitInfo ui) {
-            List<UnitInfo> uniInfoOut;
+            List<UnitInfo> units;
             if (this.Systems.ContainsKey(ui.System)) {
-                uniInfoOut = this.Systems[ui.System];
+                units = this.Systems[ui.System];
             } else {
-                uniInfoOut = new List<UnitInfo>();
-                this.Systems.Add(ui.System, uniInfoOut);
+                units = new List<UnitInfo>();
+                this.Systems.Add(ui.System, units);
             }
-            uniInfoOut.Add(ui);
+            units.Add(ui);
             if (!this.ContainsBaseUnit) {
                 this.ContainsBaseUnit = ui.IsBaseUnit;
             }
@@ -118,9 +118,9 @@ namespace TalviMex.Manager
 
         public UnitInfo FindBestUnitBySystem(string system) {
             UnitInfo bestInfo = null;
-            foreach (var uni in this.GetUnitsBySystem(system)) {
-                if (bestInfo == null) bestInfo = uni;
-                else if (uni.IsBaseUnit) bestInfo = uni;
+            foreach (var unit in this.GetUnitsBySystem(system)) {
+                if (bestInfo == null) bestInfo = unit;
+                else if (unit.IsBaseUnit) bestInfo = unit;
             }
             return bestInfo;
         }
@@ -182,18 +182,18 @@ namespace TalviMex.Manager
         }
 
         public void ActivateLanguage(SessionsManager manager) {
-            Guid xGuid;
-            LanguageInfo linfoGui;
+            Guid namingType;
+            LanguageInfo loaded;
             using (var fs = manager.GetFileByName(this.FileName)) {
-                linfoGui = LanguageInfo.LoadLanguage(fs, this.FileName, true, out xGuid);
+                loaded = LanguageInfo.LoadLanguage(fs, this.FileName, true, out namingType);
             }
 
-            this.StringsErrors = linfoGui.StringsErrors;
-            this.StringsFunctionsDescription = linfoGui.StringsFunctionsDescription;
-            this.StringsGUI = linfoGui.StringsGUI;
-            this.StringsMathBookContent = linfoGui.StringsMathBookContent;
-            this.StringsToolTip = linfoGui.StringsToolTip;
-            this.NamingType = xGuid;
+            this.StringsErrors = loaded.StringsErrors;
+            this.StringsFunctionsDescription = loaded.StringsFunctionsDescription;
+            this.StringsGUI = loaded.StringsGUI;
+            this.StringsMathBookContent = loaded.StringsMathBookContent;
+            this.StringsToolTip = loaded.StringsToolTip;
+            this.NamingType = namingType;
         }
     }
 }
