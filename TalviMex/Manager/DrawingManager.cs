@@ -33,7 +33,7 @@ namespace TalviMex.Manager
         public Color BackgroundColor { get; set; }
         
         public string Name { get; set; }
-        public static string SettingsFileName = ("settings.prop");
+        public static string SettingsFileName = "settings.prop";
 
         SessionProfile sessionProfile;
 		

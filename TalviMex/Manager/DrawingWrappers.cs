@@ -98,9 +98,9 @@ namespace TalviMex.Manager
             FontFamily = family;
         }
 
-        public Font(FontFamily Name, float Size, FontStyle FontStyle)
-            : this("Arial", Size, FontStyle) {
-            FontFamily = Name;
+        public Font(FontFamily family, float emSize, FontStyle style)
+            : this("Arial", emSize, style) {
+            FontFamily = family;
         }
 
         public Font(string Name, float Size, FontStyle FontStyle) {
