@@ -242,8 +242,8 @@ namespace TalviMex.Math.Symbolic
                     derivative = Expression.DifferentiateOperator(item, variable);
                 else if (item.Type == TermType.Function)
                     derivative = Expression.DifferentiateFunction(item, variable);
-                else if (item.Type == TermType.Variable)
-                    derivative = (variable.Type == TermType.Variable && variable.Text == item.Text ? 1 : 0);
+                else if (item.Type == TermType.Operand)
+                    derivative = (variable.Type == TermType.Operand && variable.Text == item.Text ? 1 : 0);
                 else
                     throw new GeneralException(Errors.InvalidVariableTerm);
                 if (item.Negative)
@@ -273,7 +273,7 @@ namespace TalviMex.Math.Symbolic
                 int i = item.Items.Length - 1;
                 for (; i >= 0; i += -1)
                 {
-                    if (item.Items[i].Type != TermType.Variable || item.Items[i].Origin != TermOrigin.Calculated)
+                    if (item.Items[i].Type != TermType.Operand || item.Items[i].Origin != TermOrigin.Calculated)
                         break;
                     if (item.Items[i].Inverse)
                         product *= 1.0 / item.Items[i].ToDouble();
@@ -321,14 +321,14 @@ namespace TalviMex.Math.Symbolic
             if (item.IsDouble())
                 return new MItem(System.Math.Truncate(item.ToDouble()).ToString());
             if (item.Inverse && item.Origin == TermOrigin.Calculated)
-                return new MItem(MathMethods.LongNumberSystem(System.Math.Floor(1.0 / System.Convert.ToDouble(item.Text))), TermType.Variable, TermOrigin.Calculated, item.Negative, false);
+                return new MItem(MathMethods.LongNumberSystem(System.Math.Floor(1.0 / System.Convert.ToDouble(item.Text))), TermType.Operand, TermOrigin.Calculated, item.Negative, false);
             if (item.Type == TermType.Operator && item.Text == "*")
             {
                 double product = 1.0;
                 int i = item.Items.Length - 1;
                 for (; i >= 0; i += -1)
                 {
-                    if (item.Items[i].Type != TermType.Variable || item.Items[i].Origin != TermOrigin.Calculated)
+                    if (item.Items[i].Type != TermType.Operand || item.Items[i].Origin != TermOrigin.Calculated)
                         break;
                     if (item.Items[i].Inverse)
                         product *= 1.0 / item.Items[i].ToDouble();
@@ -379,8 +379,8 @@ namespace TalviMex.Math.Symbolic
             }
             if (item == 1.0)
                 return Constants.Zero;
-            if (item.Type == TermType.Variable && item.Text == "e")
-                return new MItem("1", TermType.Variable, TermOrigin.Calculated, item.Inverse, false);
+            if (item.Type == TermType.Operand && item.Text == "e")
+                return new MItem("1", TermType.Operand, TermOrigin.Calculated, item.Inverse, false);
             return MItem.Create(new[]
             {
                 item
@@ -1137,7 +1137,7 @@ namespace TalviMex.Math.Symbolic
 
         private static bool IsMoreOperand(MItem item1, MItem item2)
         {
-            if (item1.Type == item2.Type && item1.Type == TermType.Variable)
+            if (item1.Type == item2.Type && item1.Type == TermType.Operand)
             {
                 if (item1.Origin == TermOrigin.System && item2.Origin != TermOrigin.System)
                     return true;
@@ -1153,7 +1153,7 @@ namespace TalviMex.Math.Symbolic
         {
             if (item1.ContainsVariable() && item2.ContainsVariable())
                 return false;
-            if (item1.Type == item2.Type && item1.Type == TermType.Variable)
+            if (item1.Type == item2.Type && item1.Type == TermType.Operand)
             {
                 if (item1.Origin == TermOrigin.System && item2.Origin != TermOrigin.System)
                     return true;
@@ -1428,7 +1428,7 @@ namespace TalviMex.Math.Symbolic
                             else
                                 temp = Constants.ZeroCopy;
                         }
-                        else if (item.Items[0].Type == TermType.Variable && item.Items[1].Type == TermType.Variable &&
+                        else if (item.Items[0].Type == TermType.Operand && item.Items[1].Type == TermType.Operand &&
                             item.Items[0].Text.StartsWith("\"") && item.Items[0].Text.EndsWith("\"") &&
                             item.Items[1].Text.StartsWith("\"") && item.Items[1].Text.EndsWith("\"")) // strings
                         {
@@ -1455,7 +1455,7 @@ namespace TalviMex.Math.Symbolic
                             else
                                 temp = Constants.OneCopy;
                         }
-                        else if (item.Items[0].Type == TermType.Variable && item.Items[1].Type == TermType.Variable &&
+                        else if (item.Items[0].Type == TermType.Operand && item.Items[1].Type == TermType.Operand &&
                             item.Items[0].Text.StartsWith("\"") && item.Items[0].Text.EndsWith("\"") &&
                             item.Items[1].Text.StartsWith("\"") && item.Items[1].Text.EndsWith("\"")) // strings
                         {
@@ -1844,9 +1844,9 @@ namespace TalviMex.Math.Symbolic
 
             switch (item.Type)
             {
-                case TermType.Variable:
+                case TermType.Operand:
                     {
-                        if (item.Text == Symbols.Pleceholder)
+                        if (item.Text == Symbols.Placeholder)
                         {
                             throw new EmptyPlaceholderException(item.Type);
                         }
@@ -1856,7 +1856,7 @@ namespace TalviMex.Math.Symbolic
                     }
                 case TermType.Operator:
                     {
-                        if (item.Text == Symbols.PleceholderDollar)
+                        if (item.Text == Symbols.PlaceholderDollar)
                         {
                             throw new EmptyPlaceholderException(item.Type);
                         }
@@ -2138,7 +2138,7 @@ namespace TalviMex.Math.Symbolic
             get
             {
                 if (half is null)
-                    half = new MItem("2", TermType.Variable, TermOrigin.Calculated, false, true);
+                    half = new MItem("2", TermType.Operand, TermOrigin.Calculated, false, true);
                 return half;
             }
         }
@@ -2204,7 +2204,7 @@ namespace TalviMex.Math.Symbolic
                         value.Negative = !value.Negative;
                 }
             }
-            else if (item.Type == TermType.Variable || item.Type == TermType.Operator && item.Text == Operators.Multiplication ||
+            else if (item.Type == TermType.Operand || item.Type == TermType.Operator && item.Text == Operators.Multiplication ||
                 item.Text == Functions.Sqrt && item.Items.Length == 1)
             {
                 var temp = item.GetItemWithOptions(true, false);
@@ -2242,7 +2242,7 @@ namespace TalviMex.Math.Symbolic
                         value = item.Items[0];
                 }
             }
-            else if (item.Type == TermType.Variable || item.Type == TermType.Operator && item.Text == Operators.Multiplication ||
+            else if (item.Type == TermType.Operand || item.Type == TermType.Operator && item.Text == Operators.Multiplication ||
                 item.Text == Functions.Sqrt && item.Items.Length == 1)
             {
                 var temp = item.GetItemWithOptions(true, false);
@@ -2268,7 +2268,7 @@ namespace TalviMex.Math.Symbolic
         private static MItem SimplifyArcSec(MItem item)
         {
             MItem value = ArcSec(item);
-            if (item.Type == TermType.Variable || item.Type == TermType.Operator && item.Text == Operators.Multiplication ||
+            if (item.Type == TermType.Operand || item.Type == TermType.Operator && item.Text == Operators.Multiplication ||
                 item.Text == Functions.Sqrt && item.Items.Length == 1)
             {
                 var temp = item.GetItemWithOptions(true, false);
@@ -2294,7 +2294,7 @@ namespace TalviMex.Math.Symbolic
         private static MItem SimplifyArcCosec(MItem item)
         {
             MItem value = ArcCosec(item);
-            if (item.Type == TermType.Variable || item.Type == TermType.Operator && item.Text == Operators.Multiplication ||
+            if (item.Type == TermType.Operand || item.Type == TermType.Operator && item.Text == Operators.Multiplication ||
                 item.Text == Functions.Sqrt && item.Items.Length == 1)
             {
                 var temp = item.GetItemWithOptions(true, false);
@@ -2329,7 +2329,7 @@ namespace TalviMex.Math.Symbolic
                         value.Negative = !value.Negative;
                 }
             }
-            else if (item.Type == TermType.Variable || item.Type == TermType.Operator && item.Text == Operators.Multiplication ||
+            else if (item.Type == TermType.Operand || item.Type == TermType.Operator && item.Text == Operators.Multiplication ||
                 item.Text == Functions.Sqrt && item.Items.Length == 1)
             {
                 var temp = item.GetItemWithOptions(true, false);
@@ -2365,7 +2365,7 @@ namespace TalviMex.Math.Symbolic
                         value = item.Items[0];
                 }
             }
-            else if (item.Type == TermType.Variable || item.Type == TermType.Operator && item.Text == Operators.Multiplication ||
+            else if (item.Type == TermType.Operand || item.Type == TermType.Operator && item.Text == Operators.Multiplication ||
                 item.Text == Functions.Sqrt && item.Items.Length == 1)
             {
                 var temp = item.GetItemWithOptions(true, false);
