@@ -200,7 +200,7 @@ namespace TalviMexStudio_Android
 				Async = true
 			};
 
-			ctx.ErrorOccurred += Ctx_ErrorOccured;
+			ctx.ErrorOccurred += Ctx_ErrorOccurred;
 			ctx.PluginsRequested += Ctx_PluginsRequested;
 			ctx.OnActionCompleted += Ctx_OnActionCompleted;
 			//	Create a new empty worksheet
@@ -210,7 +210,7 @@ namespace TalviMexStudio_Android
 			DataFiles.OpenFileType(stream, sheet, ctx);
 		}
 		//	Error was thrown - just show it
-		void Ctx_ErrorOccured (ActionContext context, string message)
+		void Ctx_ErrorOccurred (ActionContext context, string message)
 		{
 			Toast.MakeText (ApplicationContext, message, ToastLength.Short).Show ();
 			context.Cancel = false;
