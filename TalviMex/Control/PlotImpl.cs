@@ -68,7 +68,7 @@ namespace TalviMex.Control
 			this.dragAndDropFileTypes = new DragAndDropFileType[0];
             PlotRegion.animaTimer.Raise += (sender, e) =>
             {
-                if (PlotRegion.animaStep >= 1000.0 / ((System.Timers.Timer)PlotRegion.animaTimer).Interval - 1)
+                if (PlotRegion.animaStep >= 1000.0 / PlotRegion.animaTimer.Interval - 1)
                 {
                     PlotRegion.animaStep = 0;
                 }

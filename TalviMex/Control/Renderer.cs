@@ -516,9 +516,9 @@ namespace TalviMex.Control {
       if (lim == 0)
         lim = Size.Height;
       
-      double cordZX = (double)(_ortX3D.Z) / _dist + 1;
-      double cordZY = (double)(_ortY3D.Z) / _dist + 1;
-      double cordZZ = (double)(_ortZ3D.Z) / _dist + 1;
+      double cordZX = _ortX3D.Z / _dist + 1;
+      double cordZY = _ortY3D.Z / _dist + 1;
+      double cordZZ = _ortZ3D.Z / _dist + 1;
 
       double cordXX = _cnx - _StartPoint3D.rx + _ortX3D.X / cordZX;
       double cordXY = _cnx - _StartPoint3D.rx + _ortY3D.X / cordZY;
@@ -661,19 +661,19 @@ namespace TalviMex.Control {
             for (i2 = v2dMatrix.Length - 1; i2 >= 0; --i2) {
               if (v2dMatrix[i2] != null) {
                 for (n2 = v2dMatrix[i2].Length - 1 - 1; n2 >= 0; --n2) {
-                  if ((Object)v2dMatrix[i2][n2] != null) {
-                    if ((Object)v2dMatrix[i2][n2] is Vertex2DText) {
-                      DrawVertex2DText(e, (Vertex2DText)(Object)v2dMatrix[i2][n2]);
+                  if (v2dMatrix[i2][n2] != null) {
+                    if (v2dMatrix[i2][n2] is Vertex2DText) {
+                      DrawVertex2DText(e, (Vertex2DText)v2dMatrix[i2][n2]);
                       continue;
                     }
-                    if ((Object)v2dMatrix[i2][n2 + 1] != null)
+                    if (v2dMatrix[i2][n2 + 1] != null)
                       CustomLineDrawing(e, GetPen(i2), v2dMatrix[i2][n2].rx, v2dMatrix[i2][n2].ry,
                               v2dMatrix[i2][n2 + 1].rx, v2dMatrix[i2][n2 + 1].ry);
                   }
                 }
-                if (v2dMatrix[i2].Length > 0 && (Object)v2dMatrix[i2][v2dMatrix[i2].Length - 1] != null &&
-                        (Object)v2dMatrix[i2][v2dMatrix[i2].Length - 1] is Vertex2DText)
-                  DrawVertex2DText(e, (Vertex2DText)(Object)v2dMatrix[i2][v2dMatrix[i2].Length - 1]);
+                if (v2dMatrix[i2].Length > 0 && v2dMatrix[i2][v2dMatrix[i2].Length - 1] != null &&
+                        v2dMatrix[i2][v2dMatrix[i2].Length - 1] is Vertex2DText)
+                  DrawVertex2DText(e, (Vertex2DText)v2dMatrix[i2][v2dMatrix[i2].Length - 1]);
               }
             }
           } else if (RType == RenderType.Points) {
@@ -685,8 +685,8 @@ namespace TalviMex.Control {
                     e.Graphics.FillEllipse(GetBrush(i2), e.ClipRectangle.X + v2dMatrix[i2][n2].rx - 1,
                             e.ClipRectangle.Y + v2dMatrix[i2][n2].ry - 1, 2, 2);
 
-                    if ((Object)v2dMatrix[i2][n2] is Vertex2DText)
-                      DrawVertex2DText(e, (Vertex2DText)(Object)v2dMatrix[i2][n2]);
+                    if (v2dMatrix[i2][n2] is Vertex2DText)
+                      DrawVertex2DText(e, (Vertex2DText)v2dMatrix[i2][n2]);
                   }
           }
       }
