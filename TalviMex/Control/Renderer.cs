@@ -180,15 +180,15 @@ namespace TalviMex.Control {
     private Color color_plot;
     private Color color_canvas;
 
-    private Pen pen_temp;
-    private Brush brush_temp;
-    private Font font_temp;
+    private Pen pen_grid;
+    private Brush brush_grid;
+    private Font font_grid;
 
     private int gridSize = 30;
     private long lim = 0;
 
-    private Pen[] graphs;
-    private Brush[] graphsB;
+    private Pen[] graphPens;
+    private Brush[] graphBrushes;
 
     /// <summary>
     /// Defines the grid size to paint the scales and the grids
@@ -316,7 +316,7 @@ namespace TalviMex.Control {
     /// Initialize the class.
     /// </summary>
     private void Init() {
-      graphs = new Pen[] {
+      graphPens = new Pen[] {
         new Pen(Color.Blue),
         new Pen(Color.Red),
         new Pen(Color.Green),
@@ -324,7 +324,7 @@ namespace TalviMex.Control {
         new Pen(Color.SandyBrown),
         new Pen(Color.Brown)
       };
-      graphsB = new Brush[] {
+      graphBrushes = new Brush[] {
         new SolidBrush(Color.Blue),
         new SolidBrush(Color.Red),
         new SolidBrush(Color.Green),
@@ -349,9 +349,9 @@ namespace TalviMex.Control {
       mouseInitial = new Point();
       gridSize = 30;
 
-      pen_temp = new Pen(Color.LightGray);
-      brush_temp = new SolidBrush(Color.Gray);
-      font_temp = new Font(Font.Name, 8, FontStyle.Regular);
+      pen_grid = new Pen(Color.LightGray);
+      brush_grid = new SolidBrush(Color.Gray);
+      font_grid = new Font(Font.Name, 8, FontStyle.Regular);
 
       Actualize();
     }
@@ -479,14 +479,14 @@ namespace TalviMex.Control {
       long max = (long)((this.Size.Width - _StartPoint2D.X) / (incc * _limits_y));
       long min = (long)(-_StartPoint2D.X / (incc * _limits_y));
 
-      long hc = (long)e.Graphics.MeasureString("8", font_temp).Height;
+      long textHeight = (long)e.Graphics.MeasureString("8", font_grid).Height;
       for (long n = min; n <= max; n++) {
-        int ry = (int)(n * incc * _limits_y) + _StartPoint2D.rx;
-        CustomLineDrawing(e, pen_temp, ry, 0, ry, Size.Height);
+        int rx = (int)(n * incc * _limits_y) + _StartPoint2D.rx;
+        CustomLineDrawing(e, pen_grid, rx, 0, rx, Size.Height);
         if (n != max && IsPaintNumberOfScale(n)) {
           double s = n * incc;
-          e.Graphics.DrawString(s.ToString(), font_temp, brush_temp,
-                  e.ClipRectangle.X + ry, e.ClipRectangle.Y + Size.Height - (int)hc);
+          e.Graphics.DrawString(s.ToString(), font_grid, brush_grid,
+                  e.ClipRectangle.X + rx, e.ClipRectangle.Y + Size.Height - (int)textHeight);
         }
       }
     }
@@ -496,12 +496,12 @@ namespace TalviMex.Control {
       long min = (long)(-_StartPoint2D.Y / (incc * _limits_x));
 
       for (long t = min; t <= max; t++) {
-        int rx = (int)(t * incc * _limits_x) + _StartPoint2D.ry;
-        CustomLineDrawing(e, pen_temp, 0, rx, Size.Width, rx);
+        int ry = (int)(t * incc * _limits_x) + _StartPoint2D.ry;
+        CustomLineDrawing(e, pen_grid, 0, ry, Size.Width, ry);
         if (t != max) {
           double s = -t * incc;
-          e.Graphics.DrawString(s.ToString(), font_temp, brush_temp,
-                  e.ClipRectangle.X, e.ClipRectangle.Y + rx);
+          e.Graphics.DrawString(s.ToString(), font_grid, brush_grid,
+                  e.ClipRectangle.X, e.ClipRectangle.Y + ry);
         }
       }
     }
@@ -535,19 +535,19 @@ namespace TalviMex.Control {
         double a = n * incc / lim;
         e.Graphics.FillEllipse(brush_axis, e.ClipRectangle.X + Convert.ToInt32(cordXX * a + _StartPoint3D.rx),
                 e.ClipRectangle.Y + Convert.ToInt32(cordYX * a + _StartPoint3D.ry), 2, 2);
-        e.Graphics.DrawString(a.ToString(), font_temp, brush_temp,
+        e.Graphics.DrawString(a.ToString(), font_grid, brush_grid,
                 e.ClipRectangle.X + Convert.ToInt32(cordXX * a + _StartPoint3D.rx),
                 e.ClipRectangle.Y + Convert.ToInt32(cordYX * a + _StartPoint3D.ry));
 
         e.Graphics.FillEllipse(brush_axis, e.ClipRectangle.X + Convert.ToInt32(cordXY * a + _StartPoint3D.rx),
                 e.ClipRectangle.Y + Convert.ToInt32(cordYY * a + _StartPoint3D.ry), 2, 2);
-        e.Graphics.DrawString(a.ToString(), font_temp, brush_temp,
+        e.Graphics.DrawString(a.ToString(), font_grid, brush_grid,
                 e.ClipRectangle.X + Convert.ToInt32(cordXY * a + _StartPoint3D.rx),
                 e.ClipRectangle.Y + Convert.ToInt32(cordYY * a + _StartPoint3D.ry));
 
         e.Graphics.FillEllipse(brush_axis, e.ClipRectangle.X + Convert.ToInt32(cordXZ * a + _StartPoint3D.rx),
                 e.ClipRectangle.Y + Convert.ToInt32(cordYZ * a + _StartPoint3D.ry), 2, 2);
-        e.Graphics.DrawString(a.ToString(), font_temp, brush_temp,
+        e.Graphics.DrawString(a.ToString(), font_grid, brush_grid,
                 e.ClipRectangle.X + Convert.ToInt32(cordXZ * a + _StartPoint3D.rx),
                 e.ClipRectangle.Y + Convert.ToInt32(cordYZ * a + _StartPoint3D.ry));
       }
@@ -559,10 +559,10 @@ namespace TalviMex.Control {
     /// <param name="n">The number of the pen</param>
     /// <returns>The pen with the defined number</returns>
     private Pen GetPen(int n) {
-      return graphs[n % 6];
+      return graphPens[n % 6];
     }
     private Brush GetBrush(int n) {
-      return graphsB[n % 6];
+      return graphBrushes[n % 6];
     }
 
     /// <summary>
