@@ -43,23 +43,23 @@ namespace TalviMex.Control
 		} 
 		private void Insert2D(MenuButtonArgs args)
         {
-            PlotRegion eqn = new PlotRegion(args.SessionProfile);
+            PlotRegion plot = new PlotRegion(args.SessionProfile);
             int size = 350;
             if (GlobalProfile.Platform != PlatformType.Desktop)
                 size = 220;
-            eqn.Size = new Size(GlobalProfile.ScreenFactorAccept(size), GlobalProfile.ScreenFactorAccept((int)(size / 1.5)));
-            eqn.OnCommandSend("PLOT3|0");
-            args.CurrentRegion = eqn;
+            plot.Size = new Size(GlobalProfile.ScreenFactorAccept(size), GlobalProfile.ScreenFactorAccept((int)(size / 1.5)));
+            plot.OnCommandSend("PLOT3|0");
+            args.CurrentRegion = plot;
 		}
         private void Insert3D(MenuButtonArgs args)
         {
-            PlotRegion eqn = new PlotRegion(args.SessionProfile);
+            PlotRegion plot = new PlotRegion(args.SessionProfile);
             int size = 350;
             if (GlobalProfile.Platform != PlatformType.Desktop)
                 size = 220;
-            eqn.Size = new Size(GlobalProfile.ScreenFactorAccept(size), GlobalProfile.ScreenFactorAccept((int)(size / 1.5)));
-            eqn.OnCommandSend("PLOT3|1");
-            args.CurrentRegion = eqn;
+            plot.Size = new Size(GlobalProfile.ScreenFactorAccept(size), GlobalProfile.ScreenFactorAccept((int)(size / 1.5)));
+            plot.OnCommandSend("PLOT3|1");
+            args.CurrentRegion = plot;
 		}
         void IPlugin.Initialize()
 		{

@@ -14,7 +14,7 @@ namespace TalviMex.Control
 	public class PlotRegion : RegionHolder<Renderer>
 	{
 		#region Properties
-		private int Large = 0;
+		private int UnitLength = 0;
 		private Point Accuracy = Point.Empty;
 		
 		// XML
@@ -63,7 +63,7 @@ namespace TalviMex.Control
 			PlotRegion.animaTimer.Interval = 10.0;
 			PlotRegion.animaTimer.Enabled = true;
 			
-			this.Large = GlobalProfile.ScreenFactorAccept(10);
+			this.UnitLength = GlobalProfile.ScreenFactorAccept(10);
 			this.Accuracy = new Point(7, 7);
 			
 			this.canv.GridSize = GlobalProfile.ScreenFactorAccept(25);
@@ -125,7 +125,7 @@ namespace TalviMex.Control
 
 		internal void ShowNextStep(bool forward)
 		{
-			var temp = vertexIndex;
+			var previousIndex = vertexIndex;
 			vertexIndex += forward ? 1 : -1;
 			if(!CheckVertexIndex())
 				return;
@@ -133,7 +133,7 @@ namespace TalviMex.Control
 			{
 				if(this.vertexes2D[vertexIndex] == null)
 				{
-					vertexIndex = temp;
+					vertexIndex = previousIndex;
 					return;
 				}
 				canv.v2d = this.vertexes2D[vertexIndex];
@@ -142,7 +142,7 @@ namespace TalviMex.Control
 			{
 				if(this.vertexes3D[vertexIndex] == null)
 				{
-					vertexIndex = temp;
+					vertexIndex = previousIndex;
 					return;
 				}
 				canv.v3d = this.vertexes3D[vertexIndex];
@@ -295,7 +295,7 @@ namespace TalviMex.Control
 		                                       int Width, int Height, double dx, double dy, double startX, double startY)
 		{
 			Vertex2D[][] res;
-			double startX1 = startX;
+			double x = startX;
 			double y;
 			int dots;
 			int mCount = 1;
@@ -318,7 +318,7 @@ namespace TalviMex.Control
 					mCount = 2;
 			}
 
-			double[] tempD = new double[mCount];
+			double[] valX = new double[mCount];
 			double[] valY = new double[mCount];
 			double[] valPY = new double[mCount];
 
@@ -333,7 +333,7 @@ namespace TalviMex.Control
 			{
 				for (dots = 0; dots <= Width; dots++)
 				{
-					string value = MathMethods.LongNumber(startX1);
+					string value = MathMethods.LongNumber(x);
 					store.UpdateAt(idEP, new Entry(value));
 
 					y = Double.NaN;
@@ -348,7 +348,7 @@ namespace TalviMex.Control
 							else
 								y = ((TSystem)tempResult.obj).matrix[vCount].obj.ToDouble();
 							
-							tempD[vCount] = ((startX1 - startX) / dx) - Width;
+							valX[vCount] = ((x - startX) / dx) - Width;
 
 							valY[vCount] = ((y - startY) / dy) - Height;
 
@@ -361,7 +361,7 @@ namespace TalviMex.Control
 							}
 							else
 							{
-								res[vCount][dots] = new Vertex2D(tempD[vCount], valY[vCount]);
+								res[vCount][dots] = new Vertex2D(valX[vCount], valY[vCount]);
 							}
 							valPY[vCount] = valY[vCount];
 						}
@@ -376,7 +376,7 @@ namespace TalviMex.Control
 						if (PlotException(e, false))
 							return null;
 					}
-					startX1 += dx;
+					x += dx;
 				}
 			}
 			finally
@@ -399,13 +399,13 @@ namespace TalviMex.Control
 			double endX = Width / (canv.limits_y * 2);
 			double startY = -(double)Height / (canv.limits_x * 2);
 			double endY = Height / (canv.limits_x * 2);
-			double Rapp = ((endX - startX) / Width);
-			double Rorr = ((endY - startY) / Height);
+			double unitsPerPixelX = ((endX - startX) / Width);
+			double unitsPerPixelY = ((endY - startY) / Height);
 
-			startX -= canv.transpose_x * Rapp;
-			endX -= canv.transpose_x * Rapp;
-			startY -= canv.transpose_y * Rorr;
-			endY -= canv.transpose_y * Rorr;
+			startX -= canv.transpose_x * unitsPerPixelX;
+			endX -= canv.transpose_x * unitsPerPixelX;
+			startY -= canv.transpose_y * unitsPerPixelY;
+			endY -= canv.transpose_y * unitsPerPixelY;
 
 			double dx = (endX - startX) / Width;
 			double dy = (endY - startY) / Height;
@@ -488,14 +488,14 @@ namespace TalviMex.Control
 				{
 					for (int i = matrix.unit.GetLength(0) - 1; i >= 0; i--)
 					{
-						res[0][i, 0] = new Vertex3D(matrix.unit[i, 0].obj.ToDouble() * Large, matrix.unit[i, 1].obj.ToDouble() * Large, matrix.unit[i, 2].obj.ToDouble() * Large);
+						res[0][i, 0] = new Vertex3D(matrix.unit[i, 0].obj.ToDouble() * UnitLength, matrix.unit[i, 1].obj.ToDouble() * UnitLength, matrix.unit[i, 2].obj.ToDouble() * UnitLength);
 					}
 				}
 				else if (matrix.unit.GetLength(1) == 2)
 				{
 					for (int i = matrix.unit.GetLength(0) - 1; i >= 0; i--)
 					{
-						res[0][i, 0] = new Vertex3D(matrix.unit[i, 0].obj.ToDouble() * Large, matrix.unit[i, 1].obj.ToDouble() * Large, 0.0);
+						res[0][i, 0] = new Vertex3D(matrix.unit[i, 0].obj.ToDouble() * UnitLength, matrix.unit[i, 1].obj.ToDouble() * UnitLength, 0.0);
 					}
 				}
 				else
@@ -582,9 +582,9 @@ namespace TalviMex.Control
 							else
 							{
 								res[vCount][dots_x, dots_y] = new Vertex3D(
-									dotsRel_x * Large,
-									dotsRel_y * Large,
-									val_z * Large
+									dotsRel_x * UnitLength,
+									dotsRel_y * UnitLength,
+									val_z * UnitLength
 								);
 							}
 						}
@@ -696,13 +696,13 @@ namespace TalviMex.Control
 				canv.limits_z = GlobalProfile.ScreenFactorAccept(10);
 				canv.cnx = canv.Size.Width / 2;
 				canv.cny = canv.Size.Height / 2;
-				canv.dist = 50 * Large;
-				canv.axisX3D = new Vertex3D((Accuracy.X + 1) * Large, 0, 0);
-				canv.axisY3D = new Vertex3D(0, (Accuracy.Y + 1) * Large, 0);
-				canv.axisZ3D = new Vertex3D(0, 0, (Accuracy.X + 1) * Large);
-				canv.ortX3D = new Vertex3D(Large, 0, 0);
-				canv.ortY3D = new Vertex3D(0, Large, 0);
-				canv.ortZ3D = new Vertex3D(0, 0, Large);
+				canv.dist = 50 * UnitLength;
+				canv.axisX3D = new Vertex3D((Accuracy.X + 1) * UnitLength, 0, 0);
+				canv.axisY3D = new Vertex3D(0, (Accuracy.Y + 1) * UnitLength, 0);
+				canv.axisZ3D = new Vertex3D(0, 0, (Accuracy.X + 1) * UnitLength);
+				canv.ortX3D = new Vertex3D(UnitLength, 0, 0);
+				canv.ortY3D = new Vertex3D(0, UnitLength, 0);
+				canv.ortZ3D = new Vertex3D(0, 0, UnitLength);
 				canv.StartPoint3D = new Vertex3D(0, 0, 0);
 			}
 			else if (canv.PType == PlotType.Plot2D)
