@@ -66,7 +66,7 @@ namespace TalviMex.Control
             this.dependences = new AssemblyInfo[]{new AssemblyInfo("TalviMex Studio", new Version(0, 90), new Guid("a37cba83-b69c-4c71-9992-55ff666763bd"))};
 			this.supportedClipboardFormats = new string[0];
 			this.dragAndDropFileTypes = new DragAndDropFileType[0];
-            PlotRegion.animaTimer.Raise += (sender, e) =>
+            PlotRegion.animaTimer.Tick += (sender, e) =>
             {
                 if (PlotRegion.animaStep >= 1000.0 / PlotRegion.animaTimer.Interval - 1)
                 {

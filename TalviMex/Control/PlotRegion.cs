@@ -85,7 +85,7 @@ namespace TalviMex.Control
 			if(!animatorSubscribed)
 			{
 				animatorSubscribed = true;
-				PlotRegion.animaTimer.Raise += new TickEventHandler(this.animaTimer_Tick);
+				PlotRegion.animaTimer.Tick += new TickEventHandler(this.animaTimer_Tick);
 			}
 		}
 		
@@ -93,7 +93,7 @@ namespace TalviMex.Control
 		{
 			if(animatorSubscribed)
 			{
-				PlotRegion.animaTimer.Raise -= new TickEventHandler(this.animaTimer_Tick);
+				PlotRegion.animaTimer.Tick -= new TickEventHandler(this.animaTimer_Tick);
 				animatorSubscribed = false;
 			}
 		}
@@ -154,7 +154,7 @@ namespace TalviMex.Control
 		#region IDisposable Members
 		public override void Dispose()
 		{
-			PlotRegion.animaTimer.Raise -= new TickEventHandler(this.animaTimer_Tick);
+			PlotRegion.animaTimer.Tick -= new TickEventHandler(this.animaTimer_Tick);
 			
 			base.Dispose();
 		}

@@ -5,19 +5,19 @@ namespace TalviMex.Control
     public delegate void TickEventHandler(object sender, EventArgs e);
 
     /// <summary>
-    /// A timer raising Raise at each interval.
+    /// A timer raising Tick at each interval.
     /// </summary>
     public class Timer : System.Timers.Timer
     {
-        public event TickEventHandler Raise;
+        public event TickEventHandler Tick;
 
         public Timer()
         {
             this.Elapsed += (sender, e) =>
             {
-                var raise = this.Raise;
-                if (raise != null)
-                    raise(this, EventArgs.Empty);
+                var tick = this.Tick;
+                if (tick != null)
+                    tick(this, EventArgs.Empty);
             };
         }
     }
