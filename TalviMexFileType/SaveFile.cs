@@ -309,7 +309,7 @@ namespace TalviMexFileType
                         {
                             if (regionTranslated.ContainsTranslationValue(GlobalProfile.AvailableLanguages[i].Abbr))
                             {
-                                writer.WriteStartElement(Worksheet.AssemblyFileName(region));
+                                writer.WriteStartElement(Worksheet.RegionTagName(region));
                                 writer.WriteAttributeString("lang", GlobalProfile.AvailableLanguages[i].Abbr.ToLower());
                                 parsingContext.Language = GlobalProfile.AvailableLanguages[i].Abbr;
                                 RegionToXml(regionTranslated, writer, parsingContext);
@@ -321,7 +321,7 @@ namespace TalviMexFileType
                     {
                         RegionEvaluable regionEvaluable = (RegionEvaluable)region;
 
-                        writer.WriteStartElement(Worksheet.AssemblyFileName(region));
+                        writer.WriteStartElement(Worksheet.RegionTagName(region));
                         
                         if (Expression.IndexOf(regionEvaluable.Terms, new Term[] { new Term("=", TermType.Operator, 2) }) == -1 && regionEvaluable.Optimization != OptimizationType.Standard)
                             writer.WriteAttributeString("optimize", ((int)regionEvaluable.Optimization).ToString());
@@ -354,7 +354,7 @@ namespace TalviMexFileType
                     }
                     else
                     {
-                        writer.WriteStartElement(Worksheet.AssemblyFileName(region));
+                        writer.WriteStartElement(Worksheet.RegionTagName(region));
                         RegionToXml(region, writer, parsingContext);
                         writer.WriteEndElement();
                     }

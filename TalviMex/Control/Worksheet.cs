@@ -55,7 +55,7 @@ namespace TalviMex.Control
         /// <summary>
         /// The XML tag of a region: the TagName of the plugin whose regions are of its type.
         /// </summary>
-        public static string AssemblyFileName(RegionBase region)
+        public static string RegionTagName(RegionBase region)
         {
             lock (tags)
             {
