@@ -230,7 +230,7 @@ namespace TalviMex.Control
             var g = Graphics.FromImage(bitmap);
             int width = (int)System.Math.Max(g.MeasureString(DisplayText, Font).Width, ErrorText.Length > 0 ? g.MeasureString(ErrorText, Font).Width : 0) + 8;
             bitmap.Dispose();
-            int height = ((int)Font.Height + 4) * (ErrorText.Length > 0 ? 2 : 1) + 4;
+            int height = (Font.Height + 4) * (ErrorText.Length > 0 ? 2 : 1) + 4;
             if (Size.Width != width || Size.Height != height)
                 Size = new Size(System.Math.Max(width, 20), height);
         }
@@ -242,11 +242,11 @@ namespace TalviMex.Control
             var y = e.ClipRectangle.Y + 2;
             e.Graphics.DrawString(DisplayText, Font, brush[0], x, y);
             if (ErrorText.Length > 0)
-                e.Graphics.DrawString(ErrorText, Font, new SolidBrush(TalviMexColors.ErrorEntry), x, y + (int)Font.Height + 4);
+                e.Graphics.DrawString(ErrorText, Font, new SolidBrush(TalviMexColors.ErrorEntry), x, y + Font.Height + 4);
             if (Focused)
             {
                 int cx = x + (caret > 0 ? (int)e.Graphics.MeasureString(text.Substring(0, caret), Font).Width : 0);
-                e.Graphics.DrawLine(pen[0], cx, y, cx, y + (int)Font.Height + 3);
+                e.Graphics.DrawLine(pen[0], cx, y, cx, y + Font.Height + 3);
             }
         }
 

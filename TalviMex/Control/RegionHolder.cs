@@ -31,7 +31,7 @@ namespace TalviMex.Control
 
         private int MathHeight
         {
-            get { return (int)Font.Height + 8; }
+            get { return Font.Height + 8; }
         }
 
         public override Term[] Terms
