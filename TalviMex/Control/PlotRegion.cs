@@ -437,16 +437,16 @@ namespace TalviMex.Control
 			}
 
 			int mCount = 0;
-			Entry[] its = null;
+			Entry[] items = null;
 			if (newIMG.Text == Functions.Sys && newIMG.Type == TermType.Function)
 			{
-				its = newIMG.Items;
-				mCount = its.Length - 2;
+				items = newIMG.Items;
+				mCount = items.Length - 2;
 			}
 			else
 			{
-				its = new Entry[] {newIMG};
-				mCount = its.Length;
+				items = new Entry[] {newIMG};
+				mCount = items.Length;
 			}
 
 			List<Vertex2D[]>res = new List<Vertex2D[]>();
@@ -456,19 +456,19 @@ namespace TalviMex.Control
 				TNumber tempResult = null;
 				try
 				{
-					tempResult = Expression.Calculate(its[vCount], store);
+					tempResult = Expression.Calculate(items[vCount], store);
 				}
 				catch
 				{
 				}
 				
-				if (tempResult != null && tempResult.obj is TMatrix || (its[vCount].Text == Functions.Mat && its[vCount].Type == TermType.Function))
+				if (tempResult != null && tempResult.obj is TMatrix || (items[vCount].Text == Functions.Mat && items[vCount].Type == TermType.Function))
 				{
-					res.AddRange(Calculate2DPointsMat(its[vCount], tempResult, store, Width, Height, dx, dy, startX, startY));
+					res.AddRange(Calculate2DPointsMat(items[vCount], tempResult, store, Width, Height, dx, dy, startX, startY));
 				}
 				else
 				{
-					res.AddRange(Calculate2DPoints(its[vCount], tempResult, store, Width, Height, dx, dy, startX, startY));
+					res.AddRange(Calculate2DPoints(items[vCount], tempResult, store, Width, Height, dx, dy, startX, startY));
 				}
 			}
 			return res.ToArray();
@@ -618,38 +618,38 @@ namespace TalviMex.Control
 			
 			if (math.Terms.Length < 1)
 				return null;
-			Entry newIMG1 = Entry.Create(math.Terms);
+			Entry newIMG = Entry.Create(math.Terms);
 
 			try
 			{
-				newIMG1 = Decision.SymbolicCalculation(newIMG1, store).ToEntry();
+				newIMG = Decision.SymbolicCalculation(newIMG, store).ToEntry();
 			}
 			catch { }
 
 			int mCount = 0;
-			Entry[] its = null;
-			if ((newIMG1.Text == Functions.Sys || newIMG1.Text == Functions.Line) && newIMG1.Type == TermType.Function)
+			Entry[] items = null;
+			if ((newIMG.Text == Functions.Sys || newIMG.Text == Functions.Line) && newIMG.Type == TermType.Function)
 			{
-				its = newIMG1.Items;
-				mCount = its.Length - 2;
+				items = newIMG.Items;
+				mCount = items.Length - 2;
 			}
 			else
 			{
-				its = new Entry[] {newIMG1};
-				mCount = its.Length;
+				items = new Entry[] {newIMG};
+				mCount = items.Length;
 			}
 
 			List<Vertex3D[,]> res = new List<Vertex3D[,]>();
 			for (int vCount = 0; vCount < mCount; vCount++)
 			{
 				WorkingThread.Verify(true);
-				if (its[vCount].Text == Functions.Mat && its[vCount].Type == TermType.Function)
+				if (items[vCount].Text == Functions.Mat && items[vCount].Type == TermType.Function)
 				{
-					res.AddRange(Calculate3DPointsMat(its[vCount], store));
+					res.AddRange(Calculate3DPointsMat(items[vCount], store));
 				}
 				else
 				{
-					res.AddRange(Calculate3DPoints(its[vCount], store));
+					res.AddRange(Calculate3DPoints(items[vCount], store));
 				}
 			}
 			return res.ToArray();
