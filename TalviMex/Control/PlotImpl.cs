@@ -43,32 +43,32 @@ namespace TalviMex.Control
 		} 
 		private void Insert2D(MenuButtonArgs args)
         {
-            PlotRegion eqn = new PlotRegion(args.SessionProfile);
+            PlotRegion plot = new PlotRegion(args.SessionProfile);
             int size = 350;
             if (GlobalProfile.Platform != PlatformType.PC)
                 size = 220;
-            eqn.Size = new Size(GlobalProfile.ScreenFactorAccept(size), GlobalProfile.ScreenFactorAccept((int)(size / 1.5)));
-            eqn.OnCommandSend("PLOT3|0");
-            args.CurrentRegion = eqn;
+            plot.Size = new Size(GlobalProfile.ScreenFactorAccept(size), GlobalProfile.ScreenFactorAccept((int)(size / 1.5)));
+            plot.OnCommandSend("PLOT3|0");
+            args.CurrentRegion = plot;
 		}
         private void Insert3D(MenuButtonArgs args)
         {
-            PlotRegion eqn = new PlotRegion(args.SessionProfile);
+            PlotRegion plot = new PlotRegion(args.SessionProfile);
             int size = 350;
             if (GlobalProfile.Platform != PlatformType.PC)
                 size = 220;
-            eqn.Size = new Size(GlobalProfile.ScreenFactorAccept(size), GlobalProfile.ScreenFactorAccept((int)(size / 1.5)));
-            eqn.OnCommandSend("PLOT3|1");
-            args.CurrentRegion = eqn;
+            plot.Size = new Size(GlobalProfile.ScreenFactorAccept(size), GlobalProfile.ScreenFactorAccept((int)(size / 1.5)));
+            plot.OnCommandSend("PLOT3|1");
+            args.CurrentRegion = plot;
 		}
         void IPlugin.Initialize()
 		{
             this.dependences = new AssemblyInfo[]{new AssemblyInfo("TalviMex Studio", new Version(0, 90), new Guid("a37cba83-b69c-4c71-9992-55ff666763bd"))};
 			this.supportedClipboardFormats = new string[0];
 			this.dragAndDropFileTypes = new DragAndDropFileType[0];
-            PlotRegion.animaTimer.Raise += (sender, e) =>
+            PlotRegion.animaTimer.Tick += (sender, e) =>
             {
-                if (PlotRegion.animaStep >= 1000.0 / ((System.Timers.Timer)PlotRegion.animaTimer).Interval - 1)
+                if (PlotRegion.animaStep >= 1000.0 / PlotRegion.animaTimer.Interval - 1)
                 {
                     PlotRegion.animaStep = 0;
                 }

@@ -14,7 +14,7 @@ namespace TalviMex.Control
 	public class PlotRegion : RegionHolder<Renderer>
 	{
 		#region Properties
-		private int Large = 0;
+		private int UnitLength = 0;
 		private Point Accuracy = Point.Empty;
 		
 		// XML
@@ -63,7 +63,7 @@ namespace TalviMex.Control
 			PlotRegion.animaTimer.Interval = 10.0;
 			PlotRegion.animaTimer.Enabled = true;
 			
-			this.Large = GlobalProfile.ScreenFactorAccept(10);
+			this.UnitLength = GlobalProfile.ScreenFactorAccept(10);
 			this.Accuracy = new Point(7, 7);
 			
 			this.canv.GridSize = GlobalProfile.ScreenFactorAccept(25);
@@ -85,7 +85,7 @@ namespace TalviMex.Control
 			if(!animatorSubscribed)
 			{
 				animatorSubscribed = true;
-				PlotRegion.animaTimer.Raise += new TickEventHandler(this.animaTimer_Tick);
+				PlotRegion.animaTimer.Tick += new TickEventHandler(this.animaTimer_Tick);
 			}
 		}
 		
@@ -93,7 +93,7 @@ namespace TalviMex.Control
 		{
 			if(animatorSubscribed)
 			{
-				PlotRegion.animaTimer.Raise -= new TickEventHandler(this.animaTimer_Tick);
+				PlotRegion.animaTimer.Tick -= new TickEventHandler(this.animaTimer_Tick);
 				animatorSubscribed = false;
 			}
 		}
@@ -125,7 +125,7 @@ namespace TalviMex.Control
 
 		internal void ShowNextStep(bool forward)
 		{
-			var temp = vertexIndex;
+			var previousIndex = vertexIndex;
 			vertexIndex += forward ? 1 : -1;
 			if(!CheckVertexIndex())
 				return;
@@ -133,7 +133,7 @@ namespace TalviMex.Control
 			{
 				if(this.vertexes2D[vertexIndex] == null)
 				{
-					vertexIndex = temp;
+					vertexIndex = previousIndex;
 					return;
 				}
 				canv.v2d = this.vertexes2D[vertexIndex];
@@ -142,7 +142,7 @@ namespace TalviMex.Control
 			{
 				if(this.vertexes3D[vertexIndex] == null)
 				{
-					vertexIndex = temp;
+					vertexIndex = previousIndex;
 					return;
 				}
 				canv.v3d = this.vertexes3D[vertexIndex];
@@ -154,7 +154,7 @@ namespace TalviMex.Control
 		#region IDisposable Members
 		public override void Dispose()
 		{
-			PlotRegion.animaTimer.Raise -= new TickEventHandler(this.animaTimer_Tick);
+			PlotRegion.animaTimer.Tick -= new TickEventHandler(this.animaTimer_Tick);
 			
 			base.Dispose();
 		}
@@ -295,7 +295,7 @@ namespace TalviMex.Control
 		                                       int Width, int Height, double dx, double dy, double startX, double startY)
 		{
 			Vertex2D[][] res;
-			double startX1 = startX;
+			double x = startX;
 			double y;
 			int dots;
 			int mCount = 1;
@@ -318,7 +318,7 @@ namespace TalviMex.Control
 					mCount = 2;
 			}
 
-			double[] tempD = new double[mCount];
+			double[] valX = new double[mCount];
 			double[] valY = new double[mCount];
 			double[] valPY = new double[mCount];
 
@@ -333,7 +333,7 @@ namespace TalviMex.Control
 			{
 				for (dots = 0; dots <= Width; dots++)
 				{
-					string value = MathMethods.LongNumber(startX1);
+					string value = MathMethods.LongNumber(x);
 					store.UpdateAt(idEP, new Entry(value));
 
 					y = Double.NaN;
@@ -348,7 +348,7 @@ namespace TalviMex.Control
 							else
 								y = ((TSystem)tempResult.obj).matrix[vCount].obj.ToDouble();
 							
-							tempD[vCount] = ((startX1 - startX) / dx) - Width;
+							valX[vCount] = ((x - startX) / dx) - Width;
 
 							valY[vCount] = ((y - startY) / dy) - Height;
 
@@ -361,7 +361,7 @@ namespace TalviMex.Control
 							}
 							else
 							{
-								res[vCount][dots] = new Vertex2D(tempD[vCount], valY[vCount]);
+								res[vCount][dots] = new Vertex2D(valX[vCount], valY[vCount]);
 							}
 							valPY[vCount] = valY[vCount];
 						}
@@ -376,7 +376,7 @@ namespace TalviMex.Control
 						if (PlotException(e, false))
 							return null;
 					}
-					startX1 += dx;
+					x += dx;
 				}
 			}
 			finally
@@ -399,13 +399,13 @@ namespace TalviMex.Control
 			double endX = Width / (canv.limits_y * 2);
 			double startY = -(double)Height / (canv.limits_x * 2);
 			double endY = Height / (canv.limits_x * 2);
-			double Rapp = ((endX - startX) / Width);
-			double Rorr = ((endY - startY) / Height);
+			double unitsPerPixelX = ((endX - startX) / Width);
+			double unitsPerPixelY = ((endY - startY) / Height);
 
-			startX -= canv.transpose_x * Rapp;
-			endX -= canv.transpose_x * Rapp;
-			startY -= canv.transpose_y * Rorr;
-			endY -= canv.transpose_y * Rorr;
+			startX -= canv.transpose_x * unitsPerPixelX;
+			endX -= canv.transpose_x * unitsPerPixelX;
+			startY -= canv.transpose_y * unitsPerPixelY;
+			endY -= canv.transpose_y * unitsPerPixelY;
 
 			double dx = (endX - startX) / Width;
 			double dy = (endY - startY) / Height;
@@ -437,16 +437,16 @@ namespace TalviMex.Control
 			}
 
 			int mCount = 0;
-			Entry[] its = null;
+			Entry[] items = null;
 			if (newIMG.Text == Functions.Sys && newIMG.Type == TermType.Function)
 			{
-				its = newIMG.Items;
-				mCount = its.Length - 2;
+				items = newIMG.Items;
+				mCount = items.Length - 2;
 			}
 			else
 			{
-				its = new Entry[] {newIMG};
-				mCount = its.Length;
+				items = new Entry[] {newIMG};
+				mCount = items.Length;
 			}
 
 			List<Vertex2D[]>res = new List<Vertex2D[]>();
@@ -456,19 +456,19 @@ namespace TalviMex.Control
 				TNumber tempResult = null;
 				try
 				{
-					tempResult = Expression.Calculate(its[vCount], store);
+					tempResult = Expression.Calculate(items[vCount], store);
 				}
 				catch
 				{
 				}
 				
-				if (tempResult != null && tempResult.obj is TMatrix || (its[vCount].Text == Functions.Mat && its[vCount].Type == TermType.Function))
+				if (tempResult != null && tempResult.obj is TMatrix || (items[vCount].Text == Functions.Mat && items[vCount].Type == TermType.Function))
 				{
-					res.AddRange(Calculate2DPointsMat(its[vCount], tempResult, store, Width, Height, dx, dy, startX, startY));
+					res.AddRange(Calculate2DPointsMat(items[vCount], tempResult, store, Width, Height, dx, dy, startX, startY));
 				}
 				else
 				{
-					res.AddRange(Calculate2DPoints(its[vCount], tempResult, store, Width, Height, dx, dy, startX, startY));
+					res.AddRange(Calculate2DPoints(items[vCount], tempResult, store, Width, Height, dx, dy, startX, startY));
 				}
 			}
 			return res.ToArray();
@@ -488,14 +488,14 @@ namespace TalviMex.Control
 				{
 					for (int i = matrix.unit.GetLength(0) - 1; i >= 0; i--)
 					{
-						res[0][i, 0] = new Vertex3D(matrix.unit[i, 0].obj.ToDouble() * Large, matrix.unit[i, 1].obj.ToDouble() * Large, matrix.unit[i, 2].obj.ToDouble() * Large);
+						res[0][i, 0] = new Vertex3D(matrix.unit[i, 0].obj.ToDouble() * UnitLength, matrix.unit[i, 1].obj.ToDouble() * UnitLength, matrix.unit[i, 2].obj.ToDouble() * UnitLength);
 					}
 				}
 				else if (matrix.unit.GetLength(1) == 2)
 				{
 					for (int i = matrix.unit.GetLength(0) - 1; i >= 0; i--)
 					{
-						res[0][i, 0] = new Vertex3D(matrix.unit[i, 0].obj.ToDouble() * Large, matrix.unit[i, 1].obj.ToDouble() * Large, 0.0);
+						res[0][i, 0] = new Vertex3D(matrix.unit[i, 0].obj.ToDouble() * UnitLength, matrix.unit[i, 1].obj.ToDouble() * UnitLength, 0.0);
 					}
 				}
 				else
@@ -582,9 +582,9 @@ namespace TalviMex.Control
 							else
 							{
 								res[vCount][dots_x, dots_y] = new Vertex3D(
-									dotsRel_x * Large,
-									dotsRel_y * Large,
-									val_z * Large
+									dotsRel_x * UnitLength,
+									dotsRel_y * UnitLength,
+									val_z * UnitLength
 								);
 							}
 						}
@@ -618,38 +618,38 @@ namespace TalviMex.Control
 			
 			if (math.Terms.Length < 1)
 				return null;
-			Entry newIMG1 = Entry.Create(math.Terms);
+			Entry newIMG = Entry.Create(math.Terms);
 
 			try
 			{
-				newIMG1 = Decision.SymbolicCalculation(newIMG1, store).ToEntry();
+				newIMG = Decision.SymbolicCalculation(newIMG, store).ToEntry();
 			}
 			catch { }
 
 			int mCount = 0;
-			Entry[] its = null;
-			if ((newIMG1.Text == Functions.Sys || newIMG1.Text == Functions.Line) && newIMG1.Type == TermType.Function)
+			Entry[] items = null;
+			if ((newIMG.Text == Functions.Sys || newIMG.Text == Functions.Line) && newIMG.Type == TermType.Function)
 			{
-				its = newIMG1.Items;
-				mCount = its.Length - 2;
+				items = newIMG.Items;
+				mCount = items.Length - 2;
 			}
 			else
 			{
-				its = new Entry[] {newIMG1};
-				mCount = its.Length;
+				items = new Entry[] {newIMG};
+				mCount = items.Length;
 			}
 
 			List<Vertex3D[,]> res = new List<Vertex3D[,]>();
 			for (int vCount = 0; vCount < mCount; vCount++)
 			{
 				WorkingThread.Verify(true);
-				if (its[vCount].Text == Functions.Mat && its[vCount].Type == TermType.Function)
+				if (items[vCount].Text == Functions.Mat && items[vCount].Type == TermType.Function)
 				{
-					res.AddRange(Calculate3DPointsMat(its[vCount], store));
+					res.AddRange(Calculate3DPointsMat(items[vCount], store));
 				}
 				else
 				{
-					res.AddRange(Calculate3DPoints(its[vCount], store));
+					res.AddRange(Calculate3DPoints(items[vCount], store));
 				}
 			}
 			return res.ToArray();
@@ -696,13 +696,13 @@ namespace TalviMex.Control
 				canv.limits_z = GlobalProfile.ScreenFactorAccept(10);
 				canv.cnx = canv.Size.Width / 2;
 				canv.cny = canv.Size.Height / 2;
-				canv.dist = 50 * Large;
-				canv.axisX3D = new Vertex3D((Accuracy.X + 1) * Large, 0, 0);
-				canv.axisY3D = new Vertex3D(0, (Accuracy.Y + 1) * Large, 0);
-				canv.axisZ3D = new Vertex3D(0, 0, (Accuracy.X + 1) * Large);
-				canv.ortX3D = new Vertex3D(Large, 0, 0);
-				canv.ortY3D = new Vertex3D(0, Large, 0);
-				canv.ortZ3D = new Vertex3D(0, 0, Large);
+				canv.dist = 50 * UnitLength;
+				canv.axisX3D = new Vertex3D((Accuracy.X + 1) * UnitLength, 0, 0);
+				canv.axisY3D = new Vertex3D(0, (Accuracy.Y + 1) * UnitLength, 0);
+				canv.axisZ3D = new Vertex3D(0, 0, (Accuracy.X + 1) * UnitLength);
+				canv.ortX3D = new Vertex3D(UnitLength, 0, 0);
+				canv.ortY3D = new Vertex3D(0, UnitLength, 0);
+				canv.ortZ3D = new Vertex3D(0, 0, UnitLength);
 				canv.StartPoint3D = new Vertex3D(0, 0, 0);
 			}
 			else if (canv.PType == PlotType.Plot2D)
