@@ -89,39 +89,39 @@ namespace SpecialFunctions
 
         internal static MMatrix GetJacobianMatrix(Term[][] args, out MMatrix equations, out MItem[] variables, out bool singleEqu, ref Store store)
         {
-            int num = 0;
-            Term[][] array;
-            Term[][] array2;
+            int size = 0;
+            Term[][] variableTerms;
+            Term[][] equationTerms;
             if (args[1][args[1].Length - 1].Text != Functions.Mat)
                 args[1] = TalviMex.Math.Decision.Preprocessing(args[1], ref store);
             if (args[1][args[1].Length - 1].Text == Functions.Mat)
             {
                 if (Convert.ToInt32(args[1][args[1].Length - 2].Text) != 1)
                     throw new GeneralException(Errors.ErrMissingArgs);
-                array = TalviMex.Manager.Expression.Split(args[1], args[1].Length - 1);
-                num = Convert.ToInt32(args[1][args[1].Length - 3].Text);
+                variableTerms = TalviMex.Manager.Expression.Split(args[1], args[1].Length - 1);
+                size = Convert.ToInt32(args[1][args[1].Length - 3].Text);
                 singleEqu = false;
             }
             else
             {
-                array = new Term[][] { args[1] };
-                num = 1;
+                variableTerms = new Term[][] { args[1] };
+                size = 1;
                 singleEqu = true;
             }
             List<string> list = new List<string>();
-            int num2 = 0;
-            for (int i = 0; i < array.Length - 2; i++)
+            int operandCount = 0;
+            for (int i = 0; i < variableTerms.Length - 2; i++)
             {
-                for (int j = 0; j < array[i].Length; j++)
+                for (int j = 0; j < variableTerms[i].Length; j++)
                 {
-                    if (array[i][j].Type == TermType.Operand && array[i][j].Text.Length > 0 && (!char.IsDigit(array[i][j].Text[0]) && array[i][j].Text[0] != GlobalProfile.DecimalSymbolStandard))
+                    if (variableTerms[i][j].Type == TermType.Operand && variableTerms[i][j].Text.Length > 0 && (!char.IsDigit(variableTerms[i][j].Text[0]) && variableTerms[i][j].Text[0] != GlobalProfile.DecimalSymbolStandard))
                     {
-                        if (!list.Contains(array[i][j].Text))
-                            list.Add(array[i][j].Text);
-                        num2++;
+                        if (!list.Contains(variableTerms[i][j].Text))
+                            list.Add(variableTerms[i][j].Text);
+                        operandCount++;
                     }
                 }
-                if (i != num2 - 1)
+                if (i != operandCount - 1)
                     throw new GeneralException(Errors.ErrMissingArgs);
             }
             int count = store.Count;
@@ -130,24 +130,24 @@ namespace SpecialFunctions
             args[0] = TalviMex.Math.Decision.SymbolicCalculation(args[0], ref store);
             if (args[0][args[0].Length - 1].Text == Functions.Mat)
             {
-                if (Convert.ToInt32(args[0][args[0].Length - 2].Text) != 1 || Convert.ToInt32(args[0][args[0].Length - 3].Text) != num)
+                if (Convert.ToInt32(args[0][args[0].Length - 2].Text) != 1 || Convert.ToInt32(args[0][args[0].Length - 3].Text) != size)
                     throw new GeneralException(Errors.ErrMissingArgs);
-                array2 = TalviMex.Manager.Expression.Split(args[0], args[0].Length - 1);
+                equationTerms = TalviMex.Manager.Expression.Split(args[0], args[0].Length - 1);
             }
             else
             {
-                array2 = new Term[][] { args[0] };
+                equationTerms = new Term[][] { args[0] };
             }
-            for (int l = array2.Length - 1; l >= 0; l--)
+            for (int l = equationTerms.Length - 1; l >= 0; l--)
             {
-                for (int m = array2[l].Length - 1; m >= 0; m--)
+                for (int m = equationTerms[l].Length - 1; m >= 0; m--)
                 {
-                    if (array2[l][m].Type == TermType.Operator)
+                    if (equationTerms[l][m].Type == TermType.Operator)
                     {
-                        string a = array2[l][m].Text;
+                        string a = equationTerms[l][m].Text;
                         if (a == "≡")
                         {
-                            array2[l][m] = new Term("-", TermType.Operator, 2);
+                            equationTerms[l][m] = new Term("-", TermType.Operator, 2);
                             break;
                         }
                         if (a == "<" || a == ">" || (a == "≤" || a == "≥") || a == "≠")
@@ -155,19 +155,19 @@ namespace SpecialFunctions
                     }
                 }
             }
-            variables = new MItem[num];
-            equations = new MMatrix(false, false, num, 1);
-            MMatrix result = new MMatrix(false, false, num, num);
-            for (int n = num - 1; n >= 0; n--)
+            variables = new MItem[size];
+            equations = new MMatrix(false, false, size, 1);
+            MMatrix result = new MMatrix(false, false, size, size);
+            for (int n = size - 1; n >= 0; n--)
             {
-                equations[n, 0] = Converter.ToMItem(array2[n]);
-                variables[n] = Converter.ToMItem(array[n]);
+                equations[n, 0] = Converter.ToMItem(equationTerms[n]);
+                variables[n] = Converter.ToMItem(variableTerms[n]);
             }
-            for (int num3 = 0; num3 < num; num3++)
+            for (int row = 0; row < size; row++)
             {
-                for (int num4 = 0; num4 < num; num4++)
+                for (int col = 0; col < size; col++)
                 {
-                    result[num3, num4] = TalviMex.Math.Symbolic.Expression.DifferentiateEx(new MItem(((MItem)equations)[num3]), variables[num4], store);
+                    result[row, col] = TalviMex.Math.Symbolic.Expression.DifferentiateEx(new MItem(((MItem)equations)[row]), variables[col], store);
                 }
             }
             store.RemoveRange(count, store.Count - count);
